@@ -1,0 +1,196 @@
+using Newtonsoft.Json.Linq;
+using System;
+using System.Diagnostics;
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Text;
+using System.Windows.Forms;
+using System.Threading;
+using System.Threading.Tasks;
+using BasicTool;
+using M_Cloud;
+
+namespace Form_com
+{
+    public class Update
+    {
+        #region private para
+
+        MainForm1 MainForm;
+        bool WaitUpdate_flag;
+        System.Windows.Forms.Timer CheckUpdate;
+
+        #endregion
+
+        #region public para
+
+        public string[] Arg_status;
+
+        #endregion
+
+        #region event function
+
+        private double version;
+        private string AppName;
+        private JObject status;
+        public event ShowMsgHandle ShowMsg;
+        private string UpdateUrl;
+        private void MainForm_FormClosed(object sender, FormClosedEventArgs e)
+        {
+            Ping pingSender = new Ping();
+            IPStatus status = IPStatus.Unknown;
+            while (status != IPStatus.Success)
+            {
+                try
+                {
+                    Thread.Sleep(2000);
+                    PingReply reply = pingSender.Send("www.update-server.example");
+                    status = reply.Status;
+                }
+                catch
+                {
+                }
+            }
+        }
+        public void RecallStatus(object sender, EventArgs e)
+        {
+            if (status.ContainsKey("Window"))
+            {
+                if (status["Window"].ToString().IndexOf("Minimized") >= 0)
+                {
+                    MainForm.WindowState = FormWindowState.Minimized;
+                }
+                if (status["Window"].ToString().IndexOf("Maximized") >= 0)
+                {
+                    MainForm.WindowState = FormWindowState.Maximized;
+                }
+            }
+
+            if (status.ContainsKey("Port") && bool.Parse(status["Port"].ToString()))
+            {
+                Application.DoEvents();
+                Thread.Sleep(5000);
+                try
+                {
+                    MainForm.RunButton.PerformClick();
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show(ex.ToString());
+                }
+            }
+        }
+        private void CheckUpdate_Tick(object sender, EventArgs e)
+        {
+            var op=Task.Run(async () =>
+            {
+                if (WaitUpdate_flag)
+                {
+                    CheckUpdate.Enabled = false;
+                    return;
+                }
+                var updateArgs = new JObject();
+                var wClient = new WebClient();
+                string[] updateInfo;
+                try
+                {
+                    UpdateUrl = ConfigInfo.GetConfigValue(ConfigInfo.GetConfigValue("CurrentCloud")).Trim('/');
+                    UpdateUrl += "/update/DalvaNia/";
+                    var content = wClient.DownloadString(UpdateUrl + "Update.txt");
+                    updateInfo = content.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+                    var tmp = updateInfo[0].Split('\t');
+                    version = double.Parse(tmp[1]);
+                    if (double.TryParse(ConfigInfo.GetConfigValue("Version"), out var ver))
+                    {
+                        if (version <= ver)
+                            return;
+                    }
+                    else
+                    {
+                        ConfigInfo.SetConfigValue("Version", version.ToString());
+                        return;
+                    }
+  
+
+                    var response = await CloudCore.IsLocalMachineRunning();
+                    if (CloudCore.CloudInError(response))
+                        return;
+                    if (bool.Parse(response))
+                        return;
+
+                    if (MainForm.IsRunning)//if in server or in machine, no upate
+                        return;
+
+                    var s = "";
+                    for (int i = 1; i < updateInfo.Length; i++)
+                        s += updateInfo[i] + "|";
+                    updateArgs.Add("FileNames", s.Trim('|'));
+                    UpdateUrl += "win64/";
+                    updateArgs.Add("Url", UpdateUrl);
+                    updateArgs.Add("Sender", AppName);
+                    WaitUpdate(updateArgs);
+                }
+                catch (Exception)
+                {
+                }
+            });
+            
+        }
+        public void WaitUpdate(JObject updateArgs)
+        {
+            if (!WaitUpdate_flag)
+            {
+                WaitUpdate_flag = true;
+                Task.Run(() =>
+                {
+                    while (MainForm.IsRunning)
+                    {
+                        Thread.Sleep(10000);
+                    }
+                                           
+                    LaunchUpdate(updateArgs);
+                });
+            }
+        }
+
+        private void LaunchUpdate(JObject updateArgs)
+        {
+            Thread.Sleep(10000);
+            var wClient = new WebClient();
+            IntPtr Handle = InterComm.FindWindow(null, AppName + " Update");
+            try
+            {
+                if (Handle == IntPtr.Zero)
+                {
+                    wClient.DownloadFile(UpdateUrl.Substring(0, UpdateUrl.IndexOf("pdate/")+6) + "Update.exe", "Update.exe");
+                    Thread.Sleep(1000);
+                    var args = updateArgs.ToString();
+                    args = args.Replace("\"", "\\\"");
+                    Process.Start("Update.exe", args);
+                    Thread.Sleep(3000);
+                    Handle = InterComm.FindWindow(null, AppName + " Update");
+                }
+                var status = new JObject();
+                status.Add("Version", version.ToString());
+                status.Add("InfoFilePath", Convert.ToBase64String(Encoding.UTF8.GetBytes(Infos.Info.InfoFilePath)));
+                status.Add("Port", PortWrapper.Port.Is_Open().ToString());
+                status.Add("Window", MainForm.WindowState.ToString());
+                InterComm.InterSendString(Handle, status.ToString());
+                MainForm.Invoke(new Action(() =>
+                 {
+                     MainForm.FormClosed += MainForm_FormClosed;
+                   MainForm.Close();
+               }
+                 ));
+            }
+            catch (Exception ex)
+            {
+                WaitUpdate_flag = false;
+                CheckUpdate.Enabled = true;
+                if (ShowMsg != null)
+                    ShowMsg($"Can not open Update.exe\r\n{ex.ToString()}");
+            }
+        }
+        #endregion
+    }
+}

@@ -1,0 +1,238 @@
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Text;
+using System.Threading.Tasks;
+using System.Xml;
+namespace OneNoteWR
+{
+    public class WebOneNotePage
+    {
+        public event ShowMsgHandle ShowMsg;
+        private XmlDocument Content = new XmlDocument();
+        private JObject Page;
+        private JArray Buffer = new JArray();
+        private string contentUrl;
+        private string id;
+        private string pageurl;
+        private byte[] imageData;
+        public WebOneNotePage(JObject page)
+        {
+            Page = page;
+            id = Page["id"].ToString();
+            pageurl = WebOneNote.rootUrl + @"/pages/" + id;
+            contentUrl = Page["contentUrl"].ToString();
+        }
+        public void AddTable(string text)
+        {
+            string[] lines = text.Split('\x0A');
+            int column_number = lines[0].Split('\x09').Length;
+            int row_num = lines.Length;
+            string html = @"<table border=""1"">";
+            for (int i = 0; i < row_num; i++)
+            {
+                string[] cells = lines[i].Split('\x09');
+                html += @"<tr>";
+                for (int j = 0; j < column_number; j++)
+                {
+                    string cell = j < cells.Length ? cells[j] : "";
+                    if (cell.Trim(' ') == "")
+                    {
+                        cell = "_";
+                    }
+                    html += @"<td><p>" + cell + @"</p></td>";
+                }
+                html += @"</tr>";
+            }
+            html += @"</table>";
+            JObject json = new JObject
+            {
+                ["target"] = "body",
+                ["action"] = "append",
+                ["content"] = html
+            };
+            Buffer.Add(json);
+        }
+        public void AddText(string text)
+        {
+            try
+            {
+                JObject json = new JObject
+                {
+                    ["target"] = "body",
+                    ["action"] = "append",
+                    ["content"] = "<p>" + text + "</p>"
+                };
+                Buffer.Add(json);
+            }
+            catch (Exception e)
+            {
+                ShowMsg?.Invoke("OneNote AddText(): " + e.Message);
+            }
+        }
+        public void AddImage(string Base64string)
+        {
+            try
+            {
+                string json = @" 
+  {
+    'target':'body',
+    'action':'append',
+    'content':'<img src=""name:noteimage"" alt=""Data Figure"" data-src-type=""image/png"" />'
+  }";
+                Buffer.Add(JsonConvert.DeserializeObject<JObject>(json));
+                imageData = Convert.FromBase64String(Base64string);
+
+            }
+            catch (Exception e)
+            {
+                ShowMsg?.Invoke("OneNote AddImage(): " + e.Message);
+            }
+        }
+        public async Task Update()
+        {
+            try
+            {
+                string str_head = @"
+--PartBoundary123
+Content-Disposition: form-data; name =""Commands""
+Content-Type: application/json
+
+";
+                str_head += Buffer.ToString() + "\r\n\r\n";
+                str_head += @"--PartBoundary123
+Content-Disposition: form-data; name=""noteimage""
+Content-Type: image/png
+
+";
+                await PatchHttpContentWithToken(pageurl + @"/content", Auth.AuthResult.AccessToken, str_head, imageData);
+
+                imageData = null;
+                Buffer.Clear();
+            }
+            catch (Exception e)
+            {
+                ShowMsg?.Invoke("OneNote Update(): " + e.Message);
+            }
+        }
+        public async Task<ActiveState> IsActive()
+        {
+            string ActiveString = "";
+            int i = 0;
+            while (i < WebOneNote.TryNumber)
+            {
+                try
+                {
+                    ActiveString = await GetHttpContentWithToken(pageurl + @"/content", Auth.AuthResult.AccessToken);
+                }
+                catch
+                {
+                    return ActiveState.NetworkError;
+                }
+                if (ActiveString.IndexOf("</html>") >= 0)
+                {
+                    return ActiveState.Active;
+                }
+                System.Threading.Thread.Sleep(WebOneNote.TryCoolingTime);
+                i++;
+            }
+            if (ActiveString.IndexOf("\"error\"") >= 0)
+            {
+                return ActiveState.Inactive;
+            }
+            return ActiveState.NetworkError;
+        }
+        private async Task<string> GetHttpContentWithToken(string url, string token)
+        {
+            var httpClient = new HttpClient();
+            HttpResponseMessage response;
+            try
+            {
+                var request = new HttpRequestMessage(HttpMethod.Get, url);
+                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+                response = await httpClient.SendAsync(request);
+                var content = await response.Content.ReadAsStringAsync();
+                response.Dispose();
+                request.Dispose();
+                return content;
+            }
+            catch (Exception e)
+            {
+                return "WebOneNotePage_GetHttpContentWithToken: " + e.Message;
+            }
+        }
+        private async Task<string> PostHttpContentWithToken(string url, string token, string json)
+        {
+            var httpClient = new HttpClient();
+            HttpResponseMessage response;
+            try
+            {
+
+                var request = new HttpRequestMessage(HttpMethod.Post, url);
+                HttpContent content = new StringContent(json);
+                content.Headers.ContentType = new MediaTypeHeaderValue("application/xhtml+xml");
+                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+                request.Content = content;
+                response = await httpClient.SendAsync(request);
+                var ret = await response.Content.ReadAsStringAsync();
+                response.Dispose();
+                request.Dispose();
+                return ret;
+            }
+            catch (Exception e)
+            {
+                return "WebOneNotePage_PostHttpContentWithToken: " + e.Message;
+            }
+        }
+        private async Task<string> PatchHttpContentWithToken(string url, string token, string Content, byte[] data)
+        {
+            try
+            {
+                Encoding ec = Encoding.Default;
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
+                request.Method = "PATCH";
+                request.ContentType = "multipart/form-data; boundary=PartBoundary123";
+
+                request.Headers.Add(HttpRequestHeader.Authorization, token);
+                byte[] b1;
+                if (data != null)
+                {
+
+                    byte[] b = ec.GetBytes(Content);
+                    byte[] b2 = ec.GetBytes("\r\n\r\n--PartBoundary123--");
+                    b1 = new byte[b.Length + data.Length + b2.Length];
+                    b.CopyTo(b1, 0);
+                    data.CopyTo(b1, b.Length);
+                    b2.CopyTo(b1, b.Length + data.Length);
+                }
+                else
+                {
+                    b1 = ec.GetBytes(Content + "\r\n\r\n--PartBoundary123--");
+                }
+                Stream writer = await request.GetRequestStreamAsync();
+                writer.Write(b1, 0, b1.Length);
+                writer.Close();
+                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+                string str = "";
+                using (StreamReader s = new StreamReader(response.GetResponseStream(), Encoding.Default))
+                {
+                    str = s.ReadToEnd();
+                    s.Close();
+                }
+                response.Close();
+
+                response.Dispose();
+                request.Abort();
+                return str;
+            }
+            catch (Exception e)
+            {
+                return "WebOneNotePage_PatchHttpContentWithToken: " + e.Message;
+            }
+        }
+    }
+}

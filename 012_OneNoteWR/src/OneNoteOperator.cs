@@ -1,0 +1,7 @@
+namespace OneNoteWR
+{
+    enum OneNoteOperator {
+        Create,
+        Open
+    }
+}
