@@ -1,0 +1,32 @@
+using System;
+using System.IO;
+using Xunit;
+
+// The program keeps its workspace and ports in static state: tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace DalvaNia.Tests
+{
+    /// <summary>Per-user settings and working files of a test run go to a temporary folder.</summary>
+    public static class Sandbox
+    {
+        public static readonly string Root = Path.Combine(Path.GetTempPath(), "dalvania-tests-" + Guid.NewGuid().ToString("N"));
+
+        static Sandbox()
+        {
+            Directory.CreateDirectory(Root);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
+            Environment.SetEnvironmentVariable("APPDATA", Path.Combine(Root, "config"));
+        }
+
+        /// <summary>A copy of a file from data/ in a fresh folder, since loading a workspace may save it.</summary>
+        public static string CopyData(string name)
+        {
+            string dir = Path.Combine(Root, Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            string path = Path.Combine(dir, name);
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", name), path);
+            return path;
+        }
+    }
+}
