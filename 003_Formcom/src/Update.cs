@@ -35,6 +35,37 @@ namespace Form_com
         private JObject status;
         public event ShowMsgHandle ShowMsg;
         private string UpdateUrl;
+
+        /// <summary>
+        /// Keeps the form and the start arguments. After an update restart they hold the status
+        /// the old client handed over (JSON: Version, InfoFilePath in base64, Port, Window): the
+        /// version and workspace are applied before the form loads, the window and the run when
+        /// it is shown. Then the update check runs on its timer.
+        /// </summary>
+        public Update(MainForm1 mainForm, string[] args)
+        {
+            MainForm = mainForm;
+            Arg_status = args;
+            AppName = "DalvaNia";
+            try
+            {
+                status = JObject.Parse(string.Join(" ", args));
+            }
+            catch (Exception)
+            {
+                status = new JObject();
+            }
+            if (status.ContainsKey("Version"))
+                ConfigInfo.SetConfigValue("Version", status["Version"].ToString());
+            if (status.ContainsKey("InfoFilePath"))
+                Infos.Info.SetInfoFileName(Encoding.UTF8.GetString(Convert.FromBase64String(status["InfoFilePath"].ToString())));
+            ShowMsg += MainForm.ShowMsg;
+            MainForm.Shown += RecallStatus;
+            CheckUpdate = new System.Windows.Forms.Timer { Interval = 60000 };
+            CheckUpdate.Tick += CheckUpdate_Tick;
+            CheckUpdate.Start();
+        }
+
         private void MainForm_FormClosed(object sender, FormClosedEventArgs e)
         {
             Ping pingSender = new Ping();

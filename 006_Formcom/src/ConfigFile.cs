@@ -2,11 +2,10 @@ using System;
 using System.IO;
 using System.Windows.Forms;
 
-using Info;
+using Infos;
 
 using DateTime = System.DateTime;
 using Path = System.IO.Path;
-using Extension = Info.Extension;
 
 namespace Form_com
 {

@@ -94,6 +94,13 @@ namespace Form_com
         public MainForm1()
         {
             InitializeComponent();
+            // The table's styles: three equal columns; the tool strip and axis rows fit their
+            // contents and the chart row takes the rest (Mono cannot read them from the resources).
+            for (int i = 0; i < 3; i++)
+                tableLayoutPanel2.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 33.33F));
+            tableLayoutPanel2.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+            tableLayoutPanel2.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+            tableLayoutPanel2.RowStyles.Add(new RowStyle(SizeType.Percent, 100F));
             BasicTool.Dialog.parent = this;
         }
         //load
@@ -442,7 +449,7 @@ namespace Form_com
 
 
                 setInterval();
-                string[] name = ((NumericUpDown)sender).Name.Split('_');
+                string[] name = ((NumericUpDown)sender).Name.Split(new[] { '_' }, 2);
                 if (name[1].IndexOf("interval_read") >= 0)
                 {
                     Port.PortList[name[0]].Intervals[2] = (int)((NumericUpDown)sender).Value;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using BasicTool;
-using DataTable;
+using M_DataTable;
 using PortWrapper;
 
 namespace M_Cloud

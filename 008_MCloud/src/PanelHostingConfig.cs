@@ -3,7 +3,7 @@ using System.Collections.Concurrent;
 using System.Net.Sockets;
 using System.Threading.Tasks;
 using M_Cloud;
-using DataTable;
+using M_DataTable;
 using BasicTool;
 using Newtonsoft.Json;
 

@@ -51,6 +51,19 @@ namespace M_DataTable
         public event SaveToOneNotehandle SaveToOneNote;
         public event ShowMsgHandle ShowMsg;
 
+        public DataTableButton(MainForm1 mainForm)
+        {
+            MainForm = mainForm;
+            InitializeComponent();
+            tolerance = 0.05;
+            LoopLabel0 = new int[1000];
+            ShowMsg += mainForm.ShowMsg;
+            Click += DataTableButton_Click;
+            Reset();
+            timer.Interval = 1000;
+            timer.Start();
+        }
+
         public void Reset()
         {
             DataTableForm1?.Dispose();
