@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Devices;
 using Infos;
@@ -130,13 +131,12 @@ namespace M_DataTable
             }
         }
 
-        /// <summary>The current values, given as "device_control":"value", pairs.</summary>
+        /// <summary>The current values, given as "device_control":"value", pairs (a control with no reading yet ends the list).</summary>
         public void SetDisplayGrid(string datainfo)
         {
-            JObject current = JObject.Parse("{" + datainfo.TrimEnd(',') + "}");
             values.Rows.Clear();
-            foreach (KeyValuePair<string, JToken> item in current)
-                values.Rows.Add(item.Key, item.Value.ToString());
+            foreach (Match pair in Regex.Matches(datainfo, "\"([^\"]*)\":\"([^\"]*)\""))
+                values.Rows.Add(pair.Groups[1].Value, pair.Groups[2].Value);
         }
     }
 }

@@ -1,5 +1,6 @@
 // Instrument simulators: each computes its replies from what it has been sent. Program.cs serves
 // them on 127.0.0.1 (TCP, UDP, WebSocket, HTTP) or a serial line.
+using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Globalization;
@@ -21,7 +22,14 @@ namespace Instruments
             foreach (string line in text.Split('\n', '\r').Where(l => l.Trim() != ""))
             {
                 Received.Enqueue(line.Trim());
-                reply.Append(Command(line.Trim().Split(' ')));
+                try
+                {
+                    reply.Append(Command(line.Trim().Split(' ')));
+                }
+                catch (Exception)
+                {
+                    reply.Append("error\n");
+                }
             }
             return reply.ToString();
         }

@@ -37,13 +37,18 @@ namespace Instruments
             });
         }
 
+        /// <summary>A byte stream: whole lines are handled as they arrive, the rest waits for its end.</summary>
         private static void Serve(Instrument instrument, Stream stream)
         {
             var buffer = new byte[4096];
+            string pending = "";
             int n;
             while ((n = stream.Read(buffer, 0, buffer.Length)) > 0)
             {
-                byte[] reply = Ascii(instrument.Handle(Encoding.ASCII.GetString(buffer, 0, n)));
+                pending += Encoding.ASCII.GetString(buffer, 0, n);
+                int end = pending.LastIndexOfAny(new[] { '\n', '\r' }) + 1;
+                byte[] reply = Ascii(instrument.Handle(pending.Substring(0, end)));
+                pending = pending.Substring(end);
                 if (reply.Length > 0)
                     stream.Write(reply, 0, reply.Length);
             }

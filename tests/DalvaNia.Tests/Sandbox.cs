@@ -11,12 +11,15 @@ namespace DalvaNia.Tests
     public static class Sandbox
     {
         public static readonly string Root = Path.Combine(Path.GetTempPath(), "dalvania-tests-" + Guid.NewGuid().ToString("N"));
+        /// <summary>The test output folder, which holds the client's files as its own output folder does; the working directory.</summary>
+        public static readonly string Output = Path.GetDirectoryName(typeof(Sandbox).Assembly.Location);
 
         static Sandbox()
         {
             Directory.CreateDirectory(Root);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
             Environment.SetEnvironmentVariable("APPDATA", Path.Combine(Root, "config"));
+            Environment.CurrentDirectory = Output;
         }
 
         /// <summary>A copy of a file from data/ in a fresh folder, since loading a workspace may save it.</summary>
@@ -25,7 +28,7 @@ namespace DalvaNia.Tests
             string dir = Path.Combine(Root, Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             string path = Path.Combine(dir, name);
-            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", name), path);
+            File.Copy(Path.Combine(Output, "data", name), path);
             return path;
         }
     }

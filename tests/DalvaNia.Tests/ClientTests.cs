@@ -1,0 +1,174 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using BasicTool;
+using Infos;
+using Instruments;
+using PortWrapper;
+using Xunit;
+using ZedGraph;
+
+namespace DalvaNia.Tests
+{
+    /// <summary>The WinForms client as a user runs it, through its own handlers, on the example workspace's devices.</summary>
+    public class ClientTests
+    {
+        private readonly PinBoard board = new PinBoard();
+        private readonly string workspace;
+
+        public ClientTests()
+        {
+            int port = Workspace.FreePort();
+            Servers.Tcp(board, port);
+            workspace = Path.Combine(Sandbox.Root, Guid.NewGuid().ToString("N") + ".xml");
+            File.WriteAllText(workspace, File.ReadAllText(Path.Combine(Sandbox.Output, "Example", "DemoLab.xml"))
+                .Replace("<Port>5020</Port>", "<Port>" + port + "</Port>").Replace("<Enable>True</Enable>\n      <Interval_read_min>50</Interval_read_min>\n      <Interval_write_min>50</Interval_write_min>\n      <Interval_read>1000</Interval_read>", "<Enable>False</Enable>\n      <Interval_read_min>50</Interval_read_min>\n      <Interval_write_min>50</Interval_write_min>\n      <Interval_read>1000</Interval_read>"));
+            ConfigInfo.SetConfigValue("language", "en");
+        }
+
+        private static T Field<T>(object form, string name)
+        {
+            for (Type t = form.GetType(); t != null; t = t.BaseType)
+            {
+                FieldInfo field = t.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly);
+                if (field != null)
+                    return (T)field.GetValue(form);
+            }
+            throw new MissingFieldException(name);
+        }
+
+        /// <summary>Pumps the message loop until the condition holds (ten seconds at most).</summary>
+        private static void Until(Func<bool> condition, string what)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!condition())
+            {
+                Assert.True(watch.ElapsedMilliseconds < 10000, "timed out waiting for " + what);
+                Application.DoEvents();
+                System.Threading.Thread.Sleep(20);
+            }
+        }
+
+        private Client Start()
+        {
+            Info.SetInfoFileName(workspace);
+            var client = new Client(new string[0]);
+            client.Show();
+            Application.DoEvents();
+            return client;
+        }
+
+        private static void Close(Client client)
+        {
+            using (new Dialogs(client))
+            {
+                client.Close();
+                Until(() => client.IsDisposed, "the window to close");
+            }
+            // Closing clicks Stop, which closes the ports on a task of its own a second later: let
+            // it finish before the next workspace loads.
+            var watch = Stopwatch.StartNew();
+            Until(() => watch.ElapsedMilliseconds > 1500, "Stop");
+            Port.Dispose();
+        }
+
+        [Fact]
+        public void StartLoadsTheWorkspaceIntoTabs()
+        {
+            Client client = Start();
+            try
+            {
+                Assert.Equal("DemoLab Client v3.3.1", client.Text);
+                Assert.Equal(new[] { "MFC", "DMM" }, Field<TabControl>(client, "deviceTab").TabPages.Cast<TabPage>().Select(p => p.Text));
+                Assert.Equal(new[] { "Board", "Meter" }, Field<TabControl>(client, "portTab").TabPages.Cast<TabPage>().Select(p => p.Text));
+                Assert.Equal(new[] { "gas", "volts" }, Field<TabControl>(client, "AxisSet_Tab").TabPages.Cast<TabPage>().Select(p => p.Text));
+            }
+            finally
+            {
+                Close(client);
+            }
+        }
+
+        [Fact]
+        public void WorkspaceOpenInAnotherWindowAsksForAnotherFile()
+        {
+            using (var other = new Form { Text = "DemoLab Client v3.3.1" })
+            {
+                other.Show();
+                Application.DoEvents();
+                var dialogs = new Dialogs(other);
+                Client client = Start();
+                try
+                {
+                    Until(() => dialogs.Seen.Count > 0, "the question");
+                    Assert.Equal("Open ConfigFile", dialogs.Seen[0]);
+                }
+                finally
+                {
+                    dialogs.Dispose();
+                    Close(client);
+                }
+            }
+        }
+
+        [Fact]
+        public void RunPollsChartsAndWritesUntilStop()
+        {
+            Client client = Start();
+            try
+            {
+                client.RunButton.PerformClick();
+                Until(() => Port.PortList["Board"].IsOpen && client.StopButton.Enabled, "the ports to open");
+
+                var flow = (TextBox)Field<TabControl>(client, "deviceTab").Controls.Find("MFC_flow_TextBox", true).Single();
+                flow.Text = "50";
+                ((Button)Field<TabControl>(client, "deviceTab").Controls.Find("MFC_flow_Button", true).Single()).PerformClick();
+                Until(() => board.Received.Contains("pwm 9 width 25000"), "the set point at the instrument");
+
+                MasterPane panes = Field<ZedGraphControl>(client, "zedGraph1").MasterPane;
+                Until(() => panes["gas"]?.CurveList["MFC"]?.Points.Count > 2 && panes["gas"].CurveList["MFC"].Points[panes["gas"].CurveList["MFC"].Points.Count - 1].Y == 50.19, "the chart");
+
+                client.StopButton.PerformClick();
+                Until(() => !Port.PortList["Board"].IsOpen && client.RunButton.Enabled, "the ports to close");
+            }
+            finally
+            {
+                Close(client);
+            }
+        }
+
+        [Fact]
+        public void SaveDataWritesTheResults()
+        {
+            Client client = Start();
+            string saved = Path.Combine(Sandbox.Root, Guid.NewGuid().ToString("N") + ".txt");
+            try
+            {
+                client.RunButton.PerformClick();
+                Until(() => Port.PortList["Board"].DeviceList["MFC"].ResultList["flow"].Count > 3, "some readings");
+                client.StopButton.PerformClick();
+                Until(() => client.RunButton.Enabled, "the ports to close");
+
+                using (var dialogs = new Dialogs(client))
+                {
+                    dialogs.Paths.Enqueue(saved);
+                    typeof(Form_com.MainForm1).GetMethod("SaveData_Click", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(client, new object[] { client, EventArgs.Empty });
+                }
+                string[] lines = File.ReadAllLines(saved);
+                // A column a device under its first port, read or time results only; no readings give Null.
+                Assert.Equal("MFC_flow\tMFC_Time\tDMM_value\tDMM_Time\t", lines[0]);
+                Assert.True(lines.Length > 3);
+                string[] row = lines[1].Split('\t');
+                Assert.True(double.TryParse(row[0], out _) && double.TryParse(row[1], out _));
+                Assert.Equal(new[] { "Null", "Null", "" }, row.Skip(2));
+            }
+            finally
+            {
+                Close(client);
+            }
+        }
+    }
+}
