@@ -129,12 +129,14 @@ namespace Devices
             bool first = true;
             foreach (string control in WriteControlList)
             {
-                object expression = ExpressionList[control];
-                string text = expression?.ToString().Trim() ?? "";
+                // The mark is taken before the expression is read: whoever queues a write sets
+                // the expression first.
                 string mark = "\\" + control + "/";
                 bool queued = modify_flag.Contains(mark);
                 if (queued)
                     modify_flag = modify_flag.Replace(mark, "");
+                object expression = ExpressionList[control];
+                string text = expression?.ToString().Trim() ?? "";
                 object value = Evaluate(expression, text, elapsedMs - stepOffset, out bool isExpression);
                 if (!queued && !isExpression)
                     continue;
@@ -207,7 +209,8 @@ namespace Devices
         public class results
         {
             public List<double> real = new List<double>();
-            private object last;
+            /// <summary>The newest raw value; "" until the first one.</summary>
+            private object last = "";
             private int added;
             private int removed;
 
@@ -258,7 +261,7 @@ namespace Devices
                 lock (real)
                 {
                     real.Clear();
-                    last = null;
+                    last = "";
                     added = 0;
                     removed = 0;
                     RemoveCount = 0;

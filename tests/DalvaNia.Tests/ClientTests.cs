@@ -170,5 +170,48 @@ namespace DalvaNia.Tests
                 Close(client);
             }
         }
+    
+        [Fact]
+        public void EmergencyStopLockAndLogFlag()
+        {
+            Client client = Start();
+            try
+            {
+                ToolStripItemCollection items = Field<ToolStrip>(client, "toolStrip1").Items;
+                client.RunButton.PerformClick();
+                Until(() => Port.PortList["Board"].IsOpen && client.StopButton.Enabled, "the ports to open");
+                Devices.Device mfc = Port.PortList["Board"].DeviceList["MFC"];
+                mfc.ExpressionList["flow"] = "T*10";
+                Until(() => board.Received.Count(c => c.StartsWith("pwm 9 width")) > 2, "the ramp");
+
+                // The red STOP ends what runs: the ramp is dropped and no more is written.
+                items.Cast<ToolStripItem>().Single(i => i.Text == "STOP").PerformClick();
+                Until(() => (string)mfc.ExpressionList["flow"] == "", "the emergency stop");
+                int written = board.Received.Count(c => c.StartsWith("pwm 9 width"));
+                var watch = Stopwatch.StartNew();
+                Until(() => watch.ElapsedMilliseconds > 1000, "a second");
+                Assert.Equal(written, board.Received.Count(c => c.StartsWith("pwm 9 width")));
+
+                ToolStripItem lockButton = items.Cast<ToolStripItem>().Single(i => i.Text == "Lock");
+                lockButton.PerformClick();
+                Assert.False(client.LockStatus || Field<TabControl>(client, "deviceTab").Enabled);
+                Assert.Equal("Unlock", lockButton.Text);
+                lockButton.PerformClick();
+                Assert.True(client.LockStatus && Field<TabControl>(client, "deviceTab").Enabled);
+
+                ToolStripButton log = Field<ToolStripButton>(client, "toolStripButton_Log");
+                client.ShowMsg("something happened");
+                Until(() => log.BackColor == System.Drawing.Color.OrangeRed, "the log flag");
+                log.PerformClick();
+                var logForm = Field<Form_com.LogForm>(client, "Log");
+                Assert.True(logForm.Visible);
+                Assert.Contains("something happened", logForm.LogText.Text);
+                Assert.NotEqual(System.Drawing.Color.OrangeRed, log.BackColor);
+            }
+            finally
+            {
+                Close(client);
+            }
+        }
     }
 }
