@@ -297,6 +297,8 @@ namespace Form_com
                     propertiesView.Rows.Clear();
                     List<XmlNode> keyWords = new List<XmlNode>();
                     XmlNode xNode = Info.InfoXml.SelectSingleNode(Info.root + xPath.Text).CloneNode(true);
+                    // Filling the grid is no edit (Mono's grid reports added rows as changed values).
+                    propertiesView.CellValueChanged -= PropertiesView_CellValueChanged;
                     foreach (XmlNode childNode in Info.InfoXml.SelectSingleNode(Info.root + xPath.Text).ChildNodes)
                     {
                         // The element named by the _workspace keyword and all control children are
@@ -334,6 +336,9 @@ namespace Form_com
                             }
                         }
                     }
+                    // An edit that Mono's grid began on a new, still empty row is dropped, so it does not blank the cell later.
+                    propertiesView.CancelEdit();
+                    propertiesView.CellValueChanged += PropertiesView_CellValueChanged;
                     if (needAdjustKeyWord)
                     {
                         foreach (XmlNode keyWord in keyWords)
