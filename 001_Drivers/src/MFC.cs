@@ -197,7 +197,7 @@ namespace Drivers
                 return new byte[] { 0xff, 0x00 };
             }
 
-            Received = new byte[buffer.Length - 2];
+            Received = new byte[buffer.Length - 3]; // station, register count, data: the function code and CRC are dropped
             Received[0] = buffer[0];
             Received[1] = (byte)(buffer[2] / 2);
             Array.Copy(buffer, 3, Received, 2, buffer.Length - 2 - 3);

@@ -20,8 +20,10 @@ namespace Drivers
         public Notice(Dictionary<string, string> param) : base(param)
         {
             To = param["to"].Split(';');
-            smtpClient = new SmtpClient(smtpServer, smtpPort);  
-            smtpClient.EnableSsl = true; 
+            // The settings SmtpServer, SmtpPort and SmtpSsl ("false" for a server without TLS) override the fixed values.
+            string server = BasicTool.ConfigInfo.GetConfigValue("SmtpServer");
+            smtpClient = new SmtpClient(server != "" ? server : smtpServer, int.TryParse(BasicTool.ConfigInfo.GetConfigValue("SmtpPort"), out int port) ? port : smtpPort);
+            smtpClient.EnableSsl = BasicTool.ConfigInfo.GetConfigValue("SmtpSsl").Trim().ToLower() != "false";
             smtpClient.UseDefaultCredentials = false;  
             smtpClient.Credentials = new NetworkCredential(fromAddress, password);
         }

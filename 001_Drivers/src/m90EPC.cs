@@ -570,9 +570,10 @@ namespace Drivers
                 RawBytes = rawBytes;
                 Text = "Invalid Value";
                 ProcessFlags();
+                // The number is parsed before the scale multiplies it.
+                ProcessVal();
                 ProcessScale();
                 ProcessMeasurement();
-                ProcessVal();
                 if (SaneValue)
                 {
                     CreateTextExpression();

@@ -141,7 +141,7 @@ namespace M_Cloud
             ClientWebSocket linked = socket;
             if (linked == null)
                 return;
-            byte[] message = Encoding.UTF8.GetBytes(new JObject { ["forwhat"] = forwhat, ["data"] = text }.ToString(Newtonsoft.Json.Formatting.None));
+            byte[] message = Encoding.UTF8.GetBytes(Newtonsoft.Json.JsonConvert.SerializeObject(new JObject { ["forwhat"] = forwhat, ["data"] = text }));
             await sending.WaitAsync();
             try
             {

@@ -55,6 +55,7 @@ namespace M_DataTable
         {
             MainForm = mainForm;
             InitializeComponent();
+            components.Add(timer);
             tolerance = 0.05;
             LoopLabel0 = new int[1000];
             ShowMsg += mainForm.ShowMsg;

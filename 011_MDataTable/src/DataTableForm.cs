@@ -52,9 +52,9 @@ namespace M_DataTable
 
             var bar = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 34 };
             bar.Controls.Add(runname);
-            AddButton(bar, "Run", () => TextHandler?.Invoke("CVDRun", Recipe(Math.Max(recipe.CurrentCell?.RowIndex ?? 0, 0)).ToString()));
+            AddButton(bar, "Run", () => TextHandler?.Invoke("CVDRun", Recipe().ToString()));
             AddButton(bar, "Hold", () => TextHandler?.Invoke("CVDHold", ""));
-            AddButton(bar, "Modify", () => TextHandler?.Invoke("CVDModify", Recipe(0).ToString()));
+            AddButton(bar, "Modify", () => TextHandler?.Invoke("CVDModify", Recipe().ToString()));
             AddButton(bar, "Stop", () => TextHandler?.Invoke("CVDStop", "All"));
             bar.Controls.Add(stepLabel);
             bar.Controls.Add(timeLabel);
@@ -81,8 +81,8 @@ namespace M_DataTable
             bar.Controls.Add(button);
         }
 
-        /// <summary>The recipe as the data table button reads it: table, runname and the step to start at.</summary>
-        private JObject Recipe(int step)
+        /// <summary>The recipe as the data table button reads it: table, runname and the step to start at (the first).</summary>
+        private JObject Recipe()
         {
             var table = new JArray();
             foreach (DataGridViewRow row in recipe.Rows)
@@ -97,7 +97,7 @@ namespace M_DataTable
                 }
                 table.Add(cells);
             }
-            return new JObject { ["table"] = table, ["runname"] = runname.Text, ["step"] = Math.Min(step, Math.Max(table.Count - 1, 0)).ToString() };
+            return new JObject { ["table"] = table, ["runname"] = runname.Text, ["step"] = "0" };
         }
 
         public void SetRunname(string name)

@@ -40,9 +40,10 @@ namespace Interface
             catch (System.InvalidOperationException) { }
         }
 
+        /// <summary>Before the port is opened, what is written goes nowhere.</summary>
         public void Write(byte[] buffer, int offset, int count)
         {
-            stream.Write(buffer, offset, count);
+            stream?.Write(buffer, offset, count);
         }
 
         public void Write(string text)

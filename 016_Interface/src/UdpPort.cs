@@ -39,7 +39,7 @@ namespace Interface
         {
             var datagram = new byte[count];
             System.Array.Copy(buffer, offset, datagram, 0, count);
-            client.Send(datagram, count);
+            client?.Send(datagram, count);
         }
 
         public void Write(string text)

@@ -35,6 +35,72 @@ namespace Instruments
         }
 
         protected abstract string Command(string[] words);
+
+        /// <summary>True when the instrument frames its own bytes; the servers then hand it each chunk as it arrives.</summary>
+        public virtual bool Binary
+        {
+            get { return false; }
+        }
+
+        /// <summary>The reply to a chunk of bytes; by default its text, handled line by line.</summary>
+        public virtual byte[] Handle(byte[] data)
+        {
+            return Encoding.ASCII.GetBytes(Handle(Encoding.ASCII.GetString(data)));
+        }
+
+        /// <summary>What the instrument sends unasked, about ten times a second on a serial line (null: nothing).</summary>
+        public virtual byte[] Talk()
+        {
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// An instrument of a binary protocol: the bytes received are cut into frames (FrameLength), each
+    /// logged in Received as hex ("01 06 00 6D") and answered by Frame.
+    /// </summary>
+    public abstract class BinaryInstrument : Instrument
+    {
+        private readonly List<byte> pending = new List<byte>();
+
+        public override bool Binary
+        {
+            get { return true; }
+        }
+
+        /// <summary>The length of the frame at the start of the pending bytes; 0 while that is not yet known.</summary>
+        protected abstract int FrameLength(List<byte> pending);
+
+        /// <summary>The reply to one frame (null: none).</summary>
+        protected abstract byte[] Frame(byte[] frame);
+
+        protected override string Command(string[] words)
+        {
+            return "";
+        }
+
+        public override byte[] Handle(byte[] data)
+        {
+            var reply = new List<byte>();
+            lock (pending)
+            {
+                pending.AddRange(data);
+                int n;
+                while (pending.Count > 0 && (n = FrameLength(pending)) > 0 && n <= pending.Count)
+                {
+                    byte[] frame = pending.GetRange(0, n).ToArray();
+                    pending.RemoveRange(0, n);
+                    Received.Enqueue(Hex(frame));
+                    reply.AddRange(Frame(frame) ?? new byte[0]);
+                }
+            }
+            return reply.ToArray();
+        }
+
+        public static string Hex(IEnumerable<byte> bytes)
+        {
+            return string.Join(" ", bytes.Select(b => b.ToString("X2")));
+        }
     }
 
     /// <summary>
@@ -117,4 +183,52 @@ namespace Instruments
             return status.Append("</response>").ToString();
         }
     }
+
+    /// <summary>
+    /// An Alicat mass flow controller on a serial line (ASCII, lines end in CR). "A" polls unit A, "A32000"
+    /// sets its set point in counts of 64000 for full scale, "AW16=N" writes register 16. Each is answered
+    /// with the data frame "A +050.00 +050.00 N2": unit, mass flow, set point, gas. The flow follows the set point.
+    /// </summary>
+    public class Alicat : Instrument
+    {
+        public char Unit = 'A';
+        public double FullScale = 100;
+        public double SetPoint;
+        public readonly Dictionary<int, int> Registers = new Dictionary<int, int>();
+
+        protected override string Command(string[] w)
+        {
+            string c = w[0];
+            if (c.Length == 0 || c[0] != Unit)
+                return "";
+            c = c.Substring(1);
+            if (c.StartsWith("W") && c.Contains("="))
+                Registers[int.Parse(c.Substring(1, c.IndexOf('=') - 1))] = int.Parse(c.Substring(c.IndexOf('=') + 1));
+            else if (c != "")
+                SetPoint = int.Parse(c) / 64000.0 * FullScale;
+            string value = SetPoint.ToString("+000.00;-000.00", CultureInfo.InvariantCulture);
+            return Unit + " " + value + " " + value + " N2\r";
+        }
+    }
+
+    /// <summary>A KMtronic eight-relay board on RS-232: the frame FF 0N 0S sets relay N to S (1 on, 0 off).</summary>
+    public class SerialRelayBoard : BinaryInstrument
+    {
+        public readonly int[] Relays = new int[9];
+
+        protected override int FrameLength(List<byte> pending)
+        {
+            if (pending[0] != 0xFF)
+                return 1; // not a frame start: dropped
+            return 3;
+        }
+
+        protected override byte[] Frame(byte[] f)
+        {
+            if (f.Length == 3 && f[1] >= 1 && f[1] <= 8)
+                Relays[f[1]] = f[2] == 1 ? 1 : 0;
+            return null;
+        }
+    }
 }
+

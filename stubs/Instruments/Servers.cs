@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.IO.Ports;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
@@ -37,7 +38,10 @@ namespace Instruments
             });
         }
 
-        /// <summary>A byte stream: whole lines are handled as they arrive, the rest waits for its end.</summary>
+        /// <summary>
+        /// A byte stream: a binary instrument gets each chunk as it arrives; for a text one, whole lines are
+        /// handled as they arrive, the rest waits for its end.
+        /// </summary>
         private static void Serve(Instrument instrument, Stream stream)
         {
             var buffer = new byte[4096];
@@ -45,10 +49,18 @@ namespace Instruments
             int n;
             while ((n = stream.Read(buffer, 0, buffer.Length)) > 0)
             {
-                pending += Encoding.ASCII.GetString(buffer, 0, n);
-                int end = pending.LastIndexOfAny(new[] { '\n', '\r' }) + 1;
-                byte[] reply = Ascii(instrument.Handle(pending.Substring(0, end)));
-                pending = pending.Substring(end);
+                byte[] reply;
+                if (instrument.Binary)
+                {
+                    reply = instrument.Handle(buffer.Take(n).ToArray());
+                }
+                else
+                {
+                    pending += Encoding.ASCII.GetString(buffer, 0, n);
+                    int end = pending.LastIndexOfAny(new[] { '\n', '\r' }) + 1;
+                    reply = instrument.Handle(Ascii(pending.Substring(0, end)));
+                    pending = pending.Substring(end);
+                }
                 if (reply.Length > 0)
                     stream.Write(reply, 0, reply.Length);
             }
@@ -62,7 +74,7 @@ namespace Instruments
                 while (true)
                 {
                     var from = new IPEndPoint(IPAddress.Any, 0);
-                    byte[] reply = Ascii(instrument.Handle(Encoding.ASCII.GetString(udp.Receive(ref from))));
+                    byte[] reply = instrument.Handle(udp.Receive(ref from));
                     if (reply.Length > 0)
                         udp.Send(reply, reply.Length, from);
                 }
@@ -75,6 +87,16 @@ namespace Instruments
             var serial = new SerialPort(device, 9600);
             serial.Open();
             Background(() => Serve(instrument, serial.BaseStream));
+            // An instrument that talks unasked (a streaming meter) writes its frames until the line fails.
+            Background(() =>
+            {
+                byte[] frame;
+                while ((frame = instrument.Talk()) != null)
+                {
+                    serial.BaseStream.Write(frame, 0, frame.Length);
+                    Thread.Sleep(100);
+                }
+            });
         }
 
         /// <summary>WebSocket on ws://127.0.0.1:port/: each message is one chunk, answered in a message of its kind.</summary>

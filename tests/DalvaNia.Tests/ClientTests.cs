@@ -14,12 +14,12 @@ using ZedGraph;
 namespace DalvaNia.Tests
 {
     /// <summary>The WinForms client as a user runs it, through its own handlers, on the example workspace's devices.</summary>
-    public class ClientTests
+    public abstract class ClientFixture
     {
-        private readonly PinBoard board = new PinBoard();
+        protected readonly PinBoard board = new PinBoard();
         private readonly string workspace;
 
-        public ClientTests()
+        protected ClientFixture()
         {
             int port = Workspace.FreePort();
             Servers.Tcp(board, port);
@@ -29,7 +29,7 @@ namespace DalvaNia.Tests
             ConfigInfo.SetConfigValue("language", "en");
         }
 
-        private static T Field<T>(object form, string name)
+        protected static T Field<T>(object form, string name)
         {
             for (Type t = form.GetType(); t != null; t = t.BaseType)
             {
@@ -40,19 +40,19 @@ namespace DalvaNia.Tests
             throw new MissingFieldException(name);
         }
 
-        /// <summary>Pumps the message loop until the condition holds (ten seconds at most).</summary>
-        private static void Until(Func<bool> condition, string what)
+        /// <summary>Pumps the message loop until the condition holds (ten seconds unless told).</summary>
+        protected static void Until(Func<bool> condition, string what, int seconds = 10)
         {
             var watch = Stopwatch.StartNew();
             while (!condition())
             {
-                Assert.True(watch.ElapsedMilliseconds < 10000, "timed out waiting for " + what);
+                Assert.True(watch.ElapsedMilliseconds < seconds * 1000, "timed out waiting for " + what);
                 Application.DoEvents();
                 System.Threading.Thread.Sleep(20);
             }
         }
 
-        private Client Start()
+        protected Client Start()
         {
             Info.SetInfoFileName(workspace);
             var client = new Client(new string[0]);
@@ -61,7 +61,7 @@ namespace DalvaNia.Tests
             return client;
         }
 
-        private static void Close(Client client)
+        protected static void Close(Client client)
         {
             using (new Dialogs(client))
             {
@@ -74,7 +74,10 @@ namespace DalvaNia.Tests
             Until(() => watch.ElapsedMilliseconds > 1500, "Stop");
             Port.Dispose();
         }
+    }
 
+    public class ClientTests : ClientFixture
+    {
         [Fact]
         public void StartLoadsTheWorkspaceIntoTabs()
         {
