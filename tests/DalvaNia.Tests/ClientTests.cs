@@ -216,5 +216,61 @@ namespace DalvaNia.Tests
                 Close(client);
             }
         }
+    
+        [Fact]
+        public void IntervalAndEnableBoxesReachThePorts()
+        {
+            Client client = Start();
+            try
+            {
+                var interval = (NumericUpDown)Field<TabControl>(client, "portTab").Controls.Find("Board_interval_read", true).Single();
+                interval.Value = 700;
+                typeof(Form_com.MainForm1).GetMethod("Interval_KeyPress", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(client, new object[] { interval, new KeyPressEventArgs('\r') });
+                Assert.Equal(700, Port.PortList["Board"].Intervals[2]);
+
+                // Unchecking a port's box unchecks its devices, and they stop.
+                var portBox = Field<TabControl>(client, "portTab").TabPages["Board"].Controls.Cast<Control>().SelectMany(c => c.Controls.Cast<Control>()).OfType<CheckBox>().Single();
+                portBox.Checked = false;
+                Assert.False(Port.PortList["Board"].enable);
+                Assert.False(Port.PortList["Board"].DeviceList["MFC"].IsEnable);
+            }
+            finally
+            {
+                Close(client);
+            }
+        }
+
+        [Fact]
+        public void ChartSettingsApplyToTheirGroup()
+        {
+            Client client = Start();
+            try
+            {
+                client.RunButton.PerformClick();
+                MasterPane panes = Field<ZedGraphControl>(client, "zedGraph1").MasterPane;
+                Until(() => panes["gas"]?.CurveList["MFC"]?.Points.Count > 2, "the chart");
+                Control axes = Field<TabControl>(client, "AxisSet_Tab");
+
+                ((ComboBox)axes.Controls.Find("gas_yscale", true).Single()).SelectedItem = "Logarithmic";
+                Assert.Equal(AxisType.Log, panes["gas"].YAxis.Type);
+                Assert.Equal(AxisType.Linear, panes["volts"].YAxis.Type);
+
+                ((Button)axes.Controls.Find("gas_ChartClear", true).Single()).PerformClick();
+                Assert.Equal(0, panes["gas"].CurveList["MFC"].Points.Count);
+
+                // A double-click on a pane shows it alone; the next one goes back.
+                int count = panes.PaneList.Count;
+                MethodInfo zoom = typeof(Form_com.MainForm1).GetMethod("zedGraph1_DoubleClickEvent", BindingFlags.Instance | BindingFlags.NonPublic);
+                var inside = new MouseEventArgs(MouseButtons.Left, 2, (int)(panes["gas"].Rect.X + panes["gas"].Rect.Width / 2), (int)(panes["gas"].Rect.Y + panes["gas"].Rect.Height / 2), 0);
+                zoom.Invoke(client, new object[] { Field<ZedGraphControl>(client, "zedGraph1"), inside });
+                Assert.Equal(count + 1, panes.PaneList.Count);
+                zoom.Invoke(client, new object[] { Field<ZedGraphControl>(client, "zedGraph1"), inside });
+                Assert.Equal(count, panes.PaneList.Count);
+            }
+            finally
+            {
+                Close(client);
+            }
+        }
     }
 }
