@@ -35,7 +35,8 @@ namespace DalvaNia.Tests
                 mfc.ExpressionList["flow"] = "50";
                 mfc.ExpressionList["onoff"] = "ON";
                 mfc.modify_flag += "\\flow/\\onoff/";
-                Workspace.WaitFor(() => board.Received.Contains("pwm 9 width 25000") && board.Pins.TryGetValue(2, out string level) && level == "hi", "the set points");
+                Workspace.WaitFor(() => board.Received.Contains("pwm 9 width 25000") && board.Pins.TryGetValue(2, out string level) && level == "hi", "the set points",
+                    () => " (the instrument received " + string.Join(", ", board.Received) + "; queued: " + mfc.modify_flag + ")");
                 Workspace.WaitFor(() => Equals(mfc.ResultList["flow"].LastValue(), 50.19), "flow read back");
                 Assert.True(mfc.ResultList[Device.TimeLabel].Count > 0);
 

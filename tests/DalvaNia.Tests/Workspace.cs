@@ -48,13 +48,13 @@ namespace DalvaNia.Tests
             return port;
         }
 
-        /// <summary>Waits up to ten seconds for a condition.</summary>
-        public static void WaitFor(Func<bool> condition, string what)
+        /// <summary>Waits up to ten seconds for a condition; on a time-out, detail tells what was seen.</summary>
+        public static void WaitFor(Func<bool> condition, string what, Func<string> detail = null)
         {
             var watch = Stopwatch.StartNew();
             while (!condition())
             {
-                Assert.True(watch.ElapsedMilliseconds < 10000, "timed out waiting for " + what);
+                Assert.True(watch.ElapsedMilliseconds < 10000, "timed out waiting for " + what + (watch.ElapsedMilliseconds < 10000 ? "" : detail?.Invoke()));
                 Thread.Sleep(50);
             }
         }
