@@ -40,10 +40,14 @@ namespace Interface
             catch (System.InvalidOperationException) { }
         }
 
-        /// <summary>Before the port is opened, what is written goes nowhere.</summary>
+        /// <summary>
+        /// Before the port is opened, what is written goes nowhere. The write and read timers of the
+        /// port write from their own threads: one frame is written whole before the next.
+        /// </summary>
         public void Write(byte[] buffer, int offset, int count)
         {
-            stream?.Write(buffer, offset, count);
+            lock (this)
+                stream?.Write(buffer, offset, count);
         }
 
         public void Write(string text)
