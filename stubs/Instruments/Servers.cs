@@ -26,6 +26,12 @@ namespace Instruments
 
         public static void Tcp(Instrument instrument, int port)
         {
+            Listen(port, stream => Serve(instrument, stream));
+        }
+
+        /// <summary>Accepts TCP clients on 127.0.0.1:port, each served on a thread of its own.</summary>
+        private static void Listen(int port, Action<NetworkStream> serve)
+        {
             var listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
             Background(() =>
@@ -33,7 +39,7 @@ namespace Instruments
                 while (true)
                 {
                     TcpClient client = listener.AcceptTcpClient();
-                    Background(() => Serve(instrument, client.GetStream()));
+                    Background(() => serve(client.GetStream()));
                 }
             });
         }
@@ -102,16 +108,7 @@ namespace Instruments
         /// <summary>WebSocket on ws://127.0.0.1:port/: each message is one chunk, answered in a message of its kind.</summary>
         public static void WebSocket(Instrument instrument, int port)
         {
-            var listener = new TcpListener(IPAddress.Loopback, port);
-            listener.Start();
-            Background(() =>
-            {
-                while (true)
-                {
-                    TcpClient client = listener.AcceptTcpClient();
-                    Background(() => ServeWebSocket(instrument, client.GetStream()));
-                }
-            });
+            Listen(port, stream => ServeWebSocket(instrument, stream));
         }
 
         private static void ServeWebSocket(Instrument instrument, NetworkStream stream)
