@@ -14,6 +14,7 @@ public class csDriver
     public CrossCtrlHandle CrossCtrl;   //内置函数
     public GotoNextHandle GotoNext;   //内置函数
     public ShowMsgHandle ShowMsg;  //内置函数
+    public ModBus_485 modbus_485;  //内置函数
     /// <summary>
     /// The constructor does not create this map, so it stays null until something outside assigns
     /// it.

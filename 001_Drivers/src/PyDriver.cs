@@ -1,0 +1,121 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using IronPython.Hosting;
+using IronPython.Runtime.Types;
+using Microsoft.Scripting.Hosting;
+
+namespace Drivers
+{
+    /// <summary>
+    /// A Python script driver (IronPython). The script (ParamList "script" or "pydriver", as given or under the
+    /// workspace's DriverPath) defines a class named like the file, or else its first class; the driver makes one,
+    /// calls load(param) with the delegates and the parameters, then initialize(), and forwards the other calls.
+    /// </summary>
+    class PyDriver : Driver
+    {
+        private dynamic driver;
+        private readonly ModBus_485 modbus_485 = new ModBus_485();
+
+        public PyDriver(Dictionary<string, string> param) : base(param)
+        {
+        }
+
+        public override event SendDataHandle SendData;
+
+        private void Report(Exception ex)
+        {
+            ShowMsg?.Invoke(ex.ToString());
+        }
+
+        /// <summary>The script as given, or under DriverPath (with '\' read as the folder separator there too).</summary>
+        private string ScriptPath()
+        {
+            string script = ParamList.ContainsKey("script") ? ParamList["script"] : ParamList["pydriver"];
+            if (File.Exists(script))
+                return script;
+            string driverPath = Infos.Info.InfoList.ContainsKey("driverpath") ? Infos.Info.InfoList["driverpath"] : "";
+            string under = driverPath + "\\" + script;
+            if (File.Exists(under))
+                return under;
+            return Path.Combine(driverPath.Replace('\\', Path.DirectorySeparatorChar), script.Replace('\\', Path.DirectorySeparatorChar));
+        }
+
+        public override void initialize()
+        {
+            try
+            {
+                string script = ScriptPath();
+                ScriptEngine engine = Python.CreateEngine();
+                string folder = Path.GetDirectoryName(Path.GetFullPath(script));
+                engine.SetSearchPaths(engine.GetSearchPaths().Concat(new[] { folder }).ToList());
+                ScriptScope scope = engine.CreateScope();
+                engine.ExecuteFile(script, scope);
+
+                string className = Path.GetFileNameWithoutExtension(script.Replace('\\', '/'));
+                object cls;
+                if (!scope.TryGetVariable(className, out cls) || !(cls is PythonType))
+                {
+                    // the first class the script itself defines (its __module__ is the script's __name__)
+                    object module = scope.ContainsVariable("__name__") ? scope.GetVariable("__name__") : null;
+                    cls = scope.GetItems().Select(item => item.Value).OfType<PythonType>()
+                        .FirstOrDefault(type => Equals(engine.Operations.GetMember(type, "__module__"), module));
+                    if (cls == null)
+                        throw new InvalidOperationException("No class " + className + " in " + script);
+                }
+                driver = engine.Operations.CreateInstance(cls);
+
+                var param = new Dictionary<string, object>
+                {
+                    { "SendData", new SendDataHandle(data => SendData?.Invoke(data)) },
+                    { "DataReturn", new DataReturnHandle((control, value) => DataReturn?.Invoke(control, value)) },
+                    { "CrossRef", new CrossRefHandle((device, control) => CrossRef?.Invoke(device, control)) },
+                    { "CrossCtrl", new CrossCtrlHandle((device, control, sv) => CrossCtrl?.Invoke(device, control, sv)) },
+                    { "GotoNext", new GotoNextHandle(() => GotoNext?.Invoke()) },
+                    { "ShowMsg", new ShowMsgHandle(msg => ShowMsg?.Invoke(msg)) },
+                    { "ParamList", ParamList },
+                    { "modbus_485", modbus_485 },
+                };
+                driver.load(param);
+                driver.initialize();
+            }
+            catch (Exception ex)
+            {
+                Report(ex);
+            }
+        }
+
+        public override void end()
+        {
+            try { driver?.end(); }
+            catch (Exception ex) { Report(ex); }
+        }
+
+        public override void getValue(string control)
+        {
+            try { driver?.getValue(control); }
+            catch (Exception ex) { Report(ex); }
+        }
+
+        public override void setValue(string control, object sv)
+        {
+            try { driver?.setValue(control, sv); }
+            catch (Exception ex) { Report(ex); }
+        }
+
+        public override void receiver(object rawdata)
+        {
+            try { driver?.receiver(rawdata); }
+            catch (Exception ex) { Report(ex); }
+        }
+    }
+
+    /// <summary>The CPython 3.7 x64 driver of older workspaces: the same contract, run on IronPython.</summary>
+    class PyDriver37x64 : PyDriver
+    {
+        public PyDriver37x64(Dictionary<string, string> param) : base(param)
+        {
+        }
+    }
+}
