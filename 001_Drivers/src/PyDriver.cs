@@ -51,7 +51,18 @@ namespace Drivers
                 string folder = Path.GetDirectoryName(Path.GetFullPath(script));
                 engine.SetSearchPaths(engine.GetSearchPaths().Concat(new[] { folder }).ToList());
                 ScriptScope scope = engine.CreateScope();
-                engine.ExecuteFile(script, scope);
+                try
+                {
+                    engine.ExecuteFile(script, scope);
+                }
+                catch (IronPython.Runtime.Exceptions.ImportException ex) when (PyDriverPipHook.PipInstaller != null)
+                {
+                    // "No module named 'name'": the host installs it, then the script runs again.
+                    string module = ex.Message.Split('\'').Skip(1).FirstOrDefault() ?? "";
+                    if (module == "" || !PyDriverPipHook.PipInstaller(module, "python3", "-m pip install " + module))
+                        throw;
+                    engine.ExecuteFile(script, scope);
+                }
 
                 string className = Path.GetFileNameWithoutExtension(script.Replace('\\', '/'));
                 object cls;
@@ -109,6 +120,15 @@ namespace Drivers
             try { driver?.receiver(rawdata); }
             catch (Exception ex) { Report(ex); }
         }
+    }
+
+    /// <summary>
+    /// Set by the host program: installs a Python module a script needs (module name, program,
+    /// arguments) and says whether it worked.
+    /// </summary>
+    public static class PyDriverPipHook
+    {
+        public static Func<string, string, string, bool> PipInstaller;
     }
 
     /// <summary>The CPython 3.7 x64 driver of older workspaces: the same contract, run on IronPython.</summary>

@@ -164,5 +164,37 @@ namespace DalvaNia.Tests
                 Assert.True(Port.PortList["A"].IsOpen);
             }
         }
+    
+        [Fact]
+        public void ModuleAScriptNeedsIsInstalledByTheHost()
+        {
+            string folder = Path.Combine(Sandbox.Root, System.Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "needs.py"),
+                "import helpermod\nclass needs:\n    def load(self, param):\n        self.SendData = param['SendData']\n" +
+                "    def initialize(self):\n        self.SendData(helpermod.COMMAND)\n");
+            string asked = null;
+            Drivers.PyDriverPipHook.PipInstaller = (module, program, arguments) =>
+            {
+                asked = module;
+                File.WriteAllText(Path.Combine(folder, module + ".py"), "COMMAND = 'pin 3 hi\\n'\n");
+                return true;
+            };
+            try
+            {
+                PinBoard a = new PinBoard(), b = new PinBoard();
+                using (var workspace = new Workspace(Board("A", a) + Board("B", b), ScriptDevice("PyDriver", "needs.py") + Reference,
+                                                     "<DriverPath>" + folder + "</DriverPath>"))
+                {
+                    workspace.Open();
+                    Workspace.WaitFor(() => a.Pins.TryGetValue(3, out string level) && level == "hi", "the script with its module");
+                    Assert.Equal("helpermod", asked);
+                }
+            }
+            finally
+            {
+                Drivers.PyDriverPipHook.PipInstaller = null;
+            }
+        }
     }
 }
