@@ -7,6 +7,7 @@ namespace DalvaNia.Core.Models
         public string Workspace { get; set; } = "NewWorkspace";
         public string WorkspaceId { get; set; } = "";
         public int ResultPoints { get; set; } = 1000;
+        public int ChartPoints { get; set; }
         public string NoteBook { get; set; } = "";
         public string NoteTime { get; set; } = "";
         public string DriverPath { get; set; } = "";

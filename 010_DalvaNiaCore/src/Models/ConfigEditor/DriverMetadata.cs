@@ -39,7 +39,7 @@ namespace DalvaNia.Core.Models.ConfigEditor
             int fieldsBefore = target.Fields.Count + target.CustomFields.Count;
             int controlsBefore = target.Controls.Count;
 
-            ConfigDocument.LoadDeviceFromElement(xml.DocumentElement, target, preserveEnable: true);
+            ConfigDocument.LoadDeviceFromElement(xml.DocumentElement, target, addOnlyMissing: true);
 
             int fieldsAfter = target.Fields.Count + target.CustomFields.Count;
             int controlsAfter = target.Controls.Count;
@@ -123,7 +123,7 @@ namespace DalvaNia.Core.Models.ConfigEditor
             var root = xml.CreateElement("Device");
             xml.AppendChild(root);
 
-            ConfigDocument.WriteDeviceChildren(xml, root, d, extraFields: null, excludeKeys: ExcludedDeviceFields);
+            ConfigDocument.WriteDeviceChildren(xml, root, d, pyDriverOverride: null, excludeFields: ExcludedDeviceFields);
 
             var settings = new XmlWriterSettings
             {

@@ -3,18 +3,6 @@ using System.Collections.Generic;
 
 namespace DalvaNia.Core.Models.ConfigEditor
 {
-    public enum FieldKind
-    {
-        Text,
-        Numeric,
-        Bool,
-        Combo,
-        Ip,
-        GatewayIp,
-        Driver,
-        DynamicCombo,
-    }
-
     public class FieldSpec
     {
         public string Key { get; }

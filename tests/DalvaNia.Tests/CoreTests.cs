@@ -1,0 +1,302 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
+using DalvaNia.Bootstrap;
+using DalvaNia.Bootstrap.Messaging;
+using DalvaNia.Core.Interfaces;
+using DalvaNia.Core.Messages;
+using DalvaNia.Core.Models.ConfigEditor;
+using DalvaNia.Core.ViewModels;
+using DalvaNia.Core.ViewModels.ConfigEditor;
+using Instruments;
+using Xunit;
+
+namespace DalvaNia.Tests
+{
+    /// <summary>DalvaNia.Core and DalvaNia.Bootstrap, called as the WPF front end calls them (the YouRen gateway parts are not covered).</summary>
+    public class CoreTests
+    {
+        static CoreTests()
+        {
+            // Per-user settings go to the sandbox before anything writes them.
+            Directory.CreateDirectory(Sandbox.Root);
+        }
+
+        private static string NewFolder()
+        {
+            string dir = Path.Combine(Sandbox.Root, Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
+        private static string WriteWorkspace(string dir, string info, string ports, string devices)
+        {
+            string path = Path.Combine(dir, "lab.xml");
+            File.WriteAllText(path, "<?xml version=\"1.0\" encoding=\"utf-8\"?><SysInfo><Info><Workspace>Test</Workspace><_Workspace>0123456789ABCDEF</_Workspace>" +
+                                    info + "</Info><PortInfo>" + ports + "</PortInfo><DeviceInfo>" + devices + "</DeviceInfo></SysInfo>");
+            return path;
+        }
+
+        private static string FlowController(string name, string port, string script = "none.py")
+        {
+            return "<" + name + "><Port>" + port + "</Port><Class></Class><Type>IOGeneral</Type><Enable>True</Enable><Driver>MFC_mch</Driver><Group>gas</Group>" +
+                   (script == null ? "" : "<Script>" + script + "</Script>") +
+                   "<flow type=\"control\"><Method>W/R</Method><Expression></Expression><addr>1</addr><max>100</max><precision>100</precision><zero>0</zero><filter>1</filter></flow></" + name + ">";
+        }
+
+        private static string TcpPort(string name, int port)
+        {
+            return "<" + name + "><Type>TcpPort</Type><Enable>True</Enable>" + Workspace.Intervals + "<IP>127.0.0.1</IP><Port>" + port + "</Port></" + name + ">";
+        }
+
+        private static string Fields(Dictionary<string, string> fields, IEnumerable<CustomFieldItem> custom)
+        {
+            return string.Join(",", fields.OrderBy(kv => kv.Key, StringComparer.Ordinal).Select(kv => kv.Key + "=" + kv.Value)) +
+                   "|" + string.Join(",", custom.Select(cf => cf.Key + "=" + cf.Value));
+        }
+
+        /// <summary>What a document holds, in a form that compares equal when the contents do.</summary>
+        private static string Dump(ConfigDocument doc)
+        {
+            var sb = new StringBuilder();
+            sb.AppendLine("system " + Fields(doc.System.Fields, doc.System.CustomFields));
+            foreach (var p in doc.Ports)
+                sb.AppendLine("port " + p.Name + " " + Fields(p.Fields, p.CustomFields));
+            foreach (var d in doc.AllDevices)
+            {
+                sb.AppendLine("device " + d.Name + " " + Fields(d.Fields, d.CustomFields));
+                foreach (var c in d.Controls)
+                    sb.AppendLine("  control " + c.Name + " " + Fields(c.Fields, c.CustomFields));
+            }
+            return sb.ToString();
+        }
+
+        [Fact]
+        public void WorkspaceEditedThroughConfigFileViewModelIsSavedAndReloadedEqual()
+        {
+            string dir = NewFolder();
+            string spare = "<Spare><Port>A</Port><Type>IOGeneral</Type><Enable>True</Enable><Script>none.py</Script></Spare>";
+            string path = WriteWorkspace(dir, "<ChartPoints>500</ChartPoints>", TcpPort("A", 5020),
+                FlowController("MFC", "A").Replace("</filter></flow>", "</filter></flow><gone type=\"control\"><Method>R</Method><Expression>0</Expression></gone>") + spare);
+
+            var doc = new ConfigDocument();
+            doc.Load(path);
+            var vm = new ConfigFileViewModel(doc);
+            var errors = new List<string>();
+            vm.ShowError += errors.Add;
+            vm.ConfirmDelete = _ => true;
+            Assert.Equal("A", vm.SelectedPort.Name);
+            Assert.False(doc.IsDirty);
+
+            // New port, renamed.
+            vm.NewPortCommand.Execute(null);
+            PortNode portB = vm.SelectedPort;
+            Assert.Equal("TcpPort", portB.Type);
+            Assert.True(vm.RenamePort(portB, "B"));
+            Assert.False(vm.RenamePort(portB, "A")); // taken
+            Assert.Equal("A port with this name already exists.", errors.Single());
+            errors.Clear();
+            Assert.True(doc.IsDirty);
+
+            // New device on it, renamed; the driver script is one that does not exist.
+            Assert.True(vm.NewDeviceCommand.CanExecute(null));
+            vm.NewDeviceCommand.Execute(null);
+            DeviceNode meter = vm.SelectedDevice;
+            Assert.Equal("B", meter.PortRef);
+            Assert.True(vm.RenameDevice(meter, "Meter"));
+            meter.Fields["PyDriver"] = "none.py";
+
+            // New control on it, renamed.
+            vm.NewControlCommand.Execute(null);
+            ControlNode volt = vm.SelectedControl;
+            Assert.Same(meter, volt.Parent);
+            Assert.True(vm.RenameControl(volt, "volt"));
+
+            // Renaming port A follows into its devices.
+            PortNode portA = doc.FindPort("A");
+            DeviceNode mfc = doc.AllDevices.Single(d => d.Name == "MFC");
+            Assert.True(vm.RenamePort(portA, "Main"));
+            Assert.Equal("Main", mfc.PortRef);
+
+            // Delete a control, then a device.
+            vm.SelectedPort = portA;
+            vm.SelectedDevice = mfc;
+            vm.SelectedControl = mfc.Controls.Single(c => c.Name == "gone");
+            vm.DeleteDeviceOrControlCommand.Execute(null);
+            vm.SelectedDevice = doc.AllDevices.Single(d => d.Name == "Spare");
+            vm.DeleteDeviceOrControlCommand.Execute(null);
+            Assert.Equal(new[] { "MFC", "Meter" }, doc.AllDevices.Select(d => d.Name));
+            Assert.Equal(new[] { "flow" }, mfc.Controls.Select(c => c.Name));
+
+            Assert.True(vm.SaveCommand.CanExecute(null));
+            vm.SaveCommand.Execute(null);
+            Workspace.WaitFor(() => !doc.IsDirty || errors.Count > 0, "the save");
+            Assert.Empty(errors);
+
+            var reloaded = new ConfigDocument();
+            reloaded.Load(path);
+            string dump = Dump(reloaded);
+            Assert.Equal(Dump(doc), dump);
+            Assert.Contains("port B ", dump);
+            Assert.Contains("port Main ", dump);
+            Assert.Contains("  control volt ", dump);
+            Assert.DoesNotContain("Spare", dump);
+            Assert.DoesNotContain("gone", dump);
+            vm.Dispose();
+        }
+
+        [Fact]
+        public void MessageBusDeliversToSubscribersUntilTheyUnsubscribe()
+        {
+            AppServices.Initialize();
+            IMessageBus bus = AppServices.MessageBus;
+            Assert.Same(bus, AppServices.MessageBus);
+            Assert.IsType<MessageBus>(bus);
+
+            var first = new List<string>();
+            var second = new List<string>();
+            var status = new List<PortStatusChanged>();
+            IDisposable a = bus.Subscribe<LogMessage>(m => first.Add(m.Text));
+            IDisposable b = bus.Subscribe<LogMessage>(m => second.Add(m.Text));
+            IDisposable c = bus.Subscribe<PortStatusChanged>(status.Add);
+
+            bus.Publish(new LogMessage("one"));
+            Assert.Equal(new[] { "one" }, first);
+            Assert.Equal(new[] { "one" }, second);
+            Assert.Empty(status);
+
+            a.Dispose();
+            a.Dispose();
+            bus.Publish(new LogMessage("two"));
+            bus.Publish(new PortStatusChanged("A", true));
+            Assert.Equal(new[] { "one" }, first);
+            Assert.Equal(new[] { "one", "two" }, second);
+            Assert.Equal("A", status.Single().PortName);
+            Assert.True(status.Single().IsOpen);
+
+            b.Dispose();
+            c.Dispose();
+            bus.Publish(new LogMessage("three"));
+            Assert.Equal(new[] { "one", "two" }, second);
+        }
+
+        [Fact]
+        public async Task MainViewModelOpensPollsAndClosesPortsThroughTheAdapters()
+        {
+            string dir = NewFolder();
+            int tcp = Workspace.FreePort();
+            var board = new PinBoard();
+            Servers.Tcp(board, tcp);
+            string path = WriteWorkspace(dir, "<ChartPoints>700</ChartPoints><ResultPoints>800</ResultPoints>", TcpPort("A", tcp), FlowController("MFC", "A", null));
+
+            AppServices.Initialize();
+            var vm = new MainViewModel();
+            vm.SetServices(AppServices.PortManager, AppServices.Config, AppServices.MessageBus);
+            var status = new List<PortStatusChanged>();
+            using (AppServices.MessageBus.Subscribe<PortStatusChanged>(m => { lock (status) status.Add(m); }))
+            {
+                try
+                {
+                    AppServices.Config.Load(path);
+                    Assert.True(vm.IsConfigLoaded);
+                    Assert.Equal(path, vm.ConfigFilePath);
+                    Assert.Equal("Test", vm.Workspace);
+                    Assert.Equal(700, AppServices.Config.Settings.ChartPoints);
+                    Assert.Equal(800, AppServices.Config.Settings.ResultPoints);
+                    Assert.Equal("127.0.0.1", AppServices.Config.PortConfigs["A"].IP);
+
+                    vm.InitialLoad();
+                    var info = vm.GetPortInfos().Single();
+                    Assert.Equal("A", info.Name);
+                    var device = info.PrimaryDevices.Single();
+                    Assert.Equal("MFC", device.Name);
+                    Assert.Equal("gas", device.Group);
+                    Assert.Contains("flow", device.WriteControls);
+                    Assert.Equal("A", vm.GetPrimaryPort("MFC"));
+
+                    await vm.OpenPortsAsync();
+                    Assert.True(vm.PortsOpen);
+                    Workspace.WaitFor(() => vm.AreAllPortsOpen, "the port to open");
+                    Assert.Contains(status, s => s.PortName == "A" && s.IsOpen);
+
+                    vm.SetExpression("MFC", "flow", "40");
+                    Workspace.WaitFor(() => board.Received.Contains("pwm 9 width 20000"), "the write of 40",
+                        () => ": " + string.Join(" | ", board.Received));
+                    Workspace.WaitFor(() => (vm.GetControlAllValues("MFC", "flow")?.Length ?? 0) > 0, "a reading of flow");
+                    Assert.NotNull(AppServices.PortManager.GetLastValue("MFC", "flow"));
+
+                    await vm.ClosePortsAsync();
+                    Assert.False(vm.PortsOpen);
+                    Assert.False(vm.AreAllPortsOpen);
+                    Assert.Contains(status, s => s.PortName == "A" && !s.IsOpen);
+                }
+                finally
+                {
+                    foreach (PortWrapper.Port port in PortWrapper.Port.PortList.Values)
+                        port.poll_abort();
+                    PortWrapper.Port.close();
+                    AppServices.PortManager.Unload();
+                }
+            }
+        }
+
+        [Fact]
+        public void DriverMetadataIsReadFromAndWrittenToTheScriptsCommentBlock()
+        {
+            string dir = NewFolder();
+            string script = Path.Combine(dir, "meter.py");
+            const string body = "class meter:\n    pass\n";
+            File.WriteAllText(script,
+                "# === DEVICE_META ===\n" +
+                "# <Device>\n" +
+                "#   <Group>IV</Group>\n" +
+                "#   <curr type=\"control\"><Method>R</Method><Expression>0</Expression></curr>\n" +
+                "# </Device>\n" +
+                "# === END_META ===\n" + body);
+            string path = WriteWorkspace(dir, "<DriverPath>" + dir + "</DriverPath>", TcpPort("A", 5020),
+                "<Meter><Port>A</Port><Type>IOGeneral</Type><Enable>True</Enable><Script>meter.py</Script>" +
+                "<volt type=\"control\"><Method>W/R</Method><Expression>0</Expression></volt></Meter>");
+
+            // Read on load: missing items come from the script, the workspace's own stay.
+            var doc = new ConfigDocument();
+            doc.Load(path);
+            DeviceNode meter = doc.AllDevices.Single();
+            Assert.Equal(new[] { "volt", "curr" }, meter.Controls.Select(c => c.Name));
+            Assert.Equal("IV", meter.Fields["Group"]);
+            Assert.Equal(1, doc.LastDriverImportControls);
+
+            // Written on save: the block is replaced, the code kept; port and script names stay out of it.
+            meter.Fields["Class"] = "Source";
+            var mode = new ControlNode(meter, "mode");
+            mode.Fields["Method"] = "W";
+            mode.Fields["Expression"] = "ON;OFF";
+            meter.Controls.Add(mode);
+            doc.Save();
+            Assert.Equal(1, doc.LastDriverSyncWritten);
+            string text = File.ReadAllText(script);
+            Assert.EndsWith(body, text.Replace("\r\n", "\n"));
+            Assert.StartsWith("# === DEVICE_META ===", text);
+            string xml = DriverMetadata.ExtractXmlFromCommentBlock(text);
+            Assert.Contains("<Class>Source</Class>", xml);
+            Assert.Contains("<mode type=\"control\">", xml);
+            Assert.DoesNotContain("<Port>", xml);
+            Assert.DoesNotContain("<Script>", xml);
+
+            var fresh = new DeviceNode(null, "Fresh");
+            Assert.Equal((2, 3), DriverMetadata.TryApplyFromFile(script, fresh));
+            Assert.Equal(new[] { "volt", "curr", "mode" }, fresh.Controls.Select(c => c.Name));
+
+            // A script without a block gets one at its top, commented for its language.
+            string lua = Path.Combine(dir, "other.lua");
+            File.WriteAllText(lua, "return {}\n");
+            Assert.True(DriverMetadata.TryWriteToFile(lua, meter));
+            string luaText = File.ReadAllText(lua);
+            Assert.StartsWith("-- === DEVICE_META ===", luaText);
+            Assert.EndsWith("return {}\n", luaText);
+            Assert.StartsWith("// === DEVICE_META ===", DriverMetadata.BuildEmptyMetaBlock(".cs"));
+        }
+    }
+}
