@@ -18,6 +18,9 @@ namespace DalvaNia.Tests
     {
         protected readonly PinBoard board = new PinBoard();
         private readonly string workspace;
+        /// <summary>The workspace's name, new for each test: Mono may leave a closed window of an earlier test
+        /// behind, and a window with the same title makes a client ask for another file.</summary>
+        protected readonly string name = "Lab" + Guid.NewGuid().ToString("N").Substring(0, 8);
 
         protected ClientFixture()
         {
@@ -25,7 +28,7 @@ namespace DalvaNia.Tests
             Servers.Tcp(board, port);
             workspace = Path.Combine(Sandbox.Root, Guid.NewGuid().ToString("N") + ".xml");
             File.WriteAllText(workspace, File.ReadAllText(Path.Combine(Sandbox.Output, "Example", "DemoLab.xml"))
-                .Replace("<Port>5020</Port>", "<Port>" + port + "</Port>").Replace("<Enable>True</Enable>\n      <Interval_read_min>50</Interval_read_min>\n      <Interval_write_min>50</Interval_write_min>\n      <Interval_read>1000</Interval_read>", "<Enable>False</Enable>\n      <Interval_read_min>50</Interval_read_min>\n      <Interval_write_min>50</Interval_write_min>\n      <Interval_read>1000</Interval_read>"));
+                .Replace("<Workspace>DemoLab</Workspace>", "<Workspace>" + name + "</Workspace>").Replace("<Port>5020</Port>", "<Port>" + port + "</Port>").Replace("<Enable>True</Enable>\n      <Interval_read_min>50</Interval_read_min>\n      <Interval_write_min>50</Interval_write_min>\n      <Interval_read>1000</Interval_read>", "<Enable>False</Enable>\n      <Interval_read_min>50</Interval_read_min>\n      <Interval_write_min>50</Interval_write_min>\n      <Interval_read>1000</Interval_read>"));
             ConfigInfo.SetConfigValue("language", "en");
         }
 
@@ -84,7 +87,7 @@ namespace DalvaNia.Tests
             Client client = Start();
             try
             {
-                Assert.Equal("DemoLab Client v3.3.1", client.Text);
+                Assert.Equal(name + " Client v3.3.1", client.Text);
                 Assert.Equal(new[] { "MFC", "DMM" }, Field<TabControl>(client, "deviceTab").TabPages.Cast<TabPage>().Select(p => p.Text));
                 Assert.Equal(new[] { "Board", "Meter" }, Field<TabControl>(client, "portTab").TabPages.Cast<TabPage>().Select(p => p.Text));
                 Assert.Equal(new[] { "gas", "volts" }, Field<TabControl>(client, "AxisSet_Tab").TabPages.Cast<TabPage>().Select(p => p.Text));
@@ -98,7 +101,7 @@ namespace DalvaNia.Tests
         [Fact]
         public void WorkspaceOpenInAnotherWindowAsksForAnotherFile()
         {
-            using (var other = new Form { Text = "DemoLab Client v3.3.1" })
+            using (var other = new Form { Text = name + " Client v3.3.1" })
             {
                 other.Show();
                 Application.DoEvents();
