@@ -26,18 +26,6 @@ namespace Drivers
 
         public override event SendDataHandle SendData;
 
-        private string ScriptPath()
-        {
-            string script = ParamList.ContainsKey("script") ? ParamList["script"] : ParamList["pydriver"];
-            if (File.Exists(script))
-                return script;
-            string driverPath = Infos.Info.InfoList.ContainsKey("driverpath") ? Infos.Info.InfoList["driverpath"] : "";
-            string under = driverPath + "\\" + script;
-            if (File.Exists(under))
-                return under;
-            return Path.Combine(driverPath.Replace('\\', Path.DirectorySeparatorChar), script.Replace('\\', Path.DirectorySeparatorChar));
-        }
-
         private DynValue Callback(Func<CallbackArguments, object> call)
         {
             return DynValue.NewCallback((context, args) => DynValue.FromObject(lua, call(args)));
@@ -70,7 +58,7 @@ namespace Drivers
         {
             try
             {
-                string script = ScriptPath();
+                string script = PyDriver.ScriptPath(ParamList);
                 lock (gate)
                 {
                     lua = new Script();

@@ -29,10 +29,10 @@ namespace Drivers
             ShowMsg?.Invoke(ex.ToString());
         }
 
-        /// <summary>The script as given, or under DriverPath (with '\' read as the folder separator there too).</summary>
-        private string ScriptPath()
+        /// <summary>A script driver's script as given, or under DriverPath (with '\' read as the folder separator there too).</summary>
+        internal static string ScriptPath(Dictionary<string, string> paramList)
         {
-            string script = ParamList.ContainsKey("script") ? ParamList["script"] : ParamList["pydriver"];
+            string script = paramList.ContainsKey("script") ? paramList["script"] : paramList["pydriver"];
             if (File.Exists(script))
                 return script;
             string driverPath = Infos.Info.InfoList.ContainsKey("driverpath") ? Infos.Info.InfoList["driverpath"] : "";
@@ -46,7 +46,7 @@ namespace Drivers
         {
             try
             {
-                string script = ScriptPath();
+                string script = ScriptPath(ParamList);
                 ScriptEngine engine = Python.CreateEngine();
                 string folder = Path.GetDirectoryName(Path.GetFullPath(script));
                 engine.SetSearchPaths(engine.GetSearchPaths().Concat(new[] { folder }).ToList());
