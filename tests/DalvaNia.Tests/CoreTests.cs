@@ -3,12 +3,14 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using DalvaNia.Bootstrap;
 using DalvaNia.Bootstrap.Messaging;
 using DalvaNia.Core.Interfaces;
 using DalvaNia.Core.Messages;
 using DalvaNia.Core.Models.ConfigEditor;
+using DalvaNia.Core.Services;
 using DalvaNia.Core.ViewModels;
 using DalvaNia.Core.ViewModels.ConfigEditor;
 using Instruments;
@@ -16,7 +18,7 @@ using Xunit;
 
 namespace DalvaNia.Tests
 {
-    /// <summary>DalvaNia.Core and DalvaNia.Bootstrap, called as the WPF front end calls them (the YouRen gateway parts are not covered).</summary>
+    /// <summary>DalvaNia.Core and DalvaNia.Bootstrap, called as the WPF front end calls them.</summary>
     public class CoreTests
     {
         static CoreTests()
@@ -146,6 +148,157 @@ namespace DalvaNia.Tests
             Assert.DoesNotContain("Spare", dump);
             Assert.DoesNotContain("gone", dump);
             vm.Dispose();
+        }
+
+        [Fact]
+        public void CopiedPastedAndMovedItemsAreSavedAndReloadedEqual()
+        {
+            string dir = NewFolder();
+            string path = WriteWorkspace(dir, "", TcpPort("A", 5020) + TcpPort("B", 5021),
+                FlowController("MFC", "A").Replace("</filter></flow>", "</filter></flow><valve type=\"control\"><Method>W</Method><Expression>1</Expression></valve>") +
+                "<Meter><Port>B</Port><Type>IOGeneral</Type><Enable>True</Enable><Script>none.py</Script></Meter>");
+            var doc = new ConfigDocument();
+            doc.Load(path);
+            var vm = new ConfigFileViewModel(doc);
+            var errors = new List<string>();
+            vm.ShowError += errors.Add;
+            PortNode portA = doc.FindPort("A"), portB = doc.FindPort("B");
+            DeviceNode mfc = doc.AllDevices.Single(d => d.Name == "MFC"), meter = doc.AllDevices.Single(d => d.Name == "Meter");
+
+            // Port A copied and pasted: a new name, the same fields.
+            vm.SelectedPort = portA;
+            vm.CopyPortCommand.Execute(null);
+            Assert.True(vm.PastePortCommand.CanExecute(null));
+            vm.PastePortCommand.Execute(null);
+            PortNode portA1 = vm.SelectedPort;
+            Assert.Equal("A1", portA1.Name);
+            Assert.Equal(portA.Fields, portA1.Fields);
+
+            // Device MFC pasted onto port B, with its controls; control valve pasted into Meter twice.
+            vm.SelectedPort = portA;
+            vm.SelectedDevice = mfc;
+            vm.CopyDeviceOrControlCommand.Execute(null);
+            vm.SelectedPort = portB;
+            vm.PasteDeviceOrControlCommand.Execute(null);
+            DeviceNode mfc1 = vm.SelectedDevice;
+            Assert.Equal("MFC1", mfc1.Name);
+            Assert.Equal("B", mfc1.PortRef);
+            Assert.Equal(new[] { "flow", "valve" }, mfc1.Controls.Select(c => c.Name));
+            vm.SelectedPort = portA;
+            vm.SelectedDevice = mfc;
+            vm.SelectedControl = mfc.Controls.Single(c => c.Name == "valve");
+            vm.CopyDeviceOrControlCommand.Execute(null);
+            vm.SelectedPort = portB;
+            vm.SelectedDevice = meter;
+            vm.PasteDeviceOrControlCommand.Execute(null);
+            vm.PasteDeviceOrControlCommand.Execute(null);
+            Assert.Equal(new[] { "valve", "valve1" }, meter.Controls.Select(c => c.Name));
+            Assert.Equal("W", meter.Controls[1].Fields["Method"]);
+
+            // Moves: Meter to port A1, MFC's flow into Meter, port A1 before A.
+            vm.MoveDeviceToPort(meter, portA1);
+            vm.MoveControlToDevice(mfc.Controls.Single(c => c.Name == "flow"), meter);
+            vm.ReorderPort(portA1, portA, false);
+            Assert.Equal(new[] { "A1", "A", "B" }, doc.Ports.Select(p => p.Name));
+            Assert.Equal("A1", meter.PortRef);
+            Assert.Same(meter, meter.Controls.Last().Parent);
+
+            vm.SaveCommand.Execute(null);
+            Workspace.WaitFor(() => !doc.IsDirty || errors.Count > 0, "the save");
+            Assert.Empty(errors);
+            var reloaded = new ConfigDocument();
+            reloaded.Load(path);
+            Assert.Equal(Dump(doc), Dump(reloaded));
+            Assert.Equal(new[] { "valve" }, reloaded.AllDevices.Single(d => d.Name == "MFC").Controls.Select(c => c.Name));
+            Assert.Equal(new[] { "valve", "valve1", "flow" }, reloaded.AllDevices.Single(d => d.Name == "Meter").Controls.Select(c => c.Name));
+            vm.Dispose();
+        }
+
+        [Fact]
+        public void LabArchiveWithItsDriverIsLoadedEditedSavedAndReloadedEqual()
+        {
+            string dir = NewFolder();
+            File.WriteAllText(Path.Combine(dir, "meter.py"), "class meter:\n    pass\n");
+            string path = WriteWorkspace(dir, "<DriverPath>" + dir + "</DriverPath>", TcpPort("A", 5020),
+                "<Meter><Port>A</Port><Type>IOGeneral</Type><Enable>True</Enable><Script>meter.py</Script>" +
+                "<volt type=\"control\"><Method>R</Method><Expression>0</Expression></volt></Meter>");
+            string lab = Path.Combine(dir, Guid.NewGuid().ToString("N") + ".lab"); // its own folder under the temporary DalvaNia_lab
+            File.Move(path, path = Path.ChangeExtension(lab, ".xml"));
+
+            // The .xml saved as a .lab, as the editor offers it; the driver goes inside.
+            var doc = new ConfigDocument();
+            doc.Load(path);
+            var vm = new ConfigFileViewModel(doc) { ConfirmUpgradeXmlToLab = _ => true };
+            vm.SaveCommand.Execute(null);
+            Workspace.WaitFor(() => doc.FilePath == lab, "the save as .lab");
+            vm.Dispose();
+
+            // Loaded from the archive, edited, saved into it.
+            doc = new ConfigDocument();
+            doc.Load(lab);
+            DeviceNode meter = doc.AllDevices.Single();
+            Assert.True(File.Exists(meter.Fields["PyDriver"]));
+            Assert.True(doc.LabContainsEntry("drivers/meter.py"));
+            vm = new ConfigFileViewModel(doc);
+            var errors = new List<string>();
+            vm.ShowError += errors.Add;
+            vm.SelectedDevice = meter;
+            vm.NewControlCommand.Execute(null);
+            Assert.True(vm.RenameControl(vm.SelectedControl, "curr"));
+            Assert.True(vm.RenameDevice(meter, "Meter2"));
+            vm.SaveCommand.Execute(null);
+            Workspace.WaitFor(() => !doc.IsDirty || errors.Count > 0, "the save");
+            Assert.Empty(errors);
+            vm.Dispose();
+
+            var reloaded = new ConfigDocument();
+            reloaded.Load(lab);
+            Assert.Equal(Dump(doc), Dump(reloaded));
+            Assert.Equal(new[] { "volt", "curr" }, reloaded.AllDevices.Single(d => d.Name == "Meter2").Controls.Select(c => c.Name));
+            using (var zip = new System.IO.Compression.ZipArchive(File.OpenRead(lab)))
+            using (var reader = new StreamReader(zip.GetEntry("drivers/meter.py").Open()))
+            {
+                string driver = reader.ReadToEnd();
+                Assert.Contains("<curr type=\"control\">", driver);
+                Assert.EndsWith("class meter:\n    pass\n", driver.Replace("\r\n", "\n"));
+            }
+        }
+
+        [Fact]
+        public async Task SaveAtTheTrialLimitWaitsForTheUsersConsent()
+        {
+            string dir = NewFolder();
+            string path = WriteWorkspace(dir, "", TcpPort("A", 5020), "");
+            string before = File.ReadAllText(path);
+            var doc = new ConfigDocument();
+            doc.Load(path);
+            var vm = new ConfigFileViewModel(doc);
+            var asked = new List<string>();
+            vm.ConfirmTrialOverLimit = message => { asked.Add(message); return false; };
+            vm.NewPortCommand.Execute(null);
+            TrialLimitProbe.Checker = () => Task.FromResult(true);
+            try
+            {
+                vm.SaveCommand.Execute(null);
+                Workspace.WaitFor(() => asked.Count > 0, "the trial limit question");
+                Thread.Sleep(300);
+                Assert.True(doc.IsDirty);
+                Assert.Equal(before, File.ReadAllText(path));
+                await vm.SaveAsPath(Path.Combine(dir, "other.xml"));
+                Assert.Equal(2, asked.Count);
+                Assert.False(File.Exists(Path.Combine(dir, "other.xml")));
+
+                // Under the limit the save goes ahead unasked.
+                TrialLimitProbe.Checker = () => Task.FromResult(false);
+                vm.SaveCommand.Execute(null);
+                Workspace.WaitFor(() => !doc.IsDirty, "the save");
+                Assert.Equal(2, asked.Count);
+            }
+            finally
+            {
+                TrialLimitProbe.Checker = null;
+                vm.Dispose();
+            }
         }
 
         [Fact]

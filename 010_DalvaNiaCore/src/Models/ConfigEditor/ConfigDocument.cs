@@ -144,7 +144,7 @@ namespace DalvaNia.Core.Models.ConfigEditor
         {
             var workDir = GetLabWorkDir(labPath);
             var labConfig = Path.Combine(workDir, LabConfigEntry);
-            var needExtract = !Directory.Exists(workDir) || !File.Exists(labConfig);
+            var needExtract = !Directory.Exists(workDir) || !File.Exists(labConfig) || File.GetLastWriteTimeUtc(labPath) > File.GetLastWriteTimeUtc(labConfig);
             if (needExtract)
             {
                 try { Directory.CreateDirectory(workDir); } catch { }
