@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using IronPython.Hosting;
 using IronPython.Runtime.Types;
 using Microsoft.Scripting.Hosting;
 
@@ -42,40 +41,60 @@ namespace Drivers
             return Path.Combine(driverPath.Replace('\\', Path.DirectorySeparatorChar), script.Replace('\\', Path.DirectorySeparatorChar));
         }
 
-        public override void initialize()
+        /// <summary>Runs the script and makes one of its driver class (IronPython here; PyDriver37x64 hosts CPython).</summary>
+        protected virtual object Create(string script, string className)
+        {
+            ScriptEngine engine = IronPython.Hosting.Python.CreateEngine();
+            string folder = Path.GetDirectoryName(Path.GetFullPath(script));
+            engine.SetSearchPaths(engine.GetSearchPaths().Concat(new[] { folder }).ToList());
+            ScriptScope scope = engine.CreateScope();
+            Execute(() => engine.ExecuteFile(script, scope), ex => ex is IronPython.Runtime.Exceptions.ImportException, "python3");
+
+            object cls;
+            if (!scope.TryGetVariable(className, out cls) || !(cls is PythonType))
+            {
+                // the first class the script itself defines (its __module__ is the script's __name__)
+                object module = scope.ContainsVariable("__name__") ? scope.GetVariable("__name__") : null;
+                cls = scope.GetItems().Select(item => item.Value).OfType<PythonType>()
+                    .FirstOrDefault(type => Equals(engine.Operations.GetMember(type, "__module__"), module));
+                if (cls == null)
+                    throw new InvalidOperationException("No class " + className + " in " + script);
+            }
+            return engine.Operations.CreateInstance(cls);
+        }
+
+        /// <summary>
+        /// Runs a script; where it lacks a module ("No module named 'name'"), the host installs it with the given
+        /// Python program, then the script runs again.
+        /// </summary>
+        protected static void Execute(Action run, Func<Exception, bool> missingModule, string program)
         {
             try
             {
-                string script = ScriptPath(ParamList);
-                ScriptEngine engine = Python.CreateEngine();
-                string folder = Path.GetDirectoryName(Path.GetFullPath(script));
-                engine.SetSearchPaths(engine.GetSearchPaths().Concat(new[] { folder }).ToList());
-                ScriptScope scope = engine.CreateScope();
-                try
-                {
-                    engine.ExecuteFile(script, scope);
-                }
-                catch (IronPython.Runtime.Exceptions.ImportException ex) when (PyDriverPipHook.PipInstaller != null)
-                {
-                    // "No module named 'name'": the host installs it, then the script runs again.
-                    string module = ex.Message.Split('\'').Skip(1).FirstOrDefault() ?? "";
-                    if (module == "" || !PyDriverPipHook.PipInstaller(module, "python3", "-m pip install " + module))
-                        throw;
-                    engine.ExecuteFile(script, scope);
-                }
+                run();
+            }
+            catch (Exception ex) when (PyDriverPipHook.PipInstaller != null && missingModule(ex))
+            {
+                string module = ex.Message.Split('\'').Skip(1).FirstOrDefault() ?? "";
+                if (module == "" || !PyDriverPipHook.PipInstaller(module, program, "-m pip install " + module))
+                    throw;
+                run();
+            }
+        }
 
-                string className = Path.GetFileNameWithoutExtension(script.Replace('\\', '/'));
-                object cls;
-                if (!scope.TryGetVariable(className, out cls) || !(cls is PythonType))
-                {
-                    // the first class the script itself defines (its __module__ is the script's __name__)
-                    object module = scope.ContainsVariable("__name__") ? scope.GetVariable("__name__") : null;
-                    cls = scope.GetItems().Select(item => item.Value).OfType<PythonType>()
-                        .FirstOrDefault(type => Equals(engine.Operations.GetMember(type, "__module__"), module));
-                    if (cls == null)
-                        throw new InvalidOperationException("No class " + className + " in " + script);
-                }
-                driver = engine.Operations.CreateInstance(cls);
+        /// <summary>Calls into the script; its errors go to ShowMsg.</summary>
+        protected virtual void Call(Action call)
+        {
+            try { call(); }
+            catch (Exception ex) { Report(ex); }
+        }
+
+        public override void initialize()
+        {
+            Call(() =>
+            {
+                string script = ScriptPath(ParamList);
+                driver = Create(script, Path.GetFileNameWithoutExtension(script.Replace('\\', '/')));
 
                 var param = new Dictionary<string, object>
                 {
@@ -90,35 +109,27 @@ namespace Drivers
                 };
                 driver.load(param);
                 driver.initialize();
-            }
-            catch (Exception ex)
-            {
-                Report(ex);
-            }
+            });
         }
 
         public override void end()
         {
-            try { driver?.end(); }
-            catch (Exception ex) { Report(ex); }
+            Call(() => driver?.end());
         }
 
         public override void getValue(string control)
         {
-            try { driver?.getValue(control); }
-            catch (Exception ex) { Report(ex); }
+            Call(() => driver?.getValue(control));
         }
 
         public override void setValue(string control, object sv)
         {
-            try { driver?.setValue(control, sv); }
-            catch (Exception ex) { Report(ex); }
+            Call(() => driver?.setValue(control, sv));
         }
 
         public override void receiver(object rawdata)
         {
-            try { driver?.receiver(rawdata); }
-            catch (Exception ex) { Report(ex); }
+            Call(() => driver?.receiver(rawdata));
         }
     }
 
@@ -129,13 +140,5 @@ namespace Drivers
     public static class PyDriverPipHook
     {
         public static Func<string, string, string, bool> PipInstaller;
-    }
-
-    /// <summary>The CPython 3.7 x64 driver of older workspaces: the same contract, run on IronPython.</summary>
-    class PyDriver37x64 : PyDriver
-    {
-        public PyDriver37x64(Dictionary<string, string> param) : base(param)
-        {
-        }
     }
 }

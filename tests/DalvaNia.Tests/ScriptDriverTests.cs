@@ -33,7 +33,7 @@ namespace DalvaNia.Tests
             "        for line in text.split('\\n'):\n" +
             "            w = line.split()\n" +
             "            if len(w) == 3 and w[0] == 'adc' and w[1] == '6':\n" +
-            "                self.DataReturn('volts', float(w[2]))",
+            "                self.DataReturn('volts', int(w[2]))",
         };
 
         private static readonly string[] CSharp =
@@ -133,7 +133,9 @@ namespace DalvaNia.Tests
                 reference.modify_flag += "\\flow/";
 
                 Workspace.WaitFor(() => a.Pins.TryGetValue(2, out string level) && level == "hi", "the script's write", seen);
-                Workspace.WaitFor(() => Equals(device.ResultList["volts"].LastValue(), 128.0), "the reply through DataReturn", seen);
+                // Python gives an int: it arrives as a .NET number (from CPython too, not as a PyInt that needs the GIL).
+                Workspace.WaitFor(() => device.ResultList["volts"].LastValue() is object v && (v is int || v is double) && System.Convert.ToDouble(v) == 128.0,
+                                  "the reply through DataReturn", seen);
                 Workspace.WaitFor(() => Equals(device.ResultList["peer"].LastValue(), 50.19), "the other device through CrossRef", seen);
                 Workspace.WaitFor(() => messages.Any(m => m.ToString().Contains("no such control: bad")), "the script's error", seen);
                 // The script loaded and initialised cleanly (CSharpDriver sets modbus_485 after initialize()).
@@ -143,6 +145,7 @@ namespace DalvaNia.Tests
 
         [Theory]
         [InlineData("PyDriver", "broken.py", "class broken:\n    def load(self, param:\n", "SyntaxError")]
+        [InlineData("PyDriver37x64", "broken.py", "class broken:\n    def load(self, param:\n", "broken.py, line 2")]
         [InlineData("PyDriver", "missing.py", null, "missing.py")]
         [InlineData("CSharpDriver", "broken.cs", "public class broken {", "broken.cs")]
         [InlineData("LuaDriver", "broken.lua", "broken = {\n", "SyntaxErrorException")]
@@ -165,8 +168,10 @@ namespace DalvaNia.Tests
             }
         }
     
-        [Fact]
-        public void ModuleAScriptNeedsIsInstalledByTheHost()
+        [Theory]
+        [InlineData("PyDriver")]
+        [InlineData("PyDriver37x64")]
+        public void ModuleAScriptNeedsIsInstalledByTheHost(string driver)
         {
             string folder = Path.Combine(Sandbox.Root, System.Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
@@ -183,7 +188,7 @@ namespace DalvaNia.Tests
             try
             {
                 PinBoard a = new PinBoard(), b = new PinBoard();
-                using (var workspace = new Workspace(Board("A", a) + Board("B", b), ScriptDevice("PyDriver", "needs.py") + Reference,
+                using (var workspace = new Workspace(Board("A", a) + Board("B", b), ScriptDevice(driver, "needs.py") + Reference,
                                                      "<DriverPath>" + folder + "</DriverPath>"))
                 {
                     workspace.Open();
