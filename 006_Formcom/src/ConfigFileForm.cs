@@ -53,6 +53,8 @@ namespace Form_com
         /// </summary>
         private string oldKey;
         private readonly string Caption = "ConfigFile";
+        /// <summary>Opens a driver file for editing: Notepad on Windows, IDLE's editor elsewhere.</summary>
+        private static readonly string TextEditor = Environment.OSVersion.Platform == PlatformID.Unix ? "idle3" : "notepad.exe";
         /// <summary>
         /// Loaded once, when the form is constructed, from a path relative to the working
         /// directory; its types fill the device type choices. Assembly.LoadFrom throws if the file
@@ -954,8 +956,11 @@ namespace Form_com
             Rectangle rect = propertiesView.GetCellDisplayRectangle(propertiesView.CurrentCell.ColumnIndex, propertiesView.CurrentCell.RowIndex, false);
             PropertiesViewComboBox.Tag = oldKey;
             // The combo starts with the cell's current text; CellEndEdit later copies the combo
-            // text back into the cell.
+            // text back into the cell. Setting it up is no choice (Mono's combo also selects the
+            // item matching its text when the list drops down).
+            PropertiesViewComboBox.SelectedValueChanged -= PropertiesViewComboBox_SelectedValueChanged;
             PropertiesViewComboBox.Text = propertiesView.CurrentCell.Value?.ToString();
+            PropertiesViewComboBox.SelectedValueChanged += PropertiesViewComboBox_SelectedValueChanged;
             PropertiesViewComboBox.Left = rect.Left;
             PropertiesViewComboBox.Top = rect.Top;
             PropertiesViewComboBox.Width = rect.Width;
@@ -1056,9 +1061,9 @@ namespace Form_com
                             {
                                 // Each type name has its first 8 characters dropped. Names
                                 // containing device or handle in any case, or still containing a
-                                // dot, are skipped.
+                                // dot or a ">" (types the compiler adds), are skipped.
                                 string device = types[i].ToString().Substring(8);
-                                if (device.ToLower().IndexOf("device") >= 0 || device.ToLower().IndexOf("handle") >= 0 || device.IndexOf(".") >= 0)
+                                if (device.ToLower().IndexOf("device") >= 0 || device.ToLower().IndexOf("handle") >= 0 || device.IndexOf(".") >= 0 || device.IndexOf(">") >= 0)
                                 {
                                     continue;
                                 }
@@ -1104,20 +1109,22 @@ namespace Form_com
                 }
                 // Only keys with a list reach this point, and the list opens at once.
                 PropertiesViewComboBox.Visible = true;
+                PropertiesViewComboBox.SelectedValueChanged -= PropertiesViewComboBox_SelectedValueChanged;
                 PropertiesViewComboBox.DroppedDown = true;
+                PropertiesViewComboBox.SelectedValueChanged += PropertiesViewComboBox_SelectedValueChanged;
             }
         }
 
         /// <summary>
         /// Opens a driver file in IDLE, found in the first PATH directory whose path matches a
         /// Python folder name and holds both python.exe and lib\idlelib. If no such directory
-        /// exists, or its __main__.py is missing, Notepad opens the file instead.
+        /// exists, or its __main__.py is missing, TextEditor opens the file instead.
         /// </summary>
         private void OpenPythonIDE(string excpath)
         {
             string idlepath = "lib\\idlelib";
             string fullpath = "";
-            string[] PythonPaths = Environment.GetEnvironmentVariable("Path").Split(';');
+            string[] PythonPaths = Environment.GetEnvironmentVariable("PATH").Split(Path.PathSeparator);
             foreach (string Dir in PythonPaths)
             {
                 bool isPythonK = false;
@@ -1151,7 +1158,7 @@ namespace Form_com
             }
             else
             {
-                System.Diagnostics.Process.Start("notepad.exe", excpath);
+                System.Diagnostics.Process.Start(TextEditor, excpath);
             }
         }
 
@@ -1270,7 +1277,7 @@ namespace Form_com
                         case "Edit":
                             // Opens the current file, resolved against driverpath as for Select.
                             // Python drivers go to OpenPythonIDE; MatLab and C# drivers go to
-                            // Notepad. dp0 keeps the current value, so the cell is rewritten with
+                            // TextEditor. dp0 keeps the current value, so the cell is rewritten with
                             // the same name below.
                             dp0 = propertiesView.CurrentCell.Value.ToString();
                             tmp = dp0;
@@ -1286,7 +1293,7 @@ namespace Form_com
                                     break;
                                 case "matlabdriver":
                                 case "csharpdriver":
-                                    System.Diagnostics.Process.Start("notepad.exe", tmp);
+                                    System.Diagnostics.Process.Start(TextEditor, tmp);
                                     break;
                             }
                             break;
@@ -1334,7 +1341,7 @@ namespace Form_com
                                         try
                                         {
                                             File.Copy("csharpdrivers/template.cs", dp0, true);
-                                            System.Diagnostics.Process.Start("notepad.exe", dp0);
+                                            System.Diagnostics.Process.Start(TextEditor, dp0);
                                         }
                                         catch
                                         {
