@@ -138,10 +138,10 @@ namespace Form_com
                 // keyword elements and write the file itself.
                 IsSaved = true;
                 XmlNode xNode = Info.InfoXml.SelectSingleNode(Info.root + "Info/" + Info.KWs["notebook"]);
-                // A notebook value with no backslash that is neither None nor blank is treated as
-                // an account and triggers a sign-in. For example, a folder path such as C:\Notes
+                // A notebook value with no backslash or slash that is neither None nor blank is treated as
+                // an account and triggers a sign-in. For example, a folder path such as C:\Notes or /home/me/notes
                 // skips it, and so does None.
-                if (xNode.InnerText.IndexOf('\\') < 0 && xNode.InnerText != "None" && xNode.InnerText.Trim() != "")
+                if (xNode.InnerText.IndexOfAny(new[] { '\\', '/' }) < 0 && xNode.InnerText != "None" && xNode.InnerText.Trim() != "")
                 {
                     try
                     {
@@ -1206,6 +1206,8 @@ namespace Form_com
                             }
                             ((ComboBox)sender).Items.Insert(0, dp0);
                             ((ComboBox)sender).SelectedItem = dp0;
+                            // Mono keeps the text of the item the insert moved down.
+                            ((ComboBox)sender).Text = dp0;
                             propertiesView.CurrentCell.Value = dp0;
                         }
                     }
@@ -1375,6 +1377,7 @@ namespace Form_com
                         }
                         ((ComboBox)sender).Items.Insert(0, dp0);
                         ((ComboBox)sender).SelectedItem = dp0;
+                        ((ComboBox)sender).Text = dp0;
                         propertiesView.CurrentCell.Value = dp0;
                     }
                     break;
@@ -1640,7 +1643,7 @@ namespace Form_com
                     }
                     break;
                 // Turns the choice into the stored notebook value: the signed-in user name, a
-                // folder path, or None. As in Reset, a value without a backslash that is neither
+                // folder path, or None. As in Reset, a value without a backslash or slash that is neither
                 // None nor blank counts as an account, so leaving an account first signs out.
                 case "notebook":
                     string notebook = propertiesView.CurrentCell.Value.ToString();
@@ -1672,7 +1675,7 @@ namespace Form_com
                             DialogResult dialogResult = dilog.ShowDialog();
                             if (dialogResult == DialogResult.OK || dialogResult == DialogResult.Yes)
                             {
-                                if (notebook.IndexOf('\\') < 0 && notebook != "None" && notebook.Trim() != "")
+                                if (notebook.IndexOfAny(new[] { '\\', '/' }) < 0 && notebook != "None" && notebook.Trim() != "")
                                 {
                                     await Auth.SignOut();
                                 }
@@ -1680,7 +1683,7 @@ namespace Form_com
                             }
                             break;
                         case "Don't Save":
-                            if (notebook.IndexOf('\\') < 0 && notebook != "None" && notebook.Trim() != "")
+                            if (notebook.IndexOfAny(new[] { '\\', '/' }) < 0 && notebook != "None" && notebook.Trim() != "")
                             {
                                 await Auth.SignOut();
                             }
@@ -1699,6 +1702,7 @@ namespace Form_com
                         }
                         ((ComboBox)sender).Items.Insert(0, notebook);
                         ((ComboBox)sender).SelectedItem = notebook;
+                        ((ComboBox)sender).Text = notebook;
                         propertiesView.CurrentCell.Value = notebook;
                     }
                     break;

@@ -240,9 +240,11 @@ namespace DalvaNia.Tests
         }
 
         [Fact]
-        public void ScriptNewCopiesTheTemplateAndEditOpensIt()
+        public void ScriptSelectNewAndEdit()
         {
             ConfigFileForm form = Editor(NewWorkspace());
+            string chosen = Path.Combine(Sandbox.Root, Guid.NewGuid().ToString("N") + ".py");
+            File.WriteAllText(chosen, "'''\r\n<device>\r\n<Class>gas</Class><rate type=\"control\"><Method>R</Method></rate>\r\n</device>\r\n'''\r\n");
             string py = Path.Combine(Sandbox.Root, Guid.NewGuid().ToString("N") + ".py");
             string cs = Path.Combine(Sandbox.Root, Guid.NewGuid().ToString("N") + ".cs");
             try
@@ -252,6 +254,13 @@ namespace DalvaNia.Tests
                     Select(form, "DeviceInfo");
                     Call(form, "Adddevice_Click");
                     Field<TreeView>(form, "treeView1").SelectedNode.EndEdit(true);
+                    // Select takes the script's name and its settings.
+                    dialogs.Paths.Enqueue(chosen);
+                    Choose(form, "Script", "Select");
+                    Assert.Equal(chosen, Value("DeviceInfo/NewDevice0/Script"));
+                    Assert.Equal("gas", Value("DeviceInfo/NewDevice0/Class"));
+                    Assert.NotNull(Select(form, "DeviceInfo", "NewDevice0", "rate"));
+                    Select(form, "DeviceInfo", "NewDevice0");
                     dialogs.Paths.Enqueue(py);
                     Choose(form, "Script", "New");
                     Assert.Equal(File.ReadAllText(Path.Combine(Sandbox.Output, "pydrivers", "template.py")), File.ReadAllText(py));
