@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Net.WebSockets;
 using System.Text;
 using System.Threading;
@@ -6,9 +7,11 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using Form_com;
 using Infos;
+using Interface;
 using M_DataTable;
 using M_NoteBook;
 using Newtonsoft.Json.Linq;
+using PortWrapper;
 
 namespace M_Cloud
 {
@@ -18,6 +21,9 @@ namespace M_Cloud
     /// the data table and the notebook upload goes there (ToWebPage, ToNoteBook), the log
     /// window's AI questions go there (AI), and recipe commands from web pages (CVDRun, CVDHold,
     /// CVDModify, CVDStop) come back into the data table; answers and refusals go to the log.
+    /// A workspace with IsOnline True links when it loads. A LabElfPort reaches another client
+    /// through the link: its writes go as LabElf requests {"device","control"[,"value"]}, which
+    /// that client answers from its own devices (CrossCtrl sets, CrossRef reads) in a LabElfReply.
     /// </summary>
     public class Cloud
     {
@@ -27,6 +33,7 @@ namespace M_Cloud
         private readonly SemaphoreSlim sending = new SemaphoreSlim(1, 1);
         public ToolStripItem CloudButton = new ToolStripButton("Cloud");
         public ConfigFileForm ConfigFileForm;
+        private static readonly ConcurrentDictionary<string, LabElfPort> LabElfPorts = new ConcurrentDictionary<string, LabElfPort>();
 
         public Cloud(MainForm1 mainForm, object[] modules)
         {
@@ -51,6 +58,54 @@ namespace M_Cloud
                 else
                     Link();
             };
+            LabElfPort.Connect = ConnectLabElfPort;
+            LinkIfOnline();
+        }
+
+        private void LinkIfOnline()
+        {
+            if (Info.InfoList.TryGetValue("isonline", out string online) && online.ToLower() == "true")
+                Link();
+        }
+
+        private Action<object> ConnectLabElfPort(LabElfPort port)
+        {
+            if (!IsLinked)
+                throw new InvalidOperationException("the cloud is not linked, so " + port.clientName + " cannot be reached");
+            string id = Guid.NewGuid().ToString("N");
+            LabElfPorts[id] = port;
+            return data => Send(new JObject
+            {
+                ["forwhat"] = "LabElf",
+                ["to"] = port.clientName,
+                ["user"] = port.user,
+                ["port"] = id,
+                ["data"] = data is byte[] bytes ? Encoding.UTF8.GetString(bytes) : data.ToString()
+            });
+        }
+
+        /// <summary>Another client's LabElfPort request, answered from this client's devices.</summary>
+        private void AnswerLabElf(JObject received)
+        {
+            var reply = new JObject { ["forwhat"] = "LabElfReply", ["to"] = received["from"], ["port"] = received["port"] };
+            JObject request = null;
+            try
+            {
+                request = JObject.Parse(received["data"].ToString());
+                string device = request["device"].ToString(), control = request["control"].ToString();
+                Port port = Port.PortList[Info.Device_Port_Index[device][0]];
+                if (request["value"] != null)
+                    port.CrossCtrl(device, control, request["value"].ToString());
+                else
+                    request["value"] = port.CrossRef(device, control) is object value ? JToken.FromObject(value) : JValue.CreateNull();
+            }
+            catch (Exception ex)
+            {
+                request = request ?? new JObject();
+                request["error"] = ex.Message;
+            }
+            reply["data"] = Newtonsoft.Json.JsonConvert.SerializeObject(request);
+            Send(reply);
         }
 
         public bool IsLinked
@@ -60,13 +115,17 @@ namespace M_Cloud
 
         public void AIstart(string text)
         {
-            Upload("AI", text);
+            if (IsLinked)
+                Upload("AI", text);
+            else
+                MainForm.ShowMsg("Cloud AI: the cloud is not linked");
         }
 
-        /// <summary>The workspace changed: a link made for the old one is dropped.</summary>
+        /// <summary>The workspace changed: a link made for the old one is dropped, and one made for the new one if it is online.</summary>
         public void Reset()
         {
             Unlink();
+            LinkIfOnline();
         }
 
         private async void Link()
@@ -123,6 +182,10 @@ namespace M_Cloud
                     string data = received["data"]?.ToString() ?? "";
                     if (forwhat.StartsWith("CVD"))
                         MainForm.Invoke(new Action(() => DataTable.TextHandler(forwhat, data)));
+                    else if (forwhat == "LabElf")
+                        _ = Task.Run(() => AnswerLabElf(received));
+                    else if (forwhat == "LabElfReply" && LabElfPorts.TryGetValue(received["port"].ToString(), out LabElfPort port))
+                        port.Deliver(data);
                     else
                         MainForm.ShowMsg("Cloud " + forwhat + ": " + data);
                 }
@@ -136,12 +199,26 @@ namespace M_Cloud
                 MainForm.Invoke(new Action(Unlink));
         }
 
-        private async void Upload(string forwhat, string text)
+        private void Upload(string forwhat, string text)
+        {
+            if (forwhat == "ToNoteBook")
+                ToNoteBook(text);
+            else
+                Send(new JObject { ["forwhat"] = forwhat, ["data"] = text });
+        }
+
+        /// <summary>The data table's notes and the notebook's pages (JSON: notesection, notetitle, note, ...): to the cloud.</summary>
+        private void ToNoteBook(string text)
+        {
+            Send(new JObject { ["forwhat"] = "ToNoteBook", ["data"] = text });
+        }
+
+        private async void Send(JObject json)
         {
             ClientWebSocket linked = socket;
             if (linked == null)
                 return;
-            byte[] message = Encoding.UTF8.GetBytes(Newtonsoft.Json.JsonConvert.SerializeObject(new JObject { ["forwhat"] = forwhat, ["data"] = text }));
+            byte[] message = Encoding.UTF8.GetBytes(Newtonsoft.Json.JsonConvert.SerializeObject(json));
             await sending.WaitAsync();
             try
             {
