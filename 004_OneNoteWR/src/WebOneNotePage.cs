@@ -109,7 +109,9 @@ Content-Disposition: form-data; name=""noteimage""
 Content-Type: image/png
 
 ";
-                await PatchHttpContentWithToken(pageurl + @"/content", Auth.AuthResult.AccessToken, str_head, imageData);
+                string answer = await PatchHttpContentWithToken(pageurl + @"/content", Auth.AuthResult.AccessToken, str_head, imageData);
+                if (answer != "")
+                    ShowMsg?.Invoke("OneNote Update(): " + answer);
 
                 imageData = null;
                 Buffer.Clear();
@@ -197,7 +199,7 @@ Content-Type: image/png
                 request.Method = "PATCH";
                 request.ContentType = "multipart/form-data; boundary=PartBoundary123";
 
-                request.Headers.Add(HttpRequestHeader.Authorization, token);
+                request.Headers.Add(HttpRequestHeader.Authorization, "Bearer " + token);
                 byte[] b1;
                 if (data != null)
                 {

@@ -138,6 +138,8 @@ namespace M_Cloud
 
         private async void Upload(string forwhat, string text)
         {
+            if (forwhat == "ToNoteBook" && text.Contains("\"notetable\""))  // a note to the web notebook (the signed-in account)
+                _ = OneNoteWR.WebOneNote.WritePage(JObject.Parse(text), MainForm.ShowMsg);
             ClientWebSocket linked = socket;
             if (linked == null)
                 return;

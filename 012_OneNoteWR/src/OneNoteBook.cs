@@ -83,6 +83,8 @@ namespace OneNoteWR
         public void AddSection(string name)
         {
             string secName = name.Substring(0, name.LastIndexOf("_"));
+            if (Sections.ContainsKey(secName))
+                return;
 
             int nTry = 2;
 

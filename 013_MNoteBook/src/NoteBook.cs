@@ -181,20 +181,20 @@ namespace M_NoteBook
                     notetable = notetable.TrimEnd("\n".ToCharArray());
 
                     //Noteが入力されていたら
-                    if (notetitle != "" && notesection != "")
+                    if (!string.IsNullOrEmpty(notetitle) && !string.IsNullOrEmpty(notesection))  // null before the first run
                     {
                         if (Info.InfoList["notebook"].IndexOf(@"\") >= 0 && mso != null)
                         {
                             oneNote.GetMethod("AddSection").Invoke(book, new object[] { notesection });
                             object sections = oneNote.GetField("Sections").GetValue(book);
-                            object section = sections.GetType().GetProperty("Item").GetValue(sections, new object[] { notesection });
+                            object section = sections.GetType().GetProperty("Item").GetValue(sections, new object[] { notesection.Substring(0, notesection.LastIndexOf("_")) });  // AddSection names it without the last "_" part
                             
                             string pageKey = (string)oneSection.GetMethod("AddPage").Invoke(section, new object[] { notetitle });
                             object pages = oneSection.GetField("Pages").GetValue(section);
                             object page = pages.GetType().GetProperty("Item").GetValue(pages, new object[] { pageKey });
 
                             onePage.GetMethod("AddTable").Invoke(page, new object[] { notetable });  // 出力リスト
-                            onePage.GetMethod("AddText").Invoke(page, new object[] { note });        // ページテキスト入力
+                            onePage.GetMethod("AddText").Invoke(page, new object[] { note, new int[0] });  // AddText(string, params int[]): reflection passes the params array itself        // ページテキスト入力
                             onePage.GetMethod("Update").Invoke(page, null);                          // 更新
                         } 
                         else if(Info.InfoList["notebook"].IndexOf(@"\") < 0 && Info.InfoList["notebook"] != "None" && Info.InfoList["notebook"].Trim() != "")

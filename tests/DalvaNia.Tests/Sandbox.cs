@@ -19,6 +19,7 @@ namespace DalvaNia.Tests
             Directory.CreateDirectory(Root);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
             Environment.SetEnvironmentVariable("APPDATA", Path.Combine(Root, "config"));
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Root, "registry"));  // Mono's HKLM
             Environment.CurrentDirectory = Output;
         }
 

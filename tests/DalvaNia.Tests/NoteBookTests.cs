@@ -1,0 +1,133 @@
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+using BasicTool;
+using GraphServer;
+using M_DataTable;
+using Microsoft.Win32;
+using Newtonsoft.Json.Linq;
+using OneNoteWR;
+using PortWrapper;
+using Xunit;
+
+namespace DalvaNia.Tests
+{
+    /// <summary>Recipe notes, which the notebook writes when a run longer than NoteTime ends: to the local OneNote app
+    /// (OnenoteLocal over the OneNote stand-in) for a folder notebook, else to web OneNote (the sign-in and Graph stand-in).</summary>
+    public class NoteBookTests : ClientFixture
+    {
+        private const string OneNoteKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\OneNote.exe";
+        private static readonly Server graph = new Server(Workspace.FreePort(), "lab@localhost");
+        private readonly string root = "http://127.0.0.1:" + graph.Port;
+
+        public NoteBookTests()
+        {
+            ConfigInfo.SetConfigValue("SignInAuthority", root + "/common");
+            ConfigInfo.SetConfigValue("OneNoteRootUrl", root + "/v1.0/me/onenote");
+            Assert.Equal(root + "/v1.0/me/onenote", WebOneNote.rootUrl);
+        }
+
+        /// <summary>Starts the client on a workspace with this notebook and note time, runs a four-second recipe with notes
+        /// from the data table as a web page sends it, and checks after its end.</summary>
+        private void Run(string notebook, int noteTime, System.Action<Client> check, System.Action beforeRun = null)
+        {
+            string workspace = Field<string>(this, "workspace");
+            File.WriteAllText(workspace, File.ReadAllText(workspace).Replace("<NoteBook>None</NoteBook>", "<NoteBook>" + notebook + "</NoteBook>")
+                .Replace("<NoteTime>600</NoteTime>", "<NoteTime>" + noteTime + "</NoteTime>"));
+            Client client = Start();
+            try
+            {
+                client.RunButton.PerformClick();
+                Until(() => Port.PortList["Board"].IsOpen && client.StopButton.Enabled, "the ports to open");
+                var watch = Stopwatch.StartNew();
+                Until(() => watch.ElapsedMilliseconds > 1500, "the table's clock");
+                beforeRun?.Invoke();
+                var table = Field<DataTableButton>(client, "DataTableButton");
+                table.TextHandler("CVDRun", new JObject
+                {
+                    ["table"] = new JArray(new JObject { ["min"] = "0", ["second"] = "4", ["MFC_flow"] = "10", ["MFC_onoff"] = "ON" }),
+                    ["runname"] = "notes", ["step"] = "0",
+                    ["notesection"] = "Runs_1", ["notetitle"] = name, ["note"] = "gas on at 10", ["notetitle_id"] = "title", ["note_id"] = "note"
+                }.ToString());
+                Until(() => client.IsRunning, "the run");
+                Until(() => !client.IsRunning, "the end of the run");
+                check(client);
+            }
+            finally
+            {
+                Close(client);
+            }
+        }
+
+        [Fact]
+        public void FolderNotebookWritesToLocalOneNote()
+        {
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(OneNoteKey))
+                key.SetValue("Path", @"C:\Program Files\Microsoft Office\root\Office16\");
+            try
+            {
+                string folder = Path.Combine(Sandbox.Root, name);
+                string page = Path.Combine(folder, "Runs.one", "1.xml");
+                Run(Sandbox.Root + @"\" + name, 2, client =>
+                {
+                    Until(() => File.Exists(page) && File.ReadAllText(page).Contains("gas on at 10"), "the page");
+                    Assert.Equal("", Field<Form_com.LogForm>(client, "Log").LogText.Text);
+                });
+                XElement written = XElement.Load(page);
+                XNamespace one = written.Name.Namespace;
+                Assert.Equal(name, written.Element(one + "Title").Value);
+                XElement[] rows = written.Descendants(one + "Row").ToArray();
+                Assert.Equal(new[] { "Min", "Second", "MFC flow", "MFC onoff" }, rows[0].Elements(one + "Cell").Select(c => c.Value).Take(4));
+                Assert.Equal(new[] { "0", "4", "10", "ON" }, rows[1].Elements(one + "Cell").Select(c => c.Value.Trim()).Take(4));
+                Assert.Equal("gas on at 10", written.Elements(one + "Outline").Last().Value);
+            }
+            finally
+            {
+                Registry.LocalMachine.DeleteSubKeyTree(OneNoteKey);
+            }
+        }
+
+        [Fact]
+        public void AccountNotebookSignsInAndWritesToWebOneNote()
+        {
+            Auth.SignOut().Wait();
+            Run("lab@localhost", 2, client =>
+                Until(() => graph.Pages.Any(p => p.Title == name && p.Body.Contains("gas on at 10")), "the web page"),
+                () => Until(() => Auth.AuthResult?.Account.Username == "lab@localhost", "the sign-in"));
+            Page page = graph.Pages.Single(p => p.Title == name);
+            Assert.Equal("Runs_1", page.Section);
+            Assert.Contains("<td><p>MFC flow</p></td>", page.Body);
+            Assert.Contains("<td><p>10 </p></td><td><p>ON </p></td>", page.Body);
+            Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, page.Images["noteimage"].Take(4));
+        }
+
+        [Fact]
+        public void RunShorterThanNoteTimeWritesNoNote()
+        {
+            Auth.SignOut().Wait();
+            Run("lab@localhost", 600, client =>
+            {
+                var watch = Stopwatch.StartNew();
+                Until(() => watch.ElapsedMilliseconds > 3000, "the ticks after the run");
+            });
+            Assert.DoesNotContain(graph.Pages, p => p.Title == name);
+        }
+
+        [Fact]
+        public void RefusedPageWriteReachesTheLog()
+        {
+            Auth.SignOut().Wait();
+            Run("lab@localhost", 2, client =>
+            {
+                var log = Field<Form_com.LogForm>(client, "Log");
+                Until(() => log.LogText.Text.Contains("OneNote WritePage(): 401"), "the refusal in the log");
+            }, () =>
+            {
+                Until(() => Auth.AuthResult != null, "the sign-in");
+                graph.Revoke();
+            });
+            Assert.DoesNotContain(graph.Pages, p => p.Title == name);
+        }
+    }
+}
