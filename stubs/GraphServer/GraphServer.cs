@@ -111,6 +111,7 @@ namespace GraphServer
                 }
                 string token = Guid.NewGuid().ToString("N");
                 tokens.Add(token);
+                Console.WriteLine(Account + " signed in (client " + form["client_id"] + ")");
                 string claims = JsonConvert.SerializeObject(new JObject
                 {
                     ["preferred_username"] = Account, ["name"] = Account, ["oid"] = Guid.NewGuid().ToString(), ["tid"] = "common",
