@@ -210,13 +210,13 @@ namespace M_Cloud
         /// <summary>The data table's notes and the notebook's pages (JSON: notesection, notetitle, note, ...): to the cloud.</summary>
         private void ToNoteBook(string text)
         {
+            if (text.Contains("\"notetable\""))  // a note to the web notebook (the signed-in account)
+                _ = OneNoteWR.WebOneNote.WritePage(JObject.Parse(text), MainForm.ShowMsg);
             Send(new JObject { ["forwhat"] = "ToNoteBook", ["data"] = text });
         }
 
         private async void Send(JObject json)
         {
-            if (forwhat == "ToNoteBook" && text.Contains("\"notetable\""))  // a note to the web notebook (the signed-in account)
-                _ = OneNoteWR.WebOneNote.WritePage(JObject.Parse(text), MainForm.ShowMsg);
             ClientWebSocket linked = socket;
             if (linked == null)
                 return;
