@@ -153,7 +153,7 @@ namespace M_NoteBook
                 Info.InfoList.Add("notebook", "server");
             }            
 
-            if (Info.InfoList["notebook"].IndexOf(@"\") >= 0 && mso != null)
+            if (Info.InfoList["notebook"].IndexOfAny(new[] { '\\', '/' }) >= 0 && mso != null)
             {
                 
                 book = Activator.CreateInstance(oneNote, Info.InfoList["notebook"]);
@@ -183,7 +183,7 @@ namespace M_NoteBook
                     //Noteが入力されていたら
                     if (!string.IsNullOrEmpty(notetitle) && !string.IsNullOrEmpty(notesection))  // null before the first run
                     {
-                        if (Info.InfoList["notebook"].IndexOf(@"\") >= 0 && mso != null)
+                        if (Info.InfoList["notebook"].IndexOfAny(new[] { '\\', '/' }) >= 0 && mso != null)
                         {
                             oneNote.GetMethod("AddSection").Invoke(book, new object[] { notesection });
                             object sections = oneNote.GetField("Sections").GetValue(book);
@@ -197,7 +197,7 @@ namespace M_NoteBook
                             onePage.GetMethod("AddText").Invoke(page, new object[] { note, new int[0] });  // AddText(string, params int[]): reflection passes the params array itself        // ページテキスト入力
                             onePage.GetMethod("Update").Invoke(page, null);                          // 更新
                         } 
-                        else if(Info.InfoList["notebook"].IndexOf(@"\") < 0 && Info.InfoList["notebook"] != "None" && Info.InfoList["notebook"].Trim() != "")
+                        else if(Info.InfoList["notebook"].IndexOfAny(new[] { '\\', '/' }) < 0 && Info.InfoList["notebook"] != "None" && Info.InfoList["notebook"].Trim() != "")
                         {
                             JObject jo = new JObject();
                             jo.Add("notesection", notesection);

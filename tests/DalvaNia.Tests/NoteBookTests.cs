@@ -69,7 +69,7 @@ namespace DalvaNia.Tests
             {
                 string folder = Path.Combine(Sandbox.Root, name);
                 string page = Path.Combine(folder, "Runs.one", "1.xml");
-                Run(Sandbox.Root + @"\" + name, 2, client =>
+                Run(folder, 2, client =>
                 {
                     Until(() => File.Exists(page) && File.ReadAllText(page).Contains("gas on at 10"), "the page");
                     Assert.Equal("", Field<Form_com.LogForm>(client, "Log").LogText.Text);
