@@ -75,7 +75,7 @@ namespace Form_com
                 try
                 {
                     Thread.Sleep(2000);
-                    PingReply reply = pingSender.Send("www.update-server.example");
+                    PingReply reply = pingSender.Send(new Uri(CloudCore.CloudUrl).Host);
                     status = reply.Status;
                 }
                 catch

@@ -17,7 +17,7 @@ namespace DalvaNia.Tests
     public abstract class ClientFixture
     {
         protected readonly PinBoard board = new PinBoard();
-        private readonly string workspace;
+        protected readonly string workspace;
         /// <summary>The workspace's name, new for each test: Mono may leave a closed window of an earlier test
         /// behind, and a window with the same title makes a client ask for another file.</summary>
         protected readonly string name = "Lab" + Guid.NewGuid().ToString("N").Substring(0, 8);
