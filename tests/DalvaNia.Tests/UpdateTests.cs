@@ -102,7 +102,7 @@ namespace DalvaNia.Tests
                     string status = new JObject { ["status"] = new JArray(new JObject { ["Step"] = "2" }), ["data"] = new JArray() }.ToString();
                     machine.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(new JObject { ["forwhat"] = "ToWebPage", ["data"] = status }.ToString())),
                                       WebSocketMessageType.Text, true, CancellationToken.None).Wait();
-                    Until(() => M_Cloud.CloudCore.IsLocalMachineRunning().Result == "True", "the machine's status");
+                    Until(() => System.Threading.Tasks.Task.Run(() => M_Cloud.CloudCore.IsLocalMachineRunning()).Result == "True", "the machine's status");
                     Assert.False(Check(client, "/api/running?id=" + Info.InfoList["_workspace"] + " -> 200 OK True"));
                 }
             }
