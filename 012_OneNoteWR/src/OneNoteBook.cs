@@ -80,25 +80,19 @@ namespace OneNoteWR
             }
         }
 
-        public void AddSection(string name)
+        /// <summary>The section for a note's section name (without its last "_" part), added if missing; returns its key in Sections.</summary>
+        public string AddSection(string name)
         {
             string secName = name.Substring(0, name.LastIndexOf("_"));
             if (Sections.ContainsKey(secName))
-                return;
-
-            int nTry = 2;
-
-            while (Sections.ContainsKey(secName))
-            {
-                secName = name + nTry.ToString();
-                nTry++;
-            }
+                return secName;
 
             try
             {
                 Sections.Add(secName, new OneNoteSection(secName, BookID));
             }
             catch { }
+            return secName;
         }
 
         public void Dispose()

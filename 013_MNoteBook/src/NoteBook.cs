@@ -185,16 +185,16 @@ namespace M_NoteBook
                     {
                         if (Info.InfoList["notebook"].IndexOfAny(new[] { '\\', '/' }) >= 0 && mso != null)
                         {
-                            oneNote.GetMethod("AddSection").Invoke(book, new object[] { notesection });
+                            string sectionKey = (string)oneNote.GetMethod("AddSection").Invoke(book, new object[] { notesection });
                             object sections = oneNote.GetField("Sections").GetValue(book);
-                            object section = sections.GetType().GetProperty("Item").GetValue(sections, new object[] { notesection.Substring(0, notesection.LastIndexOf("_")) });  // AddSection names it without the last "_" part
+                            object section = sections.GetType().GetProperty("Item").GetValue(sections, new object[] { sectionKey });
                             
                             string pageKey = (string)oneSection.GetMethod("AddPage").Invoke(section, new object[] { notetitle });
                             object pages = oneSection.GetField("Pages").GetValue(section);
                             object page = pages.GetType().GetProperty("Item").GetValue(pages, new object[] { pageKey });
 
                             onePage.GetMethod("AddTable").Invoke(page, new object[] { notetable });  // 出力リスト
-                            onePage.GetMethod("AddText").Invoke(page, new object[] { note, new int[0] });  // AddText(string, params int[]): reflection passes the params array itself        // ページテキスト入力
+                            onePage.GetMethod("AddText").Invoke(page, new object[] { note, new int[0] });  // ページテキスト入力 (AddText(string, params int[]): reflection passes the array)
                             onePage.GetMethod("Update").Invoke(page, null);                          // 更新
                         } 
                         else if(Info.InfoList["notebook"].IndexOfAny(new[] { '\\', '/' }) < 0 && Info.InfoList["notebook"] != "None" && Info.InfoList["notebook"].Trim() != "")
