@@ -20,6 +20,10 @@ namespace DalvaNia.Tests
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
             Environment.SetEnvironmentVariable("APPDATA", Path.Combine(Root, "config"));
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Root, "registry"));  // Mono's HKLM
+            // Mono's file dialogs fall back to the desktop folder when the last folder they remember is gone: one that exists.
+            Directory.CreateDirectory(Path.Combine(Root, "config"));
+            Directory.CreateDirectory(Path.Combine(Root, "Desktop"));
+            File.WriteAllText(Path.Combine(Root, "config", "user-dirs.dirs"), "XDG_DESKTOP_DIR=\"" + Path.Combine(Root, "Desktop") + "\"\n");
             Environment.CurrentDirectory = Output;
         }
 
