@@ -14,8 +14,10 @@ using ZedGraph;
 namespace DalvaNia.Tests
 {
     /// <summary>The WinForms client as a user runs it, through its own handlers, on the example workspace's devices.</summary>
-    public abstract class ClientFixture
+    public abstract class ClientFixture : IDisposable
     {
+        /// <summary>The running test's guard: a box that the client raises and no test expects fails the test.</summary>
+        private static Dialogs unexpected;
         protected readonly PinBoard board = new PinBoard();
         protected readonly string workspace;
         /// <summary>The workspace's name, new for each test: Mono may leave a closed window of an earlier test
@@ -30,6 +32,25 @@ namespace DalvaNia.Tests
             File.WriteAllText(workspace, File.ReadAllText(Path.Combine(Sandbox.Output, "Example", "DemoLab.xml"))
                 .Replace("<Workspace>DemoLab</Workspace>", "<Workspace>" + name + "</Workspace>").Replace("<Port>5020</Port>", "<Port>" + port + "</Port>").Replace("<Enable>True</Enable>\n      <Interval_read_min>50</Interval_read_min>\n      <Interval_write_min>50</Interval_write_min>\n      <Interval_read>1000</Interval_read>", "<Enable>False</Enable>\n      <Interval_read_min>50</Interval_read_min>\n      <Interval_write_min>50</Interval_write_min>\n      <Interval_read>1000</Interval_read>"));
             ConfigInfo.SetConfigValue("language", "en");
+            unexpected = Dialogs.Unexpected();
+        }
+
+        /// <summary>Closes the clients a test left open, also when it failed, so that no port stays for the next one.</summary>
+        public virtual void Dispose()
+        {
+            Dialogs guard = unexpected;
+            unexpected = null;
+            guard.Dispose();
+            foreach (Client client in Application.OpenForms.OfType<Client>().Where(c => !c.IsDisposed).ToList())
+                Close(client);
+            Port.Dispose();
+            Assert.True(guard.Seen.Count == 0, "a box the test did not expect: " + string.Join("; ", guard.Seen));
+        }
+
+        private static void NoUnexpectedBox()
+        {
+            if (unexpected != null)
+                Assert.True(unexpected.Seen.Count == 0, "a box the test did not expect: " + string.Join("; ", unexpected.Seen));
         }
 
         protected static T Field<T>(object form, string name)
@@ -43,12 +64,14 @@ namespace DalvaNia.Tests
             throw new MissingFieldException(name);
         }
 
-        /// <summary>Pumps the message loop until the condition holds (ten seconds unless told).</summary>
-        protected static void Until(Func<bool> condition, string what, int seconds = 10)
+        /// <summary>Pumps the message loop until the condition holds. The limit only ends a wait that would never end: on
+        /// a busy machine the client's work may take many times longer than on an idle one.</summary>
+        protected static void Until(Func<bool> condition, string what, int seconds = 90)
         {
             var watch = Stopwatch.StartNew();
             while (!condition())
             {
+                NoUnexpectedBox();
                 Assert.True(watch.ElapsedMilliseconds < seconds * 1000, "timed out waiting for " + what);
                 Application.DoEvents();
                 System.Threading.Thread.Sleep(20);
@@ -61,6 +84,7 @@ namespace DalvaNia.Tests
             var client = new Client(new string[0]);
             client.Show();
             Application.DoEvents();
+            NoUnexpectedBox();
             return client;
         }
 

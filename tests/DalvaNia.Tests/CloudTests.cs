@@ -18,7 +18,7 @@ using Xunit;
 namespace DalvaNia.Tests
 {
     /// <summary>The client's cloud module against the cloud stand-in (stubs/CloudServer), linked by its Cloud button or IsOnline.</summary>
-    public class CloudTests : ClientFixture, IDisposable
+    public class CloudTests : ClientFixture
     {
         private readonly int cloudPort = Workspace.FreePort();
         private readonly CloudServer.Server cloud;
@@ -30,8 +30,9 @@ namespace DalvaNia.Tests
             ConfigInfo.SetConfigValue("TestCloud", "http://127.0.0.1:" + cloudPort + "/");
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
+            base.Dispose();
             cloud.Stop();
         }
 
@@ -167,7 +168,7 @@ namespace DalvaNia.Tests
             try
             {
                 var received = new ConcurrentQueue<JObject>();
-                Until(() => cloud.Log.Contains("client " + other + " linked"), "the other client's link", 60);
+                Until(() => cloud.Log.Contains("client " + other + " linked"), "the other client's link");
                 using (Page(other, received))
                     Until(() => (string)LastStatus(received)?["status"][0]["Port"] == "True", "the other client's ports", 30);
 
@@ -181,8 +182,8 @@ namespace DalvaNia.Tests
                 var flow = (TextBox)Field<TabControl>(client, "deviceTab").Controls.Find("Peer_flow_TextBox", true).Single();
                 flow.Text = "50";
                 ((Button)Field<TabControl>(client, "deviceTab").Controls.Find("Peer_flow_Button", true).Single()).PerformClick();
-                Until(() => otherBoard.Received.Contains("pwm 9 width 25000"), "the set point at the other client's instrument", 20);
-                Until(() => Equals(Port.PortList["Remote"].DeviceList["Peer"].ResultList["flow"].LastValue(), 50.19), "the other client's reading", 20);
+                Until(() => otherBoard.Received.Contains("pwm 9 width 25000"), "the set point at the other client's instrument");
+                Until(() => Equals(Port.PortList["Remote"].DeviceList["Peer"].ResultList["flow"].LastValue(), 50.19), "the other client's reading");
             }
             finally
             {

@@ -131,7 +131,7 @@ namespace DalvaNia.Tests
                 // Row 2 sends the run back to row 1 until it has come to it three times; I counts
                 // the passes. Row 3 jumps to row 5, so row 4 never runs.
                 table.TextHandler("CVDRun", Recipe(Row(0, 3, "I*10+1"), Row(0, 3, "[loop(1|3)]99"), Row(0, 3, "[goto(5)]50"), Row(0, 3, "7"), Row(0, 3, "8")));
-                Until(() => !client.IsRunning && Written(8), "the end of the recipe", 40);
+                Until(() => !client.IsRunning && Written(8), "the end of the recipe");
                 Assert.True(Written(1) && Written(11) && Written(21) && Written(99), string.Join(",", board.Received.Where(c => c.StartsWith("pwm 9 width"))));
                 Assert.False(Written(31));
                 Assert.False(Written(7));
@@ -151,7 +151,7 @@ namespace DalvaNia.Tests
                 var watch = Stopwatch.StartNew();
                 Until(() => watch.ElapsedMilliseconds > 2000, "a while");
                 Assert.False(Written(70));
-                Until(() => !client.IsRunning && Written(70), "the end of the recipe", 30);
+                Until(() => !client.IsRunning && Written(70), "the end of the recipe");
                 Assert.False(Written(5));
             };
             Run();

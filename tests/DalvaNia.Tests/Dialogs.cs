@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 
 namespace DalvaNia.Tests
@@ -17,18 +18,40 @@ namespace DalvaNia.Tests
         private readonly Timer timer = new Timer { Interval = 200 };
         private readonly HashSet<Form> known;
 
-        public Dialogs(params Form[] known)
+        /// <summary>How many Dialogs a test has set up; while there is one, the guard for unexpected boxes stands back.</summary>
+        private static int inUse;
+        private readonly bool unexpected;
+        private bool disposed;
+
+        public Dialogs(params Form[] known) : this(false, known)
         {
+        }
+
+        private Dialogs(bool unexpected, Form[] known)
+        {
+            this.unexpected = unexpected;
+            if (!unexpected)
+                inUse++;
             this.known = new HashSet<Form>(known);
             timer.Tick += (sender, e) => Answer();
             timer.Start();
         }
 
+        /// <summary>Answers the boxes that no test set up a Dialogs for, so that such a box fails the test instead of
+        /// waiting for OK; Seen keeps each one's caption and text.</summary>
+        public static Dialogs Unexpected()
+        {
+            return new Dialogs(true, new Form[0]);
+        }
+
         private void Answer()
         {
+            if (unexpected && inUse > 0)
+                return;
             foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => f.Modal && !known.Contains(f)).ToList())
             {
-                Seen.Add(dialog.Text);
+                // Mono's message box paints its text itself.
+                Seen.Add(unexpected ? dialog.Text + ": " + dialog.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(dialog) : dialog.Text);
                 List<Control> controls = All(dialog).ToList();
                 var fileName = controls.OfType<ComboBox>().FirstOrDefault(c => c.DropDownStyle == ComboBoxStyle.DropDown);
                 if (fileName != null && controls.OfType<Button>().Any(b => b.Text == "Cancel"))
@@ -62,6 +85,9 @@ namespace DalvaNia.Tests
 
         public void Dispose()
         {
+            if (!unexpected && !disposed)
+                inUse--;
+            disposed = true;
             timer.Dispose();
         }
     }

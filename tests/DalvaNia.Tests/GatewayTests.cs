@@ -54,7 +54,7 @@ namespace DalvaNia.Tests
                     try { done.SetResult(await job()); }
                     catch (Exception e) { done.SetException(e); }
                 }, null);
-                Assert.True(done.Task.Wait(20000), "timed out");
+                Assert.True(done.Task.Wait(90000), "timed out");
                 return done.Task.Result;
             }
 

@@ -16,7 +16,7 @@ using Xunit;
 namespace DalvaNia.Tests
 {
     /// <summary>The update check against the cloud stand-in's update folder, and the restart with the handed-over status.</summary>
-    public class UpdateTests : ClientFixture, IDisposable
+    public class UpdateTests : ClientFixture
     {
         private readonly int cloudPort = Workspace.FreePort();
         private readonly CloudServer.Server cloud;
@@ -34,8 +34,9 @@ namespace DalvaNia.Tests
             ConfigInfo.SetConfigValue("TestCloud", "http://127.0.0.1:" + cloudPort);
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
+            base.Dispose();
             cloud.Stop();
         }
 

@@ -23,7 +23,15 @@ namespace DalvaNia.Tests
             File.WriteAllText(path, "<SysInfo><Info><Workspace>Test</Workspace><_Workspace>0123456789ABCDEF</_Workspace>" + info +
                                     "</Info><PortInfo>" + ports + "</PortInfo><DeviceInfo>" + devices + "</DeviceInfo></SysInfo>");
             Info.Load(path);
-            Port.Load();
+            try
+            {
+                Port.Load();
+            }
+            catch
+            {
+                Dispose();  // a port that failed to load leaves the ones before it
+                throw;
+            }
         }
 
         public void Open()
@@ -48,13 +56,14 @@ namespace DalvaNia.Tests
             return port;
         }
 
-        /// <summary>Waits up to ten seconds for a condition; on a time-out, detail tells what was seen.</summary>
+        /// <summary>Waits for a condition; the limit only ends a wait that would never end (a busy machine is slow). On a
+        /// time-out, detail tells what was seen.</summary>
         public static void WaitFor(Func<bool> condition, string what, Func<string> detail = null)
         {
             var watch = Stopwatch.StartNew();
             while (!condition())
             {
-                Assert.True(watch.ElapsedMilliseconds < 10000, "timed out waiting for " + what + (watch.ElapsedMilliseconds < 10000 ? "" : detail?.Invoke()));
+                Assert.True(watch.ElapsedMilliseconds < 90000, "timed out waiting for " + what + (watch.ElapsedMilliseconds < 90000 ? "" : detail?.Invoke()));
                 Thread.Sleep(50);
             }
         }
