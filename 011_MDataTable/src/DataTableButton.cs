@@ -171,7 +171,7 @@ namespace M_DataTable
                     }
                     else
                     {
-                        hold_time = 0;
+                        start_time = DateTime.Now.ToFileTimeUtc() / 10000000 - hold_time;  // the step goes on from where it was held
                     }
                     break;
                 case "CVDModify":

@@ -14,8 +14,9 @@ namespace M_DataTable
     /// The recipe window. Each row of the recipe is a step: its time (min, second; min -1 waits
     /// without limit) and a cell for every write control of every device, named device_control,
     /// holding the value or expression, optionally after an option such as [wait] or [loop(2|3)].
-    /// Run, Hold, Modify and Stop send the recipe to the data table button as JSON; the status
-    /// row and the value list show the run.
+    /// Run, Hold, Modify and Stop send the recipe to the data table button as JSON, Run and Modify with
+    /// the note (section, title, text) the notebook writes when the run ends; the status row and the
+    /// value list show the run.
     /// </summary>
     public class DataTableForm : Form, IDataTableUI
     {
@@ -25,6 +26,9 @@ namespace M_DataTable
         private readonly TextBox runname = new TextBox { Width = 160, Text = "Run" };
         private readonly Label stepLabel = new Label { AutoSize = true, Padding = new Padding(0, 6, 0, 0) };
         private readonly Label timeLabel = new Label { AutoSize = true, Padding = new Padding(0, 6, 0, 0) };
+        private readonly TextBox notesection = new TextBox { Width = 100, Text = "Runs" };
+        private readonly TextBox notetitle = new TextBox { Name = "notetitle", Width = 160 };
+        private readonly TextBox note = new TextBox { Name = "note", Width = 300 };
 
         public DataTableForm()
         {
@@ -50,7 +54,7 @@ namespace M_DataTable
             values.Columns.Add("name", "name");
             values.Columns.Add("value", "value");
 
-            var bar = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 34 };
+            var bar = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true };
             bar.Controls.Add(runname);
             AddButton(bar, "Run", () => TextHandler?.Invoke("CVDRun", Recipe().ToString()));
             AddButton(bar, "Hold", () => TextHandler?.Invoke("CVDHold", ""));
@@ -58,6 +62,8 @@ namespace M_DataTable
             AddButton(bar, "Stop", () => TextHandler?.Invoke("CVDStop", "All"));
             bar.Controls.Add(stepLabel);
             bar.Controls.Add(timeLabel);
+            bar.SetFlowBreak(timeLabel, true);
+            bar.Controls.AddRange(new Control[] { Caption("Note section"), notesection, Caption("title"), notetitle, Caption("note"), note });
             Controls.Add(recipe);
             Controls.Add(values);
             Controls.Add(bar);
@@ -81,7 +87,13 @@ namespace M_DataTable
             bar.Controls.Add(button);
         }
 
-        /// <summary>The recipe as the data table button reads it: table, runname and the step to start at (the first).</summary>
+        private static Label Caption(string text)
+        {
+            return new Label { Text = text, AutoSize = true, Padding = new Padding(0, 6, 0, 0) };
+        }
+
+        /// <summary>The recipe as the data table button reads it: table, runname, the step to start at (the first) and the
+        /// note as RecNote reads it (the title is the run name when left empty; the ids name the window's fields).</summary>
         private JObject Recipe()
         {
             var table = new JArray();
@@ -97,7 +109,12 @@ namespace M_DataTable
                 }
                 table.Add(cells);
             }
-            return new JObject { ["table"] = table, ["runname"] = runname.Text, ["step"] = "0" };
+            return new JObject
+            {
+                ["table"] = table, ["runname"] = runname.Text, ["step"] = "0", ["notesection"] = notesection.Text,
+                ["notetitle"] = notetitle.Text == "" ? runname.Text : notetitle.Text, ["notetitle_id"] = notetitle.Name,
+                ["note"] = note.Text, ["note_id"] = note.Name
+            };
         }
 
         public void SetRunname(string name)
@@ -110,6 +127,7 @@ namespace M_DataTable
             stepLabel.Text = "Step: " + (step < 0 ? "-" : (step + 1).ToString());
             foreach (DataGridViewRow row in recipe.Rows)
                 row.DefaultCellStyle.BackColor = row.Index == step ? System.Drawing.Color.LightGreen : System.Drawing.Color.Empty;
+            recipe.Invalidate();  // Mono does not repaint the grid for a row's style
         }
 
         public void SetTime(long time)

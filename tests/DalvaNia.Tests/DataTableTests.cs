@@ -79,14 +79,18 @@ namespace DalvaNia.Tests
         {
             Steps = (client, table) =>
             {
-                table.TextHandler("CVDRun", Recipe(Row(0, 3, "10"), Row(0, 3, "20")));
+                table.TextHandler("CVDRun", Recipe(Row(0, 6, "10"), Row(0, 3, "20")));
                 Until(() => Written(10), "the first step");
                 table.TextHandler("CVDHold", "");
                 var watch = Stopwatch.StartNew();
-                Until(() => watch.ElapsedMilliseconds > 4000, "the hold");
+                Until(() => watch.ElapsedMilliseconds > 5000, "the hold");
                 Assert.False(Written(20));
                 Assert.True(client.IsRunning);
                 table.TextHandler("CVDHold", "");
+                // Held about a second into its six, the step still has most of its time to run.
+                watch.Restart();
+                Until(() => watch.ElapsedMilliseconds > 3000, "the rest of the step");
+                Assert.False(Written(20));
                 Until(() => Written(20), "the second step after resuming");
             };
             Run();

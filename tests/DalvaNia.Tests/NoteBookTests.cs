@@ -1,12 +1,12 @@
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Windows.Forms;
 using System.Xml.Linq;
 using BasicTool;
 using GraphServer;
 using M_DataTable;
 using Microsoft.Win32;
-using Newtonsoft.Json.Linq;
 using OneNoteWR;
 using PortWrapper;
 using Xunit;
@@ -28,8 +28,8 @@ namespace DalvaNia.Tests
             Assert.Equal(root + "/v1.0/me/onenote", WebOneNote.rootUrl);
         }
 
-        /// <summary>Starts the client on a workspace with this notebook and note time, runs a four-second recipe with notes
-        /// from the data table as a web page sends it, and checks after its end.</summary>
+        /// <summary>Starts the client on a workspace with this notebook and note time, runs a four-second recipe with a note
+        /// from the recipe window's own Run, and checks after its end.</summary>
         private void Run(string notebook, int noteTime, System.Action<Client> check, System.Action beforeRun = null)
         {
             string workspace = Field<string>(this, "workspace");
@@ -44,12 +44,13 @@ namespace DalvaNia.Tests
                 Until(() => watch.ElapsedMilliseconds > 1500, "the table's clock");
                 beforeRun?.Invoke();
                 var table = Field<DataTableButton>(client, "DataTableButton");
-                table.TextHandler("CVDRun", new JObject
-                {
-                    ["table"] = new JArray(new JObject { ["min"] = "0", ["second"] = "4", ["MFC_flow"] = "10", ["MFC_onoff"] = "ON" }),
-                    ["runname"] = "notes", ["step"] = "0",
-                    ["notesection"] = "Runs_1", ["notetitle"] = name, ["note"] = "gas on at 10", ["notetitle_id"] = "title", ["note_id"] = "note"
-                }.ToString());
+                table.PerformClick();
+                var window = Field<DataTableForm>(table, "DataTableForm1");
+                Field<DataGridView>(window, "recipe").Rows.Add("0", "4", "10", "ON");
+                Field<TextBox>(window, "notesection").Text = "Runs_1";
+                Field<TextBox>(window, "notetitle").Text = name;
+                Field<TextBox>(window, "note").Text = "gas on at 10";
+                window.Controls.OfType<FlowLayoutPanel>().Single().Controls.OfType<Button>().Single(b => b.Text == "Run").PerformClick();
                 Until(() => client.IsRunning, "the run");
                 Until(() => !client.IsRunning, "the end of the run");
                 check(client);
