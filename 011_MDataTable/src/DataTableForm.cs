@@ -26,7 +26,7 @@ namespace M_DataTable
         private readonly TextBox runname = new TextBox { Width = 160, Text = "Run" };
         private readonly Label stepLabel = new Label { AutoSize = true, Padding = new Padding(0, 6, 0, 0) };
         private readonly Label timeLabel = new Label { AutoSize = true, Padding = new Padding(0, 6, 0, 0) };
-        private readonly TextBox notesection = new TextBox { Width = 100, Text = "Runs" };
+        private readonly TextBox notesection = new TextBox { Width = 100, Text = "Runs_1" };  // a section name, "_" and a number, as web pages send it: the local notebook drops the "_" part
         private readonly TextBox notetitle = new TextBox { Name = "notetitle", Width = 160 };
         private readonly TextBox note = new TextBox { Name = "note", Width = 300 };
 

@@ -47,7 +47,6 @@ namespace DalvaNia.Tests
                 table.PerformClick();
                 var window = Field<DataTableForm>(table, "DataTableForm1");
                 Field<DataGridView>(window, "recipe").Rows.Add("0", "4", "10", "ON");
-                Field<TextBox>(window, "notesection").Text = "Runs_1";
                 Field<TextBox>(window, "notetitle").Text = name;
                 Field<TextBox>(window, "note").Text = "gas on at 10";
                 window.Controls.OfType<FlowLayoutPanel>().Single().Controls.OfType<Button>().Single(b => b.Text == "Run").PerformClick();
