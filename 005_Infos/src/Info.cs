@@ -13,6 +13,8 @@ namespace Infos
     public class Info
     {
         public static readonly string root = "SysInfo/";   
+        /// <summary>The product's name, as the WPF front end's window title starts.</summary>
+        public static readonly string ProductName = "DalvaNia";
         public static XmlDocument InfoXml = new XmlDocument();
         public static string InfoFilePath { get; private set; } = "";
 
@@ -259,6 +261,7 @@ namespace Infos
                     case "SocketPort"://IP地址
                     case "WebSocketPort"://IP地址
                     case "TcpPort"://IP地址
+                    case "YouRenPort"://the gateway's IP and its UART's TCP port
                     case "UdpPort"://IP地址
                     case "SocketPort3":
                         {

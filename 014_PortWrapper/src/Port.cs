@@ -62,6 +62,7 @@ namespace PortWrapper {
                         user = portinfo.user
                     };
                     break;
+                case "YouRenPort": // a YouRen gateway's UART: a TCP server passing the bytes to its serial line
                 case "TcpPort":
                     entity = new Interface.TcpPort {
                         IP = portinfo.ip,
