@@ -33,6 +33,8 @@ namespace Form_com
         private double version;
         private string AppName;
         private JObject status;
+        /// <summary>The status the start arguments handed over (empty when they were none).</summary>
+        public JObject Status => status;
         public event ShowMsgHandle ShowMsg;
         private string UpdateUrl;
 
@@ -110,6 +112,11 @@ namespace Form_com
                     MessageBox.Show(ex.ToString());
                 }
             }
+        }
+        /// <summary>One update check at once, as the timer's.</summary>
+        public void CheckNow()
+        {
+            CheckUpdate_Tick(CheckUpdate, EventArgs.Empty);
         }
         private void CheckUpdate_Tick(object sender, EventArgs e)
         {
