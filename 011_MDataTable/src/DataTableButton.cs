@@ -37,7 +37,9 @@ namespace M_DataTable
         private string NoteBookHead;
         private static List<string> ToNoteBook = new List<string>();
         private static long note_time;
-        private DataTableForm DataTableForm1;
+        /// <summary>The recipe window, or the view AttachUi gave, which Reset keeps.</summary>
+        private IDataTableUI DataTableForm1;
+        private bool uiAttached;
         private readonly int[] LoopLabel0;
         private int[] LoopLabel;
         private static List<int> LoopIndex = new List<int>();
@@ -67,20 +69,30 @@ namespace M_DataTable
 
         public void Reset()
         {
-            DataTableForm1?.Dispose();
-            DataTableForm1 = new DataTableForm
+            if (!uiAttached)
             {
-                Text = Info.InfoList["workspace"] + " DataTable"
-
-            };
-            DataTableForm1.TextHandler += TextHandler;
+                DataTableForm1?.Dispose();
+                DataTableForm1 = new DataTableForm();
+                DataTableForm1.TextHandler += TextHandler;
+            }
+            DataTableForm1.Text = Info.InfoList["workspace"] + " DataTable";
             Driver.GotoNext += GotoNext;
             RecNote_init();
+        }
+        /// <summary>Recipes show in and are driven from ui (the WPF front end's data table tab) instead of the window.</summary>
+        public void AttachUi(IDataTableUI ui)
+        {
+            ui.Text = DataTableForm1.Text;
+            DataTableForm1.Dispose();
+            DataTableForm1 = ui;
+            DataTableForm1.TextHandler += TextHandler;
+            uiAttached = true;
         }
         private void DataTableButton_Click(object sender, EventArgs e)
         {
             DataTableForm1.Show();
-            SetForegroundWindow(DataTableForm1.Handle);
+            if (DataTableForm1 is Form form)
+                SetForegroundWindow(form.Handle);
         }
         public void SetDisplay(string runname, int step, long time, string datainfo)
         {
