@@ -34,25 +34,24 @@ namespace Form_com
         /// <summary>
         /// Static and starting as true, so the closing prompt and the shutdown veto apply until
         /// something sets IsRunning to false; the static SessionEnding handler reads it without a
-        /// form instance.
+        /// form instance. It follows the view model's IsRunning, which starts from it.
         /// </summary>
         private static bool _IsRunning = true;
+        /// <summary>Holds the form's run state and lock; RunningStateChanged fires when a run starts and stops.</summary>
+        public DalvaNia.Core.ViewModels.MainViewModel ViewModel { get; } = new DalvaNia.Core.ViewModels.MainViewModel { IsRunning = _IsRunning };
         public bool IsRunning
         {
-            get { return _IsRunning; }
-            set
-            {
-                // The event fires only on a real change, so setting the same value twice raises it
-                // once.
-                if(_IsRunning != value)
-                {
-                    _IsRunning = value;
-                    RunningStateChange?.Invoke(value);
-                }
-            }
+            // The events fire only on a real change, so setting the same value twice raises them
+            // once.
+            get { return ViewModel.IsRunning; }
+            set { ViewModel.IsRunning = value; }
         }
         public event RunningStateChangeHandle RunningStateChange;
-        public bool LockStatus { get; set; } = true;
+        public bool LockStatus
+        {
+            get { return ViewModel.LockStatus; }
+            set { ViewModel.LockStatus = value; }
+        }
 
         /// <summary>
         /// Derived forms supply the message sink; Poll_Tick sends its caught exceptions here.
@@ -94,6 +93,7 @@ namespace Form_com
         public MainForm1()
         {
             InitializeComponent();
+            ViewModel.RunningStateChanged += running => RunningStateChange?.Invoke(_IsRunning = running);
             // The table's styles: three equal columns; the tool strip and axis rows fit their
             // contents and the chart row takes the rest (Mono cannot read them from the resources).
             for (int i = 0; i < 3; i++)
@@ -718,10 +718,12 @@ namespace Form_com
                     curve.Clear();
                 }
             }
+            Chart?.ClearAllCurves();
         }
         private void ChartClear_Click(object sender, EventArgs e)
         {
             string tag = ((Button)sender).Name.Split('_')[0];
+            Chart?.ClearGroup(tag);
             // Clears only the pane whose title matches the group in the button name.
             if (zedGraph1.MasterPane.PaneList.IndexOf(tag) >= 0)
             {
@@ -770,10 +772,44 @@ namespace Form_com
             });
         }
 
+        /// <summary>
+        /// A second view of the charts (the WPF front end's): the form's chart work goes to it as
+        /// well. None in the WinForms client.
+        /// </summary>
+        protected virtual DalvaNia.Core.Interfaces.ICVDChart Chart => null;
+
+        /// <summary>
+        /// The groups Poll_Tick charts, for a front end that lists them itself. A group added here
+        /// gets autoscale on, as updateControl gives it, and keeps its axis choice.
+        /// </summary>
+        public void ClearChartGroups()
+        {
+            groupCombox.Items.Clear();
+            chartSettingTabList.Clear();
+        }
+        public void AddChartGroup(string group)
+        {
+            groupCombox.Items.Add(group);
+            if (!AxisList.ContainsKey(group))
+                AxisList.Add(group, new string[] { "", "" });
+            foreach (string autoscale in new[] { group + "_xautoscale", group + "_yautoscale" })
+                chartSettingTabList[autoscale] = new CheckBox { Name = autoscale, Checked = true };
+        }
+        /// <summary>The group's x and y result names, "" where none is chosen.</summary>
+        public string[] GetChartAxis(string group)
+        {
+            return AxisList.TryGetValue(group, out string[] axis) ? axis : new string[] { "", "" };
+        }
+        public void SetChartAxis(string group, string x, string y)
+        {
+            AxisList[group] = new string[] { x, y };
+        }
+
         public void ChartReset()
         {
             ChartIndex = 1;
             zedGraph1.MasterPane.PaneList.Clear();
+            Chart?.ResetAll();
             // While minimized the poll timer is slowed to five minutes by MainForm1_SizeChanged,
             // so three ticks 500 ms apart are forced here to rebuild the panes without waiting.
             if(WindowState == FormWindowState.Minimized)
@@ -853,8 +889,11 @@ namespace Form_com
             // skips the rest of the tick, including the redraw.
             try
             {
+                // The Chart keeps one pane per listed group and drops its curves when its titles change.
+                Chart?.SyncGroups(System.Linq.Enumerable.Cast<string>(groupCombox.Items));
                 foreach (string tag in groupCombox.Items)
                 {
+                    Chart?.SetAxisTitles(tag, AxisList[tag][0], AxisList[tag][1]);
                     if (zedGraph1.MasterPane.PaneList.IndexOf(tag) < 0)
                     {
                         // A new pane starts with an empty rectangle and "x"/"y" titles, and
@@ -943,11 +982,13 @@ namespace Form_com
                                         Color.FromArgb(RandColor.Next(0, 255), RandColor.Next(0, 255), RandColor.Next(0, 255)),
                                         ZedGraph.SymbolType.None
                                     ));
+                                    Chart?.EnsureCurve(p["group"], tag, device_k_v.Value.ResultList[x_axis].real.ToArray(), device_k_v.Value.ResultList[y_axis].real.ToArray());
                                 }
                                 else
                                 {
                                     var xdata = device_k_v.Value.ResultList[x_axis].LastReals();
                                     var ydata = device_k_v.Value.ResultList[y_axis].LastReals();
+                                    Chart?.AppendPoints(p["group"], tag, xdata, ydata, device_k_v.Value.ResultList[x_axis].RemoveCount);
                                     //avoid x and y data are not sync
                                     int p_size = xdata.Length;
                                     // x and y can differ in length between ticks, so only complete
@@ -977,6 +1018,7 @@ namespace Form_com
                                 // Removes the device's plain curve and every suffixed curve up to
                                 // the current ChartIndex, for example DMM, DMM_2 and DMM_3 when
                                 // ChartIndex is 3.
+                                Chart?.RemoveCurve(p["group"], device_k_v.Key);
                                 int temp_i = zedGraph1.MasterPane.PaneList.IndexOf(p["group"]);
                                 if (temp_i >= 0)
                                 {
@@ -990,6 +1032,7 @@ namespace Form_com
                                     {
                                         for (int i = 2; i <= ChartIndex; i++)
                                         {
+                                            Chart?.RemoveCurve(p["group"], device_k_v.Key + "_" + i.ToString());
                                             temp_i = zedGraph1.MasterPane[p["group"]].CurveList.IndexOf(device_k_v.Key + "_" + i.ToString());
                                             if (temp_i >= 0)
                                             {
@@ -1008,6 +1051,7 @@ namespace Form_com
 
                 // The chart is redrawn once per tick, after all panes and curves are updated.
                 zedGraph1.Refresh();
+                Chart?.RefreshIfDirty();
             }
             catch (Exception ex)
             {
