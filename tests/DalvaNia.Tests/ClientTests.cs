@@ -1,10 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using BasicTool;
+using DalvaNia.Core.Interfaces;
 using Infos;
 using Instruments;
 using PortWrapper;
@@ -55,10 +57,10 @@ namespace DalvaNia.Tests
             }
         }
 
-        protected Client Start()
+        protected Client Start(Func<Client> create = null)
         {
             Info.SetInfoFileName(workspace);
-            var client = new Client(new string[0]);
+            var client = create?.Invoke() ?? new Client(new string[0]);
             client.Show();
             Application.DoEvents();
             return client;
@@ -139,6 +141,64 @@ namespace DalvaNia.Tests
 
                 client.StopButton.PerformClick();
                 Until(() => !Port.PortList["Board"].IsOpen && client.RunButton.Enabled, "the ports to close");
+            }
+            finally
+            {
+                Close(client);
+            }
+        }
+
+        /// <summary>A chart view that keeps the groups, titles and each curve's y values it is sent.</summary>
+        private sealed class RecordingChart : ICVDChart
+        {
+            public readonly List<string> Groups = new List<string>();
+            public readonly Dictionary<string, string> Titles = new Dictionary<string, string>();
+            public readonly Dictionary<string, List<double>> Curves = new Dictionary<string, List<double>>();
+            public int Resets;
+
+            public void SyncGroups(IEnumerable<string> desiredGroups) { Groups.Clear(); Groups.AddRange(desiredGroups); }
+            public void SetAxisTitles(string group, string xTitle, string yTitle) => Titles[group] = xTitle + " / " + yTitle;
+            public bool HasGroup(string group) => Groups.Contains(group);
+            public bool HasCurve(string group, string curveName) => Curves.ContainsKey(group + "/" + curveName);
+            public void EnsureCurve(string group, string curveName, double[] xs, double[] ys)
+            {
+                if (!HasCurve(group, curveName)) Curves[group + "/" + curveName] = new List<double>(ys);
+            }
+            public void AppendPoints(string group, string curveName, double[] newXs, double[] newYs, int removeFromFront)
+            {
+                Curves[group + "/" + curveName].RemoveRange(0, removeFromFront);
+                Curves[group + "/" + curveName].AddRange(newYs.Take(newXs.Length));
+            }
+            public void RemoveCurve(string group, string curveName) => Curves.Remove(group + "/" + curveName);
+            public void ClearGroup(string group) { }
+            public void ClearAllCurves() { }
+            public void ResetAll() { Resets++; Curves.Clear(); }
+            public void RefreshIfDirty() { }
+            public byte[] CapturePng() => null;
+            public void SaveImage(string filePath) { }
+        }
+
+        private sealed class ChartClient : Client
+        {
+            private readonly ICVDChart chart;
+            public ChartClient(ICVDChart chart) : base(new string[0]) { this.chart = chart; }
+            protected override ICVDChart Chart => chart;
+        }
+
+        [Fact]
+        public void RunFeedsTheFormsChart()
+        {
+            var chart = new RecordingChart();
+            Client client = Start(() => new ChartClient(chart));
+            try
+            {
+                client.RunButton.PerformClick();
+                Until(() => chart.Resets == 1 && chart.Curves.TryGetValue("gas/MFC", out List<double> flow) && flow.Count > 3, "the chart");
+                Assert.Equal(new[] { "gas", "volts" }, chart.Groups);
+                Assert.Equal(Devices.Device.TimeLabel + " / flow", chart.Titles["gas"]);
+                // The meter's port is off: its curve is there, without points.
+                Assert.Empty(chart.Curves["volts/DMM"]);
+                Until(() => Equals(Port.PortList["Board"].DeviceList["MFC"].ResultList["flow"].LastValue(), chart.Curves["gas/MFC"].Last()), "the newest reading");
             }
             finally
             {

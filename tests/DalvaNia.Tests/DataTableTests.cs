@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Windows.Forms;
@@ -111,10 +112,13 @@ namespace DalvaNia.Tests
         {
             Steps = (client, table) =>
             {
+                var states = new List<bool>();
+                client.ViewModel.RunningStateChanged += states.Add;
                 table.TextHandler("CVDRun", Recipe(Row(1, 0, "T*10")));
                 Until(() => board.Received.Count(c => c.StartsWith("pwm 9 width")) > 3, "the ramp");
                 table.TextHandler("CVDStop", "All");
                 Until(() => !client.IsRunning && (string)Port.PortList["Board"].DeviceList["MFC"].ExpressionList["flow"] == "", "the stop");
+                Assert.Equal(new[] { true, false }, states);
                 int written = board.Received.Count(c => c.StartsWith("pwm 9 width"));
                 var watch = Stopwatch.StartNew();
                 Until(() => watch.ElapsedMilliseconds > 1500, "a while");

@@ -73,8 +73,8 @@ namespace DalvaNia.Tests
             SetAndRead(Board("WebSocketPort", "<IP>127.0.0.1</IP><Port>" + port + "</Port>"), board);
         }
 
-        [Fact]
-        public void SerialDeviceIsSetAndRead()
+        /// <summary>Runs with the client end of a pty pair whose other end is the pin board.</summary>
+        private static void OverPtyPair(Action<string, PinBoard> run)
         {
             string dir = Path.Combine(Sandbox.Root, Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
@@ -85,13 +85,44 @@ namespace DalvaNia.Tests
                     Workspace.WaitFor(() => File.Exists(dir + "/instrument") && File.Exists(dir + "/client"), "the pty pair");
                     var board = new PinBoard();
                     Servers.Serial(board, dir + "/instrument");
-                    SetAndRead(Board("SerialPort", "<PortName>" + dir + "/client</PortName><BaudRate>9600</BaudRate><Parity>None</Parity><DataBits>8</DataBits><StopBits>One</StopBits>"), board);
+                    run(dir + "/client", board);
                 }
                 finally
                 {
                     socat.Kill();
                 }
             }
+        }
+
+        [Fact]
+        public void SerialDeviceIsSetAndRead()
+        {
+            OverPtyPair((client, board) =>
+                SetAndRead(Board("SerialPort", "<PortName>" + client + "</PortName><BaudRate>9600</BaudRate><Parity>None</Parity><DataBits>8</DataBits><StopBits>One</StopBits>"), board));
+        }
+
+        /// <summary>A YouRenPort as the Core editor writes it: the gateway's IP and the TCP port of its UART 1, whose serial line is the pin board's.</summary>
+        [Fact]
+        public void YouRenGatewayDeviceIsSetAndRead()
+        {
+            OverPtyPair((client, board) =>
+            {
+                int port = Workspace.FreePort();
+                using (Process gateway = Process.Start(new ProcessStartInfo("mono", Path.Combine(Sandbox.Output, "YouRenGateway.exe") + " 127.0.0.1 USR-N510 " + port + " " + client)
+                                                       { UseShellExecute = false, RedirectStandardOutput = true }))
+                {
+                    try
+                    {
+                        Assert.StartsWith("YouRen gateway", gateway.StandardOutput.ReadLine());
+                        SetAndRead(Board("YouRenPort", "<IP>127.0.0.1</IP><Port>" + port + "</Port><Username>admin</Username><Password>admin</Password><GatewayPort>1</GatewayPort>" +
+                                                       "<SerialMode>232</SerialMode><BaudRate>115200</BaudRate><DataBits>8</DataBits><Parity>None</Parity><StopBits>One</StopBits>"), board);
+                    }
+                    finally
+                    {
+                        gateway.Kill();
+                    }
+                }
+            });
         }
 
         [Fact]
