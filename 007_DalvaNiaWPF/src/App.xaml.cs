@@ -2,7 +2,6 @@ using System;
 using System.Threading.Tasks;
 using System.Windows;
 using DalvaNia.Bootstrap;
-using DalvaNia.Core.Config;
 using DalvaNia.Core.Interfaces;
 using DalvaNia.Core.Messages;
 using DalvaNia.Core.Services;

@@ -1,4 +1,3 @@
-using LabelFusion;
 using Microsoft.Win32;
 using M_Cloud;
 using Newtonsoft.Json;
@@ -11,7 +10,6 @@ using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using 杜邦plc;
 
 namespace DalvaNiaWPF.Views
 {

@@ -280,4 +280,14 @@ namespace DalvaNiaWPF.Views
             public string Method { get => _method; set { _method = value; Raise(nameof(Method)); } }
         }
     }
+
+    /// <summary>What the picker returns: the remote device, its picked controls, and the local device's name, class and group.</summary>
+    public class LabElfBridgePickResult
+    {
+        public string RemoteDevice;
+        public string LocalDeviceName;
+        public string Class;
+        public string Group;
+        public List<BridgeControlSpec> Controls;
+    }
 }
