@@ -1118,8 +1118,15 @@ namespace Form_com
                     System.IO.File.WriteAllLines(strFileName, lines);
                 }
                 // Runs whenever the dialog is confirmed, even for a non-txt extension. ZedGraph's
-                // SaveAs offers the chart image for saving under the same base name.
-                zedGraph1.SaveAs(fileName);
+                // SaveAs offers the chart image for saving under the same base name; Mono's GDI+
+                // cannot write its first type, EMF, so there only the bitmap types are offered.
+                if (Type.GetType("Mono.Runtime") == null)
+                    zedGraph1.SaveAs(fileName);
+                else
+                {
+                    zedGraph1.SaveFileDialog.FileName = fileName;
+                    zedGraph1.SaveAsBitmap();
+                }
             }
         }
 

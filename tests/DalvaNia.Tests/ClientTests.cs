@@ -161,6 +161,8 @@ namespace DalvaNia.Tests
                 using (var dialogs = new Dialogs(client))
                 {
                     dialogs.Paths.Enqueue(saved);
+                    // The chart image follows under the name given without a type: the dialog adds the type it offers first.
+                    dialogs.Paths.Enqueue(Path.ChangeExtension(saved, null));
                     typeof(Form_com.MainForm1).GetMethod("SaveData_Click", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(client, new object[] { client, EventArgs.Empty });
                 }
                 string[] lines = File.ReadAllLines(saved);
@@ -170,6 +172,8 @@ namespace DalvaNia.Tests
                 string[] row = lines[1].Split('\t');
                 Assert.True(double.TryParse(row[0], out _) && double.TryParse(row[1], out _));
                 Assert.Equal(new[] { "Null", "Null", "" }, row.Skip(2));
+                using (var image = System.Drawing.Image.FromFile(Path.ChangeExtension(saved, "png")))
+                    Assert.True(image.Width > 0);
             }
             finally
             {
