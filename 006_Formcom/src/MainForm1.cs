@@ -446,9 +446,6 @@ namespace Form_com
             // "<port>_interval_write", so split part [0] is the port key.
             if (e.KeyChar == '\r')
             {
-
-
-                setInterval();
                 string[] name = ((NumericUpDown)sender).Name.Split(new[] { '_' }, 2);
                 if (name[1].IndexOf("interval_read") >= 0)
                 {
@@ -458,7 +455,7 @@ namespace Form_com
                 {
                     Port.PortList[name[0]].Intervals[3] = (int)((NumericUpDown)sender).Value;
                 }
-
+                setInterval();
             }
         }
         protected void Expression_KeyPress(object sender, KeyPressEventArgs e)
@@ -1049,6 +1046,8 @@ namespace Form_com
         //setinterval
         public void setInterval()
         {
+            foreach (var port in Port.PortList.Values)
+                port.poll_change();
         }
 
         // pop up box for save data
@@ -1311,11 +1310,17 @@ namespace Form_com
         //Checkbox event
         protected void X_CheckBox_CheckedChanged(object sender, EventArgs e)
         {
-
+            // Unticked, the pane's scale keeps its range, so the other axis' ResetAutoScale
+            // (its AxisChange) no longer moves it; ticked, Poll_Tick resets it every tick.
+            string tag = ((CheckBox)sender).Name.Split('_')[0];
+            if (zedGraph1.MasterPane.PaneList.IndexOf(tag) >= 0)
+                zedGraph1.MasterPane[tag].XAxis.Scale.MinAuto = zedGraph1.MasterPane[tag].XAxis.Scale.MaxAuto = ((CheckBox)sender).Checked;
         }
         protected void Y_CheckBox_CheckedChanged(object sender, EventArgs e)
         {
-
+            string tag = ((CheckBox)sender).Name.Split('_')[0];
+            if (zedGraph1.MasterPane.PaneList.IndexOf(tag) >= 0)
+                zedGraph1.MasterPane[tag].YAxis.Scale.MinAuto = zedGraph1.MasterPane[tag].YAxis.Scale.MaxAuto = ((CheckBox)sender).Checked;
         }
 
         //Chart zoom

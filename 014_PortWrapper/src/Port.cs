@@ -305,6 +305,10 @@ namespace PortWrapper {
             pollset = new System.Threading.Timer(new System.Threading.TimerCallback(PollSetCallback), null, 0, Intervals[3]);
             pollget = new System.Threading.Timer(new System.Threading.TimerCallback(PollGetCallback), null, 0, Intervals[2]);
         }
+        public void poll_change() {
+            pollset?.Change(Intervals[3], Intervals[3]);
+            pollget?.Change(Intervals[2], Intervals[2]);
+        }
         public void poll_abort() {
             pollset?.Dispose();
             pollget?.Dispose();

@@ -230,10 +230,18 @@ namespace DalvaNia.Tests
             Client client = Start();
             try
             {
+                client.RunButton.PerformClick();
+                Devices.Device mfc = Port.PortList["Board"].DeviceList["MFC"];
+                Until(() => mfc.ResultList["Time"].Count > 1, "the first readings");
                 var interval = (NumericUpDown)Field<TabControl>(client, "portTab").Controls.Find("Board_interval_read", true).Single();
-                interval.Value = 700;
+                interval.Value = 100;
                 typeof(Form_com.MainForm1).GetMethod("Interval_KeyPress", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(client, new object[] { interval, new KeyPressEventArgs('\r') });
-                Assert.Equal(700, Port.PortList["Board"].Intervals[2]);
+                Assert.Equal(100, Port.PortList["Board"].Intervals[2]);
+                // The running port polls at the new interval at once: 15 readings in 1.5 s, not 3.
+                int before = mfc.ResultList["Time"].Count;
+                var watch = Stopwatch.StartNew();
+                Until(() => watch.ElapsedMilliseconds > 1500, "some readings");
+                Assert.True(mfc.ResultList["Time"].Count - before > 8, (mfc.ResultList["Time"].Count - before) + " readings");
 
                 // Unchecking a port's box unchecks its devices, and they stop.
                 var portBox = Field<TabControl>(client, "portTab").TabPages["Board"].Controls.Cast<Control>().SelectMany(c => c.Controls.Cast<Control>()).OfType<CheckBox>().Single();
@@ -257,6 +265,15 @@ namespace DalvaNia.Tests
                 MasterPane panes = Field<ZedGraphControl>(client, "zedGraph1").MasterPane;
                 Until(() => panes["gas"]?.CurveList["MFC"]?.Points.Count > 2, "the chart");
                 Control axes = Field<TabControl>(client, "AxisSet_Tab");
+
+                // Unticked, the x axis keeps its range though the ticked y axis rescales the pane every tick.
+                ((CheckBox)axes.Controls.Find("gas_xautoscale", true).Single()).Checked = false;
+                double max = panes["gas"].XAxis.Scale.Max;
+                PointPairList points = (PointPairList)panes["gas"].CurveList["MFC"].Points;
+                Until(() => points[points.Count - 1].X > max, "readings past the axis", 20);
+                int seen = points.Count;
+                Until(() => points.Count > seen, "the next tick");
+                Assert.Equal(max, panes["gas"].XAxis.Scale.Max);
 
                 ((ComboBox)axes.Controls.Find("gas_yscale", true).Single()).SelectedItem = "Logarithmic";
                 Assert.Equal(AxisType.Log, panes["gas"].YAxis.Type);
