@@ -79,7 +79,8 @@ namespace DalvaNiaWPF.Views
         private void Modify_Click(object sender, RoutedEventArgs e) => TextHandler?.Invoke("CVDModify", Recipe().ToString());
         private void Stop_Click(object sender, RoutedEventArgs e) => TextHandler?.Invoke("CVDStop", "All");
 
-        /// <summary>The recipe as the data table button reads it: table, runname and the step to start at (the first).</summary>
+        /// <summary>The recipe as the data table button reads it, as the recipe window sends it: table, runname, the step to
+        /// start at (the first) and the note as RecNote reads it (the title is the run name when left empty).</summary>
         private JObject Recipe()
         {
             RecipeGrid.CommitEdit(DataGridEditingUnit.Row, true);
@@ -96,7 +97,12 @@ namespace DalvaNiaWPF.Views
                 }
                 table.Add(cells);
             }
-            return new JObject { ["table"] = table, ["runname"] = RunName.Text, ["step"] = "0" };
+            return new JObject
+            {
+                ["table"] = table, ["runname"] = RunName.Text, ["step"] = "0", ["notesection"] = NoteSection.Text,
+                ["notetitle"] = NoteTitle.Text == "" ? RunName.Text : NoteTitle.Text, ["notetitle_id"] = "notetitle",
+                ["note"] = Note.Text, ["note_id"] = "note"
+            };
         }
 
         public void SetRunname(string name)
