@@ -83,6 +83,7 @@ namespace M_Cloud
         Unknown = 0,
         Trial = 1,
         Paid = 2,
+        Subscription = Paid,   // the WPF front end's name for Paid
     }
 
     public enum TrialBlockReason
@@ -91,6 +92,7 @@ namespace M_Cloud
         Expired = 1,
         OfflineTooLong = 2,
         Reverify = 3,
+        PrivateKeyMismatch = 4,   // named by the WPF front end's dialog; TrialGate keeps no signed ticket and never gives it
     }
 
     /// <summary>

@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Net.WebSockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using Devices;
 using Form_com;
 using Infos;
 using Interface;
@@ -23,9 +25,11 @@ namespace M_Cloud
     /// CVDModify, CVDStop) come back into the data table; answers and refusals go to the log.
     /// A workspace with IsOnline True links when it loads. A LabElfPort reaches another client
     /// through the link: its writes go as LabElf requests {"device","control"[,"value"]}, which
-    /// that client answers from its own devices (CrossCtrl sets, CrossRef reads) in a LabElfReply.
+    /// that client answers from its own devices (CrossCtrl sets, CrossRef reads) in a LabElfReply;
+    /// a request {"devices":null} is answered with that client's devices and controls. The AI tab's
+    /// conversations go as AI requests, and its edits are written into the workspace file.
     /// </summary>
-    public class Cloud
+    public partial class Cloud : LabClient
     {
         private readonly MainForm1 MainForm;
         private readonly DataTableButton DataTable;
@@ -33,7 +37,12 @@ namespace M_Cloud
         private readonly SemaphoreSlim sending = new SemaphoreSlim(1, 1);
         public ToolStripItem CloudButton = new ToolStripButton("Cloud");
         public ConfigFileForm ConfigFileForm;
-        private static readonly ConcurrentDictionary<string, LabElfPort> LabElfPorts = new ConcurrentDictionary<string, LabElfPort>();
+        /// <summary>What waits for an answer (a LabElfPort, a request), by the "port" id its messages carry.</summary>
+        private static readonly ConcurrentDictionary<string, Action<JObject>> Replies = new ConcurrentDictionary<string, Action<JObject>>();
+
+        public Cloud(MainForm1 mainForm, DataTableButton dataTable, NoteBook noteBook) : this(mainForm, new object[] { dataTable, noteBook })
+        {
+        }
 
         public Cloud(MainForm1 mainForm, object[] modules)
         {
@@ -51,15 +60,37 @@ namespace M_Cloud
                     noteBook.ShowMsg += mainForm.ShowMsg;
                 }
             }
-            CloudButton.Click += (sender, e) =>
-            {
-                if (IsLinked)
-                    Unlink();
-                else
-                    Link();
-            };
+            CloudButton.Click += (sender, e) => ShowForm();
             LabElfPort.Connect = ConnectLabElfPort;
+            CloudCore.ActiveClient = this;
             LinkIfOnline();
+        }
+
+        /// <summary>The Cloud button: links this workspace, or unlinks it when linked.</summary>
+        public void ShowForm()
+        {
+            if (IsLinked)
+                Unlink();
+            else
+                Link();
+        }
+
+        /// <summary>Opens the cloud's web page of this workspace in the browser.</summary>
+        public Task OpenWebUI()
+        {
+            return Task.Run(() =>
+            {
+                try
+                {
+                    if (CloudCore.CloudUrl == "")
+                        throw new InvalidOperationException("no cloud is set (CurrentCloud)");
+                    System.Diagnostics.Process.Start(CloudCore.CloudUrl + "/?workspace=" + Uri.EscapeDataString(CloudCore.Workspace));
+                }
+                catch (Exception ex)
+                {
+                    MainForm.ShowMsg("Cloud WebUI: " + ex.Message);
+                }
+            });
         }
 
         private void LinkIfOnline()
@@ -73,7 +104,7 @@ namespace M_Cloud
             if (!IsLinked)
                 throw new InvalidOperationException("the cloud is not linked, so " + port.clientName + " cannot be reached");
             string id = Guid.NewGuid().ToString("N");
-            LabElfPorts[id] = port;
+            Replies[id] = reply => port.Deliver(reply["data"]?.ToString() ?? "");
             return data => Send(new JObject
             {
                 ["forwhat"] = "LabElf",
@@ -92,12 +123,10 @@ namespace M_Cloud
             try
             {
                 request = JObject.Parse(received["data"].ToString());
-                string device = request["device"].ToString(), control = request["control"].ToString();
-                Port port = Port.PortList[Info.Device_Port_Index[device][0]];
-                if (request["value"] != null)
-                    port.CrossCtrl(device, control, request["value"].ToString());
+                if (request.ContainsKey("devices"))
+                    request["devices"] = JToken.FromObject(DeviceList());
                 else
-                    request["value"] = port.CrossRef(device, control) is object value ? JToken.FromObject(value) : JValue.CreateNull();
+                    AnswerControl(request);
             }
             catch (Exception ex)
             {
@@ -106,6 +135,27 @@ namespace M_Cloud
             }
             reply["data"] = Newtonsoft.Json.JsonConvert.SerializeObject(request);
             Send(reply);
+        }
+
+        private static void AnswerControl(JObject request)
+        {
+            string device = request["device"].ToString(), control = request["control"].ToString();
+            Port port = Port.PortList[Info.Device_Port_Index[device][0]];
+            if (request["value"] != null)
+                port.CrossCtrl(device, control, request["value"].ToString());
+            else
+                request["value"] = port.CrossRef(device, control) is object value ? JToken.FromObject(value) : JValue.CreateNull();
+        }
+
+        /// <summary>This client's devices, each on its own (first) port, with their read and write controls.</summary>
+        private static List<RemoteDeviceInfo> DeviceList()
+        {
+            var devices = new List<RemoteDeviceInfo>();
+            foreach (Port port in Port.PortList.Values)
+                foreach (KeyValuePair<string, Device> device in port.DeviceList)
+                    if (Info.Device_Port_Index[device.Key][0] == port.PortName)
+                        devices.Add(new RemoteDeviceInfo { Name = device.Key, Port = port.PortName, ReadControls = device.Value.ReadControlList, WriteControls = device.Value.WriteControlList });
+            return devices;
         }
 
         public bool IsLinked
@@ -177,17 +227,7 @@ namespace M_Cloud
                     } while (!result.EndOfMessage);
                     if (result.MessageType == WebSocketMessageType.Close)
                         break;
-                    JObject received = JObject.Parse(message.ToString());
-                    string forwhat = received["forwhat"].ToString();
-                    string data = received["data"]?.ToString() ?? "";
-                    if (forwhat.StartsWith("CVD"))
-                        MainForm.Invoke(new Action(() => DataTable.TextHandler(forwhat, data)));
-                    else if (forwhat == "LabElf")
-                        _ = Task.Run(() => AnswerLabElf(received));
-                    else if (forwhat == "LabElfReply" && LabElfPorts.TryGetValue(received["port"].ToString(), out LabElfPort port))
-                        port.Deliver(data);
-                    else
-                        MainForm.ShowMsg("Cloud " + forwhat + ": " + data);
+                    ToLabClient(JObject.Parse(message.ToString()));
                 }
             }
             catch (Exception ex)
@@ -197,6 +237,79 @@ namespace M_Cloud
             }
             if (socket == linked)
                 MainForm.Invoke(new Action(Unlink));
+        }
+
+        /// <summary>A message to this client, as the cloud delivers it (the WPF front end's Stop sends its CVDStop here).</summary>
+        public override void ToLabClient(JObject received)
+        {
+            string forwhat = received["forwhat"].ToString();
+            string data = received["data"]?.ToString() ?? "";
+            if (forwhat.StartsWith("CVD"))
+                MainForm.Invoke(new Action(() => DataTable.TextHandler(forwhat, data)));
+            else if (forwhat == "LabElf")
+                _ = Task.Run(() => AnswerLabElf(received));
+            else if (received["port"] != null && Replies.TryGetValue(received["port"].ToString(), out Action<JObject> reply))
+                reply(received);
+            else
+                MainForm.ShowMsg("Cloud " + forwhat + ": " + data);
+        }
+
+        /// <summary>Sends a request over the link and waits for the answer that carries its id back.</summary>
+        private async Task<JObject> RequestAsync(JObject request, int timeoutMs)
+        {
+            if (!IsLinked)
+                throw new InvalidOperationException("the cloud is not linked");
+            string id = Guid.NewGuid().ToString("N");
+            var answer = new TaskCompletionSource<JObject>();
+            Replies[id] = reply => answer.TrySetResult(reply);
+            request["port"] = id;
+            try
+            {
+                Send(request);
+                if (await Task.WhenAny(answer.Task, Task.Delay(timeoutMs)) != answer.Task)
+                    throw new TimeoutException("no answer from the cloud in " + timeoutMs + " ms");
+                return answer.Task.Result;
+            }
+            finally
+            {
+                Replies.TryRemove(id, out _);
+            }
+        }
+
+        /// <summary>The devices and controls of the client whose workspace is target, asked over the link as a LabElfPort asks.</summary>
+        public async Task<List<RemoteDeviceInfo>> DiscoverRemoteDevicesAsync(string target, int timeoutMs)
+        {
+            JObject reply = await RequestAsync(new JObject { ["forwhat"] = "LabElf", ["to"] = target, ["data"] = "{\"devices\":null}" }, timeoutMs);
+            JObject answer = JObject.Parse(reply["data"].ToString());
+            if (answer["error"] != null)
+                throw new InvalidOperationException(answer["error"].ToString());
+            return answer["devices"].ToObject<List<RemoteDeviceInfo>>();
+        }
+
+        /// <summary>
+        /// The AI tab's question: the conversation so far ({role, text}), the model profile, the asker's role and
+        /// attachments go as an AI request; the answer is {status, text, questions, proposal, actions}.
+        /// </summary>
+        public async Task<AIConversationResult> AIstartConversation(JArray conversation, string profile, string role, JArray attachments)
+        {
+            try
+            {
+                JObject reply = await RequestAsync(new JObject
+                {
+                    ["forwhat"] = "AI",
+                    ["data"] = new JObject { ["conversation"] = conversation, ["profile"] = profile, ["role"] = role, ["attachments"] = attachments }.ToString(Newtonsoft.Json.Formatting.None)
+                }, 120000);
+                string data = reply["data"]?.ToString() ?? "";
+                if ((string)reply["forwhat"] != "AI")
+                    throw new InvalidOperationException(data);
+                AIConversationResult result = JObject.Parse(data).ToObject<AIConversationResult>();
+                result.RawJson = data;
+                return result;
+            }
+            catch (Exception ex)
+            {
+                return new AIConversationResult { Status = "error", Error = "Cloud AI: " + ex.Message };
+            }
         }
 
         private void Upload(string forwhat, string text)

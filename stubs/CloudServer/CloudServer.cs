@@ -7,8 +7,11 @@
  *    subscription service here and is refused with {"forwhat":"Error"}.
  *  - ws /page?workspace=NAME: a web page. What it sends (CVDRun, CVDHold, CVDModify, CVDStop) goes to the
  *    clients of that workspace.
+ *    Requests that wait for an answer carry an id ("port"); a refusal carries it back.
  *  - GET /api/running?id=ID: "True" while a linked client with that workspace id reports a recipe step, else "False".
- *    Every other /api/ call (licence, trial, subscription, workspace registration) is refused: 403 "Error: ...".
+ *  - GET /api/clients: the workspaces of the linked clients, a JSON array.
+ *    Every other /api/ call (licence, trial, group code, subscription, workspace registration, requests) is
+ *    refused: 403 "Error: ...".
  *  - GET /update/PATH: the file PATH under UPDATE_FOLDER (DalvaNia/Update.txt, Update.exe, DalvaNia/win64/...).
  */
 using System;
@@ -90,6 +93,8 @@ namespace CloudServer
             var headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             for (string line = reader.ReadLine(); !string.IsNullOrEmpty(line); line = reader.ReadLine())
                 headers[line.Substring(0, line.IndexOf(':'))] = line.Substring(line.IndexOf(':') + 1).Trim();
+            if (headers.TryGetValue("Content-Length", out string length))  // read, so that closing does not reset the answer
+                reader.ReadBlock(new char[int.Parse(length)], 0, int.Parse(length));
             var url = new Uri("http://127.0.0.1" + (request.Length > 1 ? request[1] : "/"));
             string path = url.AbsolutePath;
             var query = System.Web.HttpUtility.ParseQueryString(url.Query);
@@ -116,6 +121,11 @@ namespace CloudServer
                 {
                     lock (links)
                         body = Encoding.UTF8.GetBytes(links.Any(l => !l.Page && l.Id == query["id"] && (string)l.Status?["status"]?[0]?["Step"] is string step && step != "0") ? "True" : "False");
+                }
+                else if (path == "/api/clients")
+                {
+                    lock (links)
+                        body = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(links.Where(l => !l.Page).Select(l => l.Workspace).Distinct()));
                 }
                 else if (path.StartsWith("/update/") && updates != null && !path.Contains("..") &&
                          File.Exists(Path.Combine(updates, Uri.UnescapeDataString(path.Substring(8)))))
@@ -190,7 +200,7 @@ namespace CloudServer
             if (to == null)
             {
                 Note((from.Page ? "page " : "client ") + from.Workspace + ": " + forwhat + " refused");
-                Send(from, new JObject { ["forwhat"] = "Error", ["data"] = forwhat + " refused: this cloud stand-in has no subscription services" });
+                Send(from, new JObject { ["forwhat"] = "Error", ["port"] = message["port"], ["data"] = forwhat + " refused: this cloud stand-in has no subscription services" });
                 return;
             }
             if (forwhat == "LabElf" && to.Count == 0)
