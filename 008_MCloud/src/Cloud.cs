@@ -297,7 +297,7 @@ namespace M_Cloud
                 JObject reply = await RequestAsync(new JObject
                 {
                     ["forwhat"] = "AI",
-                    ["data"] = new JObject { ["conversation"] = conversation, ["profile"] = profile, ["role"] = role, ["attachments"] = attachments }.ToString(Newtonsoft.Json.Formatting.None)
+                    ["data"] = new JObject { ["conversation"] = conversation, ["profile"] = profile, ["role"] = role, ["attachments"] = attachments }.ToString()
                 }, 120000);
                 string data = reply["data"]?.ToString() ?? "";
                 if ((string)reply["forwhat"] != "AI")

@@ -24,7 +24,7 @@ namespace M_Cloud
         /// </summary>
         private const string BridgeDriver =
             "# A bridge device written by the cloud module: its controls stand for controls of a device of another client.\n" +
-            "import clr\nclr.AddReference(\"Newtonsoft.Json\")\nfrom Newtonsoft.Json import Formatting\nfrom Newtonsoft.Json.Linq import JObject, JValue\n\n\n" +
+            "import clr\nfrom System import Object\nclr.AddReference(\"Newtonsoft.Json\")\nfrom Newtonsoft.Json import JsonConvert\nfrom Newtonsoft.Json.Linq import JObject, JValue\n\n\n" +
             "class labelf_bridge:\n\n" +
             "    def load(self, param):\n" +
             "        self.SendData = param[\"SendData\"]\n        self.DataReturn = param[\"DataReturn\"]\n" +
@@ -33,13 +33,13 @@ namespace M_Cloud
             "    def request(self, control, key, value):\n" +
             "        r = JObject()\n        r[\"device\"] = JValue(self.ParamList[\"remotedevice\"])\n" +
             "        r[\"control\"] = JValue(self.ParamList[control + \"_remote\"])\n        r[key] = JValue(value)\n" +
-            "        self.SendData(r.ToString(Formatting.None))\n\n" +
+            "        self.SendData(JsonConvert.SerializeObject(r))\n\n" +
             "    def getValue(self, control):\n        self.request(control, \"local\", control)\n\n" +
             "    def setValue(self, control, sv):\n        self.request(control, \"value\", str(sv))\n\n" +
             "    def receiver(self, rawdata):\n        r = JObject.Parse(str(rawdata))\n" +
             "        if r[\"error\"] is not None:\n            self.ShowMsg(str(r[\"error\"]))\n" +
-            "        elif r[\"local\"] is not None and r[\"value\"] is not None and r[\"value\"].Value is not None:\n" +
-            "            self.DataReturn(str(r[\"local\"]), r[\"value\"].Value)\n";
+            "        elif r[\"local\"] is not None and r[\"value\"] is not None and r[\"value\"].ToObject[Object]() is not None:\n" +
+            "            self.DataReturn(str(r[\"local\"]), r[\"value\"].ToObject[Object]())\n";
 
         private static string EditWorkspace(Func<ConfigDocument, string> edit)
         {
