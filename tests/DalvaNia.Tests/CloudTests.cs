@@ -120,15 +120,11 @@ namespace DalvaNia.Tests
         }
 
         /// <summary>
-        /// Client B, a `mono DalvaNia.exe` of its own with the flow controller, is online and runs its ports (the
-        /// restart status Port=True); this client's LabElfPort device "Peer" sets and reads B's controller by a
-        /// script that sends {"device","control"[,"value"]}.
+        /// Client B, a `mono DalvaNia.exe` of its own with the workspace other (the example's, online) and the flow
+        /// controller on otherBoard, linked and running its ports (the restart status Port=True).
         /// </summary>
-        [Fact]
-        public void LabElfPortDeviceReadsAndWritesADeviceOnAnotherClient()
+        private Process StartOther(string other, PinBoard otherBoard)
         {
-            string other = "Remote" + Guid.NewGuid().ToString("N").Substring(0, 8);
-            var otherBoard = new PinBoard();
             int boardPort = Workspace.FreePort();
             Servers.Tcp(otherBoard, boardPort);
             string otherWorkspace = Path.Combine(Sandbox.Root, other + ".xml");
@@ -141,7 +137,33 @@ namespace DalvaNia.Tests
             foreach (var setting in new[] { "InfoFilePath=" + otherWorkspace, "language=en", "CurrentCloud=TestCloud", "TestCloud=http://127.0.0.1:" + cloudPort })
                 ConfigInfo.SetConfigValue(setting.Substring(0, setting.IndexOf('=')), setting.Substring(setting.IndexOf('=') + 1));
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", ownConfig);
+            var start = new ProcessStartInfo("mono", "DalvaNia.exe \"{\\\"Port\\\":\\\"True\\\"}\"") { WorkingDirectory = Sandbox.Output, UseShellExecute = false };
+            start.EnvironmentVariables["XDG_CONFIG_HOME"] = otherConfig;
+            Process remote = Process.Start(start);
+            try
+            {
+                var received = new ConcurrentQueue<JObject>();
+                Until(() => cloud.Log.Contains("client " + other + " linked"), "the other client's link", 60);
+                using (Page(other, received))
+                    Until(() => (string)LastStatus(received)?["status"][0]["Port"] == "True", "the other client's ports", 30);
+                return remote;
+            }
+            catch
+            {
+                remote.Kill();
+                throw;
+            }
+        }
 
+        /// <summary>
+        /// This client's LabElfPort device "Peer" sets and reads client B's controller by a script that sends
+        /// {"device","control"[,"value"]}.
+        /// </summary>
+        [Fact]
+        public void LabElfPortDeviceReadsAndWritesADeviceOnAnotherClient()
+        {
+            string other = "Remote" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            var otherBoard = new PinBoard();
             string folder = Path.Combine(Sandbox.Root, Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             File.WriteAllText(Path.Combine(folder, "peer.cs"),
@@ -160,17 +182,10 @@ namespace DalvaNia.Tests
                 "<DeviceInfo><Peer><Port>Remote</Port><Class></Class><Type>IOGeneral</Type><Enable>True</Enable><Driver>CSharpDriver</Driver><Group>gas</Group><Script>peer.cs</Script>" +
                 "<flow type=\"control\"><Method>W/R</Method><Expression></Expression></flow></Peer></DeviceInfo></SysInfo>");
 
-            var start = new ProcessStartInfo("mono", "DalvaNia.exe \"{\\\"Port\\\":\\\"True\\\"}\"") { WorkingDirectory = Sandbox.Output, UseShellExecute = false };
-            start.EnvironmentVariables["XDG_CONFIG_HOME"] = otherConfig;
-            Process remote = Process.Start(start);
+            Process remote = StartOther(other, otherBoard);
             Client client = null;
             try
             {
-                var received = new ConcurrentQueue<JObject>();
-                Until(() => cloud.Log.Contains("client " + other + " linked"), "the other client's link", 60);
-                using (Page(other, received))
-                    Until(() => (string)LastStatus(received)?["status"][0]["Port"] == "True", "the other client's ports", 30);
-
                 Info.SetInfoFileName(own);
                 client = new Client(new string[0]);
                 client.Show();
@@ -190,6 +205,141 @@ namespace DalvaNia.Tests
                     Close(client);
                 remote.Kill();
                 remote.WaitForExit();
+            }
+        }
+
+        private static T Answer<T>(System.Threading.Tasks.Task<T> task)
+        {
+            Until(() => task.IsCompleted, "the answer");
+            return task.Result;
+        }
+
+        /// <summary>
+        /// The AI tab's LabElfPort card: the linked workspaces listed, a LabElfPort to client B, B's devices asked
+        /// over the link, and a bridge device for B's flow controller that sets and reads it once the workspace is
+        /// reloaded.
+        /// </summary>
+        [Fact]
+        public void AiTabBridgesADeviceOfAnotherClient()
+        {
+            string other = "Remote" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            var otherBoard = new PinBoard();
+            Process remote = StartOther(other, otherBoard);
+            Client client = null;
+            try
+            {
+                client = Linked();
+                Cloud module = Field<Cloud>(client, "Cloud");
+                Assert.Equal(new[] { name, other }.OrderBy(w => w), Answer(CloudCore.GetOnlineClientsAsync()).OrderBy(w => w));
+                string stub = module.ApplyLabElfPortStub(other);
+                RemoteDeviceInfo mfc = Answer(module.DiscoverRemoteDevicesAsync(other, 5000)).Single(d => d.Name == "MFC");
+                Assert.Equal(new[] { "flow" }, mfc.ReadControls);
+                Assert.Equal(new[] { "flow", "onoff" }, mfc.WriteControls);
+                var gas = new BridgeControlSpec { LocalControl = "gas", RemoteControl = "flow", Method = "W/R" };
+                Assert.Equal("Peer", module.ApplyLabElfBridgeDevice(stub, "MFC", new System.Collections.Generic.List<BridgeControlSpec> { gas }, "Peer", "Mirror", "Remote"));
+
+                client.ConfigFile_Click(null, EventArgs.Empty);  // the reload unlinks the workspace, which is not online
+                module.ShowForm();
+                Until(() => module.IsLinked, "the link");
+                client.RunButton.PerformClick();
+                Until(() => Port.PortList[stub].IsOpen, "the LabElfPort to open");
+                var devices = Field<TabControl>(client, "deviceTab");
+                devices.SelectedTab = devices.TabPages.Cast<TabPage>().Single(p => p.Text == "Peer");
+                ((TextBox)devices.Controls.Find("Peer_gas_TextBox", true).Single()).Text = "50";
+                ((Button)devices.Controls.Find("Peer_gas_Button", true).Single()).PerformClick();
+                Until(() => otherBoard.Received.Contains("pwm 9 width 25000"), "the set point at the other client's instrument", 20);
+                Until(() => Equals(Port.PortList[stub].DeviceList["Peer"].ResultList["gas"].LastValue(), 50.19), "the other client's reading", 20);
+            }
+            finally
+            {
+                if (client != null)
+                    Close(client);
+                remote.Kill();
+                remote.WaitForExit();
+            }
+        }
+
+        /// <summary>The AI tab's proposal (a port, a device and its driver) and a gateway's YouRenPorts are written into the workspace that Info.Load and Port.Load take.</summary>
+        [Fact]
+        public void AiTabEditsGiveAWorkspaceThatLoads()
+        {
+            Client client = Start();
+            Cloud module = Field<Cloud>(client, "Cloud");
+            string answer;
+            try
+            {
+                answer = module.ApplyProposal(new AIProposal
+                {
+                    Recipe = JObject.Parse("{'PortInfo': {'Pump': {'Type': 'TcpPort', 'Enable': 'True', 'IP': '127.0.0.1', 'Port': '5022'}}," +
+                                           " 'DeviceInfo': {'Syringe': {'Port': 'Pump', 'Group': 'flow', 'rate': {'Method': 'W/R', 'Expression': '5'}}}}"),
+                    PyDrivers = { new AIProposalPyDriver { Device = "Syringe", Code = "class syringe:\n    pass\n" } }
+                });
+            }
+            finally
+            {
+                Close(client);
+            }
+            Assert.Null(answer);
+            Info.Load(workspace);
+            Port.Load();
+            try
+            {
+                Devices.Device syringe = Port.PortList["Pump"].DeviceList["Syringe"];
+                Assert.Equal(new[] { "rate" }, syringe.ReadControlList);
+                Assert.Equal("PyDriver", syringe.ParameterList["driver"]);
+                Assert.Contains("class syringe:", File.ReadAllText(syringe.ParameterList["script"]));
+                Assert.Contains("MFC", Port.PortList["Board"].DeviceList.Keys);
+            }
+            finally
+            {
+                Port.Dispose();
+            }
+
+            // Port.Load opens a YouRenPort only with the port type added for issue 18; Info's lists already carry it.
+            Assert.Equal(workspace, module.ApplyYouRenPortStub("127.0.0.1", "USR-N520", 2));
+            Info.Load(workspace);
+            Assert.Equal(new[] { "YouRenPort", "YouRenPort" }, new[] { "YouRen1", "YouRen2" }.Select(p => Info.PortInfoList[p].port_type));
+            System.Xml.XmlNode second = Info.InfoXml.SelectSingleNode("SysInfo/PortInfo/YouRen2");
+            Assert.Equal("127.0.0.1:23 UART 2", second["IP"].InnerText + ":" + second["Port"].InnerText + " UART " + second["GatewayPort"].InnerText);
+        }
+
+        /// <summary>
+        /// The stand-in refuses the group, trial, workspace-registration and AI calls: each reports the refusal as its
+        /// caller reads it, no trial event fires, and the client stays unlicensed.
+        /// </summary>
+        [Fact]
+        public void RefusedLicenceCallsLeaveTheClientUnlicensed()
+        {
+            int events = 0;
+            Action count = () => events++;
+            CloudCore.TrialWorkspaceLimitHit += count;
+            CloudCore.InvalidCredentialsHit += count;
+            CloudCore.WorkspaceExistedHit += count;
+            CloudCore.TrialDaysLeftChanged += count;
+            CloudCore.SubscriptionDaysLeftChanged += count;
+            Client client = Linked();
+            try
+            {
+                string code = Encryption.MD5Encrypt16("code");
+                Assert.Contains("UnAuthorized", Answer(CloudCore.ValidateGroupCodeAsync("TestCloud", "group", code)));
+                Assert.StartsWith("Error", Answer(CloudCore.RegisterTrialAsync("TestCloud", "group", "code", "Ann", "ann@lab.example", "Lab")));
+                Assert.StartsWith("Error", Answer(CloudCore.RegisterWorkspaceAsync("TestCloud", "group", code, name, "id", "none")));
+                Assert.False(Answer(CloudCore.IsTrialOverWorkspaceLimitAsync("TestCloud", "group", code)));
+                AIConversationResult ai = Answer(Field<Cloud>(client, "Cloud").AIstartConversation(new JArray(new JObject { ["role"] = "user", ["text"] = "hello" }), "Claude Haiku", "client", null));
+                Assert.Equal("error", ai.Status);
+                Assert.Contains("AI refused", ai.Error);
+                Assert.Equal(0, events);
+                Assert.Null(CloudCore.TrialDaysLeft ?? CloudCore.SubscriptionDaysLeft);
+                Assert.Equal(SubscriptionState.Unknown, TrialGate.Subscription);
+            }
+            finally
+            {
+                CloudCore.TrialWorkspaceLimitHit -= count;
+                CloudCore.InvalidCredentialsHit -= count;
+                CloudCore.WorkspaceExistedHit -= count;
+                CloudCore.TrialDaysLeftChanged -= count;
+                CloudCore.SubscriptionDaysLeftChanged -= count;
+                Close(client);
             }
         }
     }
