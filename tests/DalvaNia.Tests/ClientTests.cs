@@ -68,13 +68,13 @@ namespace DalvaNia.Tests
 
         /// <summary>Pumps the message loop until the condition holds. The limit only ends a wait that would never end: on
         /// a busy machine the client's work may take many times longer than on an idle one.</summary>
-        protected static void Until(Func<bool> condition, string what, int seconds = 90)
+        protected static void Until(Func<bool> condition, string what)
         {
             var watch = Stopwatch.StartNew();
             while (!condition())
             {
                 NoUnexpectedBox();
-                Assert.True(watch.ElapsedMilliseconds < seconds * 1000, "timed out waiting for " + what);
+                Assert.True(watch.ElapsedMilliseconds < 90000, "timed out waiting for " + what);
                 Application.DoEvents();
                 System.Threading.Thread.Sleep(20);
             }
@@ -354,7 +354,7 @@ namespace DalvaNia.Tests
                 ((CheckBox)axes.Controls.Find("gas_xautoscale", true).Single()).Checked = false;
                 double max = panes["gas"].XAxis.Scale.Max;
                 PointPairList points = (PointPairList)panes["gas"].CurveList["MFC"].Points;
-                Until(() => points[points.Count - 1].X > max, "readings past the axis", 20);
+                Until(() => points[points.Count - 1].X > max, "readings past the axis");
                 int seen = points.Count;
                 Until(() => points.Count > seen, "the next tick");
                 Assert.Equal(max, panes["gas"].XAxis.Scale.Max);

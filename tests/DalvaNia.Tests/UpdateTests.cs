@@ -66,7 +66,7 @@ namespace DalvaNia.Tests
                 try
                 {
                     Assert.True(Check(client, "/update/DalvaNia/Update.txt", "/api/running?id=5D3C1A6B2E4F7081"));
-                    Until(() => ReceiveCopyData(updater.Handle, null, 0) >= 0, "the status at the updater's window", 30);
+                    Until(() => ReceiveCopyData(updater.Handle, null, 0) >= 0, "the status at the updater's window");
                     var buffer = new byte[ReceiveCopyData(updater.Handle, null, 0) + 1];
                     JObject status = JObject.Parse(Encoding.UTF8.GetString(buffer, 0, ReceiveCopyData(updater.Handle, buffer, buffer.Length)));
                     Assert.Equal("2.5", (string)status["Version"]);
@@ -74,7 +74,7 @@ namespace DalvaNia.Tests
                     Assert.Equal("False", (string)status["Port"]);
                     Assert.Equal("Normal", (string)status["Window"]);
                     // The client closes itself for the updater.
-                    Until(() => client.IsDisposed, "the client to close", 20);
+                    Until(() => client.IsDisposed, "the client to close");
                 }
                 finally
                 {
@@ -130,7 +130,7 @@ namespace DalvaNia.Tests
                 client.Show();
                 Assert.Equal(name + " Client v3.3.1", client.Text);
                 Assert.Equal("2.5", ConfigInfo.GetConfigValue("Version"));
-                Until(() => Port.PortList["Board"].IsOpen && client.StopButton.Enabled, "the run", 20);
+                Until(() => Port.PortList["Board"].IsOpen && client.StopButton.Enabled, "the run");
                 client.StopButton.PerformClick();
                 Until(() => client.RunButton.Enabled, "the ports to close");
             }
