@@ -34,7 +34,25 @@ namespace DalvaNia.Tests
             File.WriteAllText(workspace, File.ReadAllText(Path.Combine(Sandbox.Output, "Example", "DemoLab.xml"))
                 .Replace("<Workspace>DemoLab</Workspace>", "<Workspace>" + name + "</Workspace>").Replace("<Port>5020</Port>", "<Port>" + port + "</Port>").Replace("<Enable>True</Enable>\n      <Interval_read_min>50</Interval_read_min>\n      <Interval_write_min>50</Interval_write_min>\n      <Interval_read>1000</Interval_read>", "<Enable>False</Enable>\n      <Interval_read_min>50</Interval_read_min>\n      <Interval_write_min>50</Interval_write_min>\n      <Interval_read>1000</Interval_read>"));
             ConfigInfo.SetConfigValue("language", "en");
+            ContinuationsOnThisThread();
             unexpected = Dialogs.Unexpected();
+        }
+
+        /// <summary>
+        /// Mono's WinForms posts the continuation of every await on a window's thread to one control, made on the first
+        /// thread that made a control. The test runner may run a later test class on another thread: the client's awaits
+        /// (the cloud link, the notebook sign-in) would then wait for a thread that no one pumps. The control is made
+        /// again on the thread of the test.
+        /// </summary>
+        private static void ContinuationsOnThisThread()
+        {
+            FieldInfo field = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static);
+            if (((Control)field.GetValue(null)).InvokeRequired)
+            {
+                var control = new Control();
+                control.CreateControl();
+                field.SetValue(null, control);
+            }
         }
 
         /// <summary>Closes the clients a test left open, also when it failed, so that no port stays for the next one.</summary>
