@@ -18,13 +18,11 @@ namespace DalvaNia.Tests
     public class NoteBookTests : ClientFixture
     {
         private const string OneNoteKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\OneNote.exe";
-        /// <summary>Each test's own sign-in and Graph server, so that nothing an earlier test left with one (a connection
-        /// the client keeps, a request cut off when its client closed) reaches the next.</summary>
-        private readonly Server graph = new Server(Workspace.FreePort(), "lab@localhost");
+        private static readonly Server graph = new Server(Workspace.FreePort(), "lab@localhost");
+        private readonly string root = "http://127.0.0.1:" + graph.Port;
 
         public NoteBookTests()
         {
-            string root = "http://127.0.0.1:" + graph.Port;
             ConfigInfo.SetConfigValue("SignInAuthority", root + "/common");
             ConfigInfo.SetConfigValue("OneNoteRootUrl", root + "/v1.0/me/onenote");
             Assert.Equal(root + "/v1.0/me/onenote", WebOneNote.rootUrl);
@@ -88,12 +86,6 @@ namespace DalvaNia.Tests
             {
                 Registry.LocalMachine.DeleteSubKeyTree(OneNoteKey);
             }
-        }
-
-        public override void Dispose()
-        {
-            base.Dispose();
-            graph.Dispose();
         }
 
         [Fact]
