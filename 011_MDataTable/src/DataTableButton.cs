@@ -76,6 +76,7 @@ namespace M_DataTable
                 DataTableForm1.TextHandler += TextHandler;
             }
             DataTableForm1.Text = Info.InfoList["workspace"] + " DataTable";
+            Driver.GotoNext -= GotoNext;
             Driver.GotoNext += GotoNext;
             RecNote_init();
         }

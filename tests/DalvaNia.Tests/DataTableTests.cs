@@ -132,6 +132,27 @@ namespace DalvaNia.Tests
         }
 
         [Fact]
+        public void OneGotoNextMovesOneStepAfterReloads()
+        {
+            Steps = (client, table) =>
+            {
+                // Each workspace opened or config applied resets the table.
+                table.Reset();
+                table.Reset();
+                table.TextHandler("CVDRun", Recipe(Row(1, 0, "10"), Row(1, 0, "20"), Row(1, 0, "30")));
+                Until(() => Written(10), "the first step");
+                // As a script driver ends the step.
+                Drivers.Driver.GotoNext();
+                Until(() => Written(20), "the second step");
+                var watch = Stopwatch.StartNew();
+                Until(() => watch.ElapsedMilliseconds > 1500, "a while");
+                Assert.False(Written(30));
+                Assert.True(client.IsRunning);
+            };
+            Run();
+        }
+
+        [Fact]
         public void LoopRepeatsWithItsIndexAndGotoJumps()
         {
             Steps = (client, table) =>
