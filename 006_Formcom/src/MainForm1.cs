@@ -948,8 +948,8 @@ namespace Form_com
                         if (Info.Device_Port_Index[device_k_v.Key].IndexOf(port_k_v.Key) == 0)
                         {
                             var p = device_k_v.Value.ParameterList;
-                            // Devices without a group have no pane and are never plotted.
-                            if (p["group"].Trim(' ') == "")
+                            // Devices without a listed group (blank, or one a front end leaves out) have no pane and are never plotted.
+                            if (p["group"].Trim(' ') == "" || !groupCombox.Items.Contains(p["group"]))
                             {
 
                                 continue;

@@ -196,7 +196,7 @@ namespace DalvaNia.Tests
             public readonly List<string> Groups = new List<string>();
             public readonly Dictionary<string, string> Titles = new Dictionary<string, string>();
             public readonly Dictionary<string, List<double>> Curves = new Dictionary<string, List<double>>();
-            public int Resets;
+            public int Resets, Refreshes;
 
             public void SyncGroups(IEnumerable<string> desiredGroups) { Groups.Clear(); Groups.AddRange(desiredGroups); }
             public void SetAxisTitles(string group, string xTitle, string yTitle) => Titles[group] = xTitle + " / " + yTitle;
@@ -215,7 +215,7 @@ namespace DalvaNia.Tests
             public void ClearGroup(string group) { }
             public void ClearAllCurves() { }
             public void ResetAll() { Resets++; Curves.Clear(); }
-            public void RefreshIfDirty() { }
+            public void RefreshIfDirty() => Refreshes++;
             public byte[] CapturePng() => null;
             public void SaveImage(string filePath) { }
         }
@@ -241,6 +241,29 @@ namespace DalvaNia.Tests
                 // The meter's port is off: its curve is there, without points.
                 Assert.Empty(chart.Curves["volts/DMM"]);
                 Until(() => Equals(Port.PortList["Board"].DeviceList["MFC"].ResultList["flow"].LastValue(), chart.Curves["gas/MFC"].Last()), "the newest reading");
+            }
+            finally
+            {
+                Close(client);
+            }
+        }
+
+        /// <summary>The WPF front end lists no group "None" (nor "无", "none"): its device is not charted, and the
+        /// listed groups are, every tick.</summary>
+        [Fact]
+        public void DeviceOfAHiddenGroupLeavesTheOthersCharted()
+        {
+            File.WriteAllText(workspace, File.ReadAllText(workspace).Replace("<Group>volts</Group>", "<Group>None</Group>"));
+            var chart = new RecordingChart();
+            Client client = Start(() => new ChartClient(chart));
+            try
+            {
+                client.ClearChartGroups();
+                client.AddChartGroup("gas");
+                client.RunButton.PerformClick();
+                Until(() => chart.Refreshes > 3 && chart.Curves.TryGetValue("gas/MFC", out List<double> flow) && flow.Count > 3, "the chart");
+                Assert.Equal(new[] { "gas" }, chart.Groups);
+                Assert.Equal(new[] { "gas/MFC" }, chart.Curves.Keys);
             }
             finally
             {
