@@ -31,8 +31,8 @@ namespace M_Cloud
     /// </summary>
     public class AIAction
     {
-        public string   Type;
-        public string   Label;       // 给人看的一句话描述，UI 按钮/列表用
+        public string   Type { get; set; }
+        public string   Label { get; set; }       // 给人看的一句话描述，UI 按钮/列表用
         public JObject  Params;
     }
 
