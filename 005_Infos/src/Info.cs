@@ -5,6 +5,7 @@ using System.Windows.Forms;
 using System.IO;
 using System.Runtime.InteropServices;
 using BasicTool;
+using DalvaNia.Core.Models.ConfigEditor;
 using System.IO.Ports;
 
 namespace Infos
@@ -17,6 +18,8 @@ namespace Infos
         public static readonly string ProductName = "DalvaNia";
         public static XmlDocument InfoXml = new XmlDocument();
         public static string InfoFilePath { get; private set; } = "";
+        /// <summary>The file InfoXml is read from and saved to: the workspace file, or the config.xml of a .lab where ConfigDocument extracts it.</summary>
+        private static string InfoXmlPath = "";
 
         public static event InfoFilePathChangedHandle InfoFilePathChanged;
 
@@ -131,7 +134,12 @@ namespace Infos
         {
             try
             {
-                InfoXml.Load(InfoFilePath);
+                InfoXmlPath = InfoFilePath.EndsWith(".lab", StringComparison.OrdinalIgnoreCase) ? ConfigDocument.ExtractLab(InfoFilePath) : InfoFilePath;
+                InfoXml.Load(InfoXmlPath);
+                // A driver packed in a .lab runs from where the .lab is extracted.
+                if (InfoXmlPath != InfoFilePath)
+                    foreach (XmlNode script in InfoXml.SelectNodes(root + "DeviceInfo/*/" + KWs["script"] + "|" + root + "DeviceInfo/*/" + KWs["pydriver"]))
+                        script.InnerText = ConfigDocument.ExtractedDriverPath(InfoFilePath, script.InnerText) ?? script.InnerText;
             }
             catch
             {
@@ -175,7 +183,7 @@ namespace Infos
                 tempxn3.InnerText = Encryption.MD5Encrypt16(InfoList["workspace"] + DateTime.UtcNow.ToString());
                 tempxn.AppendChild(tempxn3);
                 InfoList.Add("_workspace", tempxn3.InnerText);
-                InfoXml.Save(InfoFilePath);
+                InfoXml.Save(InfoXmlPath);
             }
 
             //再读取端口信息

@@ -264,6 +264,51 @@ namespace DalvaNia.Tests
             }
         }
 
+        /// <summary>A .lab that the editor saved loads through Info and Port as the WPF front end loads it, and its device
+        /// runs the driver packed in it (the script it was made from is gone).</summary>
+        [Fact]
+        public void LabWorkspaceRunsTheDriverPackedInIt()
+        {
+            string dir = NewFolder();
+            int tcp = Workspace.FreePort();
+            var board = new PinBoard();
+            Servers.Tcp(board, tcp);
+            File.WriteAllText(Path.Combine(dir, "pins.py"), "class pins:\n    def load(self, param):\n        self.SendData = param['SendData']\n" +
+                "    def initialize(self):\n        pass\n    def end(self):\n        pass\n    def getValue(self, control):\n        pass\n" +
+                "    def setValue(self, control, sv):\n        self.SendData('pin 2 hi\\n')\n    def receiver(self, rawdata):\n        pass\n");
+            string path = WriteWorkspace(dir, "<DriverPath>" + dir + "</DriverPath>", TcpPort("A", tcp),
+                "<Pins><Port>A</Port><Class></Class><Type>IOGeneral</Type><Enable>True</Enable><Driver>PyDriver</Driver><Group></Group><Script>pins.py</Script>" +
+                "<pin type=\"control\"><Method>W</Method><Expression>on</Expression></pin></Pins>");
+            string lab = Path.Combine(dir, Guid.NewGuid().ToString("N") + ".lab");
+            var doc = new ConfigDocument();
+            doc.Load(path);
+            doc.SaveAs(lab);
+            File.Delete(Path.Combine(dir, "pins.py"));
+
+            AppServices.Initialize();
+            using (var dialogs = new Dialogs())
+            {
+                AppServices.Config.Load(lab);
+                Assert.Empty(dialogs.Seen);
+            }
+            Assert.Equal(lab, AppServices.Config.FilePath);
+            try
+            {
+                AppServices.PortManager.Load();
+                var messages = new System.Collections.Concurrent.ConcurrentQueue<object>();
+                PortWrapper.Port.PortList["A"].ShowMsg += messages.Enqueue;
+                AppServices.PortManager.OpenAllAsync().Wait();
+                AppServices.PortManager.SetExpression("Pins", "pin", "on");
+                Workspace.WaitFor(() => board.Pins.TryGetValue(2, out string level) && level == "hi", "the packed script's write", () => ": " + string.Join(" | ", messages));
+            }
+            finally
+            {
+                AppServices.PortManager.PollAbortAll();
+                AppServices.PortManager.CloseAll();
+                AppServices.PortManager.Unload();
+            }
+        }
+
         [Fact]
         public async Task SaveAtTheTrialLimitWaitsForTheUsersConsent()
         {

@@ -142,6 +142,27 @@ namespace DalvaNia.Core.Models.ConfigEditor
 
         private void LoadFromLab(string labPath)
         {
+            var doc = new XmlDocument();
+            doc.XmlResolver = null;
+            doc.Load(ExtractLab(labPath));
+            LoadFromXmlDocument(doc);
+            FilePath = labPath;
+
+            foreach (var d in AllDevices)
+            {
+                if (!d.Fields.TryGetValue("PyDriver", out var pd) || string.IsNullOrWhiteSpace(pd)) continue;
+                var localPath = ExtractedDriverPath(labPath, pd);
+                if (localPath != null)
+                    d.Fields["PyDriver"] = localPath;
+            }
+
+            ImportDriverMetadataForAllDevices();
+            ClearDirty();
+        }
+
+        /// <summary>Extracts a .lab where it is not yet, or is older than the .lab, and gives its config.xml there.</summary>
+        public static string ExtractLab(string labPath)
+        {
             var workDir = GetLabWorkDir(labPath);
             var labConfig = Path.Combine(workDir, LabConfigEntry);
             var needExtract = !Directory.Exists(workDir) || !File.Exists(labConfig) || File.GetLastWriteTimeUtc(labPath) > File.GetLastWriteTimeUtc(labConfig);
@@ -180,27 +201,18 @@ namespace DalvaNia.Core.Models.ConfigEditor
 
             if (!File.Exists(labConfig))
                 throw new InvalidDataException(".lab missing config.xml");
+            return labConfig;
+        }
 
-            var doc = new XmlDocument();
-            doc.XmlResolver = null;
-            doc.Load(labConfig);
-            LoadFromXmlDocument(doc);
-            FilePath = labPath;
-
-            var driversDir = Path.Combine(workDir, LabDriversDir);
-            foreach (var d in AllDevices)
-            {
-                if (!d.Fields.TryGetValue("PyDriver", out var pd) || string.IsNullOrWhiteSpace(pd)) continue;
-                var norm = pd.Replace('\\', '/');
-                if (!norm.StartsWith("drivers/", StringComparison.OrdinalIgnoreCase)) continue;
-                var fileName = Path.GetFileName(norm);
-                var localPath = Path.Combine(driversDir, fileName);
-                if (File.Exists(localPath))
-                    d.Fields["PyDriver"] = localPath;
-            }
-
-            ImportDriverMetadataForAllDevices();
-            ClearDirty();
+        /// <summary>Where a driver packed in a .lab ("drivers/…") is once extracted; null for another driver path.</summary>
+        public static string ExtractedDriverPath(string labPath, string pd)
+        {
+            var driversDir = Path.Combine(GetLabWorkDir(labPath), LabDriversDir);
+            var norm = pd.Replace('\\', '/');
+            if (!norm.StartsWith("drivers/", StringComparison.OrdinalIgnoreCase)) return null;
+            var fileName = Path.GetFileName(norm);
+            var localPath = Path.Combine(driversDir, fileName);
+            return File.Exists(localPath) ? localPath : null;
         }
 
         private static bool IsLabPath(string path)
