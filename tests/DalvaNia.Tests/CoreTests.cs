@@ -420,11 +420,21 @@ namespace DalvaNia.Tests
                     Workspace.WaitFor(() => vm.AreAllPortsOpen, "the port to open");
                     Assert.Contains(status, s => s.PortName == "A" && s.IsOpen);
 
-                    vm.SetExpression("MFC", "flow", "40");
+                    // The Monitor tab's device and port tabs, as the main window loads them: a Confirm sets the device, and a
+                    // read interval given while the port runs is its poll rate at once.
+                    vm.LoadTabViewModels();
+                    WriteControlViewModel flow = vm.DeviceTabs.Single().WriteControls.Single(c => c.ControlName == "flow");
+                    flow.Expression = "40";
+                    flow.ConfirmCommand.Execute(null);
                     Workspace.WaitFor(() => board.Received.Contains("pwm 9 width 20000"), "the write of 40",
                         () => ": " + string.Join(" | ", board.Received));
                     Workspace.WaitFor(() => (vm.GetControlAllValues("MFC", "flow")?.Length ?? 0) > 0, "a reading of flow");
                     Assert.NotNull(AppServices.PortManager.GetLastValue("MFC", "flow"));
+                    vm.PortTabs.Single().ReadInterval = 5000;
+                    Assert.Equal(5000, PortWrapper.Port.PortList["A"].Intervals[2]);
+                    int readings = vm.GetControlAllValues("MFC", "flow").Length;
+                    Thread.Sleep(1500);
+                    Assert.True(vm.GetControlAllValues("MFC", "flow").Length - readings <= 1);
 
                     await vm.ClosePortsAsync();
                     Assert.False(vm.PortsOpen);

@@ -149,6 +149,7 @@ namespace DalvaNia.Bootstrap.Adapters
         {
             if (!PortWrapper.Port.PortList.TryGetValue(portName, out var port)) return;
             port.Intervals[isRead ? 2 : 3] = intervalMs;
+            port.poll_change();
         }
 
         public IReadOnlyList<string> GetGroupControls(string group)
