@@ -19,7 +19,7 @@ namespace M_Cloud
 
     /// <summary>
     /// Calls to the cloud server. A cloud's address is the setting named by the cloud's name, and this
-    /// client's cloud is the one the setting CurrentCloud names (as the update check reads it), e.g.
+    /// client's cloud is the one stored in the registry, or else the one the setting CurrentCloud names, e.g.
     /// CurrentCloud=MyCloud, MyCloud=http://127.0.0.1:8080. The group, licence, trial, workspace-registration
     /// and subscription calls are posted to CLOUD/api/NAME; their answers are the server's text ("true",
     /// "Added", "TrialWorkspaceLimit", ...), or an error text starting with "Error" when there is none. An
@@ -38,9 +38,14 @@ namespace M_Cloud
         /// <summary>The Cloud of this client (the WPF front end's Stop sends to it).</summary>
         public static LabClient ActiveClient { get; internal set; }
 
+        /// <summary>The cloud the WPF front end stored (registry value Cloud beside GroupKey), else the one CurrentCloud names.</summary>
         public static string CloudName
         {
-            get { return ConfigInfo.GetConfigValue("CurrentCloud"); }
+            get
+            {
+                string stored = RegistryForm.GetValue(RegistryPath, "Cloud")?.Trim();
+                return string.IsNullOrEmpty(stored) ? ConfigInfo.GetConfigValue("CurrentCloud") : stored;
+            }
         }
 
         public static string CloudUrl

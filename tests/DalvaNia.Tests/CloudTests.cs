@@ -304,6 +304,23 @@ namespace DalvaNia.Tests
             Assert.Equal("127.0.0.1:23 UART 2", second["IP"].InnerText + ":" + second["Port"].InnerText + " UART " + second["GatewayPort"].InnerText);
         }
 
+        /// <summary>The cloud that the WPF front end's first run stores in the registry is the one the client links to.</summary>
+        [Fact]
+        public void StoredCloudIsTheCloudOfTheLink()
+        {
+            ConfigInfo.SetConfigValue("CurrentCloud", "NoCloud");
+            ConfigInfo.SetConfigValue("StoredCloud", "http://127.0.0.1:" + cloudPort + "/");
+            RegistryForm.SetValue(@"SOFTWARE\PelsaTor\CloudCore", "Cloud", "StoredCloud");
+            try
+            {
+                Close(Linked());
+            }
+            finally
+            {
+                RegistryForm.DeleteSubKey(@"SOFTWARE\PelsaTor\CloudCore", "Cloud");
+            }
+        }
+
         /// <summary>
         /// The stand-in refuses the group, trial, workspace-registration and AI calls: each reports the refusal as its
         /// caller reads it, no trial event fires, and the client stays unlicensed.
