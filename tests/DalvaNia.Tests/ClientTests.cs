@@ -116,9 +116,13 @@ namespace DalvaNia.Tests
                 Until(() => client.IsDisposed, "the window to close");
             }
             // Closing clicks Stop, which closes the ports on a task of its own a second later: let
-            // it finish before the next workspace loads.
+            // it finish before the next workspace loads. That task may wait for the closed window's
+            // thread for ever, and the ports' timers would poll on and starve the thread pool.
             var watch = Stopwatch.StartNew();
             Until(() => watch.ElapsedMilliseconds > 1500, "Stop");
+            foreach (Port port in Port.PortList.Values)
+                port.poll_abort();
+            Port.close();
             Port.Dispose();
         }
     }
