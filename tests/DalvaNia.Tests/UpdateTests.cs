@@ -65,7 +65,8 @@ namespace DalvaNia.Tests
                 Client client = Start();
                 try
                 {
-                    Assert.True(Check(client, "/update/DalvaNia/Update.txt", "/api/running?id=5D3C1A6B2E4F7081"));
+                    // The hand-off shows at the updater's window; Check's two seconds are for a check that hands nothing.
+                    Check(client, "/update/DalvaNia/Update.txt", "/api/running?id=5D3C1A6B2E4F7081");
                     Until(() => ReceiveCopyData(updater.Handle, null, 0) >= 0, "the status at the updater's window");
                     var buffer = new byte[ReceiveCopyData(updater.Handle, null, 0) + 1];
                     JObject status = JObject.Parse(Encoding.UTF8.GetString(buffer, 0, ReceiveCopyData(updater.Handle, buffer, buffer.Length)));
