@@ -19,7 +19,10 @@ namespace Infos
         public static XmlDocument InfoXml = new XmlDocument();
         public static string InfoFilePath { get; private set; } = "";
         /// <summary>The file InfoXml is read from and saved to: the workspace file, or the config.xml of a .lab where ConfigDocument extracts it.</summary>
-        private static string InfoXmlPath = "";
+        public static string InfoXmlPath
+        {
+            get { return InfoFilePath.EndsWith(".lab", StringComparison.OrdinalIgnoreCase) ? ConfigDocument.ExtractLab(InfoFilePath) : InfoFilePath; }
+        }
 
         public static event InfoFilePathChangedHandle InfoFilePathChanged;
 
@@ -134,10 +137,10 @@ namespace Infos
         {
             try
             {
-                InfoXmlPath = InfoFilePath.EndsWith(".lab", StringComparison.OrdinalIgnoreCase) ? ConfigDocument.ExtractLab(InfoFilePath) : InfoFilePath;
-                InfoXml.Load(InfoXmlPath);
+                string xmlPath = InfoXmlPath;
+                InfoXml.Load(xmlPath);
                 // A driver packed in a .lab runs from where the .lab is extracted.
-                if (InfoXmlPath != InfoFilePath)
+                if (xmlPath != InfoFilePath)
                     foreach (XmlNode script in InfoXml.SelectNodes(root + "DeviceInfo/*/" + KWs["script"] + "|" + root + "DeviceInfo/*/" + KWs["pydriver"]))
                         script.InnerText = ConfigDocument.ExtractedDriverPath(InfoFilePath, script.InnerText) ?? script.InnerText;
             }

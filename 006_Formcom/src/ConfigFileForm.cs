@@ -354,7 +354,7 @@ namespace Form_com
                         }
                         // Writes the whole document, including any other unsaved edits, straight
                         // to the current file, and leaves IsSaved as it was.
-                        Info.InfoXml.Save(Info.InfoFilePath);
+                        Info.InfoXml.Save(Info.InfoXmlPath);
                     }
                 }
             }
@@ -830,7 +830,7 @@ namespace Form_com
             {
 
                 Info.SetInfoFileName(Info.InfoFilePath);
-                Info.InfoXml.Save(Info.InfoFilePath);
+                Info.InfoXml.Save(Info.InfoXmlPath);
                 // Scripts are synced only after the XML file is written, and IsSaved is set only
                 // when both steps finish without throwing.
                 Save_Device();

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using System.Xml;
+using DalvaNia.Core.Models.ConfigEditor;
 using Form_com;
 using Infos;
 using Instruments;
@@ -300,6 +301,30 @@ namespace DalvaNia.Tests
                 Assert.Equal(saved, Info.InfoFilePath);
                 Assert.Equal("Meter", new XmlDocument { InnerXml = File.ReadAllText(saved) }.SelectSingleNode("SysInfo/DeviceInfo/Probe/Port").InnerText);
                 Assert.Equal("'''\r\n<device>\r\n<Class></Class><Group>g</Group><v type=\"control\"><Method>R</Method></v>\r\n</device>\r\n'''\r\nclass probe:\r\n    pass\r\n", File.ReadAllText(script));
+            }
+            finally
+            {
+                form.Dispose();
+            }
+        }
+
+        [Fact]
+        public void SaveOfALabWorkspaceKeepsTheLabAndTheEdit()
+        {
+            string lab = Path.ChangeExtension(NewWorkspace(), ".lab");
+            var document = new ConfigDocument();
+            document.Load(NewWorkspace());
+            document.SaveAs(lab);
+            ConfigFileForm form = Editor(lab);
+            try
+            {
+                Select(form, "DeviceInfo", "DMM");
+                Choose(form, "Port", "Board");
+                form.saveButton.PerformClick();
+                Info.Load(lab);
+                Assert.Equal("Board", Value("DeviceInfo/DMM/Port"));
+                using (var zip = new System.IO.Compression.ZipArchive(File.OpenRead(lab)))
+                    Assert.NotNull(zip.GetEntry("config.xml"));
             }
             finally
             {
