@@ -311,9 +311,9 @@ namespace DalvaNia.Tests
         [Fact]
         public void SaveOfALabWorkspaceKeepsTheLabAndTheEdit()
         {
-            string lab = Path.ChangeExtension(NewWorkspace(), ".lab");
+            string path = NewWorkspace(), lab = Path.ChangeExtension(path, ".lab");
             var document = new ConfigDocument();
-            document.Load(NewWorkspace());
+            document.Load(path);
             document.SaveAs(lab);
             ConfigFileForm form = Editor(lab);
             try
