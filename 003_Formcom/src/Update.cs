@@ -1,6 +1,7 @@
 using Newtonsoft.Json.Linq;
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Text;
@@ -72,7 +73,8 @@ namespace Form_com
         {
             Ping pingSender = new Ping();
             IPStatus status = IPStatus.Unknown;
-            while (status != IPStatus.Success)
+            int tries = 0;
+            while (status != IPStatus.Success && tries++ < 5)
             {
                 try
                 {
@@ -200,11 +202,12 @@ namespace Form_com
             {
                 if (Handle == IntPtr.Zero)
                 {
-                    wClient.DownloadFile(UpdateUrl.Substring(0, UpdateUrl.IndexOf("pdate/")+6) + "Update.exe", "Update.exe");
+                    string updater = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Update.exe");
+                    wClient.DownloadFile(UpdateUrl.Substring(0, UpdateUrl.IndexOf("pdate/")+6) + "Update.exe", updater);
                     Thread.Sleep(1000);
                     var args = updateArgs.ToString();
                     args = args.Replace("\"", "\\\"");
-                    Process.Start("Update.exe", args);
+                    Process.Start(updater, args);
                     Thread.Sleep(3000);
                     Handle = InterComm.FindWindow(null, AppName + " Update");
                 }
@@ -224,7 +227,7 @@ namespace Form_com
             catch (Exception ex)
             {
                 WaitUpdate_flag = false;
-                CheckUpdate.Enabled = true;
+                MainForm.Invoke(new Action(() => CheckUpdate.Enabled = true));
                 if (ShowMsg != null)
                     ShowMsg($"Can not open Update.exe\r\n{ex.ToString()}");
             }
