@@ -376,7 +376,7 @@ namespace Infos
                 string group = "";
                 foreach (XmlNode tempxn1 in tempxn.ChildNodes)
                 {
-                    string type = ((XmlElement)tempxn1).GetAttribute("type");
+                    string type = (tempxn1 as XmlElement)?.GetAttribute("type");
                     if (tempxn1.Name == KWs["group"])
                     {
                         group = tempxn1.InnerText;

@@ -186,9 +186,9 @@ namespace Form_com
                     foreach (XmlNode subNode in node.ChildNodes)
                     {
                         // Only elements with type=control appear in the tree; other children are
-                        // plain settings shown in the grid. The ?. makes an element with no type
-                        // attribute count as a setting rather than throwing.
-                        if (subNode.Attributes["type"]?.Value == "control")
+                        // plain settings shown in the grid. The ?. make a comment, or an element
+                        // with no type attribute, count as no control rather than throwing.
+                        if (subNode.Attributes?["type"]?.Value == "control")
                         {
                             string key2 = Hierarchy.h1(key1, subNode.Name);
                             // The parent node is looked up under the DeviceInfo root by key1,
@@ -218,9 +218,10 @@ namespace Form_com
                 if (MessageBox.Show("Do you want to save the configuration?", "Notice", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
                 {
                     // PerformClick runs SaveButton_Click, which switches to Save As when the file
-                    // does not exist yet. If that dialog is cancelled, the form still hides and
-                    // the edits stay in memory.
-                    saveButton.PerformClick();
+                    // does not exist yet, or Save As itself for a new workspace, whose Save is
+                    // disabled. If that dialog is cancelled, the form still hides and the edits
+                    // stay in memory.
+                    (saveButton.Enabled ? saveButton : saveasButton).PerformClick();
                 }
                 else
                 {
@@ -303,9 +304,9 @@ namespace Form_com
                     propertiesView.CellValueChanged -= PropertiesView_CellValueChanged;
                     foreach (XmlNode childNode in Info.InfoXml.SelectSingleNode(Info.root + xPath.Text).ChildNodes)
                     {
-                        // The element named by the _workspace keyword and all control children are
-                        // left out; controls appear as tree nodes instead.
-                        if (childNode.Name != Info.KWs["_workspace"] && childNode.Attributes["type"]?.Value != "control")
+                        // Comments, the element named by the _workspace keyword and all control
+                        // children are left out; controls appear as tree nodes instead.
+                        if (childNode is XmlElement && childNode.Name != Info.KWs["_workspace"] && childNode.Attributes["type"]?.Value != "control")
                         {
                             // The match ignores case because the name is lowered before the KWs
                             // lookup. For example, an element named ENABLE is looked up as enable.
@@ -1215,10 +1216,8 @@ namespace Form_com
                 case "script":
                 case "pydriver":
                     dp0 = propertiesView.CurrentCell.Value.ToString();
-                    // dp1 is the value cell of the row just above, used as the driver kind.
-                    // Adddevice_Click creates the driver row directly before the script row, which
-                    // is what makes this lookup work.
-                    string dp1 = propertiesView.Rows[propertiesView.CurrentCell.RowIndex - 1].Cells[1].Value.ToString();
+                    // dp1 is the device's driver setting, used as the driver kind.
+                    string dp1 = Info.InfoXml.SelectSingleNode(Info.root + xPath.Text + "/" + Info.KWs["driver"]).InnerText;
                     switch (((ComboBox)sender).SelectedItem?.ToString() ?? null)
                     {
                         case "Select":
@@ -1258,13 +1257,14 @@ namespace Form_com
                             }
                             // If the dialog was cancelled, dp0 still holds the cell's current
                             // value, so that file's block is loaded again. A name that is not an
-                            // existing path is tried under driverpath.
+                            // existing path is tried under driverpath; a file found in neither
+                            // place loads nothing.
                             string tmp = dp0;
-                            if (!File.Exists(dp0))
+                            if (!File.Exists(dp0) && Info.InfoList.ContainsKey("driverpath"))
                             {
                                 tmp = Info.InfoList["driverpath"] + "\\" + dp0;
                             }
-                            string script = File.ReadAllText(tmp);
+                            string script = File.Exists(tmp) ? File.ReadAllText(tmp) : "";
                             int s = script.IndexOf("<device>");
                             int end = script.IndexOf("</device>");
                             // The substring ends at end - s + 9 to include the 9-character
@@ -1283,7 +1283,7 @@ namespace Form_com
                             // the same name below.
                             dp0 = propertiesView.CurrentCell.Value.ToString();
                             tmp = dp0;
-                            if (!File.Exists(dp0))
+                            if (!File.Exists(dp0) && Info.InfoList.ContainsKey("driverpath"))
                             {
                                 tmp = Info.InfoList["driverpath"] + "\\" + dp0;
                             }
@@ -1923,13 +1923,13 @@ namespace Form_com
             }
             string[] xys = Hierarchy.d1(treeView1.SelectedNode.Name);
             string name_tmp = e.Label;
-            // A clash is checked only among DeviceInfo's children, using the first key part of the
-            // selected node. A clash gets a number from 2 upward; for example, Meter becomes
-            // Meter2, or Meter3 when Meter2 also exists.
-            if (treeView1.Nodes["DeviceInfo"].Nodes.ContainsKey(Hierarchy.h1(xys[0], e.Label)))
+            // A clash is checked among the node's siblings: ports, devices or the controls of its
+            // device. A clash gets a number from 2 upward; for example, Meter becomes Meter2, or
+            // Meter3 when Meter2 also exists.
+            if (e.Node.Parent.Nodes.ContainsKey(Hierarchy.h1(e.Node.Parent.Name, e.Label)))
             {
                 int n = 2;
-                while (treeView1.Nodes["DeviceInfo"].Nodes.ContainsKey(Hierarchy.h1(xys[0], e.Label + n.ToString())))
+                while (e.Node.Parent.Nodes.ContainsKey(Hierarchy.h1(e.Node.Parent.Name, e.Label + n.ToString())))
                 {
                     n++;
                 }
@@ -1952,13 +1952,12 @@ namespace Form_com
             xNode1.InnerXml = xNode.InnerXml;
             xNode.ParentNode.ReplaceChild(xNode1, xNode);
 
-            // e.Node.Text still holds the old name here because the edit has not been accepted.
-            // Replacing it in the keys changes the node and its direct children, which covers a
-            // device's controls.
-            e.Node.Name = e.Node.Name.Replace(e.Node.Text, name_tmp);
+            // The keys of the node and its direct children, which covers a device's controls, are
+            // built again under the new name.
+            e.Node.Name = Hierarchy.h1(e.Node.Parent.Name, name_tmp);
             foreach (TreeNode n in e.Node.Nodes)
             {
-                n.Name = n.Name.Replace(e.Node.Text, name_tmp);
+                n.Name = Hierarchy.h1(e.Node.Name, n.Text);
             }
             // Cancelling stops the tree from applying e.Label, so the name set just below, which
             // may carry a number, is what appears.

@@ -132,6 +132,8 @@ namespace DalvaNia.Tests
         [Fact]
         public void StartLoadsTheWorkspaceIntoTabs()
         {
+            // A comment inside a device entry is no setting or control of it.
+            File.WriteAllText(workspace, File.ReadAllText(workspace).Replace("<Group>volts</Group>", "<Group>volts</Group><!-- the 10 V range -->"));
             Client client = Start();
             try
             {

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using System.Xml;
+using BasicTool;
 using DalvaNia.Core.Models.ConfigEditor;
 using Form_com;
 using Infos;
@@ -156,6 +157,14 @@ namespace DalvaNia.Tests
                 }
                 Assert.Equal("NewControl0", Select(form, "DeviceInfo", "MFC", "NewControl0").Text);
                 Assert.Equal("control", Info.InfoXml.SelectSingleNode(Info.root + "DeviceInfo/MFC/NewControl0").Attributes["type"].Value);
+
+                // A sibling's name gets a number, and a name found in the device's keeps the device's key.
+                Rename(form, "onoff");
+                Assert.Equal("onoff2", Field<TreeView>(form, "treeView1").SelectedNode.Text);
+                Rename(form, "C");
+                Rename(form, "rate");
+                Assert.NotNull(Select(form, "DeviceInfo", "MFC", "rate"));
+                Assert.Equal(new[] { "flow", "onoff", "rate" }, Info.InfoXml.SelectNodes(Info.root + "DeviceInfo/MFC/*[@type='control']").Cast<XmlNode>().Select(n => n.Name));
             }
             finally
             {
@@ -243,7 +252,10 @@ namespace DalvaNia.Tests
         [Fact]
         public void ScriptSelectNewAndEdit()
         {
-            ConfigFileForm form = Editor(NewWorkspace());
+            // No DriverPath, a device whose script is found nowhere, and a comment inside a device entry.
+            string path = NewWorkspace("<Probe><Enable>True</Enable><Port>Meter</Port><Type>IOGeneral</Type><Driver>PyDriver</Driver><Script>probe.py</Script><Class></Class></Probe>");
+            File.WriteAllText(path, File.ReadAllText(path).Replace("<DriverPath>drivers</DriverPath>", "").Replace("<Group>volts</Group>", "<Group>volts</Group><!-- the 10 V range -->"));
+            ConfigFileForm form = Editor(path);
             string chosen = Path.Combine(Sandbox.Root, Guid.NewGuid().ToString("N") + ".py");
             File.WriteAllText(chosen, "'''\r\n<device>\r\n<Class>gas</Class><rate type=\"control\"><Method>R</Method></rate>\r\n</device>\r\n'''\r\n");
             string py = Path.Combine(Sandbox.Root, Guid.NewGuid().ToString("N") + ".py");
@@ -252,9 +264,16 @@ namespace DalvaNia.Tests
             {
                 using (var dialogs = new Dialogs(form))
                 {
+                    Assert.Equal(new[] { "value" }, Select(form, "DeviceInfo", "DMM").Nodes.Cast<TreeNode>().Select(n => n.Text));
+                    // Edit opens a script found nowhere under the name it is given.
+                    Select(form, "DeviceInfo", "Probe");
+                    Choose(form, "Script", "Edit");
                     Select(form, "DeviceInfo");
                     Call(form, "Adddevice_Click");
                     Field<TreeView>(form, "treeView1").SelectedNode.EndEdit(true);
+                    // A cancelled Select keeps the script.
+                    Choose(form, "Script", "Select");
+                    Assert.Equal("Input driver script file name", Value("DeviceInfo/NewDevice0/Script"));
                     // Select takes the script's name and its settings.
                     dialogs.Paths.Enqueue(chosen);
                     Choose(form, "Script", "Select");
@@ -273,8 +292,8 @@ namespace DalvaNia.Tests
                     Choose(form, "Script", "New");
                     Assert.Equal(File.ReadAllText(Path.Combine(Sandbox.Output, "csharpdrivers", "template.cs")), File.ReadAllText(cs));
                 }
-                Until(() => File.Exists(edited) && File.ReadAllLines(edited).Length == 3, "the editor");
-                Assert.Equal(new[] { py, py, cs }, File.ReadAllLines(edited));
+                Until(() => File.Exists(edited) && File.ReadAllLines(edited).Length == 4, "the editor");
+                Assert.Equal(new[] { "probe.py", py, py, cs }, File.ReadAllLines(edited));
             }
             finally
             {
@@ -350,6 +369,20 @@ namespace DalvaNia.Tests
                 }
                 Assert.False(form.Visible || form.IsDisposed);
                 Assert.Contains("<NewKey0>NewValue</NewKey0>", File.ReadAllText(path));
+
+                // A new workspace has no file yet: Yes saves it as a new file. Its notebook prompt's sign-in fails here.
+                ConfigInfo.SetConfigValue("SignInAuthority", "http://127.0.0.1:" + Workspace.FreePort() + "/common");
+                string saved = Path.Combine(Sandbox.Root, Guid.NewGuid().ToString("N") + ".xml");
+                form.Show();
+                using (var dialogs = new Dialogs(form))
+                {
+                    Call(form, "NewButton_Click");
+                    Until(() => dialogs.Seen.Count == 1, "the failed sign-in");
+                    dialogs.Paths.Enqueue(saved);
+                    form.Close();
+                    Assert.Equal("Save ConfigFile", dialogs.Seen.Last());
+                }
+                Assert.Contains("<Workspace>NewWorkspace</Workspace>", File.ReadAllText(saved));
             }
             finally
             {
