@@ -808,14 +808,15 @@ namespace Form_com
             zedGraph1.MasterPane.PaneList.Clear();
             Chart?.ResetAll();
             // While minimized the poll timer is slowed to five minutes by MainForm1_SizeChanged,
-            // so three ticks 500 ms apart are forced here to rebuild the panes without waiting.
+            // so three ticks 500 ms apart are forced here, on the form's thread, to rebuild the
+            // panes without waiting.
             if(WindowState == FormWindowState.Minimized)
             {
                 _ = Task.Run(() =>
                   {
                       for(int i = 0; i < 3; i++)
                       {
-                          Poll_Tick(poll, new EventArgs());
+                          this.Invoke(new Action(() => Poll_Tick(poll, new EventArgs())));
                           Thread.Sleep(500);
                       }
                   });
@@ -917,10 +918,13 @@ namespace Form_com
                         #region autoScale
                         // Autoscale is recomputed every tick only while the group's box is ticked;
                         // unticked, the last scale stays fixed.
-                        if (((CheckBox)chartSettingTabList[tag + "_xautoscale"]).Checked)
-                            zedGraph1.MasterPane[tag].XAxis.ResetAutoScale(zedGraph1.MasterPane[tag], zedGraph1.CreateGraphics());
-                        if (((CheckBox)chartSettingTabList[tag + "_yautoscale"]).Checked)
-                            zedGraph1.MasterPane[tag].YAxis.ResetAutoScale(zedGraph1.MasterPane[tag], zedGraph1.CreateGraphics());
+                        using (Graphics g = zedGraph1.CreateGraphics())
+                        {
+                            if (((CheckBox)chartSettingTabList[tag + "_xautoscale"]).Checked)
+                                zedGraph1.MasterPane[tag].XAxis.ResetAutoScale(zedGraph1.MasterPane[tag], g);
+                            if (((CheckBox)chartSettingTabList[tag + "_yautoscale"]).Checked)
+                                zedGraph1.MasterPane[tag].YAxis.ResetAutoScale(zedGraph1.MasterPane[tag], g);
+                        }
                         #endregion
                     }
 
@@ -1131,7 +1135,7 @@ namespace Form_com
 
                     // Row 0 is the tab-separated header. Each column is one read or time result,
                     // named device_result, and written only for a device under its first port.
-                    string[] lines = new string[maxlength];
+                    string[] lines = new string[maxlength + 1];
                     foreach (var port_k_v in Port.PortList)
                     {
                         foreach (var device_k_v in port_k_v.Value.DeviceList)
@@ -1143,12 +1147,12 @@ namespace Form_com
                                     if (device_k_v.Value.IsReadControl(result_k_v.Key) || device_k_v.Value.IsTime(result_k_v.Key))
                                     {
                                         lines[0] += device_k_v.Key + "_" + result_k_v.Key + "\t";
-                                        // Row i holds real[i-1] while i is below the result's
+                                        // Row i holds real[i-1] while i is at most the result's
                                         // Count; later rows get "Null", so columns of different
                                         // lengths stay aligned.
-                                        for (int i = 1; i < maxlength; i++)
+                                        for (int i = 1; i <= maxlength; i++)
                                         {
-                                            if (i < result_k_v.Value.Count)
+                                            if (i <= result_k_v.Value.Count)
                                                 lines[i] += result_k_v.Value.real[i - 1] + "\t";
                                             else
                                                 lines[i] += "Null" + "\t";
@@ -1190,7 +1194,7 @@ namespace Form_com
                 // The whole chart is encoded as PNG into memory and returned as bytes.
                 System.IO.MemoryStream ms = new System.IO.MemoryStream();
                 zedGraph1.GetImage().Save(ms, System.Drawing.Imaging.ImageFormat.Png);
-                var data = ms.GetBuffer();
+                var data = ms.ToArray();
                 ms.Close();
                 return data;
             }                

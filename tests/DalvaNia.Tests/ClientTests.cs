@@ -277,6 +277,17 @@ namespace DalvaNia.Tests
             }
         }
 
+        private static void Save(Client client, string saved)
+        {
+            using (var dialogs = new Dialogs(client))
+            {
+                dialogs.Paths.Enqueue(saved);
+                // The chart image follows under the name given without a type: the dialog adds the type it offers first.
+                dialogs.Paths.Enqueue(Path.ChangeExtension(saved, null));
+                typeof(Form_com.MainForm1).GetMethod("SaveData_Click", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(client, new object[] { client, EventArgs.Empty });
+            }
+        }
+
         [Fact]
         public void SaveDataWritesTheResults()
         {
@@ -284,18 +295,17 @@ namespace DalvaNia.Tests
             string saved = Path.Combine(Sandbox.Root, Guid.NewGuid().ToString("N") + ".txt");
             try
             {
+                // With no readings yet, the file holds the header alone.
+                string empty = Path.Combine(Sandbox.Root, Guid.NewGuid().ToString("N") + ".txt");
+                Save(client, empty);
+                Assert.Equal(new[] { "MFC_flow\tMFC_Time\tDMM_value\tDMM_Time\t" }, File.ReadAllLines(empty));
+
                 client.RunButton.PerformClick();
                 Until(() => Port.PortList["Board"].DeviceList["MFC"].ResultList["flow"].Count > 3, "some readings");
                 client.StopButton.PerformClick();
                 Until(() => client.RunButton.Enabled, "the ports to close");
 
-                using (var dialogs = new Dialogs(client))
-                {
-                    dialogs.Paths.Enqueue(saved);
-                    // The chart image follows under the name given without a type: the dialog adds the type it offers first.
-                    dialogs.Paths.Enqueue(Path.ChangeExtension(saved, null));
-                    typeof(Form_com.MainForm1).GetMethod("SaveData_Click", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(client, new object[] { client, EventArgs.Empty });
-                }
+                Save(client, saved);
                 string[] lines = File.ReadAllLines(saved);
                 // A column a device under its first port, read or time results only; no readings give Null.
                 Assert.Equal("MFC_flow\tMFC_Time\tDMM_value\tDMM_Time\t", lines[0]);
@@ -303,6 +313,10 @@ namespace DalvaNia.Tests
                 string[] row = lines[1].Split('\t');
                 Assert.True(double.TryParse(row[0], out _) && double.TryParse(row[1], out _));
                 Assert.Equal(new[] { "Null", "Null", "" }, row.Skip(2));
+                // A row for every reading, the last one included.
+                List<double> flow = Port.PortList["Board"].DeviceList["MFC"].ResultList["flow"].real;
+                Assert.Equal(flow.Count + 1, lines.Length);
+                Assert.Equal(flow.Last().ToString(), lines.Last().Split('\t')[0]);
                 using (var image = System.Drawing.Image.FromFile(Path.ChangeExtension(saved, "png")))
                     Assert.True(image.Width > 0);
             }
