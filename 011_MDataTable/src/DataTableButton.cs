@@ -295,6 +295,7 @@ namespace M_DataTable
                                 }
                                 catch (Exception ex)
                                 {
+                                    webstr += "\",";
                                     ShowMsg?.Invoke("DataTable_LastValue(): "+ex.ToString());
                                 }
                             }
@@ -677,6 +678,7 @@ namespace M_DataTable
                                     else
                                     {
                                         LoopIndex.RemoveAt(LoopIndex.Count - 1);
+                                        LoopLabel[step] = 0;
                                     }
                                     break;
                                 case "goto":
@@ -766,7 +768,7 @@ namespace M_DataTable
                                         }
                                     }
 
-                                    string[] filetxt = new string[m];
+                                    string[] filetxt = new string[m + 1];
                                     foreach (KeyValuePair<string, Port> pt in Port.PortList)
                                     {
                                         foreach (KeyValuePair<string, Device> dp in pt.Value.DeviceList)
@@ -776,9 +778,9 @@ namespace M_DataTable
                                                 if (dp.Value.IsReadControl(rp.Key) || dp.Value.IsTime(rp.Key))
                                                 {
                                                     filetxt[0] += dp.Key + "_" + rp.Key + "\t";
-                                                    for (int d1 = 1; d1 < m; d1++)
+                                                    for (int d1 = 1; d1 <= m; d1++)
                                                     {
-                                                        if (d1 < rp.Value.Count)
+                                                        if (d1 <= rp.Value.Count)
                                                         {
                                                             filetxt[d1] += rp.Value.real[d1 - 1].ToString() + "\t";
                                                         }

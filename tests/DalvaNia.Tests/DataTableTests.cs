@@ -169,6 +169,39 @@ namespace DalvaNia.Tests
         }
 
         [Fact]
+        public void InnerLoopRunsOnEveryPassOfTheOuterLoop()
+        {
+            Steps = (client, table) =>
+            {
+                // Row 2 loops back to row 1 once, inside row 3's loop back to row 1: row 1 runs four times, its
+                // last pass with both indexes at 1 (I the inner loop's, J the outer one's).
+                table.TextHandler("CVDRun", Recipe(Row(0, 3, "J*10+I+1"), Row(0, 3, "[loop(1|2)]99"), Row(0, 3, "[loop(1|2)]98")));
+                Until(() => !client.IsRunning && Written(98), "the end of the recipe");
+                Assert.True(Written(1) && Written(2) && Written(12), string.Join(",", board.Received.Where(c => c.StartsWith("pwm 9 width"))));
+            };
+            Run();
+        }
+
+        [Fact]
+        public void SaveStepWritesEveryReading()
+        {
+            string saved = System.IO.Path.Combine(Sandbox.Root, System.Guid.NewGuid().ToString("N"));
+            Steps = (client, table) =>
+            {
+                // Row 2 saves the readings of row 1, which end before it.
+                table.TextHandler("CVDRun", Recipe(Row(0, 6, "20"), Row(0, 3, "[save(" + saved + ")]10")));
+                List<double> flow = Port.PortList["Board"].DeviceList["MFC"].ResultList["flow"].real;
+                Until(() => flow.Count > 2, "some readings");
+                Port.PortList["Board"].poll_abort();
+                Until(() => System.IO.File.Exists(saved + ".txt"), "the saved readings");
+                string[] lines = System.IO.File.ReadAllLines(saved + ".txt");
+                Assert.Equal(flow.Count + 1, lines.Length);
+                Assert.Equal(flow.Last().ToString(), lines.Last().Split('\t')[0]);
+            };
+            Run();
+        }
+
+        [Fact]
         public void WaitHoldsUntilTheReadingAndIfBranches()
         {
             Steps = (client, table) =>
