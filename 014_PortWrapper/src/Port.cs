@@ -30,6 +30,7 @@ namespace PortWrapper {
         }
         private bool PollSet_Occupied;
         private bool PollGet_Occupied;
+        private readonly object pollLock = new object();
 
         public static long Start_time { get; private set; }
 
@@ -200,7 +201,7 @@ namespace PortWrapper {
                 try {
                     port.Close();
                 } catch (Exception ex) {
-                    port.ShowMsg("Port.close: "+ ex.Message);
+                    port.ShowMsg?.Invoke("Port.close: "+ ex.Message);
                 }
             }
 
@@ -252,7 +253,7 @@ namespace PortWrapper {
                         Thread.Sleep(Intervals[1]);
                         try { device.Value.end(); }
                         catch (Exception ex) {
-                            ShowMsg(device.Key + " end() " + ex.Message);
+                            ShowMsg?.Invoke(device.Key + " end() " + ex.Message);
                         }
                     }
                 }
@@ -319,8 +320,10 @@ namespace PortWrapper {
             PollGet_Occupied = false;
         }
         private void PollSetCallback(object state) {
-            if (PollSet_Occupied) return;
-            PollSet_Occupied = true;
+            lock (pollLock) {
+                if (PollSet_Occupied) return;
+                PollSet_Occupied = true;
+            }
             long time = DateTime.Now.ToFileTimeUtc() / 10000;
             foreach (Device device in DeviceList.Values) {
                 if (device.IsEnable) {
@@ -336,8 +339,10 @@ namespace PortWrapper {
         }
 
         private void PollGetCallback(object state) {
-            if (PollGet_Occupied) return;
-            PollGet_Occupied = true;
+            lock (pollLock) {
+                if (PollGet_Occupied) return;
+                PollGet_Occupied = true;
+            }
             long time = DateTime.Now.ToFileTimeUtc() / 10000;
             foreach (Device device in DeviceList.Values) {
                 if (device.IsEnable) {
