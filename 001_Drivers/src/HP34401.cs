@@ -35,10 +35,10 @@ namespace Drivers
         public override void receiver(object rawdata)
         {
             string s = System.Text.Encoding.ASCII.GetString((byte[])rawdata);
+            if (!double.TryParse(s, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double d))
+                return;
             pv_arr[0, 0] = ((int)pv_arr[0, 0] % len) + 1;
             pv_arr[0, len + 1] -= pv_arr[0, (int)pv_arr[0, 0]];
-            double d;
-            double.TryParse(s, out d);
             if (d > 1.0E+20)
             {
                 d = 1.0E+20;

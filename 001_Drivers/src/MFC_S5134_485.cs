@@ -41,7 +41,7 @@ namespace Drivers
             voltageRangeW = double.Parse(ParamList[control + "_voltagerangew"]);
             if (ParamList.ContainsKey(control + "_zeror"))
             {
-                zeroR = int.Parse(ParamList[control + "_zeror"]);
+                zeroR = double.Parse(ParamList[control + "_zeror"]);
             }
             else
             {

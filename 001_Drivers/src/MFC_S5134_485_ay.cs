@@ -44,7 +44,7 @@ namespace Drivers
             modbus = new ModBus_485(ModAddr,SendData);
             if (ParamList.ContainsKey(control + "_zeror"))
             {
-                zeroR = int.Parse(ParamList[control + "_zeror"]);
+                zeroR = double.Parse(ParamList[control + "_zeror"]);
             }
             else
             {
@@ -120,7 +120,7 @@ namespace Drivers
                             pv_arr[0, 0] = ((int)pv_arr[0, 0] % len) + 1;
 
                             pv_arr[0, len + 1] -= pv_arr[0, (int)pv_arr[0, 0]];
-                            pv_arr[0, (int)pv_arr[0, 0]] = (((rt[2] * 256 + rt[3]) / 4095.0d) * voltageRangeR) * (max + zero) - zero;
+                            pv_arr[0, (int)pv_arr[0, 0]] = (((rt[2] * 256 + rt[3]) / 4095.0d) * voltageRangeR) * (max + zeroR) - zeroR;
 
                             pv_arr[0, len + 1] += pv_arr[0, (int)pv_arr[0, 0]];
 

@@ -16,9 +16,9 @@ namespace Drivers
         public override void initialize()
         {
 
-            SendData(Driver.strToHexByte((80 + Addr).ToString() + " " + (80 + Addr).ToString() + " 43 15 04 00 " + (47 + Addr).ToString() + " 15"));
+            SendData(Driver.strToHexByte((0x80 + Addr).ToString("X2") + " " + (0x80 + Addr).ToString("X2") + " 43 15 04 00 " + (0x47 + Addr).ToString("X2") + " 15"));
             Thread.Sleep(100);
-            SendData(Driver.strToHexByte((80 + Addr).ToString() + " " + (80 + Addr).ToString() + " 43 00 01 00 " + (44 + Addr).ToString() + " 00"));
+            SendData(Driver.strToHexByte((0x80 + Addr).ToString("X2") + " " + (0x80 + Addr).ToString("X2") + " 43 00 01 00 " + (0x44 + Addr).ToString("X2") + " 00"));
 
         }
 
@@ -29,7 +29,7 @@ namespace Drivers
         public override void getValue(string control)
         {
             if (control == "temp")
-                SendData(Driver.strToHexByte((80 + Addr).ToString() + " " + (80 + Addr).ToString() + " 52 00 00 00 " + (52 + Addr).ToString() + " 00"));
+                SendData(Driver.strToHexByte((0x80 + Addr).ToString("X2") + " " + (0x80 + Addr).ToString("X2") + " 52 00 00 00 " + (0x52 + Addr).ToString("X2") + " 00"));
         }
 
         public override void setValue(string control, object sv)
@@ -43,7 +43,7 @@ namespace Drivers
                 string p = (6656 + v + 67 + Addr).ToString("x8");
                 string p1 = p.Substring(4, 2);
                 string p2 = p.Substring(6, 2);
-                string Rg = (80 + Addr).ToString();
+                string Rg = (0x80 + Addr).ToString("X2");
                 SendData(Driver.strToHexByte(Rg + " " + Rg + " 43 1A " + v2 + " " + v1 + " " + p2 + " " + p1));
             }
         }

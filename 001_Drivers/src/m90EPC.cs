@@ -41,8 +41,8 @@ namespace Drivers
             catch (Exception e)
             {
                 ShowMsg(e.ToString());
-                // dmm stays null when the constructor itself threw, so only a port that was
-                // created is closed.
+                // dmm stays null when the constructor itself threw (it closes its own port then),
+                // so only a port that was created is closed.
                 if (dmm != null)
                 {
                     dmm.close();
@@ -265,8 +265,17 @@ namespace Drivers
                     ReadTimeout = 3000
                 };
                 _ser.Open();
-                // Consumes the rest of the current frame so the first Read starts on byte 1.
-                Synchronize();
+                // Consumes the rest of the current frame so the first Read starts on byte 1; a
+                // meter that sends nothing, or no frame, leaves the port closed again.
+                try
+                {
+                    Synchronize();
+                }
+                catch
+                {
+                    _ser.Close();
+                    throw;
+                }
             }
             public void close()
             {
@@ -639,7 +648,7 @@ namespace Drivers
                 {
                     // Leading and trailing spaces are accepted, but an "X" digit makes
                     // double.Parse throw, leaving NumericVal null.
-                    NumericVal = new double?(double.Parse(RawVal));
+                    NumericVal = new double?(double.Parse(RawVal, System.Globalization.CultureInfo.InvariantCulture));
                 }
                 catch
                 {

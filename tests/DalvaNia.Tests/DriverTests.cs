@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -83,6 +84,18 @@ namespace DalvaNia.Tests
                     socat.Kill();
                 }
             }
+        }
+
+        /// <summary>How many files this process holds open on the device that path names.</summary>
+        private static int OpenFiles(string path)
+        {
+            var ls = new ProcessStartInfo("sh", "-c \"ls -l /proc/" + Process.GetCurrentProcess().Id + "/fd | grep -c \\\"> $(readlink -f " + path + ")$\\\"\"")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true
+            };
+            using (Process process = Process.Start(ls))
+                return int.Parse(process.StandardOutput.ReadToEnd().Trim());
         }
 
         private static void Set(Device device, string control, string value)
@@ -186,11 +199,13 @@ namespace DalvaNia.Tests
         public void FlowControllerOverModbusRtuIsSetAndRead(string driver, bool valve)
         {
             var module = new AnalogModule { Station = 3 };
-            Run(Tcp(module), Device(driver, "<ModAddr>3</ModAddr>", "flow", "W/R", Flow), d =>
+            // The read-back has a zero offset of its own.
+            Run(Tcp(module), Device(driver, "<ModAddr>3</ModAddr>", "flow", "W/R", Flow + "<zeror>0.5</zeror>"), d =>
             {
                 Set(d, "flow", "50");
                 WaitFrame(module, Rtu("03 06 00 6E 13 88"));
-                WaitValue(d, "flow", 50.01, 0.001);
+                // 2048 of 4095 on 0..100.5, less 0.5.
+                WaitValue(d, "flow", 49.76, 0.001);
                 if (valve)
                     WaitFrame(module, Rtu("03 06 00 6F 00 00"));
             });
@@ -233,12 +248,12 @@ namespace DalvaNia.Tests
         [Fact]
         public void FurnaceIsSetAndRead()
         {
-            var furnace = new Furnace { Address = 1 };
-            Run(Tcp(furnace), Device("furnace_MTI", "", "temp", "W/R", "<addr>1</addr>"), d =>
+            var furnace = new Furnace { Address = 10 };
+            Run(Tcp(furnace), Device("furnace_MTI", "", "temp", "W/R", "<addr>10</addr>"), d =>
             {
                 Set(d, "temp", "350.5");
-                // 3505 tenths to parameter 0x1A, checksum 0x1A*256 + 67 + 3505 + 1 = 0x27F5.
-                WaitFrame(furnace, "81 81 43 1A B1 0D F5 27");
+                // 3505 tenths to parameter 0x1A at 0x80 + 10, checksum 0x1A*256 + 67 + 3505 + 10 = 0x27FE.
+                WaitFrame(furnace, "8A 8A 43 1A B1 0D FE 27");
                 WaitValue(d, "temp", 350.5, 0);
             });
         }
@@ -248,9 +263,20 @@ namespace DalvaNia.Tests
         {
             WithPty((client, instrument) =>
             {
-                Servers.Serial(new Dmm { Millivolts = 12.34 }, instrument);
                 var device = Device("m90EPC", "<SerialPort>" + client + "</SerialPort>", "value", "R", "");
-                Run(Board("VirtualPort", ""), device, d => WaitValue(d, "value", 0.01234, 1e-12));
+                // A meter that sends nothing: the driver gives up and leaves its port closed.
+                Run(Board("VirtualPort", ""), device, d => Assert.Equal(0, OpenFiles(client)));
+                Servers.Serial(new Dmm { Millivolts = 12.34 }, instrument);
+                // The reading is the same under a culture with a decimal comma.
+                CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
+                try
+                {
+                    Run(Board("VirtualPort", ""), device, d => WaitValue(d, "value", 0.01234, 1e-12));
+                }
+                finally
+                {
+                    CultureInfo.DefaultThreadCurrentCulture = null;
+                }
             });
         }
 
