@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Windows.Forms;
 
 namespace BasicTool
@@ -24,12 +25,12 @@ namespace BasicTool
             ep = ep.Replace("ARCCOS", "");
             ep = ep.Replace("ARCSIN", "");
             ep = ep.Replace("ARCTAN", "");
-            ep = ep.Replace("COS", "");
             ep = ep.Replace("COSH", "");
-            ep = ep.Replace("SIN", "");
+            ep = ep.Replace("COS", "");
             ep = ep.Replace("SINH", "");
-            ep = ep.Replace("TAN", "");
+            ep = ep.Replace("SIN", "");
             ep = ep.Replace("TANH", "");
+            ep = ep.Replace("TAN", "");
             ep = ep.Replace("ROUND", "");
             ep = ep.Replace("EXP", "");
             ep = ep.Replace("LOG", "");
@@ -66,7 +67,7 @@ namespace BasicTool
 
             double it = time / 1000;
             string te = ExpressionT;
-            te = te.Replace("T", it.ToString());
+            te = te.Replace("T", it.ToString(CultureInfo.InvariantCulture));
 
             int loopCount = 0;
             for (int i = LoopIndex.Count - 1; i >= 0; i--)
@@ -117,7 +118,7 @@ namespace BasicTool
                     // find the scope of brackets
                     int count = 0;
                     int last = substr.IndexOf("(", i);
-                    for (; last < substr.Length; last++)
+                    for (; last >= 0 && last < substr.Length; last++)
                     {
                         if (substr[last] == '(')
                             ++count;
@@ -126,8 +127,8 @@ namespace BasicTool
                         if (count == 0)
                             break;
                     }
-                    // parentheses check failed
-                    if (count != 0)
+                    // parentheses check failed, or no bracket at all
+                    if (count != 0 || last < 0)
                     {
                         this.IsError = true;
                         break;
@@ -139,77 +140,77 @@ namespace BasicTool
                         if (substr.IndexOf("ABS", i) == i)
                         {
                             substr = substr.Remove(i, last - i + 1);
-                            substr = substr.Insert(i, Math.Abs(a).ToString());
+                            substr = substr.Insert(i, Math.Abs(a).ToString(CultureInfo.InvariantCulture));
                         }
                         if (substr.IndexOf("ARCCOS", i) == i)
                         {
                             substr = substr.Remove(i, last - i + 1);
-                            substr = substr.Insert(i, Math.Acos(a).ToString());
+                            substr = substr.Insert(i, Math.Acos(a).ToString(CultureInfo.InvariantCulture));
                         }
                         if (substr.IndexOf("ARCSIN", i) == i)
                         {
                             substr = substr.Remove(i, last - i + 1);
-                            substr = substr.Insert(i, Math.Asin(a).ToString());
+                            substr = substr.Insert(i, Math.Asin(a).ToString(CultureInfo.InvariantCulture));
                         }
                         if (substr.IndexOf("ARCTAN", i) == i)
                         {
                             substr = substr.Remove(i, last - i + 1);
-                            substr = substr.Insert(i, Math.Atan(a).ToString());
-                        }
-                        if (substr.IndexOf("COS", i) == i)
-                        {
-                            substr = substr.Remove(i, last - i + 1);
-                            substr = substr.Insert(i, Math.Cos(a).ToString());
+                            substr = substr.Insert(i, Math.Atan(a).ToString(CultureInfo.InvariantCulture));
                         }
                         if (substr.IndexOf("COSH", i) == i)
                         {
                             substr = substr.Remove(i, last - i + 1);
-                            substr = substr.Insert(i, Math.Cosh(a).ToString());
+                            substr = substr.Insert(i, Math.Cosh(a).ToString(CultureInfo.InvariantCulture));
                         }
-                        if (substr.IndexOf("SIN", i) == i)
+                        if (substr.IndexOf("COS", i) == i)
                         {
                             substr = substr.Remove(i, last - i + 1);
-                            substr = substr.Insert(i, Math.Sin(a).ToString());
+                            substr = substr.Insert(i, Math.Cos(a).ToString(CultureInfo.InvariantCulture));
                         }
                         if (substr.IndexOf("SINH", i) == i)
                         {
                             substr = substr.Remove(i, last - i + 1);
-                            substr = substr.Insert(i, Math.Sinh(a).ToString());
+                            substr = substr.Insert(i, Math.Sinh(a).ToString(CultureInfo.InvariantCulture));
                         }
-                        if (substr.IndexOf("TAN", i) == i)
+                        if (substr.IndexOf("SIN", i) == i)
                         {
                             substr = substr.Remove(i, last - i + 1);
-                            substr = substr.Insert(i, Math.Tan(a).ToString());
+                            substr = substr.Insert(i, Math.Sin(a).ToString(CultureInfo.InvariantCulture));
                         }
                         if (substr.IndexOf("TANH", i) == i)
                         {
                             substr = substr.Remove(i, last - i + 1);
-                            substr = substr.Insert(i, Math.Tanh(a).ToString());
+                            substr = substr.Insert(i, Math.Tanh(a).ToString(CultureInfo.InvariantCulture));
+                        }
+                        if (substr.IndexOf("TAN", i) == i)
+                        {
+                            substr = substr.Remove(i, last - i + 1);
+                            substr = substr.Insert(i, Math.Tan(a).ToString(CultureInfo.InvariantCulture));
                         }
                         if (substr.IndexOf("ROUND", i) == i)
                         {
                             substr = substr.Remove(i, last - i + 1);
-                            substr = substr.Insert(i, Math.Round(a).ToString());
+                            substr = substr.Insert(i, Math.Round(a).ToString(CultureInfo.InvariantCulture));
                         }
                         if (substr.IndexOf("EXP", i) == i)
                         {
                             substr = substr.Remove(i, last - i + 1);
-                            substr = substr.Insert(i, Math.Exp(a).ToString());
+                            substr = substr.Insert(i, Math.Exp(a).ToString(CultureInfo.InvariantCulture));
                         }
                         if (substr.IndexOf("LOG", i) == i)
                         {
                             substr = substr.Remove(i, last - i + 1);
-                            substr = substr.Insert(i, Math.Log10(a).ToString());
+                            substr = substr.Insert(i, Math.Log10(a).ToString(CultureInfo.InvariantCulture));
                         }
                         if (substr.IndexOf("LN", i) == i)
                         {
                             substr = substr.Remove(i, last - i + 1);
-                            substr = substr.Insert(i, Math.Log(a).ToString());
+                            substr = substr.Insert(i, Math.Log(a).ToString(CultureInfo.InvariantCulture));
                         }
                         if (substr.IndexOf("SQRT", i) == i)
                         {
                             substr = substr.Remove(i, last - i + 1);
-                            substr = substr.Insert(i, Math.Sqrt(a).ToString());
+                            substr = substr.Insert(i, Math.Sqrt(a).ToString(CultureInfo.InvariantCulture));
                         }
                     }
                     else //POW
@@ -217,7 +218,7 @@ namespace BasicTool
                         double a = Processing(substr.Substring(substr.IndexOf("(", i) + 1, substr.IndexOf(",", i) - substr.IndexOf("(", i) - 1));
                         double b = Processing(substr.Substring(substr.IndexOf(",", i) + 1, last - substr.IndexOf(",", i) - 1));
                         substr = substr.Remove(i, last - i + 1);
-                        substr = substr.Insert(i, Math.Pow(a, b).ToString());
+                        substr = substr.Insert(i, Math.Pow(a, b).ToString(CultureInfo.InvariantCulture));
                     }
                 }
             }
@@ -235,7 +236,7 @@ namespace BasicTool
                 }
                 else
                 {
-                    IsError = !double.TryParse(x, out result);
+                    IsError |= !double.TryParse(x, out result);
                 }
                 num = result;
             }

@@ -16,12 +16,12 @@ namespace BasicTool
             this.ExpresstionT = this.ExpresstionT.Replace("ARCCOS", "arccos");
             this.ExpresstionT = this.ExpresstionT.Replace("ARCSIN", "arcsin");
             this.ExpresstionT = this.ExpresstionT.Replace("ARCTAN", "arctan");
-            this.ExpresstionT = this.ExpresstionT.Replace("COS", "cos");
             this.ExpresstionT = this.ExpresstionT.Replace("COSH", "cosh");
-            this.ExpresstionT = this.ExpresstionT.Replace("SIN", "sin");
+            this.ExpresstionT = this.ExpresstionT.Replace("COS", "cos");
             this.ExpresstionT = this.ExpresstionT.Replace("SINH", "sinh");
-            this.ExpresstionT = this.ExpresstionT.Replace("TAN", "tan");
+            this.ExpresstionT = this.ExpresstionT.Replace("SIN", "sin");
             this.ExpresstionT = this.ExpresstionT.Replace("TANH", "tanh");
+            this.ExpresstionT = this.ExpresstionT.Replace("TAN", "tan");
             this.ExpresstionT = this.ExpresstionT.Replace("FLOOR", "floor");
             this.ExpresstionT = this.ExpresstionT.Replace("EXP", "exp");
             this.ExpresstionT = this.ExpresstionT.Replace("LOG", "log");
@@ -151,12 +151,12 @@ namespace BasicTool
                     {
                         //带函数的，只进行函数计算
                         string result = function(temp, Convert.ToDouble(Calculate(ep.Substring(k + 1, j - k - 1))));
-                        ep = ep.Replace(ep.Substring(i + 1, j - i), result);
+                        ep = ep.Remove(i + 1, j - i).Insert(i + 1, result);
                     }
                     else
                     {
                         //不带函数，只进行括号的计算
-                        ep = ep.Replace(ep.Substring(i + 1, j - i), Calculate(ep.Substring(i + 2, j - i - 2)));
+                        ep = ep.Remove(i + 1, j - i).Insert(i + 1, Calculate(ep.Substring(i + 2, j - i - 2)));
                     }
                 }
                 //计算出来
@@ -364,7 +364,7 @@ namespace BasicTool
                         powbase = Convert.ToDouble(baseString);
                         power = Convert.ToDouble(powerString);
                         temp = Math.Pow(powbase, power).ToString();
-                        ep = ep.Replace(temp2, temp);
+                        ep = ep.Remove(m - baseString.Length, temp2.Length).Insert(m - baseString.Length, temp);
                         c = ep.ToCharArray();
 
                     }
@@ -391,7 +391,7 @@ namespace BasicTool
                         temp2 = baseString + "!";
                         @base = Convert.ToDouble(baseString);
                         string temp = F(@base).ToString();
-                        ep = ep.Replace(temp2, temp);
+                        ep = ep.Remove(m - baseString.Length, temp2.Length).Insert(m - baseString.Length, temp);
                         c = ep.ToCharArray();
                     }
                 }
@@ -448,7 +448,7 @@ namespace BasicTool
                             left = Convert.ToDouble(leftString);
                             right = Convert.ToDouble(rightString);
                             temp = (left * right).ToString();
-                            ep = ep.Replace(temp2, temp);
+                            ep = ep.Remove(j - leftString.Length, temp2.Length).Insert(j - leftString.Length, temp);
                             c = ep.ToCharArray();
                         break;
 
@@ -487,7 +487,7 @@ namespace BasicTool
                             left = Convert.ToDouble(leftString);
                             right = Convert.ToDouble(rightString);
                             temp = (left / right).ToString();
-                            ep = ep.Replace(temp2, temp);
+                            ep = ep.Remove(j - leftString.Length, temp2.Length).Insert(j - leftString.Length, temp);
                             c = ep.ToCharArray();
                             break;
 
@@ -526,7 +526,7 @@ namespace BasicTool
                             left = Convert.ToDouble(leftString);
                             right = Convert.ToDouble(rightString);
                             temp = (left % right).ToString();
-                            ep = ep.Replace(temp2, temp);
+                            ep = ep.Remove(j - leftString.Length, temp2.Length).Insert(j - leftString.Length, temp);
                             c = ep.ToCharArray();
                             break;
 
@@ -592,7 +592,7 @@ namespace BasicTool
                             left = Convert.ToDouble(leftString);
                             right = Convert.ToDouble(rightString);
                             temp = (left + right).ToString();
-                            ep = ep.Replace(temp2, temp);
+                            ep = ep.Remove(i - leftString.Length, temp2.Length).Insert(i - leftString.Length, temp);
                             //字符串发生改变要重新数组化
                             c = ep.ToCharArray();
                             break;
@@ -632,7 +632,7 @@ namespace BasicTool
                                 left = Convert.ToDouble(leftString);
                                 right = Convert.ToDouble(rightString);
                                 temp = (left - right).ToString();
-                                ep = ep.Replace(temp2, temp);
+                                ep = ep.Remove(i - leftString.Length, temp2.Length).Insert(i - leftString.Length, temp);
                                 c = ep.ToCharArray();
                             }
                             break;

@@ -21,7 +21,9 @@ namespace BasicTool
                     case "open":
                         ((OpenFileDialog)dialog).Filter = value;
                         break;
-                    case "mopen": break;
+                    case "mopen":
+                        ((OpenFileDialog)dialog).Filter = value;
+                        break;
                     case "dir": break;
                     case "mdir": break;
                 }
