@@ -111,6 +111,7 @@ internal sealed class MainFormBridge : MainForm1
 	// Shut down the WPF application once the legacy form has closed.
 	protected override void OnFormClosed(System.Windows.Forms.FormClosedEventArgs e)
 	{
+		base.OnFormClosed(e);
 		var app = System.Windows.Application.Current;
 		if (app != null)
 			_dispatcher.BeginInvoke(new System.Action(() => app.Shutdown()));

@@ -134,7 +134,7 @@ namespace DalvaNiaWPF.Services
         {
             if (tok == null || tok.Type == JTokenType.Null) return null;
             double v;
-            if (double.TryParse(tok.ToString(), System.Globalization.NumberStyles.Any,
+            if (double.TryParse(System.Convert.ToString(tok, CultureInfo.InvariantCulture), System.Globalization.NumberStyles.Any,
                                 CultureInfo.InvariantCulture, out v))
                 return v;
             return null;

@@ -227,7 +227,7 @@ namespace DalvaNiaWPF.Views {
                             var cTok = step[opt.Control];
                             if (cTok == null) { ok = false; break; }
                             double v;
-                            if (!double.TryParse(cTok.ToString(), NumberStyles.Any, CultureInfo.InvariantCulture, out v)) { ok = false; break; }
+                            if (!double.TryParse(Convert.ToString(cTok, CultureInfo.InvariantCulture), NumberStyles.Any, CultureInfo.InvariantCulture, out v)) { ok = false; break; }
                             pv[p] = v;
                         }
                     }
