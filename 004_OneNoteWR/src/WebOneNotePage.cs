@@ -110,11 +110,14 @@ Content-Type: image/png
 
 ";
                 string answer = await PatchHttpContentWithToken(pageurl + @"/content", Auth.AuthResult.AccessToken, str_head, imageData);
+                // A failed write keeps what it was to write, for the next Update.
                 if (answer != "")
                     ShowMsg?.Invoke("OneNote Update(): " + answer);
-
-                imageData = null;
-                Buffer.Clear();
+                else
+                {
+                    imageData = null;
+                    Buffer.Clear();
+                }
             }
             catch (Exception e)
             {

@@ -27,6 +27,7 @@ namespace OneNoteWR
         CancellationTokenSource cancel_task;
         Task task;
         public Dictionary<string, OneNoteSection> Sections = new Dictionary<string, OneNoteSection>();
+        readonly object sectionsLock = new object();
 
 
         #endregion
@@ -51,47 +52,56 @@ namespace OneNoteWR
             {
                 try
                 {
-
-                    onenoteApp.GetHierarchy(BookID, HierarchyScope.hsSections, out outputXML, XMLSchema.xs2013);
-
-                    xmlDoc.LoadXml(outputXML);
-                    xmlBook = xmlDoc.DocumentElement;
-
-                    var SectionsXML = xmlBook.GetElementsByTagName("one:Section");
-                    Sections.Clear();
-                    foreach (XmlElement SectionXML in SectionsXML)
+                    // The sections are read into a map of their own, which takes the place of
+                    // Sections whole; AddSection waits for it.
+                    lock (sectionsLock)
                     {
-                        if (SectionXML.GetAttribute("isInRecycleBin") == "true")
-                            continue;
+                        onenoteApp.GetHierarchy(BookID, HierarchyScope.hsSections, out outputXML, XMLSchema.xs2013);
 
-                        string secName = SectionXML.GetAttribute("name");
-                        int nTry = 0;
-                        string ext = "";
-                        while (Sections.ContainsKey(secName + ext))
+                        xmlDoc.LoadXml(outputXML);
+                        xmlBook = xmlDoc.DocumentElement;
+
+                        var SectionsXML = xmlBook.GetElementsByTagName("one:Section");
+                        var sections = new Dictionary<string, OneNoteSection>();
+                        foreach (XmlElement SectionXML in SectionsXML)
                         {
-                            nTry++;
-                            ext = "_" + nTry.ToString();
+                            if (SectionXML.GetAttribute("isInRecycleBin") == "true")
+                                continue;
+
+                            string secName = SectionXML.GetAttribute("name");
+                            int nTry = 0;
+                            string ext = "";
+                            while (sections.ContainsKey(secName + ext))
+                            {
+                                nTry++;
+                                ext = "_" + nTry.ToString();
+                            }
+                            sections.Add(secName + ext, new OneNoteSection(secName + ext, BookID));
                         }
-                        Sections.Add(secName + ext, new OneNoteSection(secName + ext, BookID));
+                        Sections = sections;
                     }
-                    Thread.Sleep(62398);
                 }
                 catch { }
+                // A failed read waits as long as a good one before it is tried again.
+                Thread.Sleep(62398);
             }
         }
 
-        /// <summary>The section for a note's section name (without its last "_" part), added if missing; returns its key in Sections.</summary>
+        /// <summary>The section for a note's section name (without its last "_" part, if it has one), added if missing; returns its key in Sections.</summary>
         public string AddSection(string name)
         {
-            string secName = name.Substring(0, name.LastIndexOf("_"));
-            if (Sections.ContainsKey(secName))
-                return secName;
-
-            try
+            string secName = name.LastIndexOf("_") < 0 ? name : name.Substring(0, name.LastIndexOf("_"));
+            lock (sectionsLock)
             {
-                Sections.Add(secName, new OneNoteSection(secName, BookID));
+                if (Sections.ContainsKey(secName))
+                    return secName;
+
+                try
+                {
+                    Sections.Add(secName, new OneNoteSection(secName, BookID));
+                }
+                catch { }
             }
-            catch { }
             return secName;
         }
 

@@ -72,6 +72,13 @@ namespace DalvaNia.Tests
                 Run(folder, 2, client =>
                 {
                     Until(() => File.Exists(page) && File.ReadAllText(page).Contains("gas on at 10"), "the page");
+                    // A section name without a "_" part is the section's whole name.
+                    var window = Field<DataTableForm>(Field<DataTableButton>(client, "DataTableButton"), "DataTableForm1");
+                    Field<TextBox>(window, "notesection").Text = "Notes";
+                    window.Controls.OfType<FlowLayoutPanel>().Single().Controls.OfType<Button>().Single(b => b.Text == "Run").PerformClick();
+                    Until(() => client.IsRunning, "the second run");
+                    Until(() => !client.IsRunning, "the end of the second run");
+                    Until(() => File.Exists(Path.Combine(folder, "Notes.one", "1.xml")), "the page of the second run");
                     Assert.Equal("", Field<Form_com.LogForm>(client, "Log").LogText.Text);
                 });
                 XElement written = XElement.Load(page);
