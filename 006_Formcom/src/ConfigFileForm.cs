@@ -1921,7 +1921,6 @@ namespace Form_com
                 MessageBox.Show("Illegal input, please avoid this Keyword!", "Notice");
                 return;
             }
-            string[] xys = Hierarchy.d1(treeView1.SelectedNode.Name);
             string name_tmp = e.Label;
             // A clash is checked among the node's siblings: ports, devices or the controls of its
             // device. A clash gets a number from 2 upward; for example, Meter becomes Meter2, or
@@ -1939,7 +1938,7 @@ namespace Form_com
             XmlNode xNode1 = Info.InfoXml.CreateNode(XmlNodeType.Element, name_tmp, "");
 
 
-            xys = Hierarchy.d1(e.Node.Name);
+            string[] xys = Hierarchy.d1(e.Node.Name);
             // Three key parts mean a control, so the renamed element gets the type=control
             // attribute again.
             if (xys.Length == 3)
