@@ -102,6 +102,10 @@ namespace DalvaNia.Tests
             Assert.Equal("A port with this name already exists.", errors.Single());
             errors.Clear();
             Assert.True(doc.IsDirty);
+            var raised = new List<string>();
+            portB.PropertyChanged += (s, e) => raised.Add(e.PropertyName);
+            portB.IsEnabled = !portB.IsEnabled;
+            Assert.Contains(nameof(PortNode.IsEnabled), raised); // what binds the typed flag is told
 
             // New device on it, renamed; the driver script is one that does not exist.
             Assert.True(vm.NewDeviceCommand.CanExecute(null));
@@ -262,6 +266,16 @@ namespace DalvaNia.Tests
                 Assert.Contains("<curr type=\"control\">", driver);
                 Assert.EndsWith("class meter:\n    pass\n", driver.Replace("\r\n", "\n"));
             }
+
+            // An older .lab of the same name in another folder loads its own content, not the one extracted before.
+            string other = Path.Combine(NewFolder(), Path.GetFileName(lab));
+            doc = new ConfigDocument();
+            doc.Load(path);
+            doc.SaveAs(other);
+            File.SetLastWriteTimeUtc(other, DateTime.UtcNow.AddDays(-1));
+            reloaded = new ConfigDocument();
+            reloaded.Load(other);
+            Assert.Equal("Meter", reloaded.AllDevices.Single().Name);
         }
 
         /// <summary>A .lab that the editor saved loads through Info and Port as the WPF front end loads it, and its device

@@ -96,7 +96,9 @@ namespace DalvaNia.Tests
                 File.WriteAllText(path, "<SysInfo><Info><Workspace>Test</Workspace></Info><PortInfo><GW><Type>YouRenPort</Type><Enable>True</Enable>" +
                                         "<IP>" + GatewayIp + "</IP><Port>23</Port><Username>admin</Username><Password>admin</Password><GatewayPort>2</GatewayPort>" +
                                         "<SerialMode>232</SerialMode><BaudRate>9600</BaudRate><DataBits>8</DataBits><Parity>None</Parity><StopBits>One</StopBits>" +
-                                        Workspace.Intervals + "</GW></PortInfo><DeviceInfo /></SysInfo>");
+                                        Workspace.Intervals + "</GW><GW3><Type>YouRenPort</Type><Enable>True</Enable><IP>" + GatewayIp + "</IP><Port>25</Port>" +
+                                        "<GatewayPort>3</GatewayPort><BaudRate>9600</BaudRate><DataBits>8</DataBits><Parity>None</Parity><StopBits>One</StopBits>" +
+                                        Workspace.Intervals + "</GW3></PortInfo><DeviceInfo /></SysInfo>");
                 var infos = new ConcurrentQueue<string>();
                 var errors = new ConcurrentQueue<string>();
                 using (var editor = new NamespaceThread(client))
@@ -135,6 +137,16 @@ namespace DalvaNia.Tests
                     Assert.Null(editor.Run(() => YouRenGatewayHelper.QueryUartAsync(GatewayIp, 3))); // an N520 has two
                     Assert.False(port.IsGatewayPushDirty);
                     Assert.Contains("<BaudRate>19200</BaudRate>", File.ReadAllText(path));
+
+                    // Two changed ports, one on a UART the gateway has not: the other is written, the failed one is
+                    // reported and still to be pushed.
+                    PortNode third = vm.Document.FindPort("GW3");
+                    port.Fields["BaudRate"] = third.Fields["BaudRate"] = "38400";
+                    editor.Post(_ => vm.SaveCommand.Execute(null), null);
+                    Workspace.WaitFor(() => !errors.IsEmpty || infos.Count(i => i.StartsWith("已推送")) > 1, "the second push");
+                    Assert.Contains(errors, e => e.Contains("AT+UART3"));
+                    Assert.False(port.IsGatewayPushDirty);
+                    Assert.True(third.IsGatewayPushDirty);
                     editor.Run(() => { vm.Dispose(); return Task.FromResult(0); });
                 }
             }

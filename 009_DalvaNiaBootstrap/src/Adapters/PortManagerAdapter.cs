@@ -72,7 +72,7 @@ namespace DalvaNia.Bootstrap.Adapters
                     return;
 
                 device.ExpressionList[control] = value;
-                if (device.ExpressionList[control]?.ToString()?.Trim() != "")
+                if ((device.ExpressionList[control]?.ToString()?.Trim() ?? "") != "")
                     device.modify_flag = device.modify_flag + "\\" + control + "/";
             }
             catch { }

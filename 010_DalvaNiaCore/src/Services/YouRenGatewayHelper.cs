@@ -101,8 +101,9 @@ namespace DalvaNia.Core.Services
                 // bind to 0.0.0.0:0 — replies arrive on whichever NIC is routed to the gateway.
                 sock = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
                 sock.ExclusiveAddressUse = false;
-                sock.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.IpTimeToLive, true);
+                sock.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                 sock.EnableBroadcast = true;
+                DisableUdpConnReset(sock);
                 sock.ReceiveTimeout = 500;
                 sock.Bind(new IPEndPoint(IPAddress.Any, 0));
 

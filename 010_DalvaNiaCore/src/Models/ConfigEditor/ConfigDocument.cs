@@ -223,8 +223,12 @@ namespace DalvaNia.Core.Models.ConfigEditor
 
         private static string GetLabWorkDir(string labPath)
         {
+            // One folder per .lab path: two .lab files of one name in different folders never share it.
+            byte[] key;
+            using (var sha = global::System.Security.Cryptography.SHA256.Create())
+                key = sha.ComputeHash(Encoding.UTF8.GetBytes(Path.GetFullPath(labPath).ToUpperInvariant()));
             return Path.Combine(Path.GetTempPath(), "DalvaNia_lab",
-                Path.GetFileNameWithoutExtension(labPath));
+                Path.GetFileNameWithoutExtension(labPath) + "_" + BitConverter.ToString(key, 0, 4).Replace("-", ""));
         }
 
         private void LoadSystem(XmlNode info)

@@ -71,7 +71,7 @@ namespace DalvaNia.Core.Models.ConfigEditor
         public bool IsEnabled
         {
             get => string.Equals(Get("Enable"), "true", StringComparison.OrdinalIgnoreCase) || Get("Enable") == "1";
-            set => SetField("Enable", value ? "true" : "false");
+            set { if (SetField("Enable", value ? "true" : "false")) OnPropertyChanged(nameof(IsEnabled)); }
         }
 
         /// <summary>포트 타입에 따라 연결 주소 또는 포트 번호를 한 줄로 요약.</summary>

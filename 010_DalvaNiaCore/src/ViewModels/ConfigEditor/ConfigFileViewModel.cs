@@ -679,6 +679,7 @@ namespace DalvaNia.Core.ViewModels.ConfigEditor
             {
                 string ip = kv.Key;
                 bool anyWritten = false;
+                var written = new List<PortNode>();
                 var diag = new System.Text.StringBuilder();
                 diag.AppendLine($"── 网关 {ip} ──");
                 YouRenGatewayHelper.AtLog log = line =>
@@ -705,6 +706,7 @@ namespace DalvaNia.Core.ViewModels.ConfigEditor
                         if (await YouRenGatewayHelper.SetUartAsync(ip, gp, uart, log))
                         {
                             anyWritten = true;
+                            written.Add(p);
                         }
                         else
                         {
@@ -715,10 +717,11 @@ namespace DalvaNia.Core.ViewModels.ConfigEditor
                     {
                         log("发送 AT+Z 保存并重启");
                         await YouRenGatewayHelper.SaveAndRebootAsync(ip, log);
-                        // 推送成功后把这些 port 的当前值记为新的基线（视为干净）。
-                        foreach (var p in kv.Value)
+                        // 推送成功后把写入成功的 port 的当前值记为新的基线（视为干净）；写入失败的 port 仍待推送。
+                        foreach (var p in written)
                             p.CaptureGatewayPushBaseline();
-                        okCount++;
+                        if (written.Count == kv.Value.Count) okCount++;
+                        else { failCount++; failedLogs.Add(diag.ToString()); }
                     }
                     else
                     {
@@ -1004,6 +1007,9 @@ namespace DalvaNia.Core.ViewModels.ConfigEditor
         private void BuildPropertyGroups()
         {
             PropertyGroups.Clear();
+            // 旧 IP 行随属性组一起丢弃：退订它们的扫描缓存事件。
+            foreach (var h in _scanCacheHandlers) YouRenGatewayHelper.ScanCacheUpdated -= h;
+            _scanCacheHandlers.Clear();
             CurrentCustomFields.Clear();
 
             var node = SelectedNode;
