@@ -176,16 +176,16 @@ namespace DalvaNia
         {
 
             // The assignment flips LockStatus and the test uses the new value. When it is true the
-            // caption becomes "Lock" and the tabs are enabled; when it is false the caption
-            // becomes "Unlock" and the tabs are disabled.
+            // caption becomes "lock" and the tabs are enabled; when it is false the caption
+            // becomes "unlock" and the tabs are disabled, both in the language set at load.
             if (LockStatus = !LockStatus)
             {
-                ((ToolStripButton)sender).Text = "Lock";
+                ((ToolStripButton)sender).Text = rm.GetString("lock", ci);
 
             }
             else
             {
-                ((ToolStripButton)sender).Text = "Unlock";
+                ((ToolStripButton)sender).Text = rm.GetString("unlock", ci);
             }
             deviceTab.Enabled = LockStatus;
             portTab.Enabled = LockStatus;
