@@ -64,7 +64,7 @@ public partial class App : Application
 				if (Info.InfoList != null && Info.InfoList.TryGetValue("_workspace", out var w)) ws = w;
 				await WebTool.AddSubNet(ip, ws ?? "");
 			}
-			catch { }
+			catch (Exception ex) { PostLog("[Subnet] " + ip + ": " + ex.Message); }
 		};
 
 		// Install the pip hook so PyDriver auto-install/upgrade/uninstall

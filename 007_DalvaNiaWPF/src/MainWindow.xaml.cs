@@ -785,7 +785,7 @@ namespace DalvaNiaWPF
             SaveLayout();
             try
             {
-                System.Diagnostics.Process.Start(System.Reflection.Assembly.GetEntryAssembly()!.Location);
+                System.Diagnostics.Process.Start(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName);
             }
             catch (Exception ex)
             {
@@ -1644,13 +1644,15 @@ namespace DalvaNiaWPF
         {
             try
             {
-                if (double.TryParse(DalvaNiaWPF.Services.LayoutPersistence.Get(CfgWidth, ""), out double w) && w > 400)
+                // Saved in the invariant culture (SaveLayout), read in it.
+                var ci = System.Globalization.CultureInfo.InvariantCulture;
+                if (double.TryParse(DalvaNiaWPF.Services.LayoutPersistence.Get(CfgWidth, ""), System.Globalization.NumberStyles.Float, ci, out double w) && w > 400)
                     Width = w;
-                if (double.TryParse(DalvaNiaWPF.Services.LayoutPersistence.Get(CfgHeight, ""), out double h) && h > 300)
+                if (double.TryParse(DalvaNiaWPF.Services.LayoutPersistence.Get(CfgHeight, ""), System.Globalization.NumberStyles.Float, ci, out double h) && h > 300)
                     Height = h;
 
-                if (double.TryParse(DalvaNiaWPF.Services.LayoutPersistence.Get(CfgLeft, ""), out double l)
-                    && double.TryParse(DalvaNiaWPF.Services.LayoutPersistence.Get(CfgTop, ""), out double t)
+                if (double.TryParse(DalvaNiaWPF.Services.LayoutPersistence.Get(CfgLeft, ""), System.Globalization.NumberStyles.Float, ci, out double l)
+                    && double.TryParse(DalvaNiaWPF.Services.LayoutPersistence.Get(CfgTop, ""), System.Globalization.NumberStyles.Float, ci, out double t)
                     && IsOnAnyScreen(l, t, Width, Height))
                 {
                     Left = l;
@@ -1660,11 +1662,11 @@ namespace DalvaNiaWPF
                 if (DalvaNiaWPF.Services.LayoutPersistence.Get(CfgState, "") == nameof(WindowState.Maximized))
                     WindowState = WindowState.Maximized;
 
-                if (double.TryParse(DalvaNiaWPF.Services.LayoutPersistence.Get(CfgLeftCol, ""), out double col) && col > 100)
+                if (double.TryParse(DalvaNiaWPF.Services.LayoutPersistence.Get(CfgLeftCol, ""), System.Globalization.NumberStyles.Float, ci, out double col) && col > 100)
                     LeftColumn.Width = new GridLength(col);
 
-                bool hasDeviceRow = double.TryParse(DalvaNiaWPF.Services.LayoutPersistence.Get(CfgDevicesRow, ""), out double drow) && drow > 60;
-                bool hasPortsRow  = double.TryParse(DalvaNiaWPF.Services.LayoutPersistence.Get(CfgPortsRow, ""), out double prow) && prow > 60;
+                bool hasDeviceRow = double.TryParse(DalvaNiaWPF.Services.LayoutPersistence.Get(CfgDevicesRow, ""), System.Globalization.NumberStyles.Float, ci, out double drow) && drow > 60;
+                bool hasPortsRow  = double.TryParse(DalvaNiaWPF.Services.LayoutPersistence.Get(CfgPortsRow, ""), System.Globalization.NumberStyles.Float, ci, out double prow) && prow > 60;
                 if (hasDeviceRow && hasPortsRow)
                 {
                     DevicesRow.Height = new GridLength(drow);

@@ -62,17 +62,20 @@ namespace DalvaNiaWPF.Services
                     StandardErrorEncoding  = Encoding.UTF8
                 }))
                 {
+                    // Both streams are read while the script runs, so neither pipe fills and the timeout holds.
+                    var stdoutRead = p.StandardOutput.ReadToEndAsync();
+                    var stderrRead = p.StandardError.ReadToEndAsync();
                     p.StandardInput.Write(input.ToString(Formatting.None));
                     p.StandardInput.Close();
 
-                    string stdout = p.StandardOutput.ReadToEnd();
-                    string stderr = p.StandardError.ReadToEnd();
                     p.WaitForExit(60 * 1000);
                     if (!p.HasExited)
                     {
                         try { p.Kill(); } catch { }
                         throw new TimeoutException("Optimizer timeout");
                     }
+                    string stdout = stdoutRead.Result;
+                    string stderr = stderrRead.Result;
 
                     if (!string.IsNullOrEmpty(stdout))
                     {

@@ -461,8 +461,9 @@ namespace DalvaNiaWPF.Views
             ScrollToEnd();
 
             List<RemoteDeviceInfo> remoteDevices = null;
+            string discoveryError = null; // a failed request is told as it failed, not as no devices
             try { remoteDevices = await _cloud.DiscoverRemoteDevicesAsync(target, 5000); }
-            catch { remoteDevices = null; }
+            catch (Exception ex) { remoteDevices = null; discoveryError = DalvaNiaWPF.Localization.LocalizationService.Format("Str_Ai_ScanFailedFmt", ex.Message); }
 
             _messages.Remove(thinking);
 
@@ -471,7 +472,7 @@ namespace DalvaNiaWPF.Views
                 _messages.Add(new ChatMessageVM
                 {
                     Role = "assistant",
-                    Text = DalvaNiaWPF.Localization.LocalizationService.Format("Str_Le_DiscoveryEmpty", target),
+                    Text = discoveryError ?? DalvaNiaWPF.Localization.LocalizationService.Format("Str_Le_DiscoveryEmpty", target),
                 });
                 ScrollToEnd();
                 return;

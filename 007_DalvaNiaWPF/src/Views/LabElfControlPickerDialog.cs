@@ -164,6 +164,7 @@ namespace DalvaNiaWPF.Views
             root.Children.Add(dg);
             dlg.Content = root;
 
+            string autoName = null; // the name last filled in from a remote device, followed until the user types another
             void Populate()
             {
                 rows.Clear();
@@ -172,8 +173,8 @@ namespace DalvaNiaWPF.Views
                 var dev = devices.FirstOrDefault(d => string.Equals(d.Name, name, StringComparison.OrdinalIgnoreCase));
                 if (dev == null) return;
 
-                if (string.IsNullOrWhiteSpace(tbLocalName.Text))
-                    tbLocalName.Text = dev.Name;
+                if (string.IsNullOrWhiteSpace(tbLocalName.Text) || tbLocalName.Text == autoName)
+                    tbLocalName.Text = autoName = dev.Name;
 
                 var writeSet = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 foreach (var c in dev.ReadControls ?? new List<string>())

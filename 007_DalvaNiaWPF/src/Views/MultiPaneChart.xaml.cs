@@ -367,7 +367,7 @@ namespace DalvaNiaWPF.Views
         {
             var bytes = CapturePng();
             if (bytes == null || string.IsNullOrEmpty(filePath)) return;
-            try { System.IO.File.WriteAllBytes(filePath, bytes); } catch { /* swallow */ }
+            System.IO.File.WriteAllBytes(filePath, bytes); // a failed write reaches the caller
         }
 
         private void AddPane(string group)

@@ -66,6 +66,7 @@ namespace DalvaNiaWPF.Views
                 NotesPanel.Visibility = Visibility.Collapsed;
             else { NotesText.Text = notes; NotesPanel.Visibility = Visibility.Visible; }
             YSource = string.IsNullOrEmpty(suggestedYSource) ? "manual" : suggestedYSource;
+            Threshold = suggestedThreshold;
 
             // Load existing parameters from the proposed schema
             var paramsArray = this._originalSchema["Parameters"] as Newtonsoft.Json.Linq.JArray;
@@ -245,7 +246,7 @@ namespace DalvaNiaWPF.Views
                 RangeMin = "0",
                 RangeMax = "100",
                 Unit = "",
-                Name = "step1_control_name"
+                Name = "step0_control_name"
             });
         }
 
@@ -281,9 +282,10 @@ namespace DalvaNiaWPF.Views
                     ["source"]    = (string.IsNullOrEmpty(r.Source) ? "" : r.Source.Trim()),
                 });
             }
-            // K must be >= 1 (need at least one objective or weighted scalar).
+            // K must be >= 1 (need at least one objective or weighted scalar)
+            // when optimisation is on, i.e. the evaluation panel is shown.
             int k = ComputeK();
-            if (k < 1)
+            if (k < 1 && EvaluationPanel.Visibility == Visibility.Visible)
             {
                 MessageBox.Show(this,
                     "至少需要一个参与优化的评估属性（role=scalar 且 weight>0，或 role=objective）。",
@@ -573,7 +575,6 @@ namespace DalvaNiaWPF.Views
             {
                 Include = true,
                 Id = (string)p["id"] ?? "",
-                Name = (string)p["name"] ?? "",
                 Type = (string)p["type"] ?? "continuous",
                 Control = (string)p["control"] ?? "",
                 Unit = (string)p["unit"] ?? ""
@@ -584,6 +585,8 @@ namespace DalvaNiaWPF.Views
                 try { stepIdx = (int)p["step_index"]; } catch { stepIdx = 0; }
             }
             r.StepDisplay = (stepIdx + 1).ToString();
+            // The loaded name, set after Control and StepDisplay, whose setters re-derive it.
+            r.Name = (string)p["name"] ?? r.Name;
             var range = p["range"] as JArray;
             if (range != null && range.Count >= 2)
             {

@@ -930,8 +930,8 @@ namespace DalvaNiaWPF.Views
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });      // browse button
 
-            // 8 fixed rows + filler.
-            for (int i = 0; i < 8; i++) grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            // 9 fixed rows + filler.
+            for (int i = 0; i < 9; i++) grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
             int r = 0;
 
@@ -1018,7 +1018,7 @@ namespace DalvaNiaWPF.Views
                 Margin = new Thickness(0, 8, 0, 0),
             };
             grid.Children.Add(Cell(errText, r, 0, 3));
-            r = 7;   // buttons in the last fixed row
+            r = 8;   // buttons in the last fixed row, below the error line (row 7 at most)
 
             StackPanel btnRow = new StackPanel
             {
@@ -1216,7 +1216,7 @@ namespace DalvaNiaWPF.Views
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(120) });
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
 
-            for (int i = 0; i < 6; i++) grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            for (int i = 0; i < 7; i++) grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
             int r = 0;
 
@@ -1260,7 +1260,7 @@ namespace DalvaNiaWPF.Views
                 Margin = new Thickness(0, 8, 0, 0),
             };
             grid.Children.Add(Cell(errText, r, 0, 2));
-            r = 5;
+            r = 6;   // buttons below the error line (row 5)
 
             StackPanel btnRow = new StackPanel
             {
