@@ -44,7 +44,7 @@ namespace OneNoteWR
                     {
                         cell = "_";
                     }
-                    html += @"<td><p>" + cell + @"</p></td>";
+                    html += @"<td><p>" + cell.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;") + @"</p></td>";
                 }
                 html += @"</tr>";
             }
@@ -65,7 +65,7 @@ namespace OneNoteWR
                 {
                     ["target"] = "body",
                     ["action"] = "append",
-                    ["content"] = "<p>" + text + "</p>"
+                    ["content"] = "<p>" + text.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;") + "</p>"
                 };
                 Buffer.Add(json);
             }
@@ -153,7 +153,7 @@ Content-Type: image/png
         }
         private async Task<string> GetHttpContentWithToken(string url, string token)
         {
-            var httpClient = new HttpClient();
+            using var httpClient = new HttpClient();
             HttpResponseMessage response;
             try
             {
@@ -172,7 +172,7 @@ Content-Type: image/png
         }
         private async Task<string> PostHttpContentWithToken(string url, string token, string json)
         {
-            var httpClient = new HttpClient();
+            using var httpClient = new HttpClient();
             HttpResponseMessage response;
             try
             {
@@ -197,7 +197,7 @@ Content-Type: image/png
         {
             try
             {
-                Encoding ec = Encoding.Default;
+                Encoding ec = Encoding.UTF8; // the commands are JSON, sent as UTF-8
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
                 request.Method = "PATCH";
                 request.ContentType = "multipart/form-data; boundary=PartBoundary123";
@@ -223,7 +223,7 @@ Content-Type: image/png
                 writer.Close();
                 HttpWebResponse response = (HttpWebResponse)request.GetResponse();
                 string str = "";
-                using (StreamReader s = new StreamReader(response.GetResponseStream(), Encoding.Default))
+                using (StreamReader s = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
                 {
                     str = s.ReadToEnd();
                     s.Close();

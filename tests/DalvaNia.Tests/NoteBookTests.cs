@@ -30,7 +30,7 @@ namespace DalvaNia.Tests
 
         /// <summary>Starts the client on a workspace with this notebook and note time, runs a four-second recipe with a note
         /// from the recipe window's own Run, and checks after its end.</summary>
-        private void Run(string notebook, int noteTime, System.Action<Client> check, System.Action beforeRun = null)
+        private void Run(string notebook, int noteTime, System.Action<Client> check, System.Action beforeRun = null, string note = "gas on at 10")
         {
             string workspace = Field<string>(this, "workspace");
             File.WriteAllText(workspace, File.ReadAllText(workspace).Replace("<NoteBook>None</NoteBook>", "<NoteBook>" + notebook + "</NoteBook>")
@@ -48,7 +48,7 @@ namespace DalvaNia.Tests
                 var window = Field<DataTableForm>(table, "DataTableForm1");
                 Field<DataGridView>(window, "recipe").Rows.Add("0", "4", "10", "ON");
                 Field<TextBox>(window, "notetitle").Text = name;
-                Field<TextBox>(window, "note").Text = "gas on at 10";
+                Field<TextBox>(window, "note").Text = note;
                 window.Controls.OfType<FlowLayoutPanel>().Single().Controls.OfType<Button>().Single(b => b.Text == "Run").PerformClick();
                 Until(() => client.IsRunning, "the run");
                 Until(() => !client.IsRunning, "the end of the run");
@@ -101,9 +101,10 @@ namespace DalvaNia.Tests
             Auth.SignOut().Wait();
             Run("lab@localhost", 2, client =>
                 Until(() => graph.Pages.Any(p => p.Title == name && p.Body.Contains("gas on at 10")), "the web page"),
-                () => Until(() => Auth.AuthResult?.Account.Username == "lab@localhost", "the sign-in"));
+                () => Until(() => Auth.AuthResult?.Account.Username == "lab@localhost", "the sign-in"), "gas on at 10 Ω");
             Page page = graph.Pages.Single(p => p.Title == name);
             Assert.Equal("Runs_1", page.Section);
+            Assert.Contains("<p>gas on at 10 Ω</p>", page.Body); // sent as UTF-8
             Assert.Contains("<td><p>MFC flow</p></td>", page.Body);
             Assert.Contains("<td><p>10 </p></td><td><p>ON </p></td>", page.Body);
             Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, page.Images["noteimage"].Take(4));
