@@ -44,7 +44,7 @@ namespace OneNoteWR
                     {
                         cell = "_";
                     }
-                    html += @"<td><p>" + cell.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;") + @"</p></td>";
+                    html += @"<td><p>" + HtmlText(cell) + @"</p></td>";
                 }
                 html += @"</tr>";
             }
@@ -57,6 +57,9 @@ namespace OneNoteWR
             };
             Buffer.Add(json);
         }
+        /// <summary>Text as HTML text: &amp;, &lt; and &gt; escaped, the rest as it is (sent as UTF-8).</summary>
+        private static string HtmlText(string text) => text.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;");
+
         public void AddText(string text)
         {
             try
@@ -65,7 +68,7 @@ namespace OneNoteWR
                 {
                     ["target"] = "body",
                     ["action"] = "append",
-                    ["content"] = "<p>" + text.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;") + "</p>"
+                    ["content"] = "<p>" + HtmlText(text) + "</p>"
                 };
                 Buffer.Add(json);
             }

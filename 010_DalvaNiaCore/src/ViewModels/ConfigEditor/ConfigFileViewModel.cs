@@ -678,7 +678,6 @@ namespace DalvaNia.Core.ViewModels.ConfigEditor
             foreach (var kv in targets)
             {
                 string ip = kv.Key;
-                bool anyWritten = false;
                 var written = new List<PortNode>();
                 var diag = new System.Text.StringBuilder();
                 diag.AppendLine($"── 网关 {ip} ──");
@@ -705,7 +704,6 @@ namespace DalvaNia.Core.ViewModels.ConfigEditor
                         log($"端口 {gp}: AT+UART{gp}={uart.BaudRate},{uart.DataBits},{uart.StopBits},{uart.Parity},{uart.FlowCtrl}");
                         if (await YouRenGatewayHelper.SetUartAsync(ip, gp, uart, log))
                         {
-                            anyWritten = true;
                             written.Add(p);
                         }
                         else
@@ -713,7 +711,7 @@ namespace DalvaNia.Core.ViewModels.ConfigEditor
                             log($"端口 {gp}: AT+UART 写入失败");
                         }
                     }
-                    if (anyWritten)
+                    if (written.Count > 0)
                     {
                         log("发送 AT+Z 保存并重启");
                         await YouRenGatewayHelper.SaveAndRebootAsync(ip, log);
@@ -1008,8 +1006,7 @@ namespace DalvaNia.Core.ViewModels.ConfigEditor
         {
             PropertyGroups.Clear();
             // 旧 IP 行随属性组一起丢弃：退订它们的扫描缓存事件。
-            foreach (var h in _scanCacheHandlers) YouRenGatewayHelper.ScanCacheUpdated -= h;
-            _scanCacheHandlers.Clear();
+            UnsubscribeScanCache();
             CurrentCustomFields.Clear();
 
             var node = SelectedNode;
@@ -1665,7 +1662,9 @@ namespace DalvaNia.Core.ViewModels.ConfigEditor
         #endregion
 
         #region IDisposable（取消事件订阅）
-        public void Dispose()
+        public void Dispose() => UnsubscribeScanCache();
+
+        private void UnsubscribeScanCache()
         {
             foreach (var h in _scanCacheHandlers)
                 try { YouRenGatewayHelper.ScanCacheUpdated -= h; } catch { }
