@@ -7,6 +7,10 @@
  * flag.
  */
 using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO.Ports;
+using System.Threading;
 
 namespace Drivers
 {
@@ -22,9 +26,9 @@ namespace Drivers
         /// Loop condition for run; end sets it false, and the thread leaves after its current Read
         /// returns or times out.
         /// </summary>
-        bool flag = true;
+        bool running = true;
 
-        public m90EPC(System.Collections.Generic.Dictionary<string, string> param) : base(param)
+        public m90EPC(Dictionary<string, string> param) : base(param)
         {
         }
 
@@ -35,7 +39,7 @@ namespace Drivers
                 // Opens the port and synchronizes; it throws if the port cannot be opened or no
                 // byte arrives within 3 s.
                 dmm = new Dmm(ParamList["serialport"]);
-                var collectReadingsThread = new System.Threading.Thread(new System.Threading.ThreadStart(run));
+                var collectReadingsThread = new Thread(run);
                 collectReadingsThread.Start();
             }
             catch (Exception e)
@@ -55,7 +59,7 @@ namespace Drivers
             {
                 // Stops collection without closing the port here; run closes it when its loop
                 // ends.
-                this.flag = false;
+                this.running = false;
             }
             catch (Exception e)
             {
@@ -76,7 +80,7 @@ namespace Drivers
 
         private void run()
         {
-            while (flag)
+            while (running)
             {
                 try
                 {
@@ -92,7 +96,7 @@ namespace Drivers
                     ShowMsg(e.ToString());
                 }
             }
-            // Runs once flag is false; this is the only close on the normal path.
+            // Runs once running is false; this is the only close on the normal path.
             dmm.close();
         }
 
@@ -108,7 +112,7 @@ namespace Drivers
         /// </summary>
         public class Dmm
         {
-            System.IO.Ports.SerialPort _ser;
+            SerialPort _ser;
             /// <summary>
             /// Frame length; Read checks that byte j has j+1 in its high nibble.
             /// </summary>
@@ -122,66 +126,66 @@ namespace Drivers
             /// byte's low nibble, in order, each tagged with a category that InitAttribs must
             /// contain.
             /// </summary>
-            System.Collections.Generic.Dictionary<int, System.Collections.Generic.List<System.Tuple<string, string>>> bits = new System.Collections.Generic.Dictionary<int, System.Collections.Generic.List<System.Tuple<string, string>>>
+            Dictionary<int, List<Tuple<string, string>>> bits = new Dictionary<int, List<Tuple<string, string>>>
             {
             {
                 1,
-                new System.Collections.Generic.List<System.Tuple<string, string>>
+                new List<Tuple<string, string>>
                 {
-                    System.Tuple.Create<string, string>("flags", "AC"),
-                    System.Tuple.Create<string, string>("flags", "DC"),
-                    System.Tuple.Create<string, string>("flags", "AUTO"),
-                    System.Tuple.Create<string, string>("flags", "RS232")
+                    Tuple.Create("flags", "AC"),
+                    Tuple.Create("flags", "DC"),
+                    Tuple.Create("flags", "AUTO"),
+                    Tuple.Create("flags", "RS232")
                 }
             },
             {
                 10,
-                new System.Collections.Generic.List<System.Tuple<string, string>>
+                new List<Tuple<string, string>>
                 {
-                    System.Tuple.Create<string, string>("scale", "micro"),
-                    System.Tuple.Create<string, string>("scale", "nano"),
-                    System.Tuple.Create<string, string>("scale", "kilo"),
-                    System.Tuple.Create<string, string>("measure", "diode")
+                    Tuple.Create("scale", "micro"),
+                    Tuple.Create("scale", "nano"),
+                    Tuple.Create("scale", "kilo"),
+                    Tuple.Create("measure", "diode")
                 }
             },
             {
                 11,
-                new System.Collections.Generic.List<System.Tuple<string, string>>
+                new List<Tuple<string, string>>
                 {
-                    System.Tuple.Create<string, string>("scale", "milli"),
-                    System.Tuple.Create<string, string>("measure", "% (duty-cycle)"),
-                    System.Tuple.Create<string, string>("scale", "mega"),
-                    System.Tuple.Create<string, string>("flags", "beep")
+                    Tuple.Create("scale", "milli"),
+                    Tuple.Create("measure", "% (duty-cycle)"),
+                    Tuple.Create("scale", "mega"),
+                    Tuple.Create("flags", "beep")
                 }
             },
             {
                 12,
-                new System.Collections.Generic.List<System.Tuple<string, string>>
+                new List<Tuple<string, string>>
                 {
-                    System.Tuple.Create<string, string>("measure", "Farads"),
-                    System.Tuple.Create<string, string>("measure", "Ohms"),
-                    System.Tuple.Create<string, string>("flags", "REL delta"),
-                    System.Tuple.Create<string, string>("flags", "Hold")
+                    Tuple.Create("measure", "Farads"),
+                    Tuple.Create("measure", "Ohms"),
+                    Tuple.Create("flags", "REL delta"),
+                    Tuple.Create("flags", "Hold")
                 }
             },
             {
                 13,
-                new System.Collections.Generic.List<System.Tuple<string, string>>
+                new List<Tuple<string, string>>
                 {
-                    System.Tuple.Create<string, string>("measure", "Amps"),
-                    System.Tuple.Create<string, string>("measure", "volts"),
-                    System.Tuple.Create<string, string>("measure", "Hertz"),
-                    System.Tuple.Create<string, string>("other", "other_13_1")
+                    Tuple.Create("measure", "Amps"),
+                    Tuple.Create("measure", "volts"),
+                    Tuple.Create("measure", "Hertz"),
+                    Tuple.Create("other", "other_13_1")
                 }
             },
             {
                 14,
-                new System.Collections.Generic.List<System.Tuple<string, string>>
+                new List<Tuple<string, string>>
                 {
-                    System.Tuple.Create<string, string>("other", "other_14_4"),
-                    System.Tuple.Create<string, string>("measure", "degrees Celcius"),
-                    System.Tuple.Create<string, string>("other", "other_14_2"),
-                    System.Tuple.Create<string, string>("other", "other_14_1")
+                    Tuple.Create("other", "other_14_4"),
+                    Tuple.Create("measure", "degrees Celcius"),
+                    Tuple.Create("other", "other_14_2"),
+                    Tuple.Create("other", "other_14_1")
                 }
             }
             };
@@ -189,65 +193,65 @@ namespace Drivers
             /// One entry per displayed digit: the 1-based positions of its two bytes and the text
             /// inserted before it when the first byte's bit 8 is set.
             /// </summary>
-            System.Collections.Generic.List<System.Tuple<int, int, string>> digits = new System.Collections.Generic.List<System.Tuple<int, int, string>>
+            List<Tuple<int, int, string>> digits = new List<Tuple<int, int, string>>
             {
-            System.Tuple.Create<int, int, string>(2, 3, "-"),
-            System.Tuple.Create<int, int, string>(4, 5, "."),
-            System.Tuple.Create<int, int, string>(6, 7, "."),
-            System.Tuple.Create<int, int, string>(8, 9, ".")
+            Tuple.Create(2, 3, "-"),
+            Tuple.Create(4, 5, "."),
+            Tuple.Create(6, 7, "."),
+            Tuple.Create(8, 9, ".")
             };
             /// <summary>
             /// Maps (low three bits of the first digit byte, low nibble of the second) to a
             /// character; pairs not listed become "X" in ReadDigit.
             /// </summary>
-            System.Collections.Generic.Dictionary<System.Tuple<int, int>, string> digitTable = new System.Collections.Generic.Dictionary<System.Tuple<int, int>, string>
+            Dictionary<Tuple<int, int>, string> digitTable = new Dictionary<Tuple<int, int>, string>
             {
             {
-                System.Tuple.Create<int, int>(0, 5),
+                Tuple.Create(0, 5),
                 "1"
             },
             {
-                System.Tuple.Create<int, int>(5, 11),
+                Tuple.Create(5, 11),
                 "2"
             },
             {
-                System.Tuple.Create<int, int>(1, 15),
+                Tuple.Create(1, 15),
                 "3"
             },
             {
-                System.Tuple.Create<int, int>(2, 7),
+                Tuple.Create(2, 7),
                 "4"
             },
             {
-                System.Tuple.Create<int, int>(3, 14),
+                Tuple.Create(3, 14),
                 "5"
             },
             {
-                System.Tuple.Create<int, int>(7, 14),
+                Tuple.Create(7, 14),
                 "6"
             },
             {
-                System.Tuple.Create<int, int>(1, 5),
+                Tuple.Create(1, 5),
                 "7"
             },
             {
-                System.Tuple.Create<int, int>(7, 15),
+                Tuple.Create(7, 15),
                 "8"
             },
             {
-                System.Tuple.Create<int, int>(3, 15),
+                Tuple.Create(3, 15),
                 "9"
             },
             {
-                System.Tuple.Create<int, int>(7, 13),
+                Tuple.Create(7, 13),
                 "0"
             },
             {
-                System.Tuple.Create<int, int>(6, 8),
+                Tuple.Create(6, 8),
                 "L"
             },
             {
-                System.Tuple.Create<int, int>(0, 0),
+                Tuple.Create(0, 0),
                 " "
             }
             };
@@ -255,12 +259,12 @@ namespace Drivers
             {
                 // 2400 baud, 8N1; ReadTimeout 3000 makes each ReadByte throw TimeoutException
                 // after 3 s without data.
-                _ser = new System.IO.Ports.SerialPort
+                _ser = new SerialPort
                 {
                     PortName = port,
                     BaudRate = 2400,
-                    Parity = System.IO.Ports.Parity.None,
-                    StopBits = System.IO.Ports.StopBits.One,
+                    Parity = Parity.None,
+                    StopBits = StopBits.One,
                     DataBits = 8,
                     ReadTimeout = 3000
                 };
@@ -285,10 +289,9 @@ namespace Drivers
             void Synchronize()
             {
                 //Ensure that this is the last byte in the sequence.
-                var a = _ser.ReadByte();
                 // The high nibble is the byte's position in the frame; e.g. 0x5A is position 5, so
                 // 9 more bytes are read.
-                var syncVal = a / 16;
+                var syncVal = _ser.ReadByte() / 16;
                 // Positions 0 and 15 cannot occur in a 14-byte frame, so they throw.
                 if (syncVal == 0 || syncVal == 15)
                 {
@@ -375,14 +378,10 @@ namespace Drivers
                 // "." before later ones when the flag bit is set.
                 foreach (var item in digits)
                 {
-                    int place;
-                    int place2;
-                    string prefix;
-                    (place, place2, prefix) = item;
-                    (int, string) tmp = ReadDigit(bytes[place - 1], bytes[place2 - 1]);
-                    (var digit2, var digitVal) = tmp;
-                    // digit2 is 0 or 1, from bit 8 of the first byte's low nibble.
-                    if (digit2 > 0)
+                    var (place, place2, prefix) = item;
+                    var (prefixBit, digitVal) = ReadDigit(bytes[place - 1], bytes[place2 - 1]);
+                    // prefixBit is 0 or 1, from bit 8 of the first byte's low nibble.
+                    if (prefixBit > 0)
                     {
                         builder += prefix;
                     }
@@ -400,44 +399,42 @@ namespace Drivers
                 // bytes is the frame accepted on the last attempt.
                 return new DmmValue(builder, attribs, retry, bytes);
             }
-            System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<string>> InitAttribs()
+            Dictionary<string, List<string>> InitAttribs()
             {
-                return new System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<string>>
+                return new Dictionary<string, List<string>>
                 {
                     {
                         "flags",
-                        new System.Collections.Generic.List<string>()
+                        new List<string>()
                     },
                     {
                         "scale",
-                        new System.Collections.Generic.List<string>()
+                        new List<string>()
                     },
                     {
                         "measure",
-                        new System.Collections.Generic.List<string>()
+                        new List<string>()
                     },
                     {
                         "other",
-                        new System.Collections.Generic.List<string>()
+                        new List<string>()
                     }
                 };
             }
-            void ReadAttribByte(int byteValue, System.Collections.Generic.List<System.Tuple<string, string>> bits, System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<string>> attribs)
+            void ReadAttribByte(int byteValue, List<Tuple<string, string>> bits, Dictionary<string, List<string>> attribs)
             {
                 // Only the low nibble carries flags; the high nibble is the position.
                 var value = byteValue % 16;
                 var bit = 8;
                 foreach (var entry in bits)
                 {
-                    string str;
-                    string str2;
-                    (str, str2) = entry;
+                    var (category, label) = entry;
                     // Tests bits from high to low; e.g. low nibble 10 at position 1 adds "AC" (8)
                     // and "AUTO" (2).
                     if (value / bit > 0)
                     {
                         value -= bit;
-                        attribs[str].Add(str2);
+                        attribs[category].Add(label);
                     }
                     bit /= 2;
                 }
@@ -447,17 +444,17 @@ namespace Drivers
                 // Example: low nibble 13 gives flag 1 (13 / 8) and middle value 5; with a second
                 // low nibble of 11, key (5, 11) reads "2".
                 var byte1Val = byte1 % 16;
-                var digit = byte1Val / 8;
+                var prefixBit = byte1Val / 8;
                 var b1Mid = byte1Val % 8;
                 var b2Mid = byte2 % 16;
-                var key = System.Tuple.Create<int, int>(b1Mid, b2Mid);
+                var key = Tuple.Create(b1Mid, b2Mid);
                 if (digitTable.TryGetValue(key, out var digitVal))
                 {
-                    return (digit, digitVal);
+                    return (prefixBit, digitVal);
                 }
                 // An unknown pattern still returns its flag, and the "X" later makes the parse in
                 // DmmValue fail.
-                return (digit, "X");
+                return (prefixBit, "X");
             }
         }
 
@@ -466,7 +463,7 @@ namespace Drivers
             /// <summary>
             /// Factor for each scale label that ReadAttribByte can produce.
             /// </summary>
-            public static readonly System.Collections.Generic.Dictionary<string, double> ScaleTable = new System.Collections.Generic.Dictionary<string, double>
+            public static readonly Dictionary<string, double> ScaleTable = new Dictionary<string, double>
             {
             {
                 "nano",
@@ -508,22 +505,22 @@ namespace Drivers
                 get;
                 set;
             }
-            public System.Collections.Generic.List<string> Flags
+            public List<string> Flags
             {
                 get;
                 set;
             }
-            public System.Collections.Generic.List<string> ScaleFlags
+            public List<string> ScaleFlags
             {
                 get;
                 set;
             }
-            public System.Collections.Generic.List<string> MeasurementFlags
+            public List<string> MeasurementFlags
             {
                 get;
                 set;
             }
-            public System.Collections.Generic.List<string> ReservedFlags
+            public List<string> ReservedFlags
             {
                 get;
                 set;
@@ -567,7 +564,7 @@ namespace Drivers
             /// Derives all other properties from the digit text and flag lists; Text stays "Invalid
             /// Value" when any check fails.
             /// </summary>
-            public DmmValue(string val, System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<string>> attribs, int readErrors, byte[] rawBytes)
+            public DmmValue(string val, Dictionary<string, List<string>> attribs, int readErrors, byte[] rawBytes)
             {
                 SaneValue = true;
                 RawVal = (Val = val);
@@ -627,11 +624,8 @@ namespace Drivers
                 }
                 if (ScaleTable.TryGetValue(ScaleFlags[0], out var scale))
                 {
-                    double? n = NumericVal;
-                    var num = scale;
                     // Multiplies only when NumericVal has a value; a null stays null.
-                    double? tmp2 = (n.HasValue ? new double?(n.GetValueOrDefault() * num) : default(double?));
-                    NumericVal = tmp2;
+                    NumericVal *= scale;
                 }
             }
             void ProcessMeasurement()
@@ -648,7 +642,7 @@ namespace Drivers
                 {
                     // Leading and trailing spaces are accepted, but an "X" digit makes
                     // double.Parse throw, leaving NumericVal null.
-                    NumericVal = new double?(double.Parse(RawVal, System.Globalization.CultureInfo.InvariantCulture));
+                    NumericVal = double.Parse(RawVal, CultureInfo.InvariantCulture);
                 }
                 catch
                 {
