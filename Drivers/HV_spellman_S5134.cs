@@ -163,13 +163,13 @@ namespace Drivers
                 }
                 else
                 {
-                    foreach (string igroup in Infos.Info.GroupList[ParamList["group"]])
+                    foreach (string control in Infos.Info.GroupList[ParamList["group"]])
                     {
-                        if (ParamList[igroup + "_method"].IndexOf("R") >= 0)
+                        if (ParamList[control + "_method"].IndexOf("R") >= 0)
                         {
                             // The row index is the getpin minus 100, so only getpins 100 and 101
                             // fit the two rows made in the constructor.
-                            int ch = int.Parse(ParamList[igroup + "_getpin"]) - 100;
+                            int ch = int.Parse(ParamList[control + "_getpin"]) - 100;
 
                             if (ch + 100 == data[1])
                             {
@@ -182,13 +182,13 @@ namespace Drivers
                                 pv_arr[ch, len + 1] -= pv_arr[ch, (int)pv_arr[ch, 0]];
                                 // A raw count of 4095 maps to the full getrange; e.g. 2048 with
                                 // getrange 30 gives about 15.004.
-                                pv_arr[ch, (int)pv_arr[ch, 0]] = ((data[2] * 256 + data[3]) / 4095.0 * double.Parse(ParamList[igroup + "_getrange"]));
+                                pv_arr[ch, (int)pv_arr[ch, 0]] = ((data[2] * 256 + data[3]) / 4095.0 * double.Parse(ParamList[control + "_getrange"]));
                                 pv_arr[ch, len + 1] += pv_arr[ch, (int)pv_arr[ch, 0]];
 
                                 // Averages over len and truncates, not rounds, to three decimals.
-                                var temp = Math.Floor(pv_arr[ch, len + 1] / len * 1000) / 1000;
+                                var value = Math.Floor(pv_arr[ch, len + 1] / len * 1000) / 1000;
 
-                                DataReturn(igroup, temp);
+                                DataReturn(control, value);
 
                                 break;
                             }

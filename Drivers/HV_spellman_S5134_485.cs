@@ -166,11 +166,11 @@ namespace Drivers
                 }
                 else
                 {
-                    foreach (string igroup in Infos.Info.GroupList[ParamList["group"]])
+                    foreach (string control in Infos.Info.GroupList[ParamList["group"]])
                     {
-                        if (ParamList[igroup + "_method"].IndexOf("R") >= 0)
+                        if (ParamList[control + "_method"].IndexOf("R") >= 0)
                         {
-                            int ch = int.Parse(ParamList[igroup + "_getpin"]);
+                            int ch = int.Parse(ParamList[control + "_getpin"]);
 
                             // Requires both the channel byte and the station address to match, so
                             // replies meant for other stations on the shared bus are skipped.
@@ -182,13 +182,13 @@ namespace Drivers
                                 pv_arr[ch, len + 1] -= pv_arr[ch, (int)pv_arr[ch, 0]];
                                 // Full count 4095 equals getrange; e.g. count 1000 with getrange 5
                                 // gives about 1.221.
-                                pv_arr[ch, (int)pv_arr[ch, 0]] = ((data[2] * 256 + data[3]) / 4095.0 * double.Parse(ParamList[igroup + "_getrange"]));
+                                pv_arr[ch, (int)pv_arr[ch, 0]] = ((data[2] * 256 + data[3]) / 4095.0 * double.Parse(ParamList[control + "_getrange"]));
                                 pv_arr[ch, len + 1] += pv_arr[ch, (int)pv_arr[ch, 0]];
 
                                 // Truncates the average of the last len samples to three decimals.
-                                var temp = Math.Floor(pv_arr[ch, len + 1] / len * 1000) / 1000;
+                                var value = Math.Floor(pv_arr[ch, len + 1] / len * 1000) / 1000;
 
-                                DataReturn(igroup, temp);
+                                DataReturn(control, value);
 
                                 break;
                             }

@@ -145,7 +145,7 @@ namespace Drivers
         }
 
         public byte[] DataToModbus(Code code, int Addr, int Count)
-        { return DataToModbus(code, Addr, new byte[] { (byte)((int)Count / 256), (byte)((int)Count % 256) }); }
+        { return DataToModbus(code, Addr, new byte[] { (byte)(Count / 256), (byte)(Count % 256) }); }
 
         public byte[] DataToModbus(Code code, int Addr, byte[] data)
         {
@@ -177,7 +177,7 @@ namespace Drivers
         }
 
         public byte[] DataToModbus(int code, int Addr, int Count)
-        { return DataToModbus(code, Addr, new int[] { (byte)((int)Count / 256), (byte)((int)Count % 256) });  }
+        { return DataToModbus(code, Addr, new int[] { Count / 256, Count % 256 }); }
 
         public byte[] ModbusToData(byte[] buffer)
         {
@@ -186,13 +186,13 @@ namespace Drivers
                 return new byte[] { 0xff, 0x00 };
             }
             byte[] Received = new byte[0];
-            byte[] Temp = new byte[buffer.Length - 2];
-            byte[] RawData = new byte[2];
+            byte[] frame = new byte[buffer.Length - 2];
+            byte[] crc = new byte[2];
 
-            Array.Copy(buffer, 0, Temp, 0, buffer.Length - 2);
-            Array.Copy(buffer, buffer.Length - 2, RawData, 0, 2);
+            Array.Copy(buffer, 0, frame, 0, buffer.Length - 2);
+            Array.Copy(buffer, buffer.Length - 2, crc, 0, 2);
 
-            if (!CRC16(Temp).SequenceEqual(RawData))
+            if (!CRC16(frame).SequenceEqual(crc))
             {
                 return new byte[] { 0xff, 0x00 };
             }
@@ -222,9 +222,9 @@ namespace Drivers
                     byte tempLo = CRCLo;
                     CRCHi = (byte)(CRCHi >> 1);
                     CRCLo = (byte)(CRCLo >> 1);
-                    if (((int)tempHi & 0x01) == 0x01)
+                    if ((tempHi & 0x01) == 0x01)
                         CRCLo = (byte)(CRCLo | 0x80);
-                    if (((int)tempLo & 0x01) == 0x01)
+                    if ((tempLo & 0x01) == 0x01)
                     {
                         CRCHi = (byte)(CRCHi ^ CRCHiNext);
                         CRCLo = (byte)(CRCLo ^ CRCLoNext);
@@ -240,8 +240,8 @@ namespace Drivers
         public enum Code { Read = 3, Write = 6 };
         private Random random;
 
-        private byte[] index = new byte[2];
-        private static byte[,] getAddr = new byte[65536, 2];
+        private byte[] transactionId = new byte[2];
+        private static byte[,] readAddr = new byte[65536, 2];
         private static Object _locker = new Object();
 
         public ModBus_TCP()
@@ -254,12 +254,12 @@ namespace Drivers
         {
             if (Addr >= 0 && Addr < 65535 && code == Code.Read)
             {
-                random.NextBytes(index);
-                var buffer = new byte[] { index[0], index[1], 0x00, 0x00, 0x00, 0x06, 0x00, (byte)code, 0, 0, 0, 0 };
+                random.NextBytes(transactionId);
+                var buffer = new byte[] { transactionId[0], transactionId[1], 0x00, 0x00, 0x00, 0x06, 0x00, (byte)code, 0, 0, 0, 0 };
                 lock (_locker) 
                 {
-                    getAddr[index[0] * 256 + index[1], 0] = buffer[8] = (byte)(Addr / 256);
-                    getAddr[index[0] * 256 + index[1], 1] = buffer[9] = (byte)(Addr % 256);
+                    readAddr[transactionId[0] * 256 + transactionId[1], 0] = buffer[8] = (byte)(Addr / 256);
+                    readAddr[transactionId[0] * 256 + transactionId[1], 1] = buffer[9] = (byte)(Addr % 256);
                 }
                 buffer[10] = (byte)(Count / 256);
                 buffer[11] = (byte)(Count % 256);
@@ -273,8 +273,8 @@ namespace Drivers
         {
             if (data.Length == 2 && Addr >= 0 && Addr < 65535 && code == Code.Write)
             {
-                random.NextBytes(index);
-                byte[] buffer = new byte[] { index[0], index[1], 0x00, 0x00, 0x00, 0x06, 0x00, (byte)code, (byte)(Addr / 256), (byte)(Addr % 256), data[0], data[1] };
+                random.NextBytes(transactionId);
+                byte[] buffer = new byte[] { transactionId[0], transactionId[1], 0x00, 0x00, 0x00, 0x06, 0x00, (byte)code, (byte)(Addr / 256), (byte)(Addr % 256), data[0], data[1] };
 
                 return buffer;
             }
@@ -297,11 +297,11 @@ namespace Drivers
                         return new byte[] { 0xff, 0xff, 0x00, 0x00 };
                     Received = new byte[buffer[8] + 2];
 
-                    Array.Copy(buffer, 9, Received, 2, (int)(buffer[8]));
+                    Array.Copy(buffer, 9, Received, 2, buffer[8]);
                     lock (_locker)
                     {
-                        Received[0] = getAddr[buffer[0] * 256 + buffer[1], 0];
-                        Received[1] = getAddr[buffer[0] * 256 + buffer[1], 1];
+                        Received[0] = readAddr[buffer[0] * 256 + buffer[1], 0];
+                        Received[1] = readAddr[buffer[0] * 256 + buffer[1], 1];
                     }
                     break;
                 case (byte)Code.Write:

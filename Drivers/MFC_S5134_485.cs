@@ -120,10 +120,10 @@ namespace Drivers
 
                         pv_arr[0, len + 1] += pv_arr[0, (int)pv_arr[0, 0]];
                         
-                        double ddt = Math.Floor((pv_arr[0, len + 1] / len) * precision) / precision;
+                        double value = Math.Floor((pv_arr[0, len + 1] / len) * precision) / precision;
 
                         //mainで初期化している以下関数を呼び出しPVを返す
-                        DataReturn(s, ddt);
+                        DataReturn(s, value);
                         return;
                     }
                     

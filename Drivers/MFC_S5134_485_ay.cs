@@ -55,9 +55,9 @@ namespace Drivers
         public override void initialize()
         {
             
-            byte[] ddt = new byte[2];
-            ddt[1] = 0xFF;
-            SendData(modbus.DataToModbus(ModBus_485.Code.Write, 109, ddt));
+            byte[] DO_data = new byte[2];
+            DO_data[1] = 0xFF;
+            SendData(modbus.DataToModbus(ModBus_485.Code.Write, 109, DO_data));
 
         }
         public override void end()
@@ -124,10 +124,10 @@ namespace Drivers
 
                             pv_arr[0, len + 1] += pv_arr[0, (int)pv_arr[0, 0]];
 
-                            double ddt = Math.Floor((pv_arr[0, len + 1] / len) * precision) / precision;
+                            double value = Math.Floor((pv_arr[0, len + 1] / len) * precision) / precision;
 
                             //mainで初期化している以下関数を呼び出しPVを返す
-                            DataReturn(s, ddt);
+                            DataReturn(s, value);
                             return;
                         }
                         if( onoffPin + 109 == rt[1] && ModAddr == rt[0])

@@ -24,10 +24,6 @@ namespace Drivers
             {
                 len = 25;
             }
-            if (ParamList.ContainsKey(control + "_filter"))
-            {
-                len = int.Parse(ParamList[control + "_filter"]);
-            }
             pv_arr = new double[1, len + 2];
             max = int.Parse(ParamList[control + "_max"]);
             Addr = int.Parse(ParamList[control + "_addr"]);
@@ -105,7 +101,7 @@ namespace Drivers
                 //エラー以外
                 if (receive_tmp.Length == 3 && receive_tmp[0] == "adc" && receive_tmp[2] != "error")
                 {
-                    if (int.Parse(ParamList[control+"_addr"]) - 1 + 5 == int.Parse(receive_tmp[1]))
+                    if (Addr - 1 + 5 == int.Parse(receive_tmp[1]))
                     {
                         pv_arr[0, 0] = ((int)pv_arr[0, 0] % len) + 1;
                         pv_arr[0, len + 1] -= pv_arr[0, (int)pv_arr[0, 0]];

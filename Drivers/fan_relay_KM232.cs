@@ -37,7 +37,7 @@ namespace Drivers
             }
         }
 
-        public override void receiver(object sender)
+        public override void receiver(object rawdata)
         {
         }
     }

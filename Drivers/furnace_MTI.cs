@@ -43,8 +43,8 @@ namespace Drivers
                 string p = (6656 + v + 67 + Addr).ToString("x8");
                 string p1 = p.Substring(4, 2);
                 string p2 = p.Substring(6, 2);
-                string Rg = (0x80 + Addr).ToString("X2");
-                SendData(Driver.strToHexByte(Rg + " " + Rg + " 43 1A " + v2 + " " + v1 + " " + p2 + " " + p1));
+                string address = (0x80 + Addr).ToString("X2");
+                SendData(Driver.strToHexByte(address + " " + address + " 43 1A " + v2 + " " + v1 + " " + p2 + " " + p1));
             }
         }
 
@@ -59,11 +59,11 @@ namespace Drivers
                 int RH = ba[5];
                 int m = 256 * ba[7] + ba[6];
                 int n = 256 * ba[9] + ba[8];
-                string p = (RH * 256 + RL + v + DID + m + int.Parse(ParamList[control + "_addr"])).ToString("x8");
+                string p = (RH * 256 + RL + v + DID + m + Addr).ToString("x8");
                 if (n == int.Parse(p.Substring(4, 4), System.Globalization.NumberStyles.HexNumber))
                 {
-                    double tignal = (double)v / 10;
-                    DataReturn(control, tignal);
+                    double temperature = (double)v / 10;
+                    DataReturn(control, temperature);
                 }
             }
         }
