@@ -13,10 +13,9 @@ namespace BasicTool
 
         public Arithmetic(string ep)
         {
-            string p = ep.Trim().ToUpper();
-            ep = p;
-            this.ExpressionT = p;
-            if(p == "")
+            ep = ep.Trim().ToUpper();
+            this.ExpressionT = ep;
+            if(ep == "")
             {
                 return;
             }
@@ -65,9 +64,9 @@ namespace BasicTool
                 return 0;
             }
 
-            double it = time / 1000;
+            double seconds = time / 1000;
             string te = ExpressionT;
-            te = te.Replace("T", it.ToString(CultureInfo.InvariantCulture));
+            te = te.Replace("T", seconds.ToString(CultureInfo.InvariantCulture));
 
             int loopCount = 0;
             for (int i = LoopIndex.Count - 1; i >= 0; i--)
@@ -77,7 +76,7 @@ namespace BasicTool
             }
             for (int i = 3 - LoopIndex.Count; i > 0; i--)
             {
-                te = te.Replace(((char)('I' + loopCount)).ToString(), 0.ToString());
+                te = te.Replace(((char)('I' + loopCount)).ToString(), "0");
                 loopCount++;
             }
 
@@ -223,30 +222,27 @@ namespace BasicTool
                 }
             }
 
-            double num;
             try
             {
                 System.Data.DataTable dt = new System.Data.DataTable();
                 double result = 0;
 
-                string x = dt.Compute(substr, "false").ToString();
-                if (x == "False" || x == "True")
+                string computed = dt.Compute(substr, "false").ToString();
+                if (computed == "False" || computed == "True")
                 {
-                    result = bool.Parse(x) ? 1 : 0;
+                    result = bool.Parse(computed) ? 1 : 0;
                 }
                 else
                 {
-                    IsError |= !double.TryParse(x, out result);
+                    IsError |= !double.TryParse(computed, out result);
                 }
-                num = result;
+                return result;
             }
             catch
             {
                 this.IsError = true;
-                num = 0;
+                return 0;
             }
-
-            return num;
         }
     }
 }

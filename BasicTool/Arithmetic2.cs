@@ -4,36 +4,36 @@ namespace BasicTool
 {
     public class Arithmetic2
     {
-        private string ExpresstionT;
+        private string ExpressionT;
         public bool IsError;
         public string ErrorInfo = "";
 
         public Arithmetic2(string ep)
         {
-            this.ExpresstionT = ep.ToUpper();
+            this.ExpressionT = ep.ToUpper();
             //关键词统一小写
-            this.ExpresstionT = this.ExpresstionT.Replace("ABS", "abs");
-            this.ExpresstionT = this.ExpresstionT.Replace("ARCCOS", "arccos");
-            this.ExpresstionT = this.ExpresstionT.Replace("ARCSIN", "arcsin");
-            this.ExpresstionT = this.ExpresstionT.Replace("ARCTAN", "arctan");
-            this.ExpresstionT = this.ExpresstionT.Replace("COSH", "cosh");
-            this.ExpresstionT = this.ExpresstionT.Replace("COS", "cos");
-            this.ExpresstionT = this.ExpresstionT.Replace("SINH", "sinh");
-            this.ExpresstionT = this.ExpresstionT.Replace("SIN", "sin");
-            this.ExpresstionT = this.ExpresstionT.Replace("TANH", "tanh");
-            this.ExpresstionT = this.ExpresstionT.Replace("TAN", "tan");
-            this.ExpresstionT = this.ExpresstionT.Replace("FLOOR", "floor");
-            this.ExpresstionT = this.ExpresstionT.Replace("EXP", "exp");
-            this.ExpresstionT = this.ExpresstionT.Replace("LOG", "log");
-            this.ExpresstionT = this.ExpresstionT.Replace("LN", "ln");
-            this.ExpresstionT = this.ExpresstionT.Replace("SQRT", "sqrt");
-            this.ExpresstionT = this.ExpresstionT.Replace("E", "e");
+            this.ExpressionT = this.ExpressionT.Replace("ABS", "abs");
+            this.ExpressionT = this.ExpressionT.Replace("ARCCOS", "arccos");
+            this.ExpressionT = this.ExpressionT.Replace("ARCSIN", "arcsin");
+            this.ExpressionT = this.ExpressionT.Replace("ARCTAN", "arctan");
+            this.ExpressionT = this.ExpressionT.Replace("COSH", "cosh");
+            this.ExpressionT = this.ExpressionT.Replace("COS", "cos");
+            this.ExpressionT = this.ExpressionT.Replace("SINH", "sinh");
+            this.ExpressionT = this.ExpressionT.Replace("SIN", "sin");
+            this.ExpressionT = this.ExpressionT.Replace("TANH", "tanh");
+            this.ExpressionT = this.ExpressionT.Replace("TAN", "tan");
+            this.ExpressionT = this.ExpressionT.Replace("FLOOR", "floor");
+            this.ExpressionT = this.ExpressionT.Replace("EXP", "exp");
+            this.ExpressionT = this.ExpressionT.Replace("LOG", "log");
+            this.ExpressionT = this.ExpressionT.Replace("LN", "ln");
+            this.ExpressionT = this.ExpressionT.Replace("SQRT", "sqrt");
+            this.ExpressionT = this.ExpressionT.Replace("E", "e");
         }
 
         public double getValue(double time)
         {
-            double it = time / 1000;
-            string te = this.ExpresstionT.Replace("T", it.ToString());
+            double seconds = time / 1000;
+            string te = this.ExpressionT.Replace("T", seconds.ToString());
             double num;
             if (!double.TryParse(Calculator(te), out num))
             {
@@ -147,7 +147,7 @@ namespace BasicTool
                         i--;
                     }
                     reverseStr(ref temp);
-                    if (!(temp == ""))
+                    if (temp != "")
                     {
                         //带函数的，只进行函数计算
                         string result = function(temp, Convert.ToDouble(Calculate(ep.Substring(k + 1, j - k - 1))));
@@ -327,7 +327,6 @@ namespace BasicTool
                         string powerString = "";
                         string temp = "";
                         string temp2 = "";
-                        temp2 = "";
 
                         baseIndex = m - 1;
                         while (baseIndex >= 0 && baseIndex < c.Length &&
@@ -605,7 +604,7 @@ namespace BasicTool
                                 leftString += c[leftIndex];
                                 leftIndex--;
                             }
-                            if (!(leftString == ""))
+                            if (leftString != "")
                             {
                                 RightIndex = leftIndex;
                                 char[] leftCharArray2 = leftString.ToCharArray();
@@ -662,10 +661,9 @@ namespace BasicTool
             }
             else
             {
-                char[] array = charArray;
-                for (int j = 0; j < array.Length; j++)
+                for (int j = 0; j < charArray.Length; j++)
                 {
-                    if (array[j] == c)
+                    if (charArray[j] == c)
                     {
                         return true;
                     }

@@ -110,7 +110,7 @@ namespace BasicTool
                     case "open":
                         if (((OpenFileDialog)dialog).ShowDialog() == DialogResult.OK)
                         {
-                            s = ((OpenFileDialog)dialog).FileName.ToString();
+                            s = ((OpenFileDialog)dialog).FileName;
                         }
                         break;
                     case "mopen":
