@@ -122,7 +122,7 @@ namespace Form_com
         }
         private void CheckUpdate_Tick(object sender, EventArgs e)
         {
-            var op=Task.Run(async () =>
+            Task.Run(async () =>
             {
                 if (WaitUpdate_flag)
                 {
@@ -138,8 +138,8 @@ namespace Form_com
                     UpdateUrl += "/update/DalvaNia/";
                     var content = wClient.DownloadString(UpdateUrl + "Update.txt");
                     updateInfo = content.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
-                    var tmp = updateInfo[0].Split('\t');
-                    version = double.Parse(tmp[1]);
+                    var fields = updateInfo[0].Split('\t');
+                    version = double.Parse(fields[1]);
                     if (double.TryParse(ConfigInfo.GetConfigValue("Version"), out var ver))
                     {
                         if (version <= ver)
@@ -161,10 +161,10 @@ namespace Form_com
                     if (MainForm.IsRunning)//if in server or in machine, no upate
                         return;
 
-                    var s = "";
+                    var fileNames = "";
                     for (int i = 1; i < updateInfo.Length; i++)
-                        s += updateInfo[i] + "|";
-                    updateArgs.Add("FileNames", s.Trim('|'));
+                        fileNames += updateInfo[i] + "|";
+                    updateArgs.Add("FileNames", fileNames.Trim('|'));
                     UpdateUrl += "win64/";
                     updateArgs.Add("Url", UpdateUrl);
                     updateArgs.Add("Sender", AppName);
@@ -197,10 +197,10 @@ namespace Form_com
         {
             Thread.Sleep(10000);
             var wClient = new WebClient();
-            IntPtr Handle = InterComm.FindWindow(null, AppName + " Update");
+            IntPtr updateWindow = InterComm.FindWindow(null, AppName + " Update");
             try
             {
-                if (Handle == IntPtr.Zero)
+                if (updateWindow == IntPtr.Zero)
                 {
                     string updater = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Update.exe");
                     wClient.DownloadFile(UpdateUrl.Substring(0, UpdateUrl.IndexOf("pdate/")+6) + "Update.exe", updater);
@@ -209,14 +209,14 @@ namespace Form_com
                     args = args.Replace("\"", "\\\"");
                     Process.Start(updater, args);
                     Thread.Sleep(3000);
-                    Handle = InterComm.FindWindow(null, AppName + " Update");
+                    updateWindow = InterComm.FindWindow(null, AppName + " Update");
                 }
                 var status = new JObject();
                 status.Add("Version", version.ToString());
                 status.Add("InfoFilePath", Convert.ToBase64String(Encoding.UTF8.GetBytes(Infos.Info.InfoFilePath)));
                 status.Add("Port", PortWrapper.Port.Is_Open().ToString());
                 status.Add("Window", MainForm.WindowState.ToString());
-                InterComm.InterSendString(Handle, status.ToString());
+                InterComm.InterSendString(updateWindow, status.ToString());
                 MainForm.Invoke(new Action(() =>
                  {
                      MainForm.FormClosed += MainForm_FormClosed;
@@ -229,7 +229,7 @@ namespace Form_com
                 WaitUpdate_flag = false;
                 MainForm.Invoke(new Action(() => CheckUpdate.Enabled = true));
                 if (ShowMsg != null)
-                    ShowMsg($"Can not open Update.exe\r\n{ex.ToString()}");
+                    ShowMsg($"Can not open Update.exe\r\n{ex}");
             }
         }
         #endregion
