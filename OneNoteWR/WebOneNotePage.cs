@@ -29,13 +29,13 @@ namespace OneNoteWR
         }
         public void AddTable(string text)
         {
-            string[] lines = text.Split('\x0A');
-            int column_number = lines[0].Split('\x09').Length;
+            string[] lines = text.Split('\n');
+            int column_number = lines[0].Split('\t').Length;
             int row_num = lines.Length;
             string html = @"<table border=""1"">";
             for (int i = 0; i < row_num; i++)
             {
-                string[] cells = lines[i].Split('\x09');
+                string[] cells = lines[i].Split('\t');
                 html += @"<tr>";
                 for (int j = 0; j < column_number; j++)
                 {
@@ -77,7 +77,7 @@ namespace OneNoteWR
                 ShowMsg?.Invoke("OneNote AddText(): " + e.Message);
             }
         }
-        public void AddImage(string Base64string)
+        public void AddImage(string base64String)
         {
             try
             {
@@ -88,7 +88,7 @@ namespace OneNoteWR
     'content':'<img src=""name:noteimage"" alt=""Data Figure"" data-src-type=""image/png"" />'
   }";
                 Buffer.Add(JsonConvert.DeserializeObject<JObject>(json));
-                imageData = Convert.FromBase64String(Base64string);
+                imageData = Convert.FromBase64String(base64String);
 
             }
             catch (Exception e)
@@ -100,19 +100,19 @@ namespace OneNoteWR
         {
             try
             {
-                string str_head = @"
+                string multipart = @"
 --PartBoundary123
 Content-Disposition: form-data; name =""Commands""
 Content-Type: application/json
 
 ";
-                str_head += Buffer.ToString() + "\r\n\r\n";
-                str_head += @"--PartBoundary123
+                multipart += Buffer.ToString() + "\r\n\r\n";
+                multipart += @"--PartBoundary123
 Content-Disposition: form-data; name=""noteimage""
 Content-Type: image/png
 
 ";
-                string answer = await PatchHttpContentWithToken(pageurl + @"/content", Auth.AuthResult.AccessToken, str_head, imageData);
+                string answer = await PatchHttpContentWithToken(pageurl + @"/content", Auth.AuthResult.AccessToken, multipart, imageData);
                 // A failed write keeps what it was to write, for the next Update.
                 if (answer != "")
                     ShowMsg?.Invoke("OneNote Update(): " + answer);
@@ -129,26 +129,26 @@ Content-Type: image/png
         }
         public async Task<ActiveState> IsActive()
         {
-            string ActiveString = "";
+            string answer = "";
             int i = 0;
             while (i < WebOneNote.TryNumber)
             {
                 try
                 {
-                    ActiveString = await GetHttpContentWithToken(pageurl + @"/content", Auth.AuthResult.AccessToken);
+                    answer = await GetHttpContentWithToken(pageurl + @"/content", Auth.AuthResult.AccessToken);
                 }
                 catch
                 {
                     return ActiveState.NetworkError;
                 }
-                if (ActiveString.IndexOf("</html>") >= 0)
+                if (answer.IndexOf("</html>") >= 0)
                 {
                     return ActiveState.Active;
                 }
                 System.Threading.Thread.Sleep(WebOneNote.TryCoolingTime);
                 i++;
             }
-            if (ActiveString.IndexOf("\"error\"") >= 0)
+            if (answer.IndexOf("\"error\"") >= 0)
             {
                 return ActiveState.Inactive;
             }
@@ -186,56 +186,56 @@ Content-Type: image/png
                 request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
                 request.Content = content;
                 response = await httpClient.SendAsync(request);
-                var ret = await response.Content.ReadAsStringAsync();
+                var answer = await response.Content.ReadAsStringAsync();
                 response.Dispose();
                 request.Dispose();
-                return ret;
+                return answer;
             }
             catch (Exception e)
             {
                 return "WebOneNotePage_PostHttpContentWithToken: " + e.Message;
             }
         }
-        private async Task<string> PatchHttpContentWithToken(string url, string token, string Content, byte[] data)
+        private async Task<string> PatchHttpContentWithToken(string url, string token, string multipart, byte[] data)
         {
             try
             {
-                Encoding ec = Encoding.UTF8; // the commands are JSON, sent as UTF-8
+                Encoding encoding = Encoding.UTF8; // the commands are JSON, sent as UTF-8
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
                 request.Method = "PATCH";
                 request.ContentType = "multipart/form-data; boundary=PartBoundary123";
 
                 request.Headers.Add(HttpRequestHeader.Authorization, "Bearer " + token);
-                byte[] b1;
+                byte[] body;
                 if (data != null)
                 {
 
-                    byte[] b = ec.GetBytes(Content);
-                    byte[] b2 = ec.GetBytes("\r\n\r\n--PartBoundary123--");
-                    b1 = new byte[b.Length + data.Length + b2.Length];
-                    b.CopyTo(b1, 0);
-                    data.CopyTo(b1, b.Length);
-                    b2.CopyTo(b1, b.Length + data.Length);
+                    byte[] head = encoding.GetBytes(multipart);
+                    byte[] tail = encoding.GetBytes("\r\n\r\n--PartBoundary123--");
+                    body = new byte[head.Length + data.Length + tail.Length];
+                    head.CopyTo(body, 0);
+                    data.CopyTo(body, head.Length);
+                    tail.CopyTo(body, head.Length + data.Length);
                 }
                 else
                 {
-                    b1 = ec.GetBytes(Content + "\r\n\r\n--PartBoundary123--");
+                    body = encoding.GetBytes(multipart + "\r\n\r\n--PartBoundary123--");
                 }
                 Stream writer = await request.GetRequestStreamAsync();
-                writer.Write(b1, 0, b1.Length);
+                writer.Write(body, 0, body.Length);
                 writer.Close();
                 HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-                string str = "";
-                using (StreamReader s = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
+                string answer = "";
+                using (StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
                 {
-                    str = s.ReadToEnd();
-                    s.Close();
+                    answer = reader.ReadToEnd();
+                    reader.Close();
                 }
                 response.Close();
 
                 response.Dispose();
                 request.Abort();
-                return str;
+                return answer;
             }
             catch (Exception e)
             {
