@@ -95,7 +95,7 @@ namespace Infos
             }
             catch
             {
-                System.Windows.Forms.MessageBox.Show("ConfigFile loading error!");
+                MessageBox.Show("ConfigFile loading error!");
             }
         }
 
@@ -108,7 +108,7 @@ namespace Infos
             ofd.RestoreDirectory = true;
             if (ofd.ShowDialog() == DialogResult.OK)
             {
-                InfoFilePath = ofd.FileName.ToString();
+                InfoFilePath = ofd.FileName;
                 InfoFilePathChanged?.Invoke();
                 return true;
             }
@@ -181,11 +181,11 @@ namespace Infos
             }
             if (!InfoList.ContainsKey("_workspace"))
             {
-                XmlNode tempxn = InfoXml.SelectSingleNode(root + "Info");
-                XmlNode tempxn3 = InfoXml.CreateNode(XmlNodeType.Element, KWs["_workspace"], "");
-                tempxn3.InnerText = Encryption.MD5Encrypt16(InfoList["workspace"] + DateTime.UtcNow.ToString());
-                tempxn.AppendChild(tempxn3);
-                InfoList.Add("_workspace", tempxn3.InnerText);
+                XmlNode infoNode = InfoXml.SelectSingleNode(root + "Info");
+                XmlNode workspaceId = InfoXml.CreateNode(XmlNodeType.Element, KWs["_workspace"], "");
+                workspaceId.InnerText = Encryption.MD5Encrypt16(InfoList["workspace"] + DateTime.UtcNow.ToString());
+                infoNode.AppendChild(workspaceId);
+                InfoList.Add("_workspace", workspaceId.InnerText);
                 InfoXml.Save(InfoXmlPath);
             }
 
@@ -209,8 +209,8 @@ namespace Infos
                         {
                             tempinfo.com_name = tempxn[KWs["portname"]].InnerText;//端口号
                             tempinfo.baud_rate = int.Parse(tempxn[KWs["baudrate"]].InnerText);//波特率
-                            string tempstr = tempxn[KWs["parity"]].InnerText;
-                            switch (tempstr)
+                            string setting = tempxn[KWs["parity"]].InnerText;
+                            switch (setting)
                             {
                                 case "mark":
                                 case "Mark":
@@ -237,8 +237,8 @@ namespace Infos
                                     break;
                             }
                             tempinfo.data_bits = int.Parse(tempxn[KWs["databits"]].InnerText);//数据位
-                            tempstr = tempxn[KWs["stopbits"]].InnerText;
-                            switch (tempstr)
+                            setting = tempxn[KWs["stopbits"]].InnerText;
+                            switch (setting)
                             {
                                 case "none":
                                 case "None":
@@ -329,38 +329,38 @@ namespace Infos
                 //先 读取基本信息
                 string name = tempxn.Name;
                 string ports = tempxn[KWs["port"]].InnerText;
-                string dinfo_class = tempxn[KWs["class"]].InnerText;
+                string deviceClass = tempxn[KWs["class"]].InnerText;
                 //驱动提取
                 try
                 {
                     //脚本驱动路径
-                    string scrip;
+                    string scriptPath;
                     if (tempxn.SelectSingleNode(KWs["script"]) != null)
                     {
-                        scrip = tempxn[KWs["script"]].InnerText;
+                        scriptPath = tempxn[KWs["script"]].InnerText;
                     }
                     else
                     {
-                        scrip = tempxn[KWs["pydriver"]].InnerText;
+                        scriptPath = tempxn[KWs["pydriver"]].InnerText;
                     }
                                         
                     
                     
                     
-                    string posFileName = scrip.Substring(scrip.LastIndexOf('\\') + 1);
-                    if (scrip.LastIndexOf('\\') > 0)
-                        scrip = scrip.Substring(0, scrip.LastIndexOf('\\'));
+                    string fileName = scriptPath.Substring(scriptPath.LastIndexOf('\\') + 1);
+                    if (scriptPath.LastIndexOf('\\') > 0)
+                        scriptPath = scriptPath.Substring(0, scriptPath.LastIndexOf('\\'));
                     else
-                        scrip = "";
-                    if (!File.Exists(scrip) && !Directory.Exists(scrip))
+                        scriptPath = "";
+                    if (!File.Exists(scriptPath) && !Directory.Exists(scriptPath))
                     {                                     
                         if(InfoList.ContainsKey("driverpath")&& Directory.Exists(InfoList["driverpath"]))
                         {
-                            scrip = InfoList["driverpath"];
+                            scriptPath = InfoList["driverpath"];
                         }                        
                     }
 
-                    CodeList.Add(name, File.ReadAllText(scrip + "\\" + posFileName));
+                    CodeList.Add(name, File.ReadAllText(scriptPath + "\\" + fileName));
                 }
                 catch
                 {
@@ -369,39 +369,39 @@ namespace Infos
 
 
                 //增加服务的类型
-                if (!ClassList.ContainsKey(dinfo_class) && dinfo_class.Trim(' ') != "")
-                    ClassList.Add(dinfo_class, new List<string>());
+                if (!ClassList.ContainsKey(deviceClass) && deviceClass.Trim(' ') != "")
+                    ClassList.Add(deviceClass, new List<string>());
                 //找到输出服务 并加入相应类型队列
-                List<string> temp_read = new List<string>();
+                List<string> readControls = new List<string>();
                 string group = "";
-                foreach (XmlNode tempxn1 in tempxn.ChildNodes)
+                foreach (XmlNode child in tempxn.ChildNodes)
                 {
-                    string type = (tempxn1 as XmlElement)?.GetAttribute("type");
-                    if (tempxn1.Name == KWs["group"])
+                    string type = (child as XmlElement)?.GetAttribute("type");
+                    if (child.Name == KWs["group"])
                     {
-                        group = tempxn1.InnerText;
+                        group = child.InnerText;
                     }
 
                     if (type == "control")
                     {
-                        string method = tempxn1[KWs["method"]].InnerText;//服务方式
-                        if (dinfo_class.Trim(' ') != "" && method.IndexOf('W') >= 0)//输出服务
-                            ClassList[dinfo_class].Add(name + "_" + tempxn1.Name.ToLower());
+                        string method = child[KWs["method"]].InnerText;//服务方式
+                        if (deviceClass.Trim(' ') != "" && method.IndexOf('W') >= 0)//输出服务
+                            ClassList[deviceClass].Add(name + "_" + child.Name.ToLower());
                         if(method.IndexOf('R') >= 0)
-                            temp_read.Add(tempxn1.Name.ToLower());
+                            readControls.Add(child.Name.ToLower());
                     }
                 }
                 if(group.Trim(' ') != "" && !GroupList.ContainsKey(group))
                 {
-                    GroupList.Add(group, temp_read.ToArray());
+                    GroupList.Add(group, readControls.ToArray());
                 }
                 Device_Port_Index.Add(name, new List<string>());
                 //针对每一个端口
-                foreach (string strport in ports.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
+                foreach (string portName in ports.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
                 {
-                    if (DeviceInfoList.ContainsKey(strport.Trim()))
+                    if (DeviceInfoList.ContainsKey(portName.Trim()))
                     {
-                        DeviceInfoList[strport.Trim()].Add(name, tempxn);
+                        DeviceInfoList[portName.Trim()].Add(name, tempxn);
                     }
                     else
                     {
@@ -410,7 +410,7 @@ namespace Infos
                     }
                     if (Device_Port_Index.ContainsKey(name))
                     {
-                        Device_Port_Index[name].Add(strport.Trim());
+                        Device_Port_Index[name].Add(portName.Trim());
                     }
                 }
             }
