@@ -15,10 +15,10 @@ namespace DalvaNia.Tests
             string root = Sandbox.Output;
             while (!File.Exists(Path.Combine(root, "DalvaNia.sln")))
                 root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
-            string wpf = Path.Combine(root, "007_DalvaNiaWPF", "src");
+            string wpf = Path.Combine(root, "DalvaNiaWPF");
             var sources = Directory.GetFiles(wpf, "*.cs", SearchOption.AllDirectories)
-                .Where(f => !f.StartsWith(Path.Combine(wpf, "DalvaNia") + Path.DirectorySeparatorChar))
-                .Concat(Directory.GetFiles(Path.Combine(root, "010_DalvaNiaCore", "src"), "*.cs", SearchOption.AllDirectories));
+                .Concat(Directory.GetFiles(Path.Combine(root, "010_DalvaNiaCore", "src"), "*.cs", SearchOption.AllDirectories))
+                .Where(f => !f.Contains(Path.DirectorySeparatorChar + "obj" + Path.DirectorySeparatorChar));
             var used = sources.SelectMany(f => Regex.Matches(File.ReadAllText(f), "\"(Str_\\w+)\"").Cast<Match>())
                 .Select(m => m.Groups[1].Value).Distinct().ToList();
             Assert.Contains("Str_Cfg_Err_WsTakenFmt", used);
