@@ -17,7 +17,7 @@ namespace DalvaNia.Tests
                 root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
             string wpf = Path.Combine(root, "DalvaNiaWPF");
             var sources = Directory.GetFiles(wpf, "*.cs", SearchOption.AllDirectories)
-                .Concat(Directory.GetFiles(Path.Combine(root, "010_DalvaNiaCore", "src"), "*.cs", SearchOption.AllDirectories))
+                .Concat(Directory.GetFiles(Path.Combine(root, "DalvaNia.Core"), "*.cs", SearchOption.AllDirectories))
                 .Where(f => !f.Contains(Path.DirectorySeparatorChar + "obj" + Path.DirectorySeparatorChar));
             var used = sources.SelectMany(f => Regex.Matches(File.ReadAllText(f), "\"(Str_\\w+)\"").Cast<Match>())
                 .Select(m => m.Groups[1].Value).Distinct().ToList();
