@@ -1,5 +1,5 @@
 // Stand-in for the OneNote desktop app behind Microsoft.Office.Interop.OneNote (COM, Windows only, not
-// served here). Only what OnenoteLocal (012_OneNoteWR) calls. A notebook is a folder, a section is a folder
+// served here). Only what OnenoteLocal calls. A notebook is a folder, a section is a folder
 // "<name>.one" in it, a page is a file "<n>.xml" in its section holding the page's XML (one:Page); an
 // object's ID is its path, so every Application sees the same notebooks. Paths may be given with '\'.
 using System;
