@@ -4,9 +4,6 @@ using System.Windows.Forms;
 
 using Infos;
 
-using DateTime = System.DateTime;
-using Path = System.IO.Path;
-
 namespace Form_com
 {
     public class ConfigFile

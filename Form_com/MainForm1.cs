@@ -218,7 +218,7 @@ namespace Form_com
                             // the rows used are 0 and 2..4, and RowCount 3+2=5 covers them.
                             var deviceTablayout = new TableLayoutPanel()
                             {
-                                Parent = (Control)deviceTab.TabPages[deviceTab.TabPages.Count - 1],
+                                Parent = deviceTab.TabPages[deviceTab.TabPages.Count - 1],
                                 Dock = DockStyle.Fill,
                                 ColumnCount = 3,
                                 RowCount = device_k_v.Value.WriteControlList.Count + 2
@@ -254,11 +254,11 @@ namespace Form_com
                                 // An expression with no ';' gives a free-text box prefilled with
                                 // the whole text. "ON;OFF" gives a combo with ON and OFF, with ON
                                 // selected.
-                                Control comboBox;
+                                Control input;
                                 if (expression.Length == 1)
                                 {
                                     //TextBox
-                                    comboBox = new TextBox()
+                                    input = new TextBox()
                                     {
                                         Parent = deviceTablayout,
                                         Text = p[cmd + "_expression"],
@@ -268,23 +268,23 @@ namespace Form_com
                                 else
                                 {
                                     //ComboBox
-                                    comboBox = new ComboBox()
+                                    input = new ComboBox()
                                     {
                                         Parent = deviceTablayout,
                                         Name = device_k_v.Key + "_" + cmd + "_TextBox"
                                     };
                                     foreach (var item in expression)
                                     {
-                                        ((ComboBox)comboBox).Items.Add(item);
+                                        ((ComboBox)input).Items.Add(item);
                                     }
 
-                                    ((ComboBox)comboBox).SelectedIndex = 0;
+                                    ((ComboBox)input).SelectedIndex = 0;
                                 }
                                 // Names follow device_command_suffix, and the handlers take split
                                 // parts [0] and [1]. Device keys and command names therefore must
                                 // not contain '_'. For example, "DMM_VOLT_Button" gives device DMM
                                 // and command VOLT.
-                                comboBox.Dock = DockStyle.Fill;
+                                input.Dock = DockStyle.Fill;
                                 var confirm = new Button()
                                 {
                                     Parent = deviceTablayout,
@@ -293,22 +293,22 @@ namespace Form_com
                                 };
 
                                 //event
-                                comboBox.KeyPress += Expression_KeyPress;
+                                input.KeyPress += Expression_KeyPress;
                                 // The combo's handler is attached only after SelectedIndex was set
                                 // to 0 above, so building the tab never pushes a value to the
                                 // device.
-                                if (comboBox is ComboBox)
+                                if (input is ComboBox)
                                 {
-                                    ((ComboBox)comboBox).SelectedIndexChanged += Expression_SelectedIndexChanged;
+                                    ((ComboBox)input).SelectedIndexChanged += Expression_SelectedIndexChanged;
                                 }
                                 confirm.Click += Expression_confirm;
 
                                 // set Expression position
                                 deviceTablayout.SetCellPosition(label, new TableLayoutPanelCellPosition(0, i + 1));
-                                deviceTablayout.SetCellPosition(comboBox, new TableLayoutPanelCellPosition(1, i + 1));
+                                deviceTablayout.SetCellPosition(input, new TableLayoutPanelCellPosition(1, i + 1));
                                 deviceTablayout.SetCellPosition(confirm, new TableLayoutPanelCellPosition(2, i + 1));
 
-                                deviceTabList[device_k_v.Key].Add(cmd, new object[] { label, comboBox, confirm });
+                                deviceTabList[device_k_v.Key].Add(cmd, new object[] { label, input, confirm });
                             }
                             //axis
                             if (!AxisList.ContainsKey(p["group"]))
@@ -339,7 +339,7 @@ namespace Form_com
                 portTab.TabPages[portTab.TabPages.Count - 1].ToolTipText = port.Key;
                 var portTablayout = new TableLayoutPanel()
                 {
-                    Parent = (Control)portTab.TabPages[portTab.TabPages.Count - 1],
+                    Parent = portTab.TabPages[portTab.TabPages.Count - 1],
                     Dock = DockStyle.Fill,
                     ColumnCount = 2,
                     RowCount = 3
@@ -528,7 +528,7 @@ namespace Form_com
             AxisSet_Tab.TabPages.Clear();
             chartSettingTabList.Clear();
 
-            int tagPageIndex = 0;
+            int tabPageIndex = 0;
             foreach (var port_k_v in Port.PortList)
             {
                 foreach (var device_k_v in port_k_v.Value.DeviceList)
@@ -544,13 +544,13 @@ namespace Form_com
                             groupCombox.Items.Add(p["group"]);
 
                             AxisSet_Tab.TabPages.Add(p["group"]);
-                            // The page just added is at tagPageIndex because the tab pages were
+                            // The page just added is at tabPageIndex because the tab pages were
                             // cleared at the start.
-                            AxisSet_Tab.TabPages[tagPageIndex].Padding = new Padding(10);
+                            AxisSet_Tab.TabPages[tabPageIndex].Padding = new Padding(10);
 
                             var scaletype_y = new GroupBox()
                             {
-                                Parent = AxisSet_Tab.TabPages[tagPageIndex],
+                                Parent = AxisSet_Tab.TabPages[tabPageIndex],
                                 Dock = DockStyle.Top,
                                 Padding = new Padding(10),
                                 Text = "y-Axis",
@@ -580,7 +580,7 @@ namespace Form_com
 
                             var scaletype_x = new GroupBox()
                             {
-                                Parent = AxisSet_Tab.TabPages[tagPageIndex],
+                                Parent = AxisSet_Tab.TabPages[tabPageIndex],
                                 Dock = DockStyle.Top,
                                 Padding = new Padding(10),
                                 Text = "x-Axis",
@@ -609,7 +609,7 @@ namespace Form_com
 
                             var chartSettingGroupBox = new GroupBox()
                             {
-                                Parent = AxisSet_Tab.TabPages[tagPageIndex],
+                                Parent = AxisSet_Tab.TabPages[tabPageIndex],
                                 Dock = DockStyle.Top,
                                 Padding = new Padding(10),
                                 Text = "Chart Option",
@@ -636,7 +636,7 @@ namespace Form_com
                             // so building a tab does not touch any chart axis. The group name
                             // before the first '_' in each control name routes the event, so group
                             // names must not contain '_'.
-                            AxisSet_Tab.TabPages[tagPageIndex].MouseLeave += AxisSet_Tab_MouseLeave;
+                            AxisSet_Tab.TabPages[tabPageIndex].MouseLeave += AxisSet_Tab_MouseLeave;
                             chartClearButton.Click += ChartClear_Click;
                             chartClearAllButton.Click += ChartClearAll_Click;
 
@@ -648,7 +648,7 @@ namespace Form_com
                             chartSettingTabList.Add(xautoscale_cb.Name, xautoscale_cb);
                             chartSettingTabList.Add(yautoscale_cb.Name, yautoscale_cb);
 
-                            tagPageIndex++;
+                            tabPageIndex++;
 
                         }
                     }
@@ -734,9 +734,6 @@ namespace Form_com
         //Run
         public void OpenPorts_Click(object sender, EventArgs e)
         {
-            Action displayOn = null;
-            Action displayOff = null;
-            Action displayOff2 = null;
             // Disabled on the UI thread before the task starts, so the configuration cannot be
             // reloaded while ports are opening.
             ConfigFileButton.Enabled = false;
@@ -746,25 +743,25 @@ namespace Form_com
                 {
                     // sender is RunButton, so Run stays disabled until lockpanel re-enables it, on
                     // success via Stop or on failure right here.
-                    this.Invoke(displayOn ?? (displayOn = new Action(() => ((ToolStripButton)sender).Enabled = false)));
+                    this.Invoke(new Action(() => ((ToolStripButton)sender).Enabled = false));
                     // Opening runs off the UI thread; only the button and panel updates are
                     // marshalled back through Invoke.
                     await Port.open();
                     // On success, the charts restart empty and lockpanel(false) starts the poll
                     // timer and switches the buttons to running mode.
-                    this.Invoke(displayOff ?? (displayOff = new Action(() =>
+                    this.Invoke(new Action(() =>
                     {
                         setInterval();
                         ChartReset();
                         lockpanel(false);
-                    })));
+                    }));
                 }
                 catch (Exception ex)
                 {
                     // The error box appears from the worker thread, and then the panel returns to
                     // idle with Run enabled again.
                     MessageBox.Show(ex.ToString());
-                    this.Invoke(displayOff2 ?? (displayOff2 = new Action(() => { lockpanel(true); })));
+                    this.Invoke(new Action(() => { lockpanel(true); }));
                 }
             });
         }
@@ -932,13 +929,13 @@ namespace Form_com
 
                 // The list is copied to an array because removing panes while enumerating the list
                 // itself would throw.
-                GraphPane[] gp = new GraphPane[zedGraph1.MasterPane.PaneList.Count];
-                zedGraph1.MasterPane.PaneList.CopyTo(gp);
-                foreach (GraphPane tempGP in gp)
+                GraphPane[] panes = new GraphPane[zedGraph1.MasterPane.PaneList.Count];
+                zedGraph1.MasterPane.PaneList.CopyTo(panes);
+                foreach (GraphPane pane in panes)
                 {
-                    if (!groupCombox.Items.Contains(tempGP.Title.Text))
+                    if (!groupCombox.Items.Contains(pane.Title.Text))
                     {
-                        zedGraph1.MasterPane.PaneList.Remove(tempGP);
+                        zedGraph1.MasterPane.PaneList.Remove(pane);
                         zedGraph1.MasterPane.DoLayout(zedGraph1.CreateGraphics());
                     }
                 }
@@ -975,12 +972,12 @@ namespace Form_com
                                     // Seeding with the name's hash gives the same name the same
                                     // colour whenever the curve is rebuilt within a run; each
                                     // channel falls in 0..254.
-                                    var RandColor = new Random(tag.GetHashCode());
+                                    var random = new Random(tag.GetHashCode());
                                     zedGraph1.MasterPane[p["group"]].CurveList.Add(new LineItem(
                                         tag,
                                         device_k_v.Value.ResultList[x_axis].real.ToArray(),
                                         device_k_v.Value.ResultList[y_axis].real.ToArray(),
-                                        Color.FromArgb(RandColor.Next(0, 255), RandColor.Next(0, 255), RandColor.Next(0, 255)),
+                                        Color.FromArgb(random.Next(0, 255), random.Next(0, 255), random.Next(0, 255)),
                                         ZedGraph.SymbolType.None
                                     ));
                                     Chart?.EnsureCurve(p["group"], tag, device_k_v.Value.ResultList[x_axis].real.ToArray(), device_k_v.Value.ResultList[y_axis].real.ToArray());
@@ -991,23 +988,23 @@ namespace Form_com
                                     var ydata = device_k_v.Value.ResultList[y_axis].LastReals();
                                     Chart?.AppendPoints(p["group"], tag, xdata, ydata, device_k_v.Value.ResultList[x_axis].RemoveCount);
                                     //avoid x and y data are not sync
-                                    int p_size = xdata.Length;
+                                    int count = xdata.Length;
                                     // x and y can differ in length between ticks, so only complete
                                     // pairs are plotted: 5 new x values and 3 new y values add 3
                                     // points.
-                                    if (p_size > ydata.Length)
-                                        p_size = ydata.Length;
-                                    for (int index = 0; index < p_size; index++)
+                                    if (count > ydata.Length)
+                                        count = ydata.Length;
+                                    for (int index = 0; index < count; index++)
                                     {
                                         zedGraph1.MasterPane[p["group"]].CurveList[tag].AddPoint(xdata[index], ydata[index]);
                                     }
                                     // Points the x result list reports as dropped are removed from
                                     // the front of the curve, so its length follows the stored
                                     // history. Only the x list's count is used.
-                                    p_size = device_k_v.Value.ResultList[x_axis].RemoveCount;
-                                    if(p_size > 0)
+                                    count = device_k_v.Value.ResultList[x_axis].RemoveCount;
+                                    if(count > 0)
                                     {
-                                        for(int index = 0; index < p_size; index++)
+                                        for(int index = 0; index < count; index++)
                                         {
                                             zedGraph1.MasterPane[p["group"]].CurveList[tag].RemovePoint(0);
                                         }
@@ -1020,13 +1017,13 @@ namespace Form_com
                                 // the current ChartIndex, for example DMM, DMM_2 and DMM_3 when
                                 // ChartIndex is 3.
                                 Chart?.RemoveCurve(p["group"], device_k_v.Key);
-                                int temp_i = zedGraph1.MasterPane.PaneList.IndexOf(p["group"]);
-                                if (temp_i >= 0)
+                                int index = zedGraph1.MasterPane.PaneList.IndexOf(p["group"]);
+                                if (index >= 0)
                                 {
-                                    temp_i = zedGraph1.MasterPane[p["group"]].CurveList.IndexOf(device_k_v.Key);
-                                    if (temp_i >= 0)
+                                    index = zedGraph1.MasterPane[p["group"]].CurveList.IndexOf(device_k_v.Key);
+                                    if (index >= 0)
                                     {
-                                        zedGraph1.MasterPane[p["group"]].CurveList.RemoveAt(temp_i);
+                                        zedGraph1.MasterPane[p["group"]].CurveList.RemoveAt(index);
 
                                     }
                                     if (ChartIndex > 1)
@@ -1034,10 +1031,10 @@ namespace Form_com
                                         for (int i = 2; i <= ChartIndex; i++)
                                         {
                                             Chart?.RemoveCurve(p["group"], device_k_v.Key + "_" + i.ToString());
-                                            temp_i = zedGraph1.MasterPane[p["group"]].CurveList.IndexOf(device_k_v.Key + "_" + i.ToString());
-                                            if (temp_i >= 0)
+                                            index = zedGraph1.MasterPane[p["group"]].CurveList.IndexOf(device_k_v.Key + "_" + i.ToString());
+                                            if (index >= 0)
                                             {
-                                                zedGraph1.MasterPane[p["group"]].CurveList.RemoveAt(temp_i);
+                                                zedGraph1.MasterPane[p["group"]].CurveList.RemoveAt(index);
 
                                             }
                                         }
@@ -1110,11 +1107,11 @@ namespace Form_com
             saveFileDialog1.FileName = fileName;
             if (saveFileDialog1.ShowDialog() == DialogResult.OK)
             {
-                string strFileName = saveFileDialog1.FileName.ToString();
-                string s = strFileName.Substring(strFileName.LastIndexOf("\\") + 1);
-                string strFilePath = s.Substring(s.LastIndexOf(".") + 1);
-                fileName = s.Substring(0, s.LastIndexOf("."));
-                if (strFilePath == "txt")
+                string strFileName = saveFileDialog1.FileName;
+                string name = strFileName.Substring(strFileName.LastIndexOf("\\") + 1);
+                string extension = name.Substring(name.LastIndexOf(".") + 1);
+                fileName = name.Substring(0, name.LastIndexOf("."));
+                if (extension == "txt")
                 {
                     // The row count comes from the longest read-command result across all devices
                     // on all ports; time results do not set it.
@@ -1127,7 +1124,7 @@ namespace Form_com
                             {
                                 if (device_k_v.Value.IsReadControl(result_k_v.Key) && maxlength < result_k_v.Value.Count)
                                 {
-                                    maxlength = (int)result_k_v.Value.Count;
+                                    maxlength = result_k_v.Value.Count;
                                 }
                             }
                         }
@@ -1220,10 +1217,10 @@ namespace Form_com
             x_axis.Items.Clear();
             y_axis.Items.Clear();
 
-            var tag = sender;
-            if (((ComboBox)tag).Text != "")
+            var group = (ComboBox)sender;
+            if (group.Text != "")
             {
-                foreach (string cmd in Info.GroupList[((ComboBox)tag).Text])
+                foreach (string cmd in Info.GroupList[group.Text])
                 {
                     x_axis.Items.Add(cmd);
                     y_axis.Items.Add(cmd);
@@ -1236,9 +1233,9 @@ namespace Form_com
             // A stored choice is restored. Without one, x defaults to the last item (the time
             // label) and y to the first result; with GroupList {V, I}, x becomes the time label
             // and y becomes V.
-            if (AxisList[((ComboBox)tag).Text][0] != "")
+            if (AxisList[group.Text][0] != "")
             {
-                x_axis.Text = AxisList[((ComboBox)tag).Text][0];
+                x_axis.Text = AxisList[group.Text][0];
             }
             else
             {
@@ -1247,9 +1244,9 @@ namespace Form_com
                 x_axis.SelectedIndex = x_axis.Items.Count - 1;
             }
 
-            if (AxisList[((ComboBox)tag).Text][1] != "")
+            if (AxisList[group.Text][1] != "")
             {
-                y_axis.Text = AxisList[((ComboBox)tag).Text][1];
+                y_axis.Text = AxisList[group.Text][1];
             }
             else
             {
@@ -1317,9 +1314,9 @@ namespace Form_com
                     this.setInterval();
                     BasicTool.ConfigInfo.SetConfigValue("InfoFilePath", Info.InfoFilePath);
                 }
-                catch (Exception exec)
+                catch (Exception ex)
                 {
-                    MessageBox.Show(@exec.ToString());
+                    MessageBox.Show(ex.ToString());
                 }
 
             }
