@@ -5,16 +5,16 @@ namespace BasicTool
     /// <summary>Keys of nested items (root, port or device, control) joined by a separator no element name holds.</summary>
     public static class Hierarchy
     {
-        public static readonly string separator_1 = "|";
+        public static readonly string Separator = "|";
 
-        public static string h1(params string[] parts)
+        public static string Join(params string[] parts)
         {
-            return string.Join(separator_1, parts);
+            return string.Join(Separator, parts);
         }
 
-        public static string[] d1(string key)
+        public static string[] Split(string key)
         {
-            return key.Split(new[] { separator_1 }, StringSplitOptions.None);
+            return key.Split(new[] { Separator }, StringSplitOptions.None);
         }
     }
 }

@@ -167,19 +167,19 @@ namespace Form_com
 
         /// <summary>
         /// Adds one XML element as a tree node below the node whose key is key0. The length of the
-        /// Hierarchy.d1 array for key0 gives the depth. At depth 1 the element becomes a port or
+        /// Hierarchy.Split array for key0 gives the depth. At depth 1 the element becomes a port or
         /// device node, and its children marked type=control become nodes below it. At depth 2 the
         /// element becomes a control node. Reset and Paste both build nodes here, so tree keys are
-        /// always made the same way through Hierarchy.h1.
+        /// always made the same way through Hierarchy.Join.
         /// </summary>
         private void AddTreeNodeFromXml(string key0, XmlNode node)
         {
-            string key1 = Hierarchy.h1(key0, node.Name);
-            int level = Hierarchy.d1(key0).Length;
+            string key1 = Hierarchy.Join(key0, node.Name);
+            int level = Hierarchy.Split(key0).Length;
             switch (level)
             {
                 case 1:
-                    // The tree key comes from Hierarchy.h1, while the shown text is the bare
+                    // The tree key comes from Hierarchy.Join, while the shown text is the bare
                     // element name. Later lookups such as Nodes[key1] only work because keys are
                     // always built this same way.
                     treeView1.Nodes[key0].Nodes.Add(key1, node.Name);
@@ -190,7 +190,7 @@ namespace Form_com
                         // with no type attribute, count as no control rather than throwing.
                         if (subNode.Attributes?["type"]?.Value == "control")
                         {
-                            string key2 = Hierarchy.h1(key1, subNode.Name);
+                            string key2 = Hierarchy.Join(key1, subNode.Name);
                             // The parent node is looked up under the DeviceInfo root by key1,
                             // whichever root key0 names.
                             treeView1.Nodes["DeviceInfo"].Nodes[key1].Nodes.Add(key2, subNode.Name);
@@ -200,7 +200,7 @@ namespace Form_com
                 case 2:
                     // The first part of key0 names the root node, and key0 itself is the key of
                     // the device node below it.
-                    treeView1.Nodes[Hierarchy.d1(key0)[0]].Nodes[key0].Nodes.Add(key1, node.Name);
+                    treeView1.Nodes[Hierarchy.Split(key0)[0]].Nodes[key0].Nodes.Add(key1, node.Name);
                     break;
             }
         }
@@ -264,10 +264,10 @@ namespace Form_com
                 // Commits a pending edit while xPath still points at the previous node; the edit
                 // is written against that path before the label changes below.
                 propertiesView.EndEdit();
-                string[] nodeKeys = Hierarchy.d1(e.Node.Name);
+                string[] nodeKeys = Hierarchy.Split(e.Node.Name);
                 // The path is relative to Info.root. Every later lookup in this form appends it to
                 // Info.root, so the label and the selection must stay in step.
-                xPath.Text = e.Node.Name.Replace(Hierarchy.separator_1, "/");
+                xPath.Text = e.Node.Name.Replace(Hierarchy.Separator, "/");
                 // A key with a single part is a root node, and root nodes cannot be moved.
                 if (nodeKeys.Length == 1)
                 {
@@ -299,7 +299,6 @@ namespace Form_com
                     bool needAdjustKeyWord = false;
                     propertiesView.Rows.Clear();
                     List<XmlNode> keyWords = new List<XmlNode>();
-                    XmlNode xNode = Info.InfoXml.SelectSingleNode(Info.root + xPath.Text).CloneNode(true);
                     // Filling the grid is no edit (Mono's grid reports added rows as changed values).
                     propertiesView.CellValueChanged -= PropertiesView_CellValueChanged;
                     foreach (XmlNode childNode in Info.InfoXml.SelectSingleNode(Info.root + xPath.Text).ChildNodes)
@@ -379,8 +378,8 @@ namespace Form_com
             if (e.Button == MouseButtons.Right)
             {
                 ((TreeView)sender).SelectedNode = e.Node;
-                string[] xys = Hierarchy.d1(e.Node.Name);
-                if (xys.Length == 1 && xys[0] == "PortInfo")
+                string[] keys = Hierarchy.Split(e.Node.Name);
+                if (keys.Length == 1 && keys[0] == "PortInfo")
                 {
                     treeMenu.Items["addport"].Visible = true;
                     treeMenu.Items["removeport"].Visible = false;
@@ -390,7 +389,7 @@ namespace Form_com
                     treeMenu.Items["removecontrol"].Visible = false;
                     treeMenu.Show(sender as TreeView, e.Location, ToolStripDropDownDirection.Default);
                 }
-                else if (xys.Length == 2 && xys[0] == "PortInfo")
+                else if (keys.Length == 2 && keys[0] == "PortInfo")
                 {
                     treeMenu.Items["addport"].Visible = true;
                     treeMenu.Items["removeport"].Visible = true;
@@ -400,7 +399,7 @@ namespace Form_com
                     treeMenu.Items["removecontrol"].Visible = false;
                     treeMenu.Show(sender as TreeView, e.Location, ToolStripDropDownDirection.Default);
                 }
-                else if (xys.Length == 1 && xys[0] == "DeviceInfo")
+                else if (keys.Length == 1 && keys[0] == "DeviceInfo")
                 {
                     treeMenu.Items["addport"].Visible = false;
                     treeMenu.Items["removeport"].Visible = false;
@@ -410,7 +409,7 @@ namespace Form_com
                     treeMenu.Items["removecontrol"].Visible = false;
                     treeMenu.Show(sender as TreeView, e.Location, ToolStripDropDownDirection.Default);
                 }
-                else if (xys.Length == 2 && xys[0].ToLower() == "deviceinfo")
+                else if (keys.Length == 2 && keys[0].ToLower() == "deviceinfo")
                 {
                     treeMenu.Items["addport"].Visible = false;
                     treeMenu.Items["removeport"].Visible = false;
@@ -420,7 +419,7 @@ namespace Form_com
                     treeMenu.Items["removecontrol"].Visible = false;
                     treeMenu.Show(sender as TreeView, e.Location, ToolStripDropDownDirection.Default);
                 }
-                else if (xys.Length == 3 && xys[0] == "DeviceInfo")
+                else if (keys.Length == 3 && keys[0] == "DeviceInfo")
                 {
                     treeMenu.Items["addport"].Visible = false;
                     treeMenu.Items["removeport"].Visible = false;
@@ -455,17 +454,17 @@ namespace Form_com
         private void Addport_Click(object sender, EventArgs e)
         {
             IsSaved = false;
-            string[] nodenames = Hierarchy.d1(treeView1.SelectedNode.Name);
+            string[] nodenames = Hierarchy.Split(treeView1.SelectedNode.Name);
             int index = 0;
             // The free number is checked against tree keys, not the XML, so the tree and the
             // document must already agree. nodenames[0] is the root part at either level.
-            while (treeView1.Nodes["PortInfo"].Nodes.ContainsKey(Hierarchy.h1(nodenames[0], "NewPort" + index.ToString())))
+            while (treeView1.Nodes["PortInfo"].Nodes.ContainsKey(Hierarchy.Join(nodenames[0], "NewPort" + index.ToString())))
             {
                 index++;
             }
             string name = "NewPort" + index.ToString();
             // Add a node to treeview1
-            string fullname = Hierarchy.h1(nodenames[0], name);
+            string fullname = Hierarchy.Join(nodenames[0], name);
             // On the root the new node becomes its child; on a port it becomes a sibling under the
             // same root.
             if (nodenames.Length == 1)
@@ -521,15 +520,15 @@ namespace Form_com
         private void Adddevice_Click(object sender, EventArgs e)
         {
             IsSaved = false;
-            string[] nodenames = Hierarchy.d1(treeView1.SelectedNode.Name);
+            string[] nodenames = Hierarchy.Split(treeView1.SelectedNode.Name);
             int index = 0;
-            while (treeView1.Nodes["DeviceInfo"].Nodes.ContainsKey(Hierarchy.h1(nodenames[0], "NewDevice" + index.ToString())))
+            while (treeView1.Nodes["DeviceInfo"].Nodes.ContainsKey(Hierarchy.Join(nodenames[0], "NewDevice" + index.ToString())))
             {
                 index++;
             }
             string name = "NewDevice" + index.ToString();
             // Add a node to treeview1
-            string fullname = Hierarchy.h1(nodenames[0], name);
+            string fullname = Hierarchy.Join(nodenames[0], name);
             if (nodenames.Length == 1)
             {
                 treeView1.SelectedNode.Nodes.Add(fullname, name);
@@ -580,7 +579,7 @@ namespace Form_com
         private void Addcontrol_Click(object sender, EventArgs e)
         {
             IsSaved = false;
-            string[] nodenames = Hierarchy.d1(treeView1.SelectedNode.Name);
+            string[] nodenames = Hierarchy.Split(treeView1.SelectedNode.Name);
             int index = 0;
             string name = "";
             string fullname = "";
@@ -588,22 +587,22 @@ namespace Form_com
             // Control only at these two levels.
             if (nodenames.Length == 2)
             {
-                while (treeView1.SelectedNode.Nodes.ContainsKey(Hierarchy.h1(treeView1.SelectedNode.Name, "NewControl" + index.ToString())))
+                while (treeView1.SelectedNode.Nodes.ContainsKey(Hierarchy.Join(treeView1.SelectedNode.Name, "NewControl" + index.ToString())))
                 {
                     index++;
                 }
                 name = "NewControl" + index.ToString();
-                fullname = Hierarchy.h1(treeView1.SelectedNode.Name, name);
+                fullname = Hierarchy.Join(treeView1.SelectedNode.Name, name);
                 treeView1.SelectedNode.Nodes.Add(fullname, name);
             }
             else if (nodenames.Length == 3)
             {
-                while (treeView1.SelectedNode.Parent.Nodes.ContainsKey(Hierarchy.h1(treeView1.SelectedNode.Parent.Name, "NewControl" + index.ToString())))
+                while (treeView1.SelectedNode.Parent.Nodes.ContainsKey(Hierarchy.Join(treeView1.SelectedNode.Parent.Name, "NewControl" + index.ToString())))
                 {
                     index++;
                 }
                 name = "NewControl" + index.ToString();
-                fullname = Hierarchy.h1(treeView1.SelectedNode.Parent.Name, name);
+                fullname = Hierarchy.Join(treeView1.SelectedNode.Parent.Name, name);
                 // The text is the same as name; the key is built from the parent device's key,
                 // just as Reset builds it.
                 treeView1.SelectedNode.Parent.Nodes.Add(fullname, "NewControl" + index.ToString());
@@ -645,18 +644,18 @@ namespace Form_com
         /// while still blank or holding the 'Devices in the same' prompt, so values set by the user
         /// are kept. Any parse or lookup error is swallowed and leaves the merge as far as it got.
         /// </summary>
-        private void Load_Device(string XmlText)
+        private void Load_Device(string xmlText)
         {
             IsSaved = false;
             try
             {
-                XmlDocument xDoc1 = new XmlDocument();
+                XmlDocument driverXml = new XmlDocument();
                 // The caller passes exactly the text from <device> to </device>, with no
                 // declaration before it. ChildNodes[0] is therefore the device element, whose
                 // children are looped over.
-                xDoc1.LoadXml(XmlText);
+                driverXml.LoadXml(xmlText);
                 XmlNode xNode = Info.InfoXml.SelectSingleNode(Info.root + xPath.Text);
-                foreach (XmlNode xn in xDoc1.ChildNodes[0].ChildNodes)
+                foreach (XmlNode xn in driverXml.ChildNodes[0].ChildNodes)
                 {
                     // An exact-name XPath test comes first, then a scan that ignores case, so an
                     // existing Enable also blocks an incoming ENABLE.
@@ -679,7 +678,7 @@ namespace Form_com
                             if (xn.Attributes.Count > 0)
                             {
                                 xNode.AppendChild(Info.InfoXml.ImportNode(xn, true));
-                                treeView1.SelectedNode.Nodes.Add(Hierarchy.h1(treeView1.SelectedNode.Name, xn.Name), xn.Name);
+                                treeView1.SelectedNode.Nodes.Add(Hierarchy.Join(treeView1.SelectedNode.Name, xn.Name), xn.Name);
                             }
                             else
                             {
@@ -689,11 +688,11 @@ namespace Form_com
                     }
                     else if (xn.Name == Info.KWs["class"] || xn.Name == Info.KWs["group"])
                     {
-                        string tmp = Info.InfoXml.SelectSingleNode(Info.root + xPath.Text + "/" + xn.Name).InnerText;
-                        // tmp is the current value. The 'Devices in the same' text is the start of
+                        string current = Info.InfoXml.SelectSingleNode(Info.root + xPath.Text + "/" + xn.Name).InnerText;
+                        // The 'Devices in the same' text is the start of
                         // the prompts written by Adddevice_Click, so only untouched or empty
                         // entries are replaced.
-                        if (tmp.IndexOf("Devices in the same") >= 0 || tmp == "")
+                        if (current.IndexOf("Devices in the same") >= 0 || current == "")
                         {
                             xNode.ReplaceChild(Info.InfoXml.ImportNode(xn, true), Info.InfoXml.SelectSingleNode(Info.root + xPath.Text + "/" + xn.Name));
                         }
@@ -909,12 +908,12 @@ namespace Form_com
                     // a number is appended; the while loop only compares against that same row's
                     // key, so the number is 2. For example, typing Gain next to an existing Gain
                     // gives Gain2.
-                    foreach (DataGridViewRow gdvr in propertiesView.Rows)
+                    foreach (DataGridViewRow row in propertiesView.Rows)
                     {
-                        if (propertiesView.CurrentCell.RowIndex != gdvr.Index && propertiesView.CurrentCell.Value.ToString().ToLower() == gdvr.Cells[0].Value.ToString().ToLower())
+                        if (propertiesView.CurrentCell.RowIndex != row.Index && propertiesView.CurrentCell.Value.ToString().ToLower() == row.Cells[0].Value.ToString().ToLower())
                         {
                             int n = 2;
-                            while (propertiesView.CurrentCell.Value.ToString().ToLower() + n.ToString() == gdvr.Cells[0].Value.ToString().ToLower())
+                            while (propertiesView.CurrentCell.Value.ToString().ToLower() + n.ToString() == row.Cells[0].Value.ToString().ToLower())
                             {
                                 n++;
                             }
@@ -929,10 +928,10 @@ namespace Form_com
                 XmlNode nodenew = Info.InfoXml.CreateNode(XmlNodeType.Element, key, "");
                 nodenew.InnerText = value2;
                 XmlNode xNode = Info.InfoXml.SelectSingleNode(Info.root + xPath.Text);
-                XmlNode xNode2 = Info.InfoXml.SelectSingleNode(Info.root + xPath.Text + "/" + oldKey);
-                if (xNode2 != null)
+                XmlNode oldNode = Info.InfoXml.SelectSingleNode(Info.root + xPath.Text + "/" + oldKey);
+                if (oldNode != null)
                 {
-                    xNode.ReplaceChild(nodenew, xNode2);
+                    xNode.ReplaceChild(nodenew, oldNode);
                 }
             }
         }
@@ -983,10 +982,10 @@ namespace Form_com
                     case "portname":
                         // Serial port names are read from the system each time such a cell is
                         // edited, so newly attached ports appear.
-                        string[] pts = SerialPort.GetPortNames();
-                        for (int i = 0; i < pts.Length; i++)
+                        string[] portNames = SerialPort.GetPortNames();
+                        for (int i = 0; i < portNames.Length; i++)
                         {
-                            PropertiesViewComboBox.Items.Add(pts[i]);
+                            PropertiesViewComboBox.Items.Add(portNames[i]);
                         }
                         break;
                     // Probes GPIB boards 0 to 9 in turn: it clears each board's interface, lists
@@ -1030,7 +1029,7 @@ namespace Form_com
                         }
                         foreach (TreeNode tn in treeView1.Nodes["PortInfo"].Nodes)
                         {
-                            string[] names = Hierarchy.d1(tn.Name);
+                            string[] names = Hierarchy.Split(tn.Name);
                             PropertiesViewComboBox.Items.Add(names[1]);
                         }
                         break;
@@ -1121,25 +1120,24 @@ namespace Form_com
         /// Python folder name and holds both python.exe and lib\idlelib. If no such directory
         /// exists, or its __main__.py is missing, TextEditor opens the file instead.
         /// </summary>
-        private void OpenPythonIDE(string excpath)
+        private void OpenPythonIDE(string filePath)
         {
             string idlepath = "lib\\idlelib";
             string fullpath = "";
-            string[] PythonPaths = Environment.GetEnvironmentVariable("PATH").Split(Path.PathSeparator);
-            foreach (string Dir in PythonPaths)
+            string[] paths = Environment.GetEnvironmentVariable("PATH").Split(Path.PathSeparator);
+            foreach (string dir in paths)
             {
-                bool isPythonK = false;
                 // The pattern is a backslash, Python, up to two digits, an optional hyphen and up
                 // to two more digits, ignoring case. For example, C:\Python37\ matches; the match
                 // may occur anywhere in the entry.
-                isPythonK = Regex.IsMatch(Dir, @"\\Python\d{0,2}\-{0,1}\d{0,2}",
+                bool isPython = Regex.IsMatch(dir, @"\\Python\d{0,2}\-{0,1}\d{0,2}",
                             RegexOptions.IgnoreCase | RegexOptions.Singleline);
                 // Trailing backslashes are trimmed so that C:\Python37\ and C:\Python37 give the
                 // same base for the checks.
-                string BaseDir = Dir.TrimEnd(new char[] { '\\' });
-                if (isPythonK && File.Exists(Path.Combine(BaseDir, "python.exe")) && Directory.Exists(Path.Combine(BaseDir, idlepath)))
+                string baseDir = dir.TrimEnd(new char[] { '\\' });
+                if (isPython && File.Exists(Path.Combine(baseDir, "python.exe")) && Directory.Exists(Path.Combine(baseDir, idlepath)))
                 {
-                    fullpath = Path.Combine(BaseDir, idlepath);
+                    fullpath = Path.Combine(baseDir, idlepath);
                     break;
                 }
             }
@@ -1149,7 +1147,7 @@ namespace Form_com
                 myProcess.StartInfo.FileName = "python";
                 // IDLE's __main__.py is run as a script, with the quoted driver path as its
                 // argument.
-                myProcess.StartInfo.Arguments = "\"" + fullpath + "\\__main__.py\" \"" + excpath + "\"";
+                myProcess.StartInfo.Arguments = "\"" + fullpath + "\\__main__.py\" \"" + filePath + "\"";
                 myProcess.StartInfo.UseShellExecute = false;
                 // No window is created for the process itself; Close only releases this Process
                 // object, and the started program keeps running.
@@ -1159,7 +1157,7 @@ namespace Form_com
             }
             else
             {
-                System.Diagnostics.Process.Start(TextEditor, excpath);
+                System.Diagnostics.Process.Start(TextEditor, filePath);
             }
         }
 
@@ -1188,43 +1186,42 @@ namespace Form_com
         {
             // Tag was set to the row key by CellBeginEdit; lowering it makes keyword rows match
             // whatever their spelling.
-            string pvc_tag = ((ComboBox)sender).Tag.ToString().ToLower();
-            switch (pvc_tag)
+            string key = ((ComboBox)sender).Tag.ToString().ToLower();
+            switch (key)
             {
                 case "driverpath":
-                    string dp0 = propertiesView.CurrentCell.Value.ToString();
+                    string path = propertiesView.CurrentCell.Value.ToString();
                     // A blank result from the folder dialog is ignored. Otherwise the path
                     // replaces the first item when more than Select is listed, and it becomes the
                     // cell value, which CellValueChanged writes to the XML.
                     if (((ComboBox)sender).SelectedItem?.ToString() == "Select")
                     {
-                        dp0 = new Dialog("dir").Show().ToString();
-                        if (dp0.Trim(new char[] { ' ' }) != "")
+                        path = new Dialog("dir").Show().ToString();
+                        if (path.Trim(new char[] { ' ' }) != "")
                         {
                             if (((ComboBox)sender).Items.Count > 1)
                             {
                                 ((ComboBox)sender).Items.RemoveAt(0);
                             }
-                            ((ComboBox)sender).Items.Insert(0, dp0);
-                            ((ComboBox)sender).SelectedItem = dp0;
+                            ((ComboBox)sender).Items.Insert(0, path);
+                            ((ComboBox)sender).SelectedItem = path;
                             // Mono keeps the text of the item the insert moved down.
-                            ((ComboBox)sender).Text = dp0;
-                            propertiesView.CurrentCell.Value = dp0;
+                            ((ComboBox)sender).Text = path;
+                            propertiesView.CurrentCell.Value = path;
                         }
                     }
                     break;
                 case "script":
                 case "pydriver":
-                    dp0 = propertiesView.CurrentCell.Value.ToString();
-                    // dp1 is the device's driver setting, used as the driver kind.
-                    string dp1 = Info.InfoXml.SelectSingleNode(Info.root + xPath.Text + "/" + Info.KWs["driver"]).InnerText;
-                    switch (((ComboBox)sender).SelectedItem?.ToString() ?? null)
+                    path = propertiesView.CurrentCell.Value.ToString();
+                    string driver = Info.InfoXml.SelectSingleNode(Info.root + xPath.Text + "/" + Info.KWs["driver"]).InnerText;
+                    switch (((ComboBox)sender).SelectedItem?.ToString())
                     {
                         case "Select":
                             OpenFileDialog openFileDialog = new OpenFileDialog();
                             // The dialog title and filter follow the driver kind; other kinds keep
                             // the dialog's defaults.
-                            switch (dp1.ToLower())
+                            switch (driver.ToLower())
                             {
                                 case "pydriver":
                                 case "pydriver37x64":
@@ -1253,18 +1250,18 @@ namespace Form_com
                             }
                             if (openFileDialog.ShowDialog() == DialogResult.OK)
                             {
-                                dp0 = openFileDialog.FileName.ToString();
+                                path = openFileDialog.FileName;
                             }
-                            // If the dialog was cancelled, dp0 still holds the cell's current
+                            // If the dialog was cancelled, path still holds the cell's current
                             // value, so that file's block is loaded again. A name that is not an
                             // existing path is tried under driverpath; a file found in neither
                             // place loads nothing.
-                            string tmp = dp0;
-                            if (!File.Exists(dp0) && Info.InfoList.ContainsKey("driverpath"))
+                            string scriptPath = path;
+                            if (!File.Exists(path) && Info.InfoList.ContainsKey("driverpath"))
                             {
-                                tmp = Info.InfoList["driverpath"] + "\\" + dp0;
+                                scriptPath = Info.InfoList["driverpath"] + "\\" + path;
                             }
-                            string script = File.Exists(tmp) ? File.ReadAllText(tmp) : "";
+                            string script = File.Exists(scriptPath) ? File.ReadAllText(scriptPath) : "";
                             int s = script.IndexOf("<device>");
                             int end = script.IndexOf("</device>");
                             // The substring ends at end - s + 9 to include the 9-character
@@ -1279,23 +1276,23 @@ namespace Form_com
                         case "Edit":
                             // Opens the current file, resolved against driverpath as for Select.
                             // Python drivers go to OpenPythonIDE; MatLab and C# drivers go to
-                            // TextEditor. dp0 keeps the current value, so the cell is rewritten with
+                            // TextEditor. path keeps the current value, so the cell is rewritten with
                             // the same name below.
-                            dp0 = propertiesView.CurrentCell.Value.ToString();
-                            tmp = dp0;
-                            if (!File.Exists(dp0) && Info.InfoList.ContainsKey("driverpath"))
+                            path = propertiesView.CurrentCell.Value.ToString();
+                            scriptPath = path;
+                            if (!File.Exists(path) && Info.InfoList.ContainsKey("driverpath"))
                             {
-                                tmp = Info.InfoList["driverpath"] + "\\" + dp0;
+                                scriptPath = Info.InfoList["driverpath"] + "\\" + path;
                             }
-                            switch (dp1.ToLower())
+                            switch (driver.ToLower())
                             {
                                 case "pydriver":
                                 case "pydriver37x64":
-                                    OpenPythonIDE(tmp);
+                                    OpenPythonIDE(scriptPath);
                                     break;
                                 case "matlabdriver":
                                 case "csharpdriver":
-                                    System.Diagnostics.Process.Start(TextEditor, tmp);
+                                    System.Diagnostics.Process.Start(TextEditor, scriptPath);
                                     break;
                             }
                             break;
@@ -1305,7 +1302,7 @@ namespace Form_com
                             // there, and then opened for editing. A missing template is reported
                             // through ShowMsg.
                             SaveFileDialog saveFileDialog = new SaveFileDialog();
-                            switch (dp1.ToLower())
+                            switch (driver.ToLower())
                             {
                                 case "pydriver":
                                 case "pydriver37x64":
@@ -1324,15 +1321,15 @@ namespace Form_com
                             saveFileDialog.RestoreDirectory = true;
                             if (saveFileDialog.ShowDialog() == DialogResult.OK)
                             {
-                                dp0 = saveFileDialog.FileName.ToString();
-                                switch (dp1.ToLower())
+                                path = saveFileDialog.FileName;
+                                switch (driver.ToLower())
                                 {
                                     case "pydriver":
                                     case "pydriver37x64":
                                         try
                                         {
-                                            File.Copy("pydrivers/template.py", dp0, true);
-                                            OpenPythonIDE(dp0);
+                                            File.Copy("pydrivers/template.py", path, true);
+                                            OpenPythonIDE(path);
                                         }
                                         catch
                                         {
@@ -1342,8 +1339,8 @@ namespace Form_com
                                     case "csharpdriver":
                                         try
                                         {
-                                            File.Copy("csharpdrivers/template.cs", dp0, true);
-                                            System.Diagnostics.Process.Start(TextEditor, dp0);
+                                            File.Copy("csharpdrivers/template.cs", path, true);
+                                            System.Diagnostics.Process.Start(TextEditor, path);
                                         }
                                         catch
                                         {
@@ -1360,13 +1357,13 @@ namespace Form_com
                         default:
                             return;
                     }
-                    if (dp0.Trim(new char[] { ' ' }) != "")
+                    if (path.Trim(new char[] { ' ' }) != "")
                     {
                         // A path inside the driverpath folder is stored relative to it; for
                         // example, D:\drv\meter.py with driverpath D:\drv becomes meter.py.
-                        if (Info.InfoList.ContainsKey("driverpath") && dp0.IndexOf(Info.InfoList["driverpath"]) >= 0)
+                        if (Info.InfoList.ContainsKey("driverpath") && path.IndexOf(Info.InfoList["driverpath"]) >= 0)
                         {
-                            dp0 = dp0.Substring(Info.InfoList["driverpath"].Length).TrimStart(new char[] { '\\' });
+                            path = path.Substring(Info.InfoList["driverpath"].Length).TrimStart(new char[] { '\\' });
                         }
                         // The list holds Select, New and Edit plus at most one path: with more
                         // than three items, the earlier path at index 0 is dropped before the new
@@ -1375,10 +1372,10 @@ namespace Form_com
                         {
                             ((ComboBox)sender).Items.RemoveAt(0);
                         }
-                        ((ComboBox)sender).Items.Insert(0, dp0);
-                        ((ComboBox)sender).SelectedItem = dp0;
-                        ((ComboBox)sender).Text = dp0;
-                        propertiesView.CurrentCell.Value = dp0;
+                        ((ComboBox)sender).Items.Insert(0, path);
+                        ((ComboBox)sender).SelectedItem = path;
+                        ((ComboBox)sender).Text = path;
+                        propertiesView.CurrentCell.Value = path;
                     }
                     break;
                 case "type":
@@ -1392,7 +1389,7 @@ namespace Form_com
                         if (((ComboBox)sender).Text != propertiesView.CurrentCell.Value.ToString())
                         {
                             XmlNode xNode = Info.InfoXml.SelectSingleNode(Info.root + xPath.Text);
-                            switch (((ComboBox)sender).SelectedItem?.ToString() ?? null)
+                            switch (((ComboBox)sender).SelectedItem?.ToString())
                             {
                                 case "LabElfPort":
                                     RemoveKeyNode(xNode, "gpibaddress");
@@ -1647,7 +1644,7 @@ namespace Form_com
                 // None nor blank counts as an account, so leaving an account first signs out.
                 case "notebook":
                     string notebook = propertiesView.CurrentCell.Value.ToString();
-                    switch (((ComboBox)sender).SelectedItem?.ToString() ?? null)
+                    switch (((ComboBox)sender).SelectedItem?.ToString())
                     {
                         case "Microsoft Account":
                             {
@@ -1666,20 +1663,20 @@ namespace Form_com
                             }
                             break;
                         case "Local Directory":
-                            FolderBrowserDialog dilog = new FolderBrowserDialog
+                            FolderBrowserDialog dialog = new FolderBrowserDialog
                             {
                                 Description = "Select SavePath"
                             };
                             // Either OK or Yes counts as confirmation; on cancel the previous
                             // value stays.
-                            DialogResult dialogResult = dilog.ShowDialog();
+                            DialogResult dialogResult = dialog.ShowDialog();
                             if (dialogResult == DialogResult.OK || dialogResult == DialogResult.Yes)
                             {
                                 if (notebook.IndexOfAny(new[] { '\\', '/' }) < 0 && notebook != "None" && notebook.Trim() != "")
                                 {
                                     await Auth.SignOut();
                                 }
-                                notebook = dilog.SelectedPath;
+                                notebook = dialog.SelectedPath;
                             }
                             break;
                         case "Don't Save":
@@ -1800,8 +1797,8 @@ namespace Form_com
             name = "NewKey" + index.ToString();
             XmlNode nodenew = Info.InfoXml.CreateNode(XmlNodeType.Element, name, "");
             nodenew.InnerText = "NewValue";
-            XmlNode tmp = Info.InfoXml.SelectSingleNode(Info.root + xPath.Text + "/" + key);
-            Info.InfoXml.SelectSingleNode(Info.root + xPath.Text).InsertAfter(nodenew, tmp);
+            XmlNode rowNode = Info.InfoXml.SelectSingleNode(Info.root + xPath.Text + "/" + key);
+            Info.InfoXml.SelectSingleNode(Info.root + xPath.Text).InsertAfter(nodenew, rowNode);
             propertiesView.Rows.Insert(lastRowidx + 1, name, "NewValue");
         }
 
@@ -1921,48 +1918,48 @@ namespace Form_com
                 MessageBox.Show("Illegal input, please avoid this Keyword!", "Notice");
                 return;
             }
-            string name_tmp = e.Label;
+            string name = e.Label;
             // A clash is checked among the node's siblings: ports, devices or the controls of its
             // device. A clash gets a number from 2 upward; for example, Meter becomes Meter2, or
             // Meter3 when Meter2 also exists.
-            if (e.Node.Parent.Nodes.ContainsKey(Hierarchy.h1(e.Node.Parent.Name, e.Label)))
+            if (e.Node.Parent.Nodes.ContainsKey(Hierarchy.Join(e.Node.Parent.Name, e.Label)))
             {
                 int n = 2;
-                while (e.Node.Parent.Nodes.ContainsKey(Hierarchy.h1(e.Node.Parent.Name, e.Label + n.ToString())))
+                while (e.Node.Parent.Nodes.ContainsKey(Hierarchy.Join(e.Node.Parent.Name, e.Label + n.ToString())))
                 {
                     n++;
                 }
-                name_tmp = e.Label + n.ToString();
+                name = e.Label + n.ToString();
             }
             XmlNode xNode = Info.InfoXml.SelectSingleNode(Info.root + xPath.Text);
-            XmlNode xNode1 = Info.InfoXml.CreateNode(XmlNodeType.Element, name_tmp, "");
+            XmlNode renamed = Info.InfoXml.CreateNode(XmlNodeType.Element, name, "");
 
 
-            string[] xys = Hierarchy.d1(e.Node.Name);
+            string[] keys = Hierarchy.Split(e.Node.Name);
             // Three key parts mean a control, so the renamed element gets the type=control
             // attribute again.
-            if (xys.Length == 3)
+            if (keys.Length == 3)
             {
-                xNode1.Attributes.Append(Info.InfoXml.CreateAttribute("type"));
-                xNode1.Attributes["type"].Value = "control";
+                renamed.Attributes.Append(Info.InfoXml.CreateAttribute("type"));
+                renamed.Attributes["type"].Value = "control";
             }
 
             // Copying the inner XML carries every setting and control over to the renamed element.
-            xNode1.InnerXml = xNode.InnerXml;
-            xNode.ParentNode.ReplaceChild(xNode1, xNode);
+            renamed.InnerXml = xNode.InnerXml;
+            xNode.ParentNode.ReplaceChild(renamed, xNode);
 
             // The keys of the node and its direct children, which covers a device's controls, are
             // built again under the new name.
-            e.Node.Name = Hierarchy.h1(e.Node.Parent.Name, name_tmp);
+            e.Node.Name = Hierarchy.Join(e.Node.Parent.Name, name);
             foreach (TreeNode n in e.Node.Nodes)
             {
-                n.Name = Hierarchy.h1(e.Node.Name, n.Text);
+                n.Name = Hierarchy.Join(e.Node.Name, n.Text);
             }
             // Cancelling stops the tree from applying e.Label, so the name set just below, which
             // may carry a number, is what appears.
             e.CancelEdit = true;
-            e.Node.Text = name_tmp;
-            xPath.Text = e.Node.Name.Replace(Hierarchy.separator_1, "/");
+            e.Node.Text = name;
+            xPath.Text = e.Node.Name.Replace(Hierarchy.Separator, "/");
         }
 
         /// <summary>
@@ -1971,7 +1968,7 @@ namespace Form_com
         /// </summary>
         private void CopyButton_Click(object sender, EventArgs e)
         {
-            copyKeys = Hierarchy.d1(treeView1.SelectedNode.Name);
+            copyKeys = Hierarchy.Split(treeView1.SelectedNode.Name);
             if (copyKeys.Length == 1)
             {
                 return;
@@ -1990,13 +1987,13 @@ namespace Form_com
         private void PasteButton_Click(object sender, EventArgs e)
         {
             IsSaved = false;
-            string[] xys = Hierarchy.d1(treeView1.SelectedNode.Name);
+            string[] keys = Hierarchy.Split(treeView1.SelectedNode.Name);
             switch (copyKeys.Length)
             {
                 case 2:
                     // Nothing is pasted when the selection is under a different root, so a device
                     // never lands among ports.
-                    if (xys[0] == copyKeys[0])
+                    if (keys[0] == copyKeys[0])
                     {
                         string name = "";
                         int n = 0;
@@ -2007,41 +2004,41 @@ namespace Form_com
                         name = copyKeys[1] + "_copy" + n.ToString();
                         XmlNode nodenew = Info.InfoXml.CreateNode(XmlNodeType.Element, name, "");
                         nodenew.InnerXml = copyXml.InnerXml;
-                        foreach (XmlAttribute xa in copyXml.Attributes)
+                        foreach (XmlAttribute attribute in copyXml.Attributes)
                         {
                             // Attributes are cloned, so a pasted control keeps type=control and
                             // shows in the tree.
-                            nodenew.Attributes.Append((XmlAttribute)xa.Clone());
+                            nodenew.Attributes.Append((XmlAttribute)attribute.Clone());
                         }
                         Info.InfoXml.SelectSingleNode(Info.root + copyKeys[0]).AppendChild(nodenew);
                         // AddTreeNodeFromXml also adds tree nodes for any controls the copy
                         // contains.
-                        AddTreeNodeFromXml(xys[0], nodenew);
-                        treeView1.SelectedNode = treeView1.Nodes[xys[0]].Nodes[Hierarchy.h1(xys[0], name)];
+                        AddTreeNodeFromXml(keys[0], nodenew);
+                        treeView1.SelectedNode = treeView1.Nodes[keys[0]].Nodes[Hierarchy.Join(keys[0], name)];
                         treeView1.SelectedNode.BeginEdit();
                     }
                     break;
                 case 3:
-                    // xys[1] is the target device taken from the selection; with a root selected,
+                    // keys[1] is the target device taken from the selection; with a root selected,
                     // nothing happens.
-                    if (xys.Length >= 2 && xys[0] == copyKeys[0])
+                    if (keys.Length >= 2 && keys[0] == copyKeys[0])
                     {
                         string name = "";
                         int n = 0;
-                        while (Info.InfoXml.SelectSingleNode(Info.root + xys[0] + "/" + xys[1] + "/" + copyKeys[2] + "_copy" + n.ToString()) != null)
+                        while (Info.InfoXml.SelectSingleNode(Info.root + keys[0] + "/" + keys[1] + "/" + copyKeys[2] + "_copy" + n.ToString()) != null)
                         {
                             n++;
                         }
                         name = copyKeys[2] + "_copy" + n.ToString();
                         XmlNode nodenew = Info.InfoXml.CreateNode(XmlNodeType.Element, name, "");
                         nodenew.InnerXml = copyXml.InnerXml;
-                        foreach (XmlAttribute xa in copyXml.Attributes)
+                        foreach (XmlAttribute attribute in copyXml.Attributes)
                         {
-                            nodenew.Attributes.Append((XmlAttribute)xa.Clone());
+                            nodenew.Attributes.Append((XmlAttribute)attribute.Clone());
                         }
-                        Info.InfoXml.SelectSingleNode(Info.root + xys[0] + "/" + xys[1]).AppendChild(nodenew);
-                        AddTreeNodeFromXml(Hierarchy.h1(xys[0], xys[1]), nodenew);
-                        treeView1.SelectedNode = treeView1.Nodes[xys[0]].Nodes[Hierarchy.h1(xys[0], xys[1])].Nodes[Hierarchy.h1(xys[0], xys[1], name)];
+                        Info.InfoXml.SelectSingleNode(Info.root + keys[0] + "/" + keys[1]).AppendChild(nodenew);
+                        AddTreeNodeFromXml(Hierarchy.Join(keys[0], keys[1]), nodenew);
+                        treeView1.SelectedNode = treeView1.Nodes[keys[0]].Nodes[Hierarchy.Join(keys[0], keys[1])].Nodes[Hierarchy.Join(keys[0], keys[1], name)];
                         treeView1.SelectedNode.BeginEdit();
                     }
                     break;
@@ -2066,21 +2063,21 @@ namespace Form_com
             parent.InsertAfter(temp, Info.InfoXml.SelectSingleNode(Info.root + xPath.Text));
             parent.RemoveChild(Info.InfoXml.SelectSingleNode(Info.root + xPath.Text).PreviousSibling);
             parent.ReplaceChild(prev, temp);
-            bool C_ex = treeView1.SelectedNode.IsExpanded;
-            bool T_ex = treeView1.SelectedNode.PrevNode.IsExpanded;
-            TreeNode nodeC_tmp = (TreeNode)treeView1.SelectedNode.Clone();
-            TreeNode nodeT_tmp = (TreeNode)treeView1.SelectedNode.PrevNode.Clone();
+            bool selectedExpanded = treeView1.SelectedNode.IsExpanded;
+            bool neighbourExpanded = treeView1.SelectedNode.PrevNode.IsExpanded;
+            TreeNode selectedClone = (TreeNode)treeView1.SelectedNode.Clone();
+            TreeNode neighbourClone = (TreeNode)treeView1.SelectedNode.PrevNode.Clone();
             // Renaming the originals keeps their keys from matching the clones while both exist,
             // so key lookups find only the clones.
             treeView1.SelectedNode.Name = "*#TMPTAG#c";
             treeView1.SelectedNode.PrevNode.Name = "*#TMPTAG#t";
             // With T before C (selected): inserting T's clone after C gives T, C, T'. Inserting
             // C's clone at the same index gives T, C, C', T'. Removing T and C leaves C', T'.
-            treeView1.SelectedNode.Parent.Nodes.Insert(treeView1.SelectedNode.Index + 1, nodeT_tmp);
-            treeView1.SelectedNode.Parent.Nodes.Insert(treeView1.SelectedNode.Index + 1, nodeC_tmp);
+            treeView1.SelectedNode.Parent.Nodes.Insert(treeView1.SelectedNode.Index + 1, neighbourClone);
+            treeView1.SelectedNode.Parent.Nodes.Insert(treeView1.SelectedNode.Index + 1, selectedClone);
             treeView1.SelectedNode.PrevNode.Remove();
             treeView1.SelectedNode.Remove();
-            if (C_ex)
+            if (selectedExpanded)
             {
                 treeView1.SelectedNode.Expand();
             }
@@ -2088,7 +2085,7 @@ namespace Form_com
             {
                 treeView1.SelectedNode.Collapse();
             }
-            if (T_ex)
+            if (neighbourExpanded)
             {
                 treeView1.SelectedNode.NextNode.Expand();
             }
@@ -2113,19 +2110,19 @@ namespace Form_com
             parent.InsertBefore(temp, Info.InfoXml.SelectSingleNode(Info.root + xPath.Text));
             parent.RemoveChild(Info.InfoXml.SelectSingleNode(Info.root + xPath.Text).NextSibling);
             parent.ReplaceChild(next, temp);
-            bool C_ex = treeView1.SelectedNode.IsExpanded;
-            bool T_ex = treeView1.SelectedNode.NextNode.IsExpanded;
-            TreeNode nodeC_tmp = (TreeNode)treeView1.SelectedNode.Clone();
-            TreeNode nodeT_tmp = (TreeNode)treeView1.SelectedNode.NextNode.Clone();
+            bool selectedExpanded = treeView1.SelectedNode.IsExpanded;
+            bool neighbourExpanded = treeView1.SelectedNode.NextNode.IsExpanded;
+            TreeNode selectedClone = (TreeNode)treeView1.SelectedNode.Clone();
+            TreeNode neighbourClone = (TreeNode)treeView1.SelectedNode.NextNode.Clone();
             treeView1.SelectedNode.Name = "*#TMPTAG#c";
             treeView1.SelectedNode.NextNode.Name = "*#TMPTAG#t";
             // With C (selected) before N: inserting N's clone at C's index gives N', C, N.
             // Inserting C's clone after C gives N', C, C', N. Removing N and C leaves N', C'.
-            treeView1.SelectedNode.Parent.Nodes.Insert(treeView1.SelectedNode.Index, nodeT_tmp);
-            treeView1.SelectedNode.Parent.Nodes.Insert(treeView1.SelectedNode.Index + 1, nodeC_tmp);
+            treeView1.SelectedNode.Parent.Nodes.Insert(treeView1.SelectedNode.Index, neighbourClone);
+            treeView1.SelectedNode.Parent.Nodes.Insert(treeView1.SelectedNode.Index + 1, selectedClone);
             treeView1.SelectedNode.NextNode.NextNode.Remove();
             treeView1.SelectedNode.Remove();
-            if (C_ex)
+            if (selectedExpanded)
             {
                 treeView1.SelectedNode.Expand();
             }
@@ -2133,7 +2130,7 @@ namespace Form_com
             {
                 treeView1.SelectedNode.Collapse();
             }
-            if (T_ex)
+            if (neighbourExpanded)
             {
                 treeView1.SelectedNode.PrevNode.Expand();
             }
@@ -2168,9 +2165,9 @@ namespace Form_com
             if (e.Button == MouseButtons.Right && e.RowIndex >= 0)
             {
                 propertiesView.Rows[e.RowIndex].Cells[e.ColumnIndex].Selected = true;
-                int p1 = propertiesView.Rows[e.RowIndex].Cells[0].Size.Width * e.ColumnIndex;
-                int p2 = propertiesView.Rows[e.RowIndex].Cells[0].Size.Height * (e.RowIndex + 1);
-                propertiesMenu.Show(propertiesView, new Point(e.X + p1, e.Y + p2), ToolStripDropDownDirection.Default);
+                int dx = propertiesView.Rows[e.RowIndex].Cells[0].Size.Width * e.ColumnIndex;
+                int dy = propertiesView.Rows[e.RowIndex].Cells[0].Size.Height * (e.RowIndex + 1);
+                propertiesMenu.Show(propertiesView, new Point(e.X + dx, e.Y + dy), ToolStripDropDownDirection.Default);
             }
         }
     }
