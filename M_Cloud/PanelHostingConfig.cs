@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Net.Sockets;
 using System.Threading.Tasks;
-using M_Cloud;
 using M_DataTable;
 using BasicTool;
 using Newtonsoft.Json;

@@ -2,7 +2,9 @@ using System;
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
+using System.Net.WebSockets;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -11,17 +13,17 @@ namespace M_Cloud
 {
     internal class HttpListenerConnection : IWebPageConnection
     {
-        private readonly System.Net.WebSockets.HttpListenerWebSocketContext wsCtx;
+        private readonly HttpListenerWebSocketContext wsCtx;
         private readonly ConnectionInfoImpl info;
         // 让 WS 发送本身自带超时，不会永久卡住。
         private const int SendTimeoutMs  = 8000;    // 单次发送最多给 8s
         private const int SendGateWaitMs = 15000;   // 排队等发送闸门最多 15s
 
-        public System.Net.WebSockets.WebSocket WebSocket => wsCtx.WebSocket;
+        public WebSocket WebSocket => wsCtx.WebSocket;
         // WebSocket 不允许两个 SendAsync 并行，一律先过闸门排队
-        private readonly System.Threading.SemaphoreSlim _sendGate = new System.Threading.SemaphoreSlim(1, 1);
+        private readonly SemaphoreSlim _sendGate = new SemaphoreSlim(1, 1);
 
-        public HttpListenerConnection(System.Net.WebSockets.HttpListenerWebSocketContext wsCtx, System.Net.IPEndPoint remote)
+        public HttpListenerConnection(HttpListenerWebSocketContext wsCtx, IPEndPoint remote)
         {
             this.wsCtx = wsCtx;
             this.info = new ConnectionInfoImpl(remote);
@@ -31,7 +33,7 @@ namespace M_Cloud
         {
             get
             {
-                try { return WebSocket != null && WebSocket.State == System.Net.WebSockets.WebSocketState.Open; }
+                try { return WebSocket != null && WebSocket.State == WebSocketState.Open; }
                 catch { return false; }   // 客户端刚断开的瞬间 WebSocket 可能已被释放 → 当成不在线
             }
         }
@@ -47,8 +49,8 @@ namespace M_Cloud
             {
                 if (!IsAvailable) return;   // 排隊等鎖的過程中對端可能已斷開,別再往 WebSocket 寫
                 byte[] buff = Encoding.UTF8.GetBytes(msg);
-                using (var timeout = new System.Threading.CancellationTokenSource(SendTimeoutMs))
-                    await WebSocket.SendAsync(new ArraySegment<byte>(buff), System.Net.WebSockets.WebSocketMessageType.Text, true, timeout.Token).ConfigureAwait(false);
+                using (var timeout = new CancellationTokenSource(SendTimeoutMs))
+                    await WebSocket.SendAsync(new ArraySegment<byte>(buff), WebSocketMessageType.Text, true, timeout.Token).ConfigureAwait(false);
             }
             finally { _sendGate.Release(); }
         }
@@ -58,9 +60,9 @@ namespace M_Cloud
             // 不阻塞 UI 线程
             try
             {
-                if (WebSocket != null && WebSocket.State == System.Net.WebSockets.WebSocketState.Open)
+                if (WebSocket != null && WebSocket.State == WebSocketState.Open)
                 {
-                    WebSocket.CloseAsync(System.Net.WebSockets.WebSocketCloseStatus.NormalClosure, "", System.Threading.CancellationToken.None);
+                    WebSocket.CloseAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None);
                 }
             }
             catch { }
@@ -71,7 +73,7 @@ namespace M_Cloud
         {
             public string ClientIpAddress { get; private set; }
             public int ClientPort { get; private set; }
-            public ConnectionInfoImpl(System.Net.IPEndPoint ep)
+            public ConnectionInfoImpl(IPEndPoint ep)
             {
                 ClientIpAddress = ep != null && ep.Address != null ? ep.Address.ToString() : "";
                 ClientPort = ep != null ? ep.Port : 0;
