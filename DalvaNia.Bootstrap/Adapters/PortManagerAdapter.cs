@@ -94,9 +94,9 @@ namespace DalvaNia.Bootstrap.Adapters
                 foreach (var dkv in port.DeviceList)
                 {
                     // 只顯示首次加入的設備（主埠）
-                    if (Infos.Info.Device_Port_Index.TryGetValue(dkv.Key, out var setPort)
-                        && setPort.Count > 0
-                        && setPort[0] == kv.Key)
+                    if (Infos.Info.Device_Port_Index.TryGetValue(dkv.Key, out var devicePorts)
+                        && devicePorts.Count > 0
+                        && devicePorts[0] == kv.Key)
                     {
                         devices.Add(new DeviceRuntimeInfo
                         {
@@ -154,8 +154,8 @@ namespace DalvaNia.Bootstrap.Adapters
 
         public IReadOnlyList<string> GetGroupControls(string group)
         {
-            if (Infos.Info.GroupList.TryGetValue(group, out var arr))
-                return new List<string>(arr);
+            if (Infos.Info.GroupList.TryGetValue(group, out var controls))
+                return new List<string>(controls);
             return new List<string>();
         }
 
