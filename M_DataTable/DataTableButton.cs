@@ -161,7 +161,7 @@ namespace M_DataTable
             {
                 DataList[i] = JsonConvert.DeserializeObject<Dictionary<string, string>>(ja[i].ToString());
             }
-            MainForm.Invoke(new System.Action(() =>
+            MainForm.Invoke(new Action(() =>
             {
                 DataTableForm1.SetDataGrid(DataList);
             }));
@@ -184,7 +184,7 @@ namespace M_DataTable
                     }
                     else
                     {
-                        start_time = DateTime.Now.ToFileTimeUtc() / 10000000 - hold_time;  // the step goes on from where it was held
+                        start_time = DateTime.Now.ToFileTimeUtc() / TimeSpan.TicksPerSecond - hold_time;  // the step goes on from where it was held
                     }
                     break;
                 case "CVDModify":
@@ -225,7 +225,7 @@ namespace M_DataTable
             {
                 if (!Ishold)
                 {
-                    current_time = DateTime.Now.ToFileTimeUtc() / 10000000;
+                    current_time = DateTime.Now.ToFileTimeUtc() / TimeSpan.TicksPerSecond;
                 }
                 else
                 {
@@ -338,7 +338,7 @@ namespace M_DataTable
                             d.stepInitial(start_time, LoopIndex);
                         }
                     }
-                    MainForm.Invoke(new System.Action(() =>
+                    MainForm.Invoke(new Action(() =>
                     {
                         MainForm.ChartReset();
                     }));
@@ -380,10 +380,9 @@ namespace M_DataTable
                 int note_last = ToNoteBook.Count;
                 if (note_last > 0)
                 {
-                    int i;
-                    i = ToNoteBook[note_last - 1].IndexOf('\t');
+                    int i = ToNoteBook[note_last - 1].IndexOf('\t');
                     i = ToNoteBook[note_last - 1].IndexOf('\t', i + 1);
-                    int note_duration = (int)(DateTime.Now.ToFileTimeUtc() / 10000000 - note_time);
+                    int note_duration = (int)(DateTime.Now.ToFileTimeUtc() / TimeSpan.TicksPerSecond - note_time);
                     string mintime = (note_duration / 60).ToString() + '\t' + (note_duration % 60).ToString();
                     ToNoteBook[note_last - 1] = mintime + ToNoteBook[note_last - 1].Substring(i);
                 }
@@ -400,18 +399,18 @@ namespace M_DataTable
                                 {
                                     note_value += DataList[step][dpair.Key + "_" + controlname] + " \t";
                                     //option
-                                    string tq = DataList[step][dpair.Key + "_" + controlname].Trim(' ');
-                                    int n1 = tq.IndexOf('[');
-                                    int n2 = tq.IndexOf(']');
+                                    string entry = DataList[step][dpair.Key + "_" + controlname].Trim(' ');
+                                    int n1 = entry.IndexOf('[');
+                                    int n2 = entry.IndexOf(']');
                                     if (n1 == 0 && n2 > n1)
                                     {
-                                        dpair.Value.OptionList[controlname] = tq.Substring(1, n2 - 1);
-                                        tq = tq.Substring(n2 + 1);
+                                        dpair.Value.OptionList[controlname] = entry.Substring(1, n2 - 1);
+                                        entry = entry.Substring(n2 + 1);
                                     }
 
-                                    if (tq.Trim(' ') != "")
+                                    if (entry.Trim(' ') != "")
                                     {
-                                        dpair.Value.ExpressionList[controlname] = tq;
+                                        dpair.Value.ExpressionList[controlname] = entry;
                                         double d;
                                         //check empty and digital
                                         if (double.TryParse(dpair.Value.ExpressionList[controlname].ToString(), out d) || controlname == "onoff" || controlname == "select")
@@ -448,7 +447,7 @@ namespace M_DataTable
                 if (note_last == 0 || (note_last > 0 && ToNoteBook[note_last - 1].IndexOf(note_value) < 0))
                 {
                     ToNoteBook.Add("");
-                    note_time = DateTime.Now.ToFileTimeUtc() / 10000000;
+                    note_time = DateTime.Now.ToFileTimeUtc() / TimeSpan.TicksPerSecond;
                     ToNoteBook[note_last] = DataList[step]["min"] + '\t' + DataList[step]["second"] + '\t' + note_value;
                 }
             }
@@ -479,17 +478,16 @@ namespace M_DataTable
                 int note_last = ToNoteBook.Count - 1;
                 if (note_last >= 0)
                 {
-                    int i;
-                    i = ToNoteBook[note_last].IndexOf('\t');
+                    int i = ToNoteBook[note_last].IndexOf('\t');
                     i = ToNoteBook[note_last].IndexOf('\t', i + 1);
-                    int note_duration = (int)(DateTime.Now.ToFileTimeUtc() / 10000000 - note_time);
+                    int note_duration = (int)(DateTime.Now.ToFileTimeUtc() / TimeSpan.TicksPerSecond - note_time);
                     string mintime = (note_duration / 60).ToString() + '\t' + (note_duration % 60).ToString();
                     ToNoteBook[note_last] = mintime + ToNoteBook[note_last].Substring(i);
                 }
             }
             runname = "";
             step = -1;
-            start_time = (long)(Double.Parse(DateTime.Now.ToFileTimeUtc().ToString()) / 10000000);
+            start_time = DateTime.Now.ToFileTimeUtc() / TimeSpan.TicksPerSecond;
             foreach (Port p in Port.PortList.Values)
             {
                 foreach (Device d in p.DeviceList.Values)
@@ -500,7 +498,7 @@ namespace M_DataTable
                     }
                 }
             }
-            MainForm.Invoke(new System.Action(() =>
+            MainForm.Invoke(new Action(() =>
             {
                 MainForm.setInterval();
             }));
@@ -522,17 +520,17 @@ namespace M_DataTable
                             int n1 = d.OptionList[controlname].IndexOf('(');
                             int n2 = d.OptionList[controlname].IndexOf(')');
                             string[] options = new string[0];
-                            string str_op;
+                            string option;
                             if (n1 > 0 && n2 > n1)
                             {
-                                str_op = d.OptionList[controlname].Substring(0, n1).Trim(' ').ToLower();
+                                option = d.OptionList[controlname].Substring(0, n1).Trim(' ').ToLower();
                                 options = d.OptionList[controlname].Substring(n1 + 1, n2 - n1 - 1).ToLower().Split('|');
                             }
                             else
                             {
-                                str_op = d.OptionList[controlname].Trim(' ').ToLower();
+                                option = d.OptionList[controlname].Trim(' ').ToLower();
                             }
-                            switch (str_op)
+                            switch (option)
                             {
                                 case "wait":
                                     double tolerance0 = tolerance;
@@ -590,34 +588,34 @@ namespace M_DataTable
                                     continue;
                                 case "if":
                                     d.OptionList[controlname] = "";
-                                    int ii1 = step + 2, ii2 = step + 2;
+                                    int trueStep = step + 2, falseStep = step + 2;
                                     int n = 1;
-                                    int ii_else = step + 2;
+                                    int elseStep = step + 2;
                                     if (options != null && options.Length >= 3)
                                     {
-                                        int.TryParse(options[1], out ii1);
-                                        int.TryParse(options[2], out ii2);
+                                        int.TryParse(options[1], out trueStep);
+                                        int.TryParse(options[2], out falseStep);
                                         if (options.Length >= 4)
                                         {
                                             int.TryParse(options[3], out n);
                                         }
                                         if (options.Length >= 5)
                                         {
-                                            int.TryParse(options[4], out ii_else);
+                                            int.TryParse(options[4], out elseStep);
                                         }
                                     }
                                     LoopLabel[step]++;
                                     if (LoopLabel[step] <= n)
                                     {
-                                        int hhh = ii2;
+                                        int nextStep = falseStep;
                                         Arithmetic ar_d = new Arithmetic(d.ResultList[controlname].LastValue().ToString() + options[0]);
-                                        int rr = (int)ar_d.getValue(current_time - start_time, LoopIndex);
+                                        int condition = (int)ar_d.getValue(current_time - start_time, LoopIndex);
 
-                                        if (rr == 1)
+                                        if (condition == 1)
                                         {
-                                            hhh = ii1;
+                                            nextStep = trueStep;
                                         }
-                                        step = hhh - 1;
+                                        step = nextStep - 1;
                                         Port.StepInitial(LoopIndex);
                                         if (step >= DataList.Length)
                                         {
@@ -631,7 +629,7 @@ namespace M_DataTable
                                     }
                                     else if (options.Length >= 5)
                                     {
-                                        step = ii_else - 1;
+                                        step = elseStep - 1;
                                         Port.StepInitial(LoopIndex);
                                         if (step >= DataList.Length)
                                         {
@@ -683,12 +681,12 @@ namespace M_DataTable
                                     break;
                                 case "goto":
                                     d.OptionList[controlname] = "";
-                                    int ii_goto = step + 2;
+                                    int gotoStep = step + 2;
                                     if (options != null && options.Length == 1)
                                     {
-                                        int.TryParse(options[0], out ii_goto);
+                                        int.TryParse(options[0], out gotoStep);
                                     }
-                                    step = ii_goto - 1;
+                                    step = gotoStep - 1;
                                     Port.StepInitial(LoopIndex);
                                     if (step >= DataList.Length)
                                     {
@@ -702,7 +700,7 @@ namespace M_DataTable
                                     return false;
                                 case "start":
                                     d.OptionList[controlname] = "";
-                                    MainForm.Invoke(new System.Action(() =>
+                                    MainForm.Invoke(new Action(() =>
                                     {
 
                                         MainForm.OpenPorts_Click(MainForm.StopButton, new EventArgs());
@@ -712,7 +710,7 @@ namespace M_DataTable
                                 case "close":
                                     step = -1;
                                     d.OptionList[controlname] = "";
-                                    MainForm.Invoke(new System.Action(() =>
+                                    MainForm.Invoke(new Action(() =>
                                     {
 
                                         MainForm.ClosePorts_Click(MainForm.StopButton, new EventArgs());
@@ -722,7 +720,7 @@ namespace M_DataTable
 
                                 case "new chart":
                                     d.OptionList[controlname] = "";
-                                    MainForm.Invoke(new System.Action(() =>
+                                    MainForm.Invoke(new Action(() =>
                                     {
 
                                         MainForm.ChartIndex = MainForm.ChartIndex + 1;
@@ -778,15 +776,15 @@ namespace M_DataTable
                                                 if (dp.Value.IsReadControl(rp.Key) || dp.Value.IsTime(rp.Key))
                                                 {
                                                     filetxt[0] += dp.Key + "_" + rp.Key + "\t";
-                                                    for (int d1 = 1; d1 <= m; d1++)
+                                                    for (int row = 1; row <= m; row++)
                                                     {
-                                                        if (d1 <= rp.Value.Count)
+                                                        if (row <= rp.Value.Count)
                                                         {
-                                                            filetxt[d1] += rp.Value.real[d1 - 1].ToString() + "\t";
+                                                            filetxt[row] += rp.Value.real[row - 1].ToString() + "\t";
                                                         }
                                                         else
                                                         {
-                                                            filetxt[d1] += "Null" + "\t";
+                                                            filetxt[row] += "Null" + "\t";
                                                         }
                                                     }
                                                 }
