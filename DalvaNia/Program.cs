@@ -56,8 +56,7 @@ namespace DalvaNia
             // "zh-CN" becomes "zh".
             if (ConfigInfo.GetConfigValue("language") == "")
             {
-                CultureInfo cur = CultureInfo.CurrentCulture;
-                ci = new CultureInfo(cur.TwoLetterISOLanguageName);
+                ci = new CultureInfo(CultureInfo.CurrentCulture.TwoLetterISOLanguageName);
             }
             else
             {
@@ -122,27 +121,27 @@ namespace DalvaNia
             // before this line.
             Cloud.ConfigFileForm = ConfigFile.ConfigFileForm;
 
-            System.Windows.Forms.ToolStripButton LockBtn = new System.Windows.Forms.ToolStripButton();
+            ToolStripButton lockButton = new ToolStripButton();
 
             // Picks the initial caption from the inherited LockStatus: "lock" when it is true,
             // "unlock" when it is false.
             if (LockStatus)
             {
-                LockBtn.Text = rm.GetString("lock", ci);
+                lockButton.Text = rm.GetString("lock", ci);
             }
             else
             {
-                LockBtn.Text = rm.GetString("unlock", ci);
+                lockButton.Text = rm.GetString("unlock", ci);
             }
-            LockBtn.Click += new System.EventHandler(this.Lock_Click);
-            toolStrip1.Items.Add(LockBtn);
+            lockButton.Click += new EventHandler(this.Lock_Click);
+            toolStrip1.Items.Add(lockButton);
 
 
-            System.Windows.Forms.ToolStripButton StopBtn = new System.Windows.Forms.ToolStripButton(rm.GetString("stop", ci));
-            StopBtn.Font = new System.Drawing.Font(StopBtn.Font.Name, 10, System.Drawing.FontStyle.Bold);
-            StopBtn.BackColor = System.Drawing.Color.Red;
-            StopBtn.Click += new EventHandler(this.Stop_Click);
-            toolStrip1.Items.Add(StopBtn);
+            ToolStripButton emergencyStopButton = new ToolStripButton(rm.GetString("stop", ci));
+            emergencyStopButton.Font = new System.Drawing.Font(emergencyStopButton.Font.Name, 10, System.Drawing.FontStyle.Bold);
+            emergencyStopButton.BackColor = System.Drawing.Color.Red;
+            emergencyStopButton.Click += new EventHandler(this.Stop_Click);
+            toolStrip1.Items.Add(emergencyStopButton);
 
 
 
@@ -228,7 +227,7 @@ namespace DalvaNia
             if (MessageBox.Show(this, rm.GetString("restart", ci), "", MessageBoxButtons.OKCancel, MessageBoxIcon.Question) == DialogResult.OK)
             {
                 ci = new CultureInfo("en");
-                System.Threading.Thread.CurrentThread.CurrentUICulture = ci;
+                Thread.CurrentThread.CurrentUICulture = ci;
                 ConfigInfo.SetConfigValue("language", "en");
                 Application.Restart();
             }
@@ -238,7 +237,7 @@ namespace DalvaNia
             if (MessageBox.Show(this, rm.GetString("restart", ci), "", MessageBoxButtons.OKCancel, MessageBoxIcon.Question) == DialogResult.OK)
             {
                 ci = new CultureInfo("zh");
-                System.Threading.Thread.CurrentThread.CurrentUICulture = ci;
+                Thread.CurrentThread.CurrentUICulture = ci;
                 ConfigInfo.SetConfigValue("language", "zh");
                 Application.Restart();
             }
