@@ -26,7 +26,7 @@ public partial class App : Application
 
 		// Show cover form IMMEDIATELY (before anything else) so the splash
 		// appears with no delay.
-		var cover = new Form_com.Cover();
+		var cover = new Cover();
 		cover.ShowCover();
 		cover.ShowStatus("Initializing...");
 

@@ -46,7 +46,7 @@ internal sealed class MainFormBridge : MainForm1
 		{
 			if (IsHandleCreated)
 			{
-				BeginInvoke((System.Action)(() =>
+				BeginInvoke((Action)(() =>
 				{
 					if (msg.IsOpen)
 						StopButton.Enabled = true;
@@ -114,6 +114,6 @@ internal sealed class MainFormBridge : MainForm1
 		base.OnFormClosed(e);
 		var app = System.Windows.Application.Current;
 		if (app != null)
-			_dispatcher.BeginInvoke(new System.Action(() => app.Shutdown()));
+			_dispatcher.BeginInvoke(new Action(() => app.Shutdown()));
 	}
 }

@@ -97,13 +97,13 @@ namespace DalvaNiaWPF
                     if (e.PropertyName == nameof(MainViewModel.PortsOpen))
                     {
                         bool open = ViewModel.PortsOpen;
-                        var b = _bridge;
-                        if (b != null && b.IsHandleCreated)
+                        var bridge = _bridge;
+                        if (bridge != null && bridge.IsHandleCreated)
                         {
-                            b.BeginInvoke(new Action(() =>
+                            bridge.BeginInvoke(new Action(() =>
                             {
-                                if (open) b.ChartReset();
-                                b.LockPanel(!open);
+                                if (open) bridge.ChartReset();
+                                bridge.LockPanel(!open);
                             }));
                         }
                     }
@@ -187,7 +187,7 @@ namespace DalvaNiaWPF
                 catch (Exception ex)
                 {
                     // A partial load failure is logged and startup continues.
-                    Exception root = ex is System.Reflection.TargetInvocationException ti && ti.InnerException != null
+                    Exception root = ex is TargetInvocationException ti && ti.InnerException != null
                         ? ti.InnerException : ex;
                     AppServices.MessageBus.Publish(new LogMessage($"Config load partial failure (continuing): {root.Message}"));
                 }
@@ -209,7 +209,7 @@ namespace DalvaNiaWPF
                     }
                     catch (Exception ex2)
                     {
-                        Exception root2 = ex2 is System.Reflection.TargetInvocationException ti2 && ti2.InnerException != null
+                        Exception root2 = ex2 is TargetInvocationException ti2 && ti2.InnerException != null
                             ? ti2.InnerException : ex2;
                         AppServices.MessageBus.Publish(new LogMessage($"Config load partial failure (continuing): {root2.Message}"));
                     }
@@ -550,7 +550,7 @@ namespace DalvaNiaWPF
             catch
             {
             }
-            System.Environment.Exit(0);
+            Environment.Exit(0);
         }
 
         /// <summary>
@@ -738,10 +738,10 @@ namespace DalvaNiaWPF
 
         private void Stop_Click(object sender, RoutedEventArgs e)
         {
-            var cloud = (M_Cloud.LabClient)M_Cloud.CloudCore.ActiveClient;
-            if (cloud == null) return;
+            var client = M_Cloud.CloudCore.ActiveClient;
+            if (client == null) return;
             var msg = new JObject { { "forwhat", "CVDStop" }, { "data", "all" } };
-            cloud.ToLabClient(msg);
+            client.ToLabClient(msg);
         }
 
         private async void WebUI_Click(object sender, RoutedEventArgs e)
@@ -899,7 +899,7 @@ namespace DalvaNiaWPF
         private void Nav_Checked(object sender, RoutedEventArgs e)
         {
             if (MainTabs == null) return;
-            if (sender is System.Windows.Controls.RadioButton rb && rb.Tag != null)
+            if (sender is RadioButton rb && rb.Tag != null)
             {
                 if (int.TryParse(rb.Tag.ToString(), out int idx))
                     MainTabs.SelectedIndex = idx;
@@ -989,8 +989,7 @@ namespace DalvaNiaWPF
                 if (_startupArgs == null || _startupArgs.Length == 0) return false;
                 string first = _startupArgs[0];
                 if (string.IsNullOrWhiteSpace(first)) return false;
-                string t = first.TrimStart();
-                if (t.StartsWith("{")) return false; // update JSON handled elsewhere
+                if (first.TrimStart().StartsWith("{")) return false; // update JSON handled elsewhere
                 if (!File.Exists(first)) return false;
                 var ext = Path.GetExtension(first);
                 if (!string.Equals(ext, ".lab", StringComparison.OrdinalIgnoreCase)
@@ -1014,8 +1013,8 @@ namespace DalvaNiaWPF
             {
                 string jsonStr = JoinStartupArgs();
                 if (string.IsNullOrEmpty(jsonStr)) return;
-                var j = JObject.Parse(jsonStr);
-                var infoB64 = j["InfoFilePath"]?.ToString();
+                var updateStatus = JObject.Parse(jsonStr);
+                var infoB64 = updateStatus["InfoFilePath"]?.ToString();
                 if (!string.IsNullOrEmpty(infoB64))
                 {
                     string infoPath;
@@ -1029,7 +1028,7 @@ namespace DalvaNiaWPF
                     }
                     Infos.Info.SetInfoFileName(infoPath);
                 }
-                var ver = j["Version"]?.ToString();
+                var ver = updateStatus["Version"]?.ToString();
                 if (!string.IsNullOrEmpty(ver))
                     BasicTool.ConfigInfo.SetConfigValue("Version", ver);
             }
@@ -1357,7 +1356,7 @@ namespace DalvaNiaWPF
                 M_Cloud.TrialGate.OnTrialRegistered(trialOutcome.ExpiryUnix);
             }
             catch { }
-            Views.WelcomeFlow.ShowFeatureIntro((Window?)null);
+            Views.WelcomeFlow.ShowFeatureIntro(null);
             _openAiTabAfterStartup = true;
             return true;
         }
@@ -1397,7 +1396,7 @@ namespace DalvaNiaWPF
 
         private async void SaveData_Click(object sender, RoutedEventArgs e)
         {
-            var dlg = new Microsoft.Win32.SaveFileDialog
+            var dlg = new SaveFileDialog
             {
                 Title = "Save Data",
                 Filter = "Text file (*.txt)|*.txt",
@@ -1405,25 +1404,25 @@ namespace DalvaNiaWPF
             };
             if (dlg.ShowDialog() != true) return;
 
-            await System.Threading.Tasks.Task.Run(() =>
+            await Task.Run(() =>
             {
                 var devices = ViewModel.GetPrimaryDeviceExportData();
-                int c = 0;
+                int rowCount = 0;
                 foreach (var d in devices)
                     foreach (var ctrl in d.Controls)
-                        if (c < ctrl.Count) c = ctrl.Count;
+                        if (rowCount < ctrl.Count) rowCount = ctrl.Count;
 
-                var rows = new string[c];
+                var rows = new string[rowCount];
                 foreach (var d in devices)
                 {
                     foreach (var ctrl in d.Controls)
                     {
                         rows[0] += d.DeviceName + "_" + ctrl.ControlName + "\t";
-                        for (int i = 1; i < c; i++)
+                        for (int i = 1; i < rowCount; i++)
                             rows[i] += (i < ctrl.Count ? ctrl.Values[i - 1].ToString() : "Null") + "\t";
                     }
                 }
-                System.IO.File.WriteAllLines(dlg.FileName, rows);
+                File.WriteAllLines(dlg.FileName, rows);
             });
             MessageBox.Show("Saved: " + dlg.FileName);
         }
@@ -1528,7 +1527,7 @@ namespace DalvaNiaWPF
 
         // ----- Closing -----
 
-        protected override void OnClosing(System.ComponentModel.CancelEventArgs e)
+        protected override void OnClosing(CancelEventArgs e)
         {
             // 右侧 Config 面板的未保存改动检查 —— 取消则阻止关窗
             if (ConfigFileTab != null && !ConfigFileTab.ConfirmCloseAndMaybeSave())
@@ -1541,8 +1540,8 @@ namespace DalvaNiaWPF
                 // While running, tell the cloud that the workspace stops running (wait at most 2 s).
                 if (ViewModel != null && ViewModel.IsRunning)
                 {
-                    var j = new JObject { { "forwhat", "UpdateWorkspace" }, { "RunningState", false } };
-                    M_Cloud.CloudCore.CloudRequestAsync("post", j.ToString()).Wait(2000);
+                    var request = new JObject { { "forwhat", "UpdateWorkspace" }, { "RunningState", false } };
+                    M_Cloud.CloudCore.CloudRequestAsync("post", request.ToString()).Wait(2000);
                 }
             }
             catch { }
@@ -1561,7 +1560,7 @@ namespace DalvaNiaWPF
             bool leavingConfigTab = false;
             foreach (var old in e.RemovedItems)
             {
-                if (old is System.Windows.Controls.TabItem ti && ti.Content == ConfigFileTab) { leavingConfigTab = true; break; }
+                if (old is TabItem ti && ti.Content == ConfigFileTab) { leavingConfigTab = true; break; }
             }
             if (!leavingConfigTab) return;
 
@@ -1651,12 +1650,12 @@ namespace DalvaNiaWPF
                 if (double.TryParse(DalvaNiaWPF.Services.LayoutPersistence.Get(CfgHeight, ""), System.Globalization.NumberStyles.Float, ci, out double h) && h > 300)
                     Height = h;
 
-                if (double.TryParse(DalvaNiaWPF.Services.LayoutPersistence.Get(CfgLeft, ""), System.Globalization.NumberStyles.Float, ci, out double l)
-                    && double.TryParse(DalvaNiaWPF.Services.LayoutPersistence.Get(CfgTop, ""), System.Globalization.NumberStyles.Float, ci, out double t)
-                    && IsOnAnyScreen(l, t, Width, Height))
+                if (double.TryParse(DalvaNiaWPF.Services.LayoutPersistence.Get(CfgLeft, ""), System.Globalization.NumberStyles.Float, ci, out double left)
+                    && double.TryParse(DalvaNiaWPF.Services.LayoutPersistence.Get(CfgTop, ""), System.Globalization.NumberStyles.Float, ci, out double top)
+                    && IsOnAnyScreen(left, top, Width, Height))
                 {
-                    Left = l;
-                    Top = t;
+                    Left = left;
+                    Top = top;
                 }
 
                 if (DalvaNiaWPF.Services.LayoutPersistence.Get(CfgState, "") == nameof(WindowState.Maximized))
@@ -1724,11 +1723,11 @@ namespace DalvaNiaWPF
         private static bool IsOnAnyScreen(double left, double top, double w, double h)
         {
             var rect = new Rect(left, top, w, h);
-            foreach (var scr in System.Windows.Forms.Screen.AllScreens)
+            foreach (var screen in System.Windows.Forms.Screen.AllScreens)
             {
-                var sb = scr.Bounds;
-                var r = new Rect(sb.Left, sb.Top, sb.Width, sb.Height);
-                if (rect.IntersectsWith(r)) return true;
+                var bounds = screen.Bounds;
+                var screenRect = new Rect(bounds.Left, bounds.Top, bounds.Width, bounds.Height);
+                if (rect.IntersectsWith(screenRect)) return true;
             }
             return false;
         }

@@ -84,10 +84,10 @@ namespace DalvaNiaWPF.Services
                             var resp = JObject.Parse(stdout);
                             if (resp["error"] != null)
                                 throw new Exception("Optimizer error: " + (string)resp["error"]);
-                            var xn = resp["x_next"] as JObject;
-                            if (xn == null)
+                            var xNext = resp["x_next"] as JObject;
+                            if (xNext == null)
                                 throw new Exception("Optimizer response missing x_next: " + stdout);
-                            return xn;
+                            return xNext;
                         }
                         catch (JsonException)
                         {

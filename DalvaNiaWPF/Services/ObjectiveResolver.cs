@@ -54,13 +54,13 @@ namespace DalvaNiaWPF.Services
 
             if (result.Count == 0)
             {
-                var obj = schema["Objective"] as JObject;
-                if (obj != null)
+                var objective = schema["Objective"] as JObject;
+                if (objective != null)
                 {
                     result.Add(new ObjectiveSpec
                     {
-                        Name       = (string)obj["name"] ?? "Score",
-                        Direction  = (string)obj["direction"] ?? "max",
+                        Name       = (string)objective["name"] ?? "Score",
+                        Direction  = (string)objective["direction"] ?? "max",
                         Kind       = "composite"
                     });
                 }
@@ -101,8 +101,8 @@ namespace DalvaNiaWPF.Services
                         if ((string)o["role"] != "scalar") continue;
                         double w = TryDouble(o["weight"]) ?? 0.0;
                         if (w <= 0) continue;
-                        string n = (string)o["name"] ?? "";
-                        double? s = FindEvaluationScore(evalRows, n);
+                        string name = (string)o["name"] ?? "";
+                        double? s = FindEvaluationScore(evalRows, name);
                         if (!s.HasValue) return null;
                         double sign = (((string)o["direction"]) ?? "max") == "min" ? -1.0 : 1.0;
                         num += sign * w * s.Value;
@@ -134,7 +134,7 @@ namespace DalvaNiaWPF.Services
         {
             if (tok == null || tok.Type == JTokenType.Null) return null;
             double v;
-            if (double.TryParse(System.Convert.ToString(tok, CultureInfo.InvariantCulture), System.Globalization.NumberStyles.Any,
+            if (double.TryParse(System.Convert.ToString(tok, CultureInfo.InvariantCulture), NumberStyles.Any,
                                 CultureInfo.InvariantCulture, out v))
                 return v;
             return null;
@@ -157,11 +157,11 @@ namespace DalvaNiaWPF.Services
 
                 foreach (var it in rows)
                 {
-                    var obj = it as JObject;
-                    if (obj == null) continue;
-                    string name = (string)obj["property"] ?? (string)obj["name"];
+                    var row = it as JObject;
+                    if (row == null) continue;
+                    string name = (string)row["property"] ?? (string)row["name"];
                     if (!string.Equals(name, propName, System.StringComparison.OrdinalIgnoreCase)) continue;
-                    return TryDouble(obj["score"]);
+                    return TryDouble(row["score"]);
                 }
             }
             catch { }

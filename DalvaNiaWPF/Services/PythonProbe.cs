@@ -145,8 +145,8 @@ namespace DalvaNiaWPF.Services
             {
                 try
                 {
-                    string pkgs = "import " + string.Join(", ", _requiredPackages);
-                    var psi = new ProcessStartInfo(pythonExe, "-c \"" + pkgs + "\"")
+                    string importScript = "import " + string.Join(", ", _requiredPackages);
+                    var psi = new ProcessStartInfo(pythonExe, "-c \"" + importScript + "\"")
                     {
                         UseShellExecute = false,
                         RedirectStandardOutput = true,
@@ -258,17 +258,17 @@ namespace DalvaNiaWPF.Services
                 progress?.Invoke("Downloading Python installer...");
                 string tmpDir = Path.Combine(Path.GetTempPath(), "pelsator-" + Guid.NewGuid().ToString("N"));
                 Directory.CreateDirectory(tmpDir);
-                string tmp = Path.Combine(tmpDir, "pelsator-python-3.11.9-amd64.exe");
+                string installerPath = Path.Combine(tmpDir, "pelsator-python-3.11.9-amd64.exe");
                 using (var wc = new WebClient())
                 {
                     await Task.Run(delegate
                     {
-                        wc.DownloadFile(installerUrl, tmp);
+                        wc.DownloadFile(installerUrl, installerPath);
                     });
                 }
 
                 progress?.Invoke("Installing Python (quiet, per-user)...");
-                var psi = new ProcessStartInfo(tmp,
+                var psi = new ProcessStartInfo(installerPath,
                     "/quiet InstallAllUsers=0 PrependPath=1 Include_test=0 " +
                     "Include_launcher=0")
                 {
@@ -282,7 +282,7 @@ namespace DalvaNiaWPF.Services
                     if (p.ExitCode != 0) return "Installer exit code " + p.ExitCode;
                 }
 
-                try { File.Delete(tmp); Directory.Delete(tmpDir); } catch { }
+                try { File.Delete(installerPath); Directory.Delete(tmpDir); } catch { }
 
                 if (!await DetectAsync())
                 {

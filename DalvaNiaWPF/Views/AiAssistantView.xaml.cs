@@ -18,7 +18,7 @@ using Newtonsoft.Json.Linq;
 namespace DalvaNiaWPF.Views
 {
     /// <summary>
-    /// AI 助手视图（Phase 3a：纯聊天，修改方案以建议形式展示，应用走 Phase 2 校验）。
+    /// AI 助手视图（纯聊天，修改方案以建议形式展示，应用时经校验）。
     /// </summary>
     public partial class AiAssistantView : System.Windows.Controls.UserControl
     {

@@ -176,10 +176,10 @@ namespace DalvaNiaWPF.Views
                 if (string.IsNullOrWhiteSpace(tbLocalName.Text) || tbLocalName.Text == autoName)
                     tbLocalName.Text = autoName = dev.Name;
 
-                var writeSet = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                var listed = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 foreach (var c in dev.ReadControls ?? new List<string>())
                 {
-                    if (!writeSet.Add(c)) continue;
+                    if (!listed.Add(c)) continue;
                     bool canWrite = (dev.WriteControls ?? new List<string>()).Any(
                         w => string.Equals(w, c, StringComparison.OrdinalIgnoreCase));
                     rows.Add(new ControlRow
@@ -193,7 +193,7 @@ namespace DalvaNiaWPF.Views
 
                 foreach (var w in dev.WriteControls ?? new List<string>())
                 {
-                    if (!writeSet.Add(w)) continue;
+                    if (!listed.Add(w)) continue;
                     rows.Add(new ControlRow
                     {
                         Include = true,

@@ -13,7 +13,7 @@ namespace DalvaNiaWPF.Views
     /// 加载弹窗（等待旋转 + 可选文字 + 取消按钮）
     /// 静态方法 RunAsync 用于在 UI 线程显示弹窗、后台执行异步工作
     /// </summary>
-    public partial class LoadingDialog : MahApps.Metro.Controls.MetroWindow
+    public partial class LoadingDialog : MetroWindow
     {
         // 取消回调
         private Action _onCancel;
@@ -88,8 +88,7 @@ namespace DalvaNiaWPF.Views
                 {
                     try
                     {
-                        var res = await work();
-                        tcs.TrySetResult(res);
+                        tcs.TrySetResult(await work());
                     }
                     catch (Exception ex)
                     {

@@ -84,12 +84,11 @@ namespace DalvaNiaWPF.Views {
 
         private async System.Threading.Tasks.Task LoadSchemaAsync() {
             try {
-                string mode = "post";
                 JObject doc = new JObject();
                 doc["forwhat"] = "GetOptSchema";
-                doc["filename"] = _recipeFilename ?? "";
+                doc["filename"] = _recipeFilename;
 
-                string resp = await M_Cloud.CloudCore.CloudRequestAsync(mode, doc.ToString(), "ai");
+                string resp = await M_Cloud.CloudCore.CloudRequestAsync("post", doc.ToString(), "ai");
 
                 JObject root = null;
                 try { root = JObject.Parse(resp); } catch { }
@@ -120,11 +119,11 @@ namespace DalvaNiaWPF.Views {
                     if (p["step_index"] != null && p["step_index"].Type != JTokenType.Null)
                         try { stepIdx = (int)p["step_index"]; } catch { stepIdx = 0; }
                     string control = (string)p["control"] ?? "";
-                    string pname = (string)p["name"] ?? ("step" + stepIdx + "_" + control);
+                    string paramName = (string)p["name"] ?? ("step" + stepIdx + "_" + control);
                     _options.Add(new ParamOption {
                         StepIndex = stepIdx,
                         Control = control,
-                        ParamName = pname,
+                        ParamName = paramName,
                         Display = "Step " + (stepIdx + 1) + " - " + control,
                     });
                 }
@@ -179,12 +178,12 @@ namespace DalvaNiaWPF.Views {
             int maxRow = Math.Max(1, _recipeData.Rows.Count);
             for (int r = 0; r < maxRow; r++) {
                 foreach (DataColumn col in _recipeData.Columns) {
-                    string col_name = col.ColumnName ?? "";
+                    string columnName = col.ColumnName ?? "";
                     _options.Add(new ParamOption {
                         StepIndex = r,
-                        Control = col_name,
-                        ParamName = "step" + r + "_" + col_name,
-                        Display = "Step " + (r + 1) + " - " + col_name,
+                        Control = columnName,
+                        ParamName = "step" + r + "_" + columnName,
+                        Display = "Step " + (r + 1) + " - " + columnName,
                     });
                 }
             }
@@ -211,11 +210,11 @@ namespace DalvaNiaWPF.Views {
                     try { content = JArray.Parse(contentTok.ToString()); } catch { content = null; }
                 }
 
-                double[] pv;
+                double[] paramValues;
                 if (selected == null || selected.Count == 0) {
-                    pv = Array.Empty<double>();
+                    paramValues = Array.Empty<double>();
                 } else {
-                    pv = new double[selected.Count];
+                    paramValues = new double[selected.Count];
                     bool ok = true;
                     if (content == null) ok = false;
                     else {
@@ -228,13 +227,13 @@ namespace DalvaNiaWPF.Views {
                             if (cTok == null) { ok = false; break; }
                             double v;
                             if (!double.TryParse(Convert.ToString(cTok, CultureInfo.InvariantCulture), NumberStyles.Any, CultureInfo.InvariantCulture, out v)) { ok = false; break; }
-                            pv[p] = v;
+                            paramValues[p] = v;
                         }
                     }
                     if (!ok) continue;
                 }
 
-                obs.Add(new Observation { Index = i + 1, Score = score.Value, ParamValues = pv });
+                obs.Add(new Observation { Index = i + 1, Score = score.Value, ParamValues = paramValues });
             }
             return obs;
         }
@@ -278,21 +277,21 @@ namespace DalvaNiaWPF.Views {
         }
 
         private void PlotIndexVsScoreScottPlot(List<Observation> obs, bool scatter, bool line, bool fallback) {
-            var p = PlotHost.Plot;
-            p.Clear();
+            var plot = PlotHost.Plot;
+            plot.Clear();
             double[] xs = obs.Select(o => (double)o.Index).ToArray();
             double[] ys = obs.Select(o => o.Score).ToArray();
-            p.AddScatter(xs, ys,
+            plot.AddScatter(xs, ys,
                 color: System.Drawing.Color.FromArgb(37, 99, 235),
                 lineWidth: line ? 2 : 0,
                 markerSize: scatter ? 7 : 0);
-            p.XAxis.Label("History index");
-            p.YAxis.Label(CurrentObjectiveAxisLabel());
+            plot.XAxis.Label("History index");
+            plot.YAxis.Label(CurrentObjectiveAxisLabel());
             string title = LocalizationService.Get("Str_OptPath_Title_Index");
             if (fallback) title += " (≥4 params → fallback)";
-            p.Title(title);
-            p.Legend(false);
-            try { p.AxisAuto(); } catch { }
+            plot.Title(title);
+            plot.Legend(false);
+            try { plot.AxisAuto(); } catch { }
             PlotHost.Refresh();
         }
 

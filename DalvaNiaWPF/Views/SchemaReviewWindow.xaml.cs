@@ -17,7 +17,7 @@ namespace DalvaNiaWPF.Views
     /// </summary>
     public partial class SchemaReviewWindow : MahApps.Metro.Controls.MetroWindow
     {
-        private readonly Newtonsoft.Json.Linq.JObject _originalSchema;
+        private readonly JObject _originalSchema;
         private readonly int _observationsCount;
 
         private static readonly HashSet<string> _singleObjAlgos =
@@ -25,7 +25,7 @@ namespace DalvaNiaWPF.Views
         private static readonly HashSet<string> _multiObjAlgos =
             new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "motpe", "nsga2", "random" };
 
-        public Newtonsoft.Json.Linq.JObject ConfirmedSchema { get; private set; }
+        public JObject ConfirmedSchema { get; private set; }
         public int Threshold { get; private set; }
         /// <summary>"once" | "always" | "off"</summary>
         public string ReviewMode { get; private set; } = "once";
@@ -45,7 +45,7 @@ namespace DalvaNiaWPF.Views
         public IList<string> DirectionOptions { get; } = new[] { "max", "min" };
         public IList<string> RoleOptions { get; } = new[] { "scalar", "objective", "info" };
 
-        public SchemaReviewWindow(Newtonsoft.Json.Linq.JObject proposedSchema, string notes,
+        public SchemaReviewWindow(JObject proposedSchema, string notes,
                                   string suggestedYSource, string suggestedAlgorithm,
                                   int suggestedThreshold,
                                   IList<string> availableControls,
@@ -56,8 +56,8 @@ namespace DalvaNiaWPF.Views
         {
             InitializeComponent();
             this._originalSchema = proposedSchema != null
-                ? (Newtonsoft.Json.Linq.JObject)proposedSchema.DeepClone()
-                : new Newtonsoft.Json.Linq.JObject();
+                ? (JObject)proposedSchema.DeepClone()
+                : new JObject();
             this._observationsCount = observationsCount;
 
             // Hide the notes panel entirely rather than leaving a blank box
@@ -69,17 +69,17 @@ namespace DalvaNiaWPF.Views
             Threshold = suggestedThreshold;
 
             // Load existing parameters from the proposed schema
-            var paramsArray = this._originalSchema["Parameters"] as Newtonsoft.Json.Linq.JArray;
+            var paramsArray = this._originalSchema["Parameters"] as JArray;
             int maxStepSeen = 0;
             if (paramsArray != null)
             {
                 foreach (var token in paramsArray)
                 {
                     var p = token as JObject; if (p == null) continue;
-                    var pr = ParamRow.FromJson(p);
-                    if (pr == null) continue;
-                    Rows.Add(pr);
-                    int si; if (int.TryParse(pr.StepDisplay, out si) && si > maxStepSeen) maxStepSeen = si;
+                    var row = ParamRow.FromJson(p);
+                    if (row == null) continue;
+                    Rows.Add(row);
+                    int step; if (int.TryParse(row.StepDisplay, out step) && step > maxStepSeen) maxStepSeen = step;
                 }
             }
             ParamsGrid.ItemsSource = Rows;
@@ -201,19 +201,19 @@ namespace DalvaNiaWPF.Views
             int k = ComputeK();
             bool multi = k >= 2;
             // Visibility
-            string current = (AlgorithmCombo.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Tag as string ?? "bo";
-            string fallback = null;
-            foreach (System.Windows.Controls.ComboBoxItem item in AlgorithmCombo.Items)
+            string current = (AlgorithmCombo.SelectedItem as ComboBoxItem)?.Tag as string ?? "bo";
+            string keptTag = null;
+            foreach (ComboBoxItem item in AlgorithmCombo.Items)
             {
                 string tag = item.Tag as string ?? "";
                 bool show = multi ? _multiObjAlgos.Contains(tag) : _singleObjAlgos.Contains(tag);
                 item.Visibility = show ? Visibility.Visible : Visibility.Collapsed;
-                if (show && tag == current) fallback = tag;
+                if (show && tag == current) keptTag = tag;
             }
-            if (fallback == null)
+            if (keptTag == null)
             {
-                string rec = multi ? (_observationsCount >= 30 ? "nsga2" : "motpe") : "bo";
-                SelectComboByTag(AlgorithmCombo, rec);
+                string recommended = multi ? (_observationsCount >= 30 ? "nsga2" : "motpe") : "bo";
+                SelectComboByTag(AlgorithmCombo, recommended);
             }
             int infoCount = EvalRows.Count(r => r.Role == "info");
             int objCount = EvalRows.Count(r => r.Role == "objective");
@@ -266,7 +266,7 @@ namespace DalvaNiaWPF.Views
         private void Ok_Click(object sender, RoutedEventArgs e)
         {
             // 1) Validate and build Evaluation array
-            var evalArr = new Newtonsoft.Json.Linq.JArray();
+            var evalArr = new JArray();
             foreach (var r in EvalRows)
             {
                 var name = (r.Name ?? "").Trim();
@@ -296,7 +296,7 @@ namespace DalvaNiaWPF.Views
             }
 
             // 2) Validate and build Parameters array
-            var arr = new Newtonsoft.Json.Linq.JArray();
+            var parameters = new JArray();
             var stepsUsed = new SortedSet<int>();
             foreach (var r in Rows)
             {
@@ -323,8 +323,7 @@ namespace DalvaNiaWPF.Views
                 };
                 if (string.Equals(r.Type, "categorical", StringComparison.OrdinalIgnoreCase))
                 {
-                    var choices = ParseChoices(r.Choices);
-                    obj["choices"] = choices ?? new JArray();
+                    obj["choices"] = ParseChoices(r.Choices) ?? new JArray();
                     obj["range"] = JValue.CreateNull();
                 }
                 else
@@ -336,9 +335,9 @@ namespace DalvaNiaWPF.Views
                         obj["range"] = JValue.CreateNull();
                     obj["choices"] = JValue.CreateNull();
                 }
-                arr.Add(obj);
+                parameters.Add(obj);
             }
-            if (arr.Count == 0)
+            if (parameters.Count == 0)
             {
                 MessageBox.Show(this, "至少需要勾选一个 Parameter。", "No parameters",
                     MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -355,14 +354,14 @@ namespace DalvaNiaWPF.Views
                 ["range"]     = JValue.CreateNull()
             };
 
-            var final = (Newtonsoft.Json.Linq.JObject)_originalSchema.DeepClone();
+            var final = (JObject)_originalSchema.DeepClone();
             final["Evaluation"]     = evalArr;
             final["Objective"]      = objectiveLegacy;
-            final["Parameters"]     = arr;
-            final["KeyStepIndices"] = new Newtonsoft.Json.Linq.JArray(stepsUsed.Select(i => (object)i).ToArray());
+            final["Parameters"]     = parameters;
+            final["KeyStepIndices"] = new JArray(stepsUsed.Select(i => (object)i).ToArray());
 
             ConfirmedSchema = final;
-            Algorithm       = (AlgorithmCombo.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Tag as string ?? "bo";
+            Algorithm       = (AlgorithmCombo.SelectedItem as ComboBoxItem)?.Tag as string ?? "bo";
 
             // cmaes / nelder-mead have no categorical support — warn the
             // user before letting them start.
@@ -444,11 +443,11 @@ namespace DalvaNiaWPF.Views
             return arr;
         }
 
-        private static bool HasCategoricalParam(Newtonsoft.Json.Linq.JObject schema)
+        private static bool HasCategoricalParam(JObject schema)
         {
             try
             {
-                var parameters = schema["Parameters"] as Newtonsoft.Json.Linq.JArray;
+                var parameters = schema["Parameters"] as JArray;
                 if (parameters == null) return false;
                 foreach (var p in parameters)
                     if ((string)p["type"] == "categorical") return true;
@@ -590,8 +589,8 @@ namespace DalvaNiaWPF.Views
             var range = p["range"] as JArray;
             if (range != null && range.Count >= 2)
             {
-                r.RangeMin = ((JToken)range[0])?.ToString() ?? "";
-                r.RangeMax = ((JToken)range[1])?.ToString() ?? "";
+                r.RangeMin = range[0]?.ToString() ?? "";
+                r.RangeMax = range[1]?.ToString() ?? "";
             }
             var choices = p["choices"] as JArray;
             if (choices != null && choices.Count > 0)
