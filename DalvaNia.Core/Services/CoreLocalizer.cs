@@ -80,19 +80,19 @@ namespace DalvaNia.Core.Services
     public static class WorkspaceDirectory
     {
         /// <summary>워크스페이스 목록을 가져오는 델리게이트.</summary>
-        public static Func<System.Threading.Tasks.Task<System.Collections.Generic.List<string>>>? Fetcher;
+        public static Func<System.Threading.Tasks.Task<List<string>>>? Fetcher;
 
         /// <summary>
         /// 공백 제거 → 현재 워크스페이스 제외 → 중복 제거 → 이름순.
         /// 실패 시 빈 목록.
         /// </summary>
-        public static async System.Threading.Tasks.Task<System.Collections.Generic.List<string>> GetOthersAsync(string? currentWorkspace)
+        public static async System.Threading.Tasks.Task<List<string>> GetOthersAsync(string? currentWorkspace)
         {
-            if (Fetcher == null) return new System.Collections.Generic.List<string>();
+            if (Fetcher == null) return new List<string>();
             try
             {
                 var dir = await Fetcher();
-                if (dir == null) return new System.Collections.Generic.List<string>();
+                if (dir == null) return new List<string>();
                 return dir
                     .Where(w => !string.IsNullOrWhiteSpace(w))
                     .Where(w => !string.Equals(w, currentWorkspace, StringComparison.Ordinal))
@@ -100,7 +100,7 @@ namespace DalvaNia.Core.Services
                     .OrderBy(w => w, StringComparer.OrdinalIgnoreCase)
                     .ToList();
             }
-            catch { return new System.Collections.Generic.List<string>(); }
+            catch { return new List<string>(); }
         }
     }
 }

@@ -48,21 +48,21 @@ namespace DalvaNia.Core.Services
         }
 
         /// <summary>OR-merge 一批结果并广播 ScanCacheUpdated。</summary>
-        private static void MergeIntoScanCache(IEnumerable<GatewayInfo> gws)
+        private static void MergeIntoScanCache(IEnumerable<GatewayInfo> gateways)
         {
             bool changed = false;
             lock (_scanCacheLock)
             {
-                foreach (var gw in gws)
+                foreach (var gw in gateways)
                 {
                     if (gw == null || string.IsNullOrWhiteSpace(gw.IP)) continue;
                     if (_scanCache.TryGetValue(gw.IP, out var cached))
                     {
                         // OR 合并：现有 model/MAC 不被空白覆盖
-                        bool local = false;
-                        if (!string.IsNullOrEmpty(gw.Model) && cached.Model != gw.Model) { cached.Model = gw.Model; local = true; }
-                        if (!string.IsNullOrEmpty(gw.MAC)   && cached.MAC   != gw.MAC)   { cached.MAC = gw.MAC;   local = true; }
-                        changed |= local;
+                        bool entryChanged = false;
+                        if (!string.IsNullOrEmpty(gw.Model) && cached.Model != gw.Model) { cached.Model = gw.Model; entryChanged = true; }
+                        if (!string.IsNullOrEmpty(gw.MAC)   && cached.MAC   != gw.MAC)   { cached.MAC = gw.MAC;   entryChanged = true; }
+                        changed |= entryChanged;
                     }
                     else
                     {
@@ -141,9 +141,9 @@ namespace DalvaNia.Core.Services
 
                     // 3) Optional hint IP as additional unicast.
                     if (!string.IsNullOrWhiteSpace(defaultGatewayIP)
-                        && IPAddress.TryParse(defaultGatewayIP, out var dg))
+                        && IPAddress.TryParse(defaultGatewayIP, out var hintAddress))
                     {
-                        TrySendTo(sock, magicUdp, new IPEndPoint(dg, UDP_PORT));
+                        TrySendTo(sock, magicUdp, new IPEndPoint(hintAddress, UDP_PORT));
                     }
 
                     if (burst == 0)
@@ -222,10 +222,10 @@ namespace DalvaNia.Core.Services
                 // 第二字段若是 12 hex (AA:BB:CC:DD:EE:FF 或 AABBCCDDEEFF) 视为 MAC；
                 // 否则视为型号。第三字段反过来。
                 string f2 = fields[1].Trim();
-                bool f2IsMac = System.Text.RegularExpressions.Regex.IsMatch(
+                bool f2IsMac = Regex.IsMatch(
                     f2, "^[0-9A-Fa-f]{2}([:-][0-9A-Fa-f]{2}){5}$");
                 if (!f2IsMac && f2.Length == 12)
-                    f2IsMac = System.Text.RegularExpressions.Regex.IsMatch(f2, "^[0-9A-Fa-f]{12}$");
+                    f2IsMac = Regex.IsMatch(f2, "^[0-9A-Fa-f]{12}$");
 
                 if (f2IsMac)
                 {
@@ -538,18 +538,18 @@ namespace DalvaNia.Core.Services
             string resp = await SendAtCommandAsync(ip, $"AT+UART{portN}", log: log);
             if (string.IsNullOrEmpty(resp)) return null;
 
-            var f = resp.Split(',');
-            if (f.Length < 5) { log?.Invoke("UART 响应字段不足 5 个: " + resp); return null; }
+            var fields = resp.Split(',');
+            if (fields.Length < 5) { log?.Invoke("UART 响应字段不足 5 个: " + resp); return null; }
 
             try
             {
                 return new UartConfig
                 {
-                    BaudRate = int.Parse(f[0].Trim()),
-                    DataBits = int.Parse(f[1].Trim()),
-                    StopBits = f[2].Trim(),
-                    Parity = f[3].Trim().ToUpperInvariant(),
-                    FlowCtrl = f[4].Trim().ToUpperInvariant(),
+                    BaudRate = int.Parse(fields[0].Trim()),
+                    DataBits = int.Parse(fields[1].Trim()),
+                    StopBits = fields[2].Trim(),
+                    Parity = fields[3].Trim().ToUpperInvariant(),
+                    FlowCtrl = fields[4].Trim().ToUpperInvariant(),
                 };
             }
             catch (Exception ex) { log?.Invoke("UART 解析异常: " + ex.Message + " payload=" + resp); return null; }
@@ -573,14 +573,14 @@ namespace DalvaNia.Core.Services
             if (string.IsNullOrEmpty(resp)) return null;
 
             // 第一字段为类型，第三字段为端口
-            var f = resp.Split(',');
-            if (f.Length < 3) { log?.Invoke("SOCKA 响应字段不足 3 个: " + resp); return null; }
+            var fields = resp.Split(',');
+            if (fields.Length < 3) { log?.Invoke("SOCKA 响应字段不足 3 个: " + resp); return null; }
 
-            string type = f[0].Trim().ToUpperInvariant();
+            string type = fields[0].Trim().ToUpperInvariant();
             if (type != "TCPS") { log?.Invoke($"SOCKA 当前是 {type}，不是 TCPS —— 不自动回填 Port"); return null; }
 
-            if (!int.TryParse(f[2].Trim(), out int p)) { log?.Invoke("SOCKA 的 port 字段解析失败: " + f[2]); return null; }
-            return p;
+            if (!int.TryParse(fields[2].Trim(), out int port)) { log?.Invoke("SOCKA 的 port 字段解析失败: " + fields[2]); return null; }
+            return port;
         }
 
         /// <summary>设置网关静态 IP（AT+WANN），命令发往当前 IP。</summary>

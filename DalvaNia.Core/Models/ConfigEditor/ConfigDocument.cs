@@ -120,7 +120,7 @@ namespace DalvaNia.Core.Models.ConfigEditor
             {
                 if (StringComparer.OrdinalIgnoreCase.Equals(p.Type, "YouRenPort"))
                 {
-                    if (!p.Fields.TryGetValue("Port", out var port) || string.IsNullOrWhiteSpace(port))
+                    if (!p.Fields.TryGetValue("Port", out var portNumber) || string.IsNullOrWhiteSpace(portNumber))
                         p.Fields["Port"] = "23";
                 }
             }
@@ -150,8 +150,8 @@ namespace DalvaNia.Core.Models.ConfigEditor
 
             foreach (var d in AllDevices)
             {
-                if (!d.Fields.TryGetValue("PyDriver", out var pd) || string.IsNullOrWhiteSpace(pd)) continue;
-                var localPath = ExtractedDriverPath(labPath, pd);
+                if (!d.Fields.TryGetValue("PyDriver", out var pyDriver) || string.IsNullOrWhiteSpace(pyDriver)) continue;
+                var localPath = ExtractedDriverPath(labPath, pyDriver);
                 if (localPath != null)
                     d.Fields["PyDriver"] = localPath;
             }
@@ -205,10 +205,10 @@ namespace DalvaNia.Core.Models.ConfigEditor
         }
 
         /// <summary>Where a driver packed in a .lab ("drivers/…") is once extracted; null for another driver path.</summary>
-        public static string ExtractedDriverPath(string labPath, string pd)
+        public static string ExtractedDriverPath(string labPath, string pyDriver)
         {
             var driversDir = Path.Combine(GetLabWorkDir(labPath), LabDriversDir);
-            var norm = pd.Replace('\\', '/');
+            var norm = pyDriver.Replace('\\', '/');
             if (!norm.StartsWith("drivers/", StringComparison.OrdinalIgnoreCase)) return null;
             var fileName = Path.GetFileName(norm);
             var localPath = Path.Combine(driversDir, fileName);
@@ -292,10 +292,10 @@ namespace DalvaNia.Core.Models.ConfigEditor
                 {
                     if (addOnlyMissing && existingControls.Contains(child.Name)) continue;
                     var ctrl = new ControlNode(dev, child.Name);
-                    foreach (XmlNode p in child.ChildNodes)
+                    foreach (XmlNode fieldEl in child.ChildNodes)
                     {
-                        if (p.NodeType != XmlNodeType.Element) continue;
-                        ctrl.SetFieldFromXml(p.Name, p.InnerText);
+                        if (fieldEl.NodeType != XmlNodeType.Element) continue;
+                        ctrl.SetFieldFromXml(fieldEl.Name, fieldEl.InnerText);
                     }
                     dev.Controls.Add(ctrl);
                     if (addOnlyMissing) existingControls.Add(child.Name);
@@ -306,7 +306,7 @@ namespace DalvaNia.Core.Models.ConfigEditor
                 {
                     var isKnown = DeviceNode.KnownKeys.Contains(child.Name);
                     var alreadySet = isKnown
-                        ? (dev.Fields.TryGetValue(child.Name, out var ev) && !IsUnsetOrNoneSentinel(ev))
+                        ? (dev.Fields.TryGetValue(child.Name, out var existingValue) && !IsUnsetOrNoneSentinel(existingValue))
                         : existingCustomNames.Contains(child.Name);
                     if (alreadySet) continue;
                     dev.SetFieldFromXml(child.Name, child.InnerText);
@@ -434,29 +434,29 @@ namespace DalvaNia.Core.Models.ConfigEditor
             var configDoc = BuildXmlDocument(d =>
                 deviceToRel.TryGetValue(d, out var rel) ? rel : null);
 
-            var tmp = labPath + ".tmp";
-            if (File.Exists(tmp)) File.Delete(tmp);
+            var tempPath = labPath + ".tmp";
+            if (File.Exists(tempPath)) File.Delete(tempPath);
 
-            using (var fs = File.Create(tmp))
+            using (var fs = File.Create(tempPath))
             using (var zip = new ZipArchive(fs, ZipArchiveMode.Create))
             {
-                using (var ms = zip.CreateEntry(LabConfigEntry, CompressionLevel.Optimal).Open())
+                using (var entryStream = zip.CreateEntry(LabConfigEntry, CompressionLevel.Optimal).Open())
                 {
                     var settings = CreateWriterSettings();
                     settings.CloseOutput = false;
-                    using (var w = XmlWriter.Create(ms, settings))
+                    using (var w = XmlWriter.Create(entryStream, settings))
                         configDoc.Save(w);
                 }
 
                 foreach (var kv in entryByDriverPath)
                 {
-                    using (var ms = zip.CreateEntry(kv.Value, CompressionLevel.Optimal).Open())
-                    using (var fs2 = File.OpenRead(kv.Key))
-                        fs2.CopyTo(ms);
+                    using (var entryStream = zip.CreateEntry(kv.Value, CompressionLevel.Optimal).Open())
+                    using (var driverFile = File.OpenRead(kv.Key))
+                        driverFile.CopyTo(entryStream);
                 }
             }
 
-            ReplaceFileWithRetry(labPath, tmp);
+            ReplaceFileWithRetry(labPath, tempPath);
             FilePath = labPath;
             ClearDirty();
         }
@@ -506,9 +506,9 @@ namespace DalvaNia.Core.Models.ConfigEditor
                 if (!d.Fields.TryGetValue("PyDriver", out var raw) || string.IsNullOrWhiteSpace(raw)) continue;
                 var path = ResolveDriverPath(raw);
                 if (path == null) continue;
-                var (f, c) = DriverMetadata.TryApplyFromFile(path, d);
-                LastDriverImportFields += f;
-                LastDriverImportControls += c;
+                var (fieldsAdded, controlsAdded) = DriverMetadata.TryApplyFromFile(path, d);
+                LastDriverImportFields += fieldsAdded;
+                LastDriverImportControls += controlsAdded;
             }
         }
 
@@ -541,10 +541,10 @@ namespace DalvaNia.Core.Models.ConfigEditor
             {
                 if (Path.IsPathRooted(raw) && File.Exists(raw)) return raw;
 
-                if (System.Fields.TryGetValue("DriverPath", out var dp)
-                    && !string.IsNullOrWhiteSpace(dp))
+                if (System.Fields.TryGetValue("DriverPath", out var driverDir)
+                    && !string.IsNullOrWhiteSpace(driverDir))
                 {
-                    var combined = Path.Combine(dp, raw);
+                    var combined = Path.Combine(driverDir, raw);
                     if (File.Exists(combined)) return combined;
                 }
             }
@@ -693,8 +693,8 @@ namespace DalvaNia.Core.Models.ConfigEditor
             var names = new HashSet<string>(Ports.Select(p => p.Name), StringComparer.Ordinal);
             foreach (var d in AllDevices)
             {
-                var pn = d.PrimaryPortName;
-                if (string.IsNullOrEmpty(pn) || !names.Contains(pn))
+                var portName = d.PrimaryPortName;
+                if (string.IsNullOrEmpty(portName) || !names.Contains(portName))
                     yield return d;
             }
         }

@@ -119,9 +119,9 @@ namespace DalvaNia.Core.Models.ConfigEditor
         /// <summary>
         /// 포트 타입에 따른 저장될 XML 태그 및 기본값 맵
         /// </summary>
-        public static System.Collections.Generic.Dictionary<string, string> GetPortDefaults(string portType)
+        public static Dictionary<string, string> GetPortDefaults(string portType)
         {
-            var result = new System.Collections.Generic.Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+            var result = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
             {
                 ["Enable"] = "false",
                 ["Interval_read_min"] = "50",

@@ -695,10 +695,10 @@ namespace DalvaNia.Core.ViewModels.ConfigEditor
 
                         var uart = new YouRenGatewayHelper.UartConfig
                         {
-                            BaudRate = int.TryParse(p.Fields.TryGetValue("BaudRate", out var br) ? br : "9600", out int br_) ? br_ : 9600,
-                            DataBits = int.TryParse(p.Fields.TryGetValue("DataBits", out var db) ? db : "8",   out int db_) ? db_ : 8,
-                            StopBits = StopBitsToAt(p.Fields.TryGetValue("StopBits", out var sb) ? sb : "One"),
-                            Parity   = ParityToAt  (p.Fields.TryGetValue("Parity",   out var py) ? py : "None"),
+                            BaudRate = int.TryParse(p.Fields.TryGetValue("BaudRate", out var baudText) ? baudText : "9600", out int baud) ? baud : 9600,
+                            DataBits = int.TryParse(p.Fields.TryGetValue("DataBits", out var dataBitsText) ? dataBitsText : "8",   out int dataBits) ? dataBits : 8,
+                            StopBits = StopBitsToAt(p.Fields.TryGetValue("StopBits", out var stopBits) ? stopBits : "One"),
+                            Parity   = ParityToAt  (p.Fields.TryGetValue("Parity",   out var parity) ? parity : "None"),
                             FlowCtrl = "NFC",
                         };
                         log($"端口 {gp}: AT+UART{gp}={uart.BaudRate},{uart.DataBits},{uart.StopBits},{uart.Parity},{uart.FlowCtrl}");
@@ -1064,11 +1064,11 @@ namespace DalvaNia.Core.ViewModels.ConfigEditor
                         if (string.Equals(key, "Method", StringComparison.OrdinalIgnoreCase)
                             && ctrl.Parent != null)
                         {
-                            string m = (value ?? "").Trim();
-                            if (m.Equals("W", StringComparison.OrdinalIgnoreCase))
-                                ApplyDefaultIfUnset(ctrl.Parent, "Group", "无");
-                            else if (m.Equals("R", StringComparison.OrdinalIgnoreCase))
-                                ApplyDefaultIfUnset(ctrl.Parent, "Class", "无");
+                            string method = (value ?? "").Trim();
+                            if (method.Equals("W", StringComparison.OrdinalIgnoreCase))
+                                ApplyDefaultIfUnset(ctrl.Parent, "Group", NoneSentinel);
+                            else if (method.Equals("R", StringComparison.OrdinalIgnoreCase))
+                                ApplyDefaultIfUnset(ctrl.Parent, "Class", NoneSentinel);
                         }
                     };
                     customFields = ctrl.CustomFields;
@@ -1329,7 +1329,7 @@ namespace DalvaNia.Core.ViewModels.ConfigEditor
             {
                 var uart    = await YouRenGatewayHelper.QueryUartAsync(ip, gp, log);
 
-                int? socket = await YouRenGatewayHelper.QuerySocketPortAsync(ip, gp, log);
+                int? socketPort = await YouRenGatewayHelper.QuerySocketPortAsync(ip, gp, log);
 
                 if (uart != null)
                 {
@@ -1339,13 +1339,13 @@ namespace DalvaNia.Core.ViewModels.ConfigEditor
                     port.Fields["Parity"]   = ParityFromAt  (uart.Parity);
                     Document.MarkDirty();
                 }
-                if (socket.HasValue)
+                if (socketPort.HasValue)
                 {
-                    port.Fields["Port"] = socket.Value.ToString();
+                    port.Fields["Port"] = socketPort.Value.ToString();
                     Document.MarkDirty();
                 }
 
-                if (uart == null && !socket.HasValue)
+                if (uart == null && !socketPort.HasValue)
                 {
                     ShowError?.Invoke(
                         $"从网关 {ip} 读取串口 {gp} 参数失败（网关未响应，检查网络连接 / 防火墙 / UDP 48899 是否被屏蔽 / 设备端 AT+SEARCH 是否启用）。\n\n诊断日志:\n" + diag.ToString());
@@ -1353,10 +1353,10 @@ namespace DalvaNia.Core.ViewModels.ConfigEditor
                 else if (uart == null)
                 {
                     ShowInfo?.Invoke(
-                        $"网关 {ip} 串口 {gp}：TCP 监听端口已更新为 {socket.Value}，发送链路正常；" +
+                        $"网关 {ip} 串口 {gp}：TCP 监听端口已更新为 {socketPort.Value}，发送链路正常；" +
                         "但 UART 参数（波特率/校验位等）查询超时未同步，可重选一次串口号重试，或在 UI 中手动填入。");
                 }
-                else if (!socket.HasValue)
+                else if (!socketPort.HasValue)
                 {
                     ShowError?.Invoke(
                         $"网关 {ip} 串口 {gp}：UART 参数已同步，但 TCP 监听端口查询失败" +
@@ -1563,8 +1563,7 @@ namespace DalvaNia.Core.ViewModels.ConfigEditor
         {
             get
             {
-                var path = Path.Combine(AppContext.BaseDirectory, "PyDrivers", "template.py");
-                return path;
+                return Path.Combine(AppContext.BaseDirectory, "PyDrivers", "template.py");
             }
         }
 

@@ -38,8 +38,7 @@ namespace DalvaNia.Core.ViewModels.ConfigEditor
         {
             get
             {
-                var v = _getter();
-                return v ?? "";
+                return _getter() ?? "";
             }
             set
             {
