@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using System.Runtime.InteropServices;
 using System.Xml;
 
-using Microsoft;
 using Microsoft.Office.Interop.OneNote;
 using System.Threading;
 

@@ -1,4 +1,3 @@
-using Microsoft;
 using Microsoft.Office.Interop.OneNote;
 using System;
 using System.Linq;
@@ -66,12 +65,12 @@ namespace OneNoteWR
 
         #region Function members
 
-        public void AddText(string Text, params int[] args)
+        public void AddText(string text, params int[] args)
         {
             XPage.Add(new XElement(Xns + "Outline",
                                     new XElement(Xns + "OEChildren",
                                                 new XElement(Xns + "OE",
-                                                            new XElement(Xns + "T", new XCData(Text)))
+                                                            new XElement(Xns + "T", new XCData(text)))
                                                 )
                                     )
                     );

@@ -19,7 +19,7 @@ namespace OneNoteWR
 
         XmlDocument xmlDoc = new XmlDocument();
         string outputXML;
-        XmlElement xmlBook;
+        XmlElement xmlSection;
 
 
         public Dictionary<string, OneNotePage> Pages = new Dictionary<string, OneNotePage>();
@@ -36,9 +36,9 @@ namespace OneNoteWR
             onenoteApp.GetHierarchy(SectionID, HierarchyScope.hsPages, out outputXML, XMLSchema.xs2013);
 
             xmlDoc.LoadXml(outputXML);
-            xmlBook = xmlDoc.DocumentElement;
+            xmlSection = xmlDoc.DocumentElement;
 
-            var PagesXML = xmlBook.GetElementsByTagName("one:Page");
+            var PagesXML = xmlSection.GetElementsByTagName("one:Page");
             Pages.Clear();
             foreach (XmlElement PageXML in PagesXML)
             {
