@@ -107,9 +107,9 @@ namespace M_NoteBook
 
         System.Reflection.Assembly mso;
 
-        System.Type oneNote;
-        System.Type oneSection;
-        System.Type onePage;
+        Type oneNote;
+        Type oneSection;
+        Type onePage;
 
         DataTableButton DataTableButton;
         
