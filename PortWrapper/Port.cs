@@ -80,11 +80,11 @@ namespace PortWrapper {
                     int idx1 = portinfo.gpibaddress.IndexOf(' ');
                     int idx2 = portinfo.gpibaddress.IndexOf("::");
                     if (idx1 > idx2 && idx2 > 0) {
-                        string[] temp = portinfo.gpibaddress.Substring(4, idx1 - 4).Split(new string[] { "::" }, StringSplitOptions.None);
+                        string[] addresses = portinfo.gpibaddress.Substring(4, idx1 - 4).Split(new string[] { "::" }, StringSplitOptions.None);
                         entity = new Interface.GPIB_USB {
-                            BoardAddress = int.Parse(temp[0]),
-                            PrimaryAddress = int.Parse(temp[1]),
-                            SecondaryAddress = int.Parse(temp[2])
+                            BoardAddress = int.Parse(addresses[0]),
+                            PrimaryAddress = int.Parse(addresses[1]),
+                            SecondaryAddress = int.Parse(addresses[2])
                         };
                     } else {
                         entity = new Interface.GPIB_USB();
@@ -165,11 +165,11 @@ namespace PortWrapper {
         }
 
         public static bool Is_Open() {
-            bool Is_Open = true;
+            bool allOpen = true;
             foreach (KeyValuePair<string, Port> item in Port.PortList) {
-                if (!item.Value.IsOpen && item.Value.enable) Is_Open = false;
+                if (!item.Value.IsOpen && item.Value.enable) allOpen = false;
             }
-            return Is_Open;
+            return allOpen;
         }
 
         public static void Load() {
@@ -218,7 +218,7 @@ namespace PortWrapper {
         }
 
         public static void ResetStartTime() {
-            Start_time = DateTime.Now.ToFileTimeUtc() / 10000;
+            Start_time = DateTime.Now.ToFileTimeUtc() / TimeSpan.TicksPerMillisecond;
         }
 
         public async Task Open() {
@@ -290,10 +290,10 @@ namespace PortWrapper {
                 return null;
             }
         } 
-        public void CrossCtrl(string device, string control,object sv) {
+        public void CrossCtrl(string device, string control,object value) {
             Device d = Port.PortList[Info.Device_Port_Index[device][0]].DeviceList[device];
-            ((Dictionary<string, object>)d.ExpressionList)[control] = sv;
-            if (((Dictionary<string, object>)d.ExpressionList)[control].ToString().Trim() != "")
+            d.ExpressionList[control] = value;
+            if (d.ExpressionList[control].ToString().Trim() != "")
                 d.modify_flag += "\\" + control + "/";
         }
         public void stepInitial(List<int> LoopIndex) {
@@ -302,7 +302,7 @@ namespace PortWrapper {
             }
         }
         public void poll_start() {
-            Start_time = DateTime.Now.ToFileTimeUtc() / 10000;
+            Start_time = DateTime.Now.ToFileTimeUtc() / TimeSpan.TicksPerMillisecond;
             stepInitial(new List<int>());
             pollset = new System.Threading.Timer(new System.Threading.TimerCallback(PollSetCallback), null, 0, Intervals[3]);
             pollget = new System.Threading.Timer(new System.Threading.TimerCallback(PollGetCallback), null, 0, Intervals[2]);
@@ -324,7 +324,7 @@ namespace PortWrapper {
                 if (PollSet_Occupied) return;
                 PollSet_Occupied = true;
             }
-            long time = DateTime.Now.ToFileTimeUtc() / 10000;
+            long time = DateTime.Now.ToFileTimeUtc() / TimeSpan.TicksPerMillisecond;
             foreach (Device device in DeviceList.Values) {
                 if (device.IsEnable) {
                     try {
@@ -343,7 +343,7 @@ namespace PortWrapper {
                 if (PollGet_Occupied) return;
                 PollGet_Occupied = true;
             }
-            long time = DateTime.Now.ToFileTimeUtc() / 10000;
+            long time = DateTime.Now.ToFileTimeUtc() / TimeSpan.TicksPerMillisecond;
             foreach (Device device in DeviceList.Values) {
                 if (device.IsEnable) {
                     try {
